@@ -1,0 +1,695 @@
+using System;
+
+internal partial class Module1
+{
+    /// <summary>
+    /// Bits 0 to 13 of the native word map in order to the capability flags, and higher bits are
+    /// ignored. For example, 0x2001 sets CanHaveHistory (bit 0) and AddAndRemoveFiles (bit 13).
+    /// Every listed flag is overwritten, so a reused target keeps no stale values.
+    /// </summary>
+    internal static unsafe void gdc(uint* source, CyviRel.Common.Types.ObjectCapabilityFlags target)
+    {
+        target.CanHaveHistory = (*source & 1) != 0;
+        target.CanHaveRelationships = (*source >> 1 & 1) != 0;
+        target.EditableOldVersionDetails = (*source >> 2 & 1) != 0;
+        target.CanBeDeleted = (*source >> 3 & 1) != 0;
+        target.CanBeDestroyed = (*source >> 4 & 1) != 0;
+        target.CanBeUndeleted = (*source >> 5 & 1) != 0;
+        target.CanBeRenamed = (*source >> 6 & 1) != 0;
+        target.EditableMetadata = (*source >> 7 & 1) != 0;
+        target.EditableAssignments = (*source >> 8 & 1) != 0;
+        target.EditableWorkflows = (*source >> 9 & 1) != 0;
+        target.EditableFiles = (*source >> 10 & 1) != 0;
+        target.EditableVersionComments = (*source >> 11 & 1) != 0;
+        target.SingleFileMultiFileConversion = (*source >> 12 & 1) != 0;
+        target.AddAndRemoveFiles = (*source >> 13 & 1) != 0;
+
+    }
+    internal static unsafe void gdb(CyviRel.Common.Types.ObjectDataForIX source, CMF_ObjectDataForIX* target)
+    {
+        Module1.gdb(source.PrimaryId, &(target->PrimaryId));
+        target->Destroyed = source.Destroyed;
+        Module1.gdb(source.ObjectData, &(target->ObjectData));        
+        // The comment history is copied inline: the definition ID is set, and then the value is
+        // converted into the embedded native value.
+        CyviRel.Common.Types.PropertyValue pProp = source.VersionCommentHistory;
+        CMF_PropertyValue* pCS = &(target->VersionCommentHistory);
+        pCS->PropertyDef = pProp.PropertyDef;
+        Module1.gdb(pProp.Value, &(pCS->Value));
+        Module1.gdb(source.UpdatedFiles, &(target->UpdatedFiles));
+        Module1.gdb(source.ObjIdAliases, &(target->ObjIdAliases));
+        Module1.gdb(source.IndexMetadata, &(target->IndexMetadata));
+
+    }
+    internal static unsafe void gdc(uint* source, CyviRel.Common.Types.ObjectDataRequestFlags target)
+    {
+        target.ObjectInfoRequested = (*source & 1) != 0;
+        target.PropertyValuesRequested = (*source >> 1 & 1) != 0;
+        target.AclRequested = (*source >> 2 & 1) != 0;
+    }
+    internal static unsafe CyviRel.Common.Types.ObjectTypeBasic gdc(CMF_ObjectTypeBasic* source)
+    {
+        CyviRel.Common.Types.ObjectTypeBasic pOTB = new CyviRel.Common.Types.ObjectTypeBasic();
+        gdc(source, pOTB);
+        return pOTB;
+    }
+    internal static unsafe void gdc(CMF_ObjectTypeBasic* source, CyviRel.Common.Types.ObjectTypeBasic target)
+    {
+        string pSz;
+        string pSz2;
+        
+        CyviRel.Common.Types.AccessControlList nacl = null;
+        target.ID = source->ID;
+        // Native strings are null-terminated UTF-16 pointers. A zero pointer becomes a null string
+        // rather than an empty one, so callers can tell "absent" apart from "". The same rule
+        // applies to every string field in this file.
+        pSz = (uint)source->Name != 0U ? new string((char*)source->Name) : null;
+        target.Name = pSz;
+        Module1.gdc(&(source->ObjectTypeFlags), target.ObjectTypeFlags);
+        pSz2 = (uint)source->ValueListName != 0 ? new string((char*)source->ValueListName) : (string)null;
+        target.ValueListName = pSz2;
+        // Native booleans are integers, and any nonzero value counts as true.
+        target.RealObjectType = (source->RealObjectType != 0 ? 1 : 0) != 0;
+        target.Hierarchical = (source->Hierarchical != 0 ? 1 : 0) != 0;
+        target.HasOwner = (source->HasOwner != 0 ? 1 : 0) != 0;
+        target.Owner = source->Owner;
+        target.OwnerPropertyDef = source->OwnerPropertyDef;
+        target.DefaultPropertyDef = source->DefaultPropertyDef;
+        Module1.gdc(&(source->AccessControlList), target.AccessControlList);
+        // The nested list is passed by reference, so the reader may replace or create the
+        // instance. The result is then stored back on the property.
+        nacl = target.AccessControlListForNewObjects;
+        Module1.gdc(&(source->AccessControlListForNewObjects), ref nacl);
+        target.AccessControlListForNewObjects = nacl;
+
+        // The GUID is rebuilt field by field from the native Data1 to Data4 layout. Data4 keeps
+        // its byte order of indexes 0 to 7.
+        target.Guid = new Guid((uint)source->GUID.Data1, (ushort)source->GUID.Data2, (ushort)source->GUID.Data3, (byte)source->GUID.Data4[0], (byte)source->GUID.Data4[1], (byte)source->GUID.Data4[2], (byte)source->GUID.Data4[3], (byte)source->GUID.Data4[4], (byte)source->GUID.Data4[5], (byte)source->GUID.Data4[6], (byte)source->GUID.Data4[7]);
+
+    }
+    /// <summary>
+    /// Bits 0 to 7 map to the object type flags in declaration order. For example, 0x21 sets
+    /// CanHaveFiles and IsTranslatable.
+    /// </summary>
+    internal static unsafe void gdc(uint* source, CyviRel.Common.Types.ObjectTypeFlags target)
+    {
+        target.CanHaveFiles = (*source & 1) != 0;
+        target.AllowAdding = (*source >> 1 & 1) != 0;
+        target.IsExternal = (*source >> 2 & 1) != 0;
+        target.ShowCreationCommandInTaskPane = (*source >> 3 & 1) != 0;
+        target.ExternalConnectionDisabled = (*source >> 4 & 1) != 0;
+        target.IsTranslatable = (*source >> 5 & 1) != 0;
+        target.SeparatePropertyStorage = (*source >> 6 & 1) != 0;
+        target.DisallowAsGroupingLevel = (*source >> 7 & 1) != 0;
+    }
+    internal static unsafe void gdb(CyviRel.Common.Types.ObjFileVer source, CMF_ObjFileVer* target)
+    {
+        Module1.gdb(source.ObjId, &(target->ObjId));
+        Module1.gdb(source.FileVer, &(target->FileVer));
+    }
+    internal static unsafe CyviRel.Common.Types.ObjFileVer gdc(CMF_ObjFileVer* source)
+    {
+        CyviRel.Common.Types.ObjFileVer ov = new CyviRel.Common.Types.ObjFileVer();
+        gdc(source, ov);
+        return ov;
+    }
+    internal static unsafe void gdc(CMF_ObjFileVer* source, CyviRel.Common.Types.ObjFileVer target)
+    {
+        Module1.gdc(&(source->ObjId), target.ObjId);
+        Module1.gdc(&(source->FileVer), target.FileVer);
+    }
+    internal static unsafe CyviRel.Common.Types.ObjVerCollection gdc(uint count, CMF_ObjVer* sourceArray)
+    {
+        CyviRel.Common.Types.ObjVerCollection coll = new CyviRel.Common.Types.ObjVerCollection();
+        gdc(count, sourceArray, coll);
+        return coll;
+    }
+    /// <summary>
+    /// Exactly count elements are read from consecutive memory, and the pointer must cover all of
+    /// them. A count of 0 reads nothing and leaves the collection untouched. Items are appended, so
+    /// existing entries stay.
+    /// </summary>
+    internal static unsafe void gdc(uint count, CMF_ObjVer* sourceArray, CyviRel.Common.Types.ObjVerCollection arrTarget)
+    {
+        if (0 < count)
+        {
+            uint count1 = count;
+            CMF_ObjVer* pSource = sourceArray;
+            do
+            {
+                CyviRel.Common.Types.ObjVer pProp = new CyviRel.Common.Types.ObjVer();
+                Module1.gdc(pSource, pProp);
+                arrTarget.Add(pProp);
+                ++pSource;
+                --count1;
+            }
+            while (0 < count1);
+        }
+    }
+    internal static unsafe void gdb(CyviRel.Common.Types.ObjVerDataForMIX source, CMF_ObjVerDataForMIX* target)
+    {
+        Module1.gdb(source.ObjVerInfoForMIX, &(target->ObjVerInfoForMIX));
+        Module1.gdb(source.ObjectData, &(target->ObjectData));
+        Module1.gdb(source.PropertyValues, &(target->PropertyValues));
+        // The same inline copy of the comment history as for the indexer data. The managed
+        // property name keeps its spelling as declared.
+        CyviRel.Common.Types.PropertyValue pProp = source.VersionCommnentHistory;
+        CMF_PropertyValue* pCS = &(target->VersionCommentHistory);
+        pCS->PropertyDef = pProp.PropertyDef;
+        Module1.gdb(pProp.Value, &(pCS->Value));
+    }
+    /// <summary>
+    /// Values are appended in native order, and an empty array adds nothing. The collection is not
+    /// cleared first, so the caller must pass an empty one to get an exact copy.
+    /// </summary>
+    internal static unsafe void gdc(CMF_PropertyValueArray* arrSource, CyviRel.Common.Types.PropertyValueCollection arrTarget)
+    {
+        CyviRel.Common.Types.PropertyValue pPV1;
+        uint uD;
+        CMF_PropertyValue* pPVX2;
+        pPVX2 = arrSource->Values;
+        if ((uD = arrSource->ValueCount) > 0U)
+        {
+            CMF_PropertyValue* pPVX = pPVX2;
+            uint uC = uD;
+            do
+            {
+                pPV1 = new CyviRel.Common.Types.PropertyValue();
+                pPV1.PropertyDef = pPVX->PropertyDef;
+                Module1.gdc((&(pPVX->Value)), pPV1.Value);
+                arrTarget.Add(pPV1);
+                ++pPVX;
+                --uC;
+            }
+            while (0 < uC);
+        }
+    }
+    internal static unsafe CyviRel.Common.Types.AutomaticMetadataRequest gdc(CMF_AutomaticMetadataRequest* source)
+    {
+        CyviRel.Common.Types.AutomaticMetadataRequest rf = new CyviRel.Common.Types.AutomaticMetadataRequest();
+        gdc(source, rf);
+        return rf;
+    }
+    /// <summary>
+    /// The session ID and intelligence service lists are cleared before filling, so a reused target
+    /// does not mix old and new entries. The session IDs are read as 32-bit signed integers.
+    /// </summary>
+    internal static unsafe void gdc(CMF_AutomaticMetadataRequest* source, CyviRel.Common.Types.AutomaticMetadataRequest target)
+    {
+        target.UploadSessionIds.Clear();
+        uint x;
+        uint t = 0;
+        if (0 < source->UploadSessionIdCount)
+            do
+            {
+                target.UploadSessionIds.Add(((int*)source->UploadSessionIds)[t]);
+                ++t;
+            }
+            while (t < source->UploadSessionIdCount);
+
+        target.ObjectType = source->ObjectType;
+        Module1.gdc(&(source->ObjVer), target.ObjVer);
+        Module1.gdc(&(source->PropertyValues), target.PropertyValues);
+        target.IntelligenceServices.Clear();
+        x = 0;
+        if (0 < source->IntelligenceServicesCount)
+            do
+            {
+                // Each service name is a native string structure in a contiguous array. Here its
+                // Value pointer is read directly, with no test for a zero pointer.
+                target.IntelligenceServices.Add(new string((char*)(((CMF_String*)source->IntelligenceServices + x)->Value)));
+                ++x;
+            }
+            while (x < source->IntelligenceServicesCount);
+
+        uint uD = (uint)source->CustomData;
+        string nstr = uD != 0 ? new string((char*)uD) : null;
+
+    }
+    internal static unsafe void gdb(CyviRel.Common.Types.ExtObjectInfo source, CMF_ExtObjectInfo* target)
+    {
+        
+        *(&((*target).ObjectVisible)) = source.ObjectVisible;
+        Module1.gdb(source.ObjectLevelInfo, &(target->ObjectLevelInfo));
+        target->LatestVisible = source.LatestVisible;
+        Module1.gdb(source.LatestObjectVersionInfo, &(target->LatestObjectVersionInfo));
+        Module1.gdb(source.OriginalObjVer, &(target->OriginalObjVer));
+    }
+    /// <summary>
+    /// The numeric file ID type is cast straight to the managed enum, so both sides must share the
+    /// same numeric values.
+    /// </summary>
+    internal static unsafe void gdc(CMF_FileID* source, CyviRel.Common.Types.FileId target)
+    {
+        target.FileIdType = (CyviRel.Common.Types.FileIdType)source->FileIdType;
+        target.File = source->File;
+        string pSz = (uint)source->RepositoryFileId != 0 ? new string((char*)source->RepositoryFileId) : (string)null;
+        target.RepositoryFileId = pSz;
+    }
+    internal static unsafe CyviRel.Common.Types.FileVer gdc(CMF_FileVer* source)
+    {
+        CyviRel.Common.Types.FileVer fv = new CyviRel.Common.Types.FileVer();
+        Module1.gdc(source, fv);
+        return fv;
+    }
+    internal static unsafe void gdc(CMF_FileVer* source, CyviRel.Common.Types.FileVer target)
+    {
+        Module1.gdc(&(source->FileID), target.FileId);
+        target.FileVerType = (CyviRel.Common.Types.FileVerType)source->FileVerType;
+        target.FileVersion = source->FileVersion;
+        string str = (uint)source->RepositoryFileVersionId != 0 ? new string((char*)source->RepositoryFileVersionId) : null;
+        target.RepositoryFileVersionId = str;
+        target.VersionSortKey = source->VersionSortKey;
+    }
+    /// <summary>
+    /// Each flag maps to one bit: IsStub 1, IsDeleted 2, IsAccessedByValid 4, HasSharedFiles 8,
+    /// IsConflict 16, IsNormal 64, IsView 128, HasExternalData 256. Bit 32 is never set. The target
+    /// is cleared first, so bits left over from earlier use do not survive. For example, a deleted
+    /// normal view gives 2 | 64 | 128 = 194.
+    /// </summary>
+    internal static unsafe void gdb(CyviRel.Common.Types.ItemFlags source, uint* target)
+    {
+        *target = 0;
+        if (source.IsStub)
+            *target |= 1;
+        if (source.IsDeleted)
+            *target |= 2;
+        if (source.IsAccessedByValid)
+            *target |= 4;
+        if (source.HasSharedFiles)
+            *target |= 8;
+        if (source.IsConflict)
+            *target |= 16;
+        if (source.IsNormal)
+            *target |= 64;
+        if (source.IsView)
+            *target |= 128;
+        if (source.HasExternalData)
+            *target |= 256;
+    }
+    /// <summary>
+    /// This is the inverse of the writer above and uses the same bit positions. Bit 5 (value 32) is
+    /// ignored, so 194 reads back as IsDeleted, IsNormal and IsView.
+    /// </summary>
+    internal static unsafe void gdc(uint* source, CyviRel.Common.Types.ItemFlags target)
+    {
+        target.IsStub = (*source & 1) != 0;
+        target.IsDeleted = (*source >> 1 & 1) != 0;
+        target.IsAccessedByValid = (*source >> 2 & 1) != 0;
+        target.HasSharedFiles = (*source >> 3 & 1) != 0;
+        target.IsConflict = (*source >> 4 & 1) != 0;
+        target.IsNormal = (*source >> 6 & 1) != 0;
+        target.IsView = (*source >> 7 & 1) != 0;
+        target.HasExternalData = (*source >> 8 & 1) != 0;
+    }
+    internal static unsafe CyviRel.Common.Types.ItemInfo gdc(CMF_ItemInfo* source)
+    {
+        CyviRel.Common.Types.ItemInfo ii = new CyviRel.Common.Types.ItemInfo();
+        gdc(source, ii);
+        return ii;
+    }
+    internal static unsafe void gdc(CMF_ItemInfo* source, CyviRel.Common.Types.ItemInfo target)
+    {
+        string pSz;
+        string strA;
+        gdc((&(source->ObjID)), target.ObjID);
+        strA = (uint)source->Name != 0 ? new string((char*)source->Name) : (string)null;
+        target.Name = strA;
+        gdf(source, target.ExtIdInfo);
+        target.Guid = new Guid(source->GUID.Data1, source->GUID.Data2, source->GUID.Data3, source->GUID.Data4[0], source->GUID.Data4[1], source->GUID.Data4[2], source->GUID.Data4[3], source->GUID.Data4[4], source->GUID.Data4[5], source->GUID.Data4[6], source->GUID.Data4[7]);
+        gdc((uint*)&(source->Flags), target.ItemFlags);
+        pSz = (uint)source->IconID != 0 ? new string((char*)source->IconID) : (string)null;
+        target.IconID = pSz;
+    }
+    internal static unsafe void gdb(CyviRel.Common.Types.Lookup source, CMF_Lookup* target)
+    {
+        // Lookup derives from ItemInfo, so the base part is converted into the embedded native
+        // ItemInfo, and then the version is added.
+        Module1.gdb((CyviRel.Common.Types.ItemInfo)source, &(target->ItemInfo));
+        Module1.gdb(source.Version, &(target->Version));
+    }
+    internal static unsafe void gdc(CMF_Lookup* source, CyviRel.Common.Types.Lookup target)
+    {
+        Module1.gdc((&(source->ItemInfo)), (CyviRel.Common.Types.ItemInfo)target);
+        Module1.gdc((&(source->Version)), target.Version);
+    }
+    internal static unsafe CyviRel.Common.Types.ObjectFile gdc(CMF_File* source)
+    {
+        CyviRel.Common.Types.ObjectFile of = new CyviRel.Common.Types.ObjectFile();
+        Module1.gdc(source, of);
+        return of;
+    }
+    internal static unsafe void gdb(CyviRel.Common.Types.ObjectVersionEx source, CMF_ObjectVersionEx* target)
+    {
+        Module1.gdb((CyviRel.Common.Types.ObjectVersion)source, &(target->ObjectVersion));
+        Module1.gdb(source.ObjectLevelInfo, &(target->ObjectLevelInfo));
+    }
+    internal static unsafe void gdc(CMF_ObjectVersionEx* source, CyviRel.Common.Types.ObjectVersionEx target)
+    {
+        Module1.gdc((&(source->ObjectVersion)), (CyviRel.Common.Types.ObjectVersion)target);
+        Module1.gdc((&(source->ObjectLevelInfo)), target.ObjectLevelInfo);
+    }
+    internal static unsafe void gdb(CyviRel.Common.Types.ObjectVersionExWithProperties source, CMF_ObjectVersionExWP* target)
+    {
+        Module1.gdb((CyviRel.Common.Types.ObjectVersionEx)source, &(target->ObjectVersionEx));
+        Module1.gdb(source.PropertyValues, &(target->PropertyValues));
+        Module1.gdb(source.Acl, &(target->Acl));
+    }
+    /// <summary>
+    /// IsCompleted is bit 0, HasRelatedObjects bit 1 and IsCompletedByRejecting bit 2. A version
+    /// completed by rejecting would normally have value 5 (1 | 4).
+    /// </summary>
+    internal static unsafe void gdb(CyviRel.Common.Types.ObjectVersionFlags source, uint* target)
+    {
+        *target = 0;
+        if (source.IsCompleted)
+            *target |= 1;
+        if (source.HasRelatedObjects)
+            *target |= 2;
+        if (source.IsCompletedByRejecting)
+            *target |= 4;
+    }
+    internal static unsafe void gdc(uint* source, CyviRel.Common.Types.ObjectVersionFlags target)
+    {
+        target.IsCompleted = (*source & 1) != 0;
+        target.HasRelatedObjects = (*source >> 1 & 1) != 0;
+        target.IsCompletedByRejecting = (*source >> 2 & 1) != 0;
+    }
+    internal static unsafe void gdb(CyviRel.Common.Types.ObjID source, CMF_ObjID* target)
+    {
+        // ObjID derives from the repository and item ID types. The repository part and the numeric
+        // ID fill the nested native ItemID, and Type is stored alongside it.
+        Module1.gdb((CyviRel.Common.Types.ExternalRepositoryID)source, &(target->ItemID.RepositoryID));
+        target->ItemID.ID = ((CyviRel.Common.Types.ItemID)source).ID;
+        target->Type = source.Type;
+    }
+    internal static unsafe CyviRel.Common.Types.ObjID gdc(CMF_ObjID* source)
+    {
+        CyviRel.Common.Types.ObjID oi = new CyviRel.Common.Types.ObjID();
+        gdc(source, oi);
+        return oi;
+    }
+    internal static unsafe void gdc(CMF_ObjID* source, CyviRel.Common.Types.ObjID target)
+    {
+        Module1.gdc((&(source->ItemID.RepositoryID)), (CyviRel.Common.Types.ExternalRepositoryID)target);
+        ((CyviRel.Common.Types.ItemID)target).ID = source->ItemID.ID;
+        target.Type = source->Type;
+    }
+    internal static unsafe void gdb(CyviRel.Common.Types.ObjVer source, CMF_ObjVer* target)
+    {
+        Module1.gdb((CyviRel.Common.Types.ObjID)source, &(target->ObjID));
+        Module1.gdb(source.Version, &(target->Version));
+    }
+    internal static unsafe CyviRel.Common.Types.ObjVer gdc(CMF_ObjVer* source)
+    {
+        CyviRel.Common.Types.ObjVer ov = new CyviRel.Common.Types.ObjVer();
+        Module1.gdc(source, ov);
+        return ov;
+    }
+    internal static unsafe void gdc(CMF_ObjVer* source, CyviRel.Common.Types.ObjVer target)
+    {
+        Module1.gdc((&(source->ObjID)), (CyviRel.Common.Types.ObjID)target);
+        Module1.gdc((&(source->Version)), target.Version);
+    }
+    internal static unsafe void gdc(CMF_ObjVerVersion* source, CyviRel.Common.Types.ObjVerVersion target)
+    {
+        target.Version = source->Version;
+        string pSz = (uint)source->RepositoryObjectVersionId != 0 ? new string((char*)source->RepositoryObjectVersionId) : (string)null;
+        target.RepositoryObjectVersionId = pSz;
+        target.SortKey = source->SortKey;
+        // The specifier is cast numerically, so the native and managed enum values must stay
+        // aligned.
+        target.VersionSpecifier = (CyviRel.Common.Types.ObjVerVersionType)source->VersionSpecifier;
+    }
+    internal static unsafe CyviRel.Common.Types.PropertyDef gdc(CMF_PropertyDef* source)
+    {
+        CyviRel.Common.Types.PropertyDef pd = new CyviRel.Common.Types.PropertyDef();
+        gdc(source, pd);
+        return pd;
+    }
+    internal static unsafe void gdc(CMF_PropertyDef* source, CyviRel.Common.Types.PropertyDef target)
+    {
+        string pSz;
+        CyviRel.Common.Types.AccessControlList nacl = null;
+        target.ID = source->ID;
+        pSz = (uint)source->Name != 0 ? new string((char*)source->Name) : (string)null;
+        target.Name = pSz;
+        target.Datatype = (CyviRel.Common.Types.DataType)source->Datatype;
+        target.IsBasedOnValueList = source->IsBasedOnValueList != 0;
+        target.ValueList = source->ValueList;
+        target.AllowForAllObjectTypes = source->AllowForAllObjectTypes != 0;
+        target.AllowedObjectType = source->AllowedObjectType;
+        target.AutomaticPropertyValueType = (CyviRel.Common.Types.AutomaticPropertyValueType)source->AutomaticPropertyValueType;
+        target.IsPredefinedPropertyDef = source->IsPredefinedPropertyDef != 0;
+        target.IsOwnerPropertyDef = source->IsOwnerPropertyDef != 0;
+        target.IsDefaultPropertyDef = source->IsDefaultPropertyDef != 0;
+        nacl = target.Acl;
+        Module1.gdc(&(source->Acl), ref nacl);
+        target.Acl = nacl;
+    }
+    internal static unsafe CyviRel.Common.Types.RepositoryAclSubject gdc(CMF_RepositoryACLSubject* source)
+    {
+        CyviRel.Common.Types.RepositoryAclSubject ras = new CyviRel.Common.Types.RepositoryAclSubject();
+        Module1.gdc(source, ras);
+        return ras;
+    }
+    internal static unsafe void gdc(CMF_RepositoryACLSubject* source, CyviRel.Common.Types.RepositoryAclSubject target)
+    {
+        string pSz;
+        string strA;
+        string strB;
+        string strC;
+        target.RepositorySubjectType = (CyviRel.Common.Types.Acl.AccessControlEntrySubjectType)source->RepositorySubjectType;
+        strA = (uint)source->RepositoryDisplayName != 0 ? new string((char*)source->RepositoryDisplayName) : (string)null;
+        target.RepositoryDisplayName = strA;
+        strB = (uint)source->RepositoryName != 0 ? new string((char*)source->RepositoryName) : (string)null;
+        target.RepositoryName = strB;
+        strC = (uint)source->RepositorySubjectId != 0 ? new string((char*)source->RepositorySubjectId) : (string)null;
+        target.RepositorySubjectId = strC;
+        pSz = (uint)source->RepositorySubjectName != 0 ? new string((char*)source->RepositorySubjectName) : (string)null;
+        target.RepositorySubjectName = pSz;
+        target.InternalSubjectType = (CyviRel.Common.Types.Acl.AccessControlEntrySubjectType)source->InternalSubjectType;
+        target.InternalSubjectId = source->InternalSubjectId;
+    }
+    internal static unsafe void gdb(CyviRel.Common.Types.RepositoryIndexerOptions source, CMF_RepositoryIndexerOptions* target)
+    {
+        Module1.gdb(source.IndexInfo, &(target->IndexInfo));
+        *(&((*target).IndexAccessControlLists)) = source.IndexAccessControlLists;
+        CyviRel.Common.Types.IndexerPartitioningRule pSource;
+        CMF_IndexerPartitioningRule* pds = &(target->PartitioningRule);
+        pSource = source.PartitioningRule;
+        // The partitioning mode and count are narrowed to int for the native rule structure.
+        pds->PartitioningMode = (int)pSource.PartitioningMode;
+        pds->PartitionCount = (int)pSource.PartitionCount;
+        Module1.gdb(source.SearchEngineOptions, &(target->SearchEngineOptions));
+        Module1.gdb(source.RelevantObjectTypes, &(target->RelevantObjectTypes));
+    }
+
+    /// <summary>
+    /// A destructor-style helper. It always runs the cleanup on the object, and frees its storage
+    /// (36 bytes) only when bit 0 of the flag argument is set. It returns the same pointer in both
+    /// cases, so the caller must not use the object after freeing was requested.
+    /// </summary>
+    internal static unsafe void* gdd(CMF_RepositoryUserGroup* p, uint A_0)
+    {
+        jhz(p);
+        if ((A_0 & 1U) != 0U)
+        {
+            delete(p, 36U);
+        }
+        return (void*)p;
+    }
+    internal static unsafe void gdb(CyviRel.Common.Types.SearchResultsItem source, CMF_SearchResultsItem* target)
+    {
+        Module1.gdb((CyviRel.Common.Types.ObjectVersionEx)source, &(target->ObjectVersionEx));
+        target->Score = source.Score;
+    }
+    internal static unsafe CyviRel.Common.Types.SearchResultsItem gdc(CMF_SearchResultsItem* source)
+    {
+        CyviRel.Common.Types.SearchResultsItem ri = new CyviRel.Common.Types.SearchResultsItem();
+        // The shared ObjectVersionEx part is filled through the base type, and then the score is
+        // set.
+        Module1.gdc(&(source->ObjectVersionEx), (CyviRel.Common.Types.ObjectVersionEx)ri);
+        ri.Score = source->Score;
+        return ri;
+    }
+    internal static unsafe CyviRel.Common.Types.ServiceHostInitializationContext gdc(CMF_ServiceHostInitializationContext* source)
+    {
+        CyviRel.Common.Types.ServiceHostInitializationContext shic = new CyviRel.Common.Types.ServiceHostInitializationContext();
+        // Only the first byte of the context is read. Any nonzero byte means the license is valid.
+        shic.IntelligentMetadataLayerLicenseValid = *(byte*)source != 0;
+        return shic;
+    }
+    internal static unsafe void gdb(CyviRel.Common.Types.VersionVisibilityCheckResult source, CMF_VersionVisibilityCheckResult* target)
+    {
+        Module1.gdb(source.ObjVer, &(target->ObjVer));
+        target->VersionVisible = source.VersionVisible;
+        Module1.gdb(source.LatestVisibleVersion, &(target->LatestVisibleVersion));
+    }
+    /// <summary>
+    /// A zero value pointer gives a wrapper that holds null, not an empty string.
+    /// </summary>
+    internal static unsafe CyviRel.Common.Types.WrappedString gdc(CMF_String* source)
+    {
+        uint uD1;
+        CyviRel.Common.Types.WrappedString wrappedString = new CyviRel.Common.Types.WrappedString();
+        uD1 = (uint)source->Value;
+        wrappedString.Value = uD1 != 0U ? new string((char*)uD1) : null;
+        return wrappedString;
+    }
+    internal static unsafe void gdb(CyviRel.Common.Types.Acl.AccessControlEntry source, CMF_AccessControlEntry* target)
+    {
+        Module1.gdb(source.Subject, &(target->Subject));
+        // Permissions are narrowed to 16 bits, so any bit above 15 is lost.
+        target->Permissions = (short)source.Permissions;
+    }
+    internal static unsafe void gdb(CyviRel.Common.Types.LogicalTimestamp netltSource, CMF_LogicalTimestamp* ltTarget)
+    {
+        // The native timestamp is a tagged union whose type tag is written through the start of
+        // the structure. Each branch fills the payload first and sets the tag last, so the tag
+        // only names a payload that has already been written. Any type without a branch, including
+        // values added to the enum later, throws NotSupportedException and leaves the target
+        // partly written.
+        switch (netltSource.TimestampType)
+        {
+            case CyviRel.Common.Types.LogicalTimestampType.None:
+                jhv(ltTarget);
+                break;
+            case CyviRel.Common.Types.LogicalTimestampType.BinaryTime:
+                jhu(ltTarget);
+                break;
+            case CyviRel.Common.Types.LogicalTimestampType.SerialNumber:
+                CMF_LogicalTimestampInteger* pS3 = jbs(ltTarget);
+                Module1.gdb(netltSource.Value.Integer.Values, &(pS3->Value));
+                *(CMF_LogicalTimestampType*)ltTarget = CMF_LogicalTimestampType.CMF_LTT_SerialNumber;
+                break;
+            case CyviRel.Common.Types.LogicalTimestampType.MThreeEvents:
+                CyviRel.Common.Types.LogicalTimestampString pProp3 = netltSource.Value.String;
+                Module1.gdb(pProp3, jbu(ltTarget));
+                *(CMF_LogicalTimestampType*)ltTarget = CMF_LogicalTimestampType.CMF_LTT_MThreeEvents;
+                break;
+            // CyviRelEventId carries both an integer part and a string part in one nested payload,
+            // so both the integer and the string values are copied, and the tag is set only after
+            // both.
+            case CyviRel.Common.Types.LogicalTimestampType.CyviRelEventId:
+                CMF_LogicalTimestampInteger* pS4 = jsv(jbw(ltTarget));
+                Module1.gdb(netltSource.Value.Integer.Values, &(pS4->Value));
+                CyviRel.Common.Types.LogicalTimestampString pProp4 = netltSource.Value.String;
+                Module1.gdb(pProp4, jsw(jbw(ltTarget)));
+                *(CMF_LogicalTimestampType*)ltTarget = CMF_LogicalTimestampType.CMF_LTT_CyviRelEventID;
+                break;
+            default:
+                throw new System.NotSupportedException();
+        }
+    }
+    internal static unsafe void gdc(CMF_LogicalTimestamp* ltSource, CyviRel.Common.Types.LogicalTimestamp netltTarget)
+    {
+        // The managed type is taken from the native tag before the switch, so the branch chosen
+        // always matches how the source union was filled.
+        netltTarget.TimestampType = jbr(ltSource);
+        switch (netltTarget.TimestampType)
+        {
+            // None and BinaryTime carry no value here, so Value is set to null and an older
+            // ValueData on the target is dropped.
+            case CyviRel.Common.Types.LogicalTimestampType.None:
+                netltTarget.Value = null;
+                break;
+            case CyviRel.Common.Types.LogicalTimestampType.BinaryTime:
+                netltTarget.Value = null;
+                break;
+            case CyviRel.Common.Types.LogicalTimestampType.SerialNumber:
+                netltTarget.Value = new CyviRel.Common.Types.LogicalTimestamp.ValueData();
+                netltTarget.Value.Integer = gdc(jbt(ltSource));
+                break;
+            case CyviRel.Common.Types.LogicalTimestampType.MThreeEvents:
+                netltTarget.Value = new CyviRel.Common.Types.LogicalTimestamp.ValueData();
+                CMF_LogicalTimestampString* pS1 = jbv(ltSource);
+                CyviRel.Common.Types.LogicalTimestampString pProp1 = new CyviRel.Common.Types.LogicalTimestampString();
+                Module1.gdc(pS1, pProp1);
+                netltTarget.Value.String = pProp1;
+                break;
+            // This is the inverse of the CyviRelEventId branch in the writer: a fresh ValueData
+            // receives both the integer and the string part, read from the same nested native
+            // payload.
+            case CyviRel.Common.Types.LogicalTimestampType.CyviRelEventId:
+                netltTarget.Value = new CyviRel.Common.Types.LogicalTimestamp.ValueData();
+                netltTarget.Value.Integer = gdc(jbp(jbx(ltSource)));
+                CMF_LogicalTimestampString* pS2 = jbq(jbx(ltSource));
+                CyviRel.Common.Types.LogicalTimestampString pProp2 = new CyviRel.Common.Types.LogicalTimestampString();
+                Module1.gdc(pS2, pProp2);
+                netltTarget.Value.String = pProp2;
+                break;
+            default:
+                throw new System.NotSupportedException();
+        }
+    }
+    /// <summary>
+    /// The native subject is a type tag plus one data word. Everyone carries no data, so the word
+    /// is zeroed. User and UserGroup put their identifier in that same word. Pseudo users and any
+    /// other type throw before anything is written to the target.
+    /// </summary>
+    internal static unsafe void gdb(CyviRel.Common.Types.Acl.AccessControlEntrySubject netaclSource, CMF_AccessControlSubject* aclTarget)
+    {
+        if (netaclSource.Type == CyviRel.Common.Types.Acl.AccessControlEntrySubjectType.Everyone)
+        {
+            aclTarget->SubjectType = CMF_AccessControlEntrySubjectType.CMF_ACESJ_Everyone;
+            aclTarget->SubjectData = 0;
+        }
+        else if (netaclSource.Type == CyviRel.Common.Types.Acl.AccessControlEntrySubjectType.User)
+        {
+            aclTarget->SubjectType = CMF_AccessControlEntrySubjectType.CMF_ACESJ_User;
+            aclTarget->SubjectData = netaclSource.Data.User;
+        }
+        else if (netaclSource.Type == CyviRel.Common.Types.Acl.AccessControlEntrySubjectType.UserGroup)
+        {
+            aclTarget->SubjectType = CMF_AccessControlEntrySubjectType.CMF_ACESJ_UserGroup;
+            aclTarget->SubjectData = netaclSource.Data.Group;
+        }
+        else if (netaclSource.Type == CyviRel.Common.Types.Acl.AccessControlEntrySubjectType.PseudoUser)
+        {
+            throw new NotImplementedException("Pseudo user ACL conversion not implemented");
+        }
+        else
+        {
+            // UNKNOWN
+            throw new NotImplementedException("Unknown ACL subject type");
+        }
+    }
+    /// <summary>
+    /// The native options are also a tagged union. For ExtremeSearch5 the Idol options are written
+    /// into the payload before the engine tag is stored at the start of the structure.
+    /// ExtremeSearch6 and ExtremeSearch7 throw NotImplementedException, and unlisted engines throw
+    /// NotSupportedException.
+    /// </summary>
+    internal static unsafe void gdb(CyviRel.Common.Types.SearchEngineOptions netseoSource, CMF_SearchEngineOptions* seoTarget)
+    {
+        switch (netseoSource.Engine)
+        {
+            case CyviRel.Common.Types.SearchEngine.MFileDBIndexer:
+                {
+                    jhp(seoTarget);
+                    break;
+                }
+            case CyviRel.Common.Types.SearchEngine.Idol:
+                {
+                    jho(seoTarget);
+                    break;
+                }
+            case CyviRel.Common.Types.SearchEngine.ExtremeSearch5:
+                {
+                    Module1.gdb(netseoSource.EngineSpecificOptions.Idol, jel(seoTarget));
+                    *(CMF_SearchEngine*)seoTarget = CMF_SearchEngine.CMF_SE_ExtremeSearch5;
+                    break;
+                }
+            case CyviRel.Common.Types.SearchEngine.ExtremeSearch6:
+            case CyviRel.Common.Types.SearchEngine.ExtremeSearch7:
+                {
+                    throw new NotImplementedException();
+                }
+            default:
+                {
+                    throw new System.NotSupportedException();
+                }
+        }
+    }
+}
