@@ -43,6 +43,13 @@ namespace CyviRel.ExternalConnectorHost
 
         #endregion
 
+        public ServerAccess(IServerVaultDataAccess serverVaultDataAccess, IServiceHosts hosts, VaultApplicationInfo appInfo)
+        {
+            this.serverVaultDataAccess = serverVaultDataAccess;
+            this.hosts = hosts;
+            this.appInfo = appInfo;
+        }
+
         /// <summary>
         /// One client is shared by every licensing message sent from this instance.
         /// </summary>

@@ -401,7 +401,7 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
                 }
 
                 // Likewise for the object indexer.
-                if (FlaggedFeatures.Server.ObjectIndexerVaultApp)
+                if (Common.FlaggedFeatures.Server.ObjectIndexerVaultApp)
                 {
                     var objectIndexerServiceHost = this.GetServiceHost<ObjectIndexerServiceHost>();
                     if (null == objectIndexerServiceHost)

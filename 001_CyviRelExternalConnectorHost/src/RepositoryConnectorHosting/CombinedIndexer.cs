@@ -40,13 +40,13 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 		{
 			var readAcl = RepositoryIndexerOptionsCbn?.IndexAccessControlLists ?? false;
 			var info = Host.GetObjectInfoAndPropertiesFromSingleProviderIfAvailable(
-				Execution.CallContext.Background,
+				CallContext.Background,
 				Extensibility.ExternalRepositories.MissingValues.Ignore,
 				RepositoryConnectionId,
 				foundObjects.ToList(),
-				readAcl ? Extensibility.ExternalRepositories.RequestPartUsage.Include
-					: Extensibility.ExternalRepositories.RequestPartUsage.Ignore,
-				Extensibility.ExternalRepositories.RequestPartUsage.Require
+				readAcl ? Extensibility.ExternalRepositories.RequestPartUsage.Optional
+					: Extensibility.ExternalRepositories.RequestPartUsage.NotRequired,
+				Extensibility.ExternalRepositories.RequestPartUsage.Required
 			).ToList();
 
 			// Every record starts with the ignored timestamp; only the last record in the batch

@@ -52,7 +52,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 					Task.Factory.StartNew(() => {
 						var exceptionMessageKey = host.GetConnectionFullNameAndId(ExternalRepositoryConnectionId);
 						host.ApplicationHost.ErrorReporter.ReportError(exceptionMessageKey, () => {
-							host.VerifyVersionVisibility(Execution.CallContext.Background, Common.Types.VersionVisibilityCheckContext.PotentiallyRemovedObjectsFromIndexing, objvers); //Verify that no version in removedObjects is visible through alias or OV+V
+							host.VerifyVersionVisibility(CallContext.Background, Common.Types.VersionVisibilityCheckContext.PotentiallyRemovedObjectsFromIndexing, objvers); //Verify that no version in removedObjects is visible through alias or OV+V
 						});
 					});
 

@@ -495,7 +495,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
         public IndexingHasMoreResult HasMoreObjectsForIx(IndexingRequest indexingRequest, ObjID lastObjectIdForMix, uint threshold)
         {
-            var result = new IndexingHasMoreResult() { DataAvailability = IndexerDataAvailability.NoResponse };
+            var result = new IndexingHasMoreResult() { DataAvailability = IndexerDataAvailability.Unavailable };
             uint returnVal = 0;
 
             // Get the relevant indexer and remember that we are using it (i.e. increase the reference count).
@@ -512,11 +512,11 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                         returnVal = indexerHandle.Indexer.HasMoreObjects(indexingRequest, threshold);
                         if (returnVal > 0)
                         {
-                            result.DataAvailability = IndexerDataAvailability.Available;
+                            result.DataAvailability = IndexerDataAvailability.OneOrMoreObjectsAvailable;
                         }
                         else
                         {
-                            result.DataAvailability = IndexerDataAvailability.NoMoreObjects;
+                            result.DataAvailability = IndexerDataAvailability.Unavailable;
                         }
                     }
                 }
@@ -555,7 +555,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             var results = new IndexingResults<CombinedIndexingResult>()
             {
                 LastSeenVersion = lastSeenRepositoryVersion,
-                DataAvailability = IndexerDataAvailability.NoResponse
+                DataAvailability = IndexerDataAvailability.Unavailable
             };
 
             // Get the relevant indexer and remember that we are using it (i.e. increase the reference count).

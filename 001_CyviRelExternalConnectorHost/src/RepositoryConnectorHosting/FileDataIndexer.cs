@@ -5,6 +5,7 @@ using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.Common.Types;
 using CyviRel.Common.Definitions.Identity;
 using CyviRel.ExternalConnectorHost.ApplicationHosting.CrossDomain;
+using CyviRel.ExternalConnectorHost.RepositoryConnectorHosting.Exceptions;
 
 namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 {
@@ -51,7 +52,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             // The loop below pairs metadatas[i] with foundObjects[i], so this call must return one
             // entry per found object in the same order.
             var metadatas = this.Host.GetObjectInfosFromSingleProviderIfAvailable(CallContext.Background, foundObjects.ToList(), this.RepositoryConnectionId,
-                availableAsReadOnly ? RequestPartUsage.RequestAlways : RequestPartUsage.RequestOnlyIfNeeded, RequestPartUsage.RequestAndRequire).ToList();
+                availableAsReadOnly ? RequestPartUsage.Optional : RequestPartUsage.NotRequired, RequestPartUsage.Required).ToList();
 
             // Every file is stamped with an ignored timestamp here; only the last result later
             // receives the real batch position.

@@ -129,6 +129,23 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         // to reduce the number of calls to the authentication service.
         private  RepositoryConnectorContext cachedContext;
 
+        public FolderCrawler(
+            string externalRepositoryConnectionId,
+            Extensibility.Applications.IApplicationContext applicationContext,
+            RepositoryConnectorHost host,
+            ErrorReportingLevel errorReportingLevel,
+            RemoteHandle<FolderCrawlerOptions> optionsHandle,
+            RemoteHandle<Extensibility.ExternalRepositories.DebugOptionsDeclaration> debugOptionsHandle)
+        {
+            this.ExternalRepositoryConnectionId = externalRepositoryConnectionId;
+            this.ApplicationContext = applicationContext;
+            this.Host = host;
+            this.errorReportingLevel = errorReportingLevel;
+            this.optionsHandle = optionsHandle;
+            this.debugOptionsHandle = debugOptionsHandle;
+            this.KnownObjects = new Queue<ObjectVersionIdentity>();
+        }
+
         /// <summary>
         /// True while queued folders or objects remain, or once the refresh period has passed since
         /// the last completed crawl. CrawlingCompletedUtc must be non-null when both collections

@@ -86,5 +86,30 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting.Exceptions
 			return (ConnectorException)type.GetConstructor(constructorParams.Select(p => p.GetType()).ToArray()).Invoke(constructorParams);
 		}
 		#endregion
+
+		#region Indexing
+		/// <summary>
+		/// What <see cref="GetLastChangeForIndexing"/> answers when the connector gives no indexing info.
+		/// </summary>
+		public enum LastChangeUnavailable
+		{
+			UseDateTimeDefault,
+			UseObjectVersionInfo
+		}
+
+		/// <summary>
+		/// Gets the time of the object's last change from its indexing info; without one, the last
+		/// modification of the object version info or the DateTime default, as chosen.
+		/// </summary>
+		public static DateTime GetLastChangeForIndexing(this ObjectVersionData objectData, LastChangeUnavailable lastChangeUnavailable)
+		{
+			DateTime? lastChange = objectData.IndexingInfo?.LastChangeUtc;
+			if (lastChange == null && lastChangeUnavailable == LastChangeUnavailable.UseObjectVersionInfo)
+			{
+				lastChange = objectData.ObjectInfo?.LastModifiedUtc;
+			}
+			return lastChange ?? default(DateTime);
+		}
+		#endregion
 	}
 }

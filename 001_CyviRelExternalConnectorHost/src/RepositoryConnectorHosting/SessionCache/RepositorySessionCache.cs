@@ -86,7 +86,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting.SessionCache
             try
             {
                 // An unknown connection counts as having no session rather than throwing.
-                connection = Host.GetConnection(connectionId, throwIfInvalid: false);
+                connection = Host.GetConnection(connectionId, throwIfNotFound: false);
                 if (connection == null)
                     return false; // Not sure if there's a better way of saying: No, you don't have config parameters.
 
@@ -134,7 +134,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting.SessionCache
         {
             // Any status change other than these two throws, so a new reason must be handled here
             // explicitly.
-            if (args.Reason == ConnectionStatusEventArgs.StatusChange.ConfigurationChanged || args.Reason == ConnectionStatusEventArgs.StatusChange.Invalidated)
+            if (args.Reason == ConnectionStatusEventArgs.StatusChange.ConfigurationUpdated || args.Reason == ConnectionStatusEventArgs.StatusChange.Invalidated)
                 InvalidateCachedSessions(args.ConnectionId);
             else
                 throw new NotImplementedException($"Reason: {args.Reason}");

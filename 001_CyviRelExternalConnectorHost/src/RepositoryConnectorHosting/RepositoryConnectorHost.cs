@@ -1,0 +1,329 @@
+using CyviRel.Common.Types;
+using CyviRel.Extensibility.Applications;
+using CyviRel.Extensibility.ExternalRepositories;
+using CyviRel.Extensibility.Terminologies;
+using CyviRel.ExternalConnectorHost.ApplicationHosting;
+using CyviRel.ExternalConnectorHost.ApplicationHosting.CrossDomain;
+using CyviRel.ExternalConnectorHost.ApplicationServiceHosts;
+using CyviRel.ExternalConnectorHost.RepositoryConnectorHosting.SessionCache;
+using CyviRelAPI;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
+{
+    /// <summary>
+    /// Hosts the repository connections that the applications' repository connector services
+    /// declare: it keeps the connections, their sessions, events and indexers, and serves the
+    /// server's calls on external objects.
+    /// </summary>
+    public sealed class RepositoryConnectorHost : MarshalByRefObject, IServiceHost, IDisposable
+    {
+        /// <summary>
+        /// Determines whether a service is recognizable by this host.
+        /// </summary>
+        /// <param name="service">The service to test.</param>
+        /// <returns>True for repository connector services.</returns>
+        internal static bool IsRecognizableService(IService service)
+        {
+            return service is IRepositoryConnectorService;
+        }
+
+        /// <summary>
+        /// Cancelled when the host prepares to stop; the connection cache and the indexers link
+        /// their own tokens to it.
+        /// </summary>
+        private readonly CancellationTokenSource stop = new CancellationTokenSource();
+
+        private IRemoteDomainMap domainMap;
+        private INativeConverter nativeConverter;
+        private ObjectTracker objectTracker;
+        private ContentIndexerCollection contentIndexers;
+        private ConnectionCache connections;
+        private ConnectionCacheProbe connectionProbe;
+        private RepositorySessionCache sessions;
+        private SessionCacheProbe sessionProbe;
+        private bool disposed;
+
+        /// <summary>
+        /// Construct the host. The events exist from here on, because the caches created at
+        /// start subscribe to them.
+        /// </summary>
+        /// <param name="applicationHost">The application host that we're attached to.</param>
+        public RepositoryConnectorHost(ApplicationHost applicationHost)
+        {
+            this.ApplicationHost = applicationHost;
+            this.Events = new RepositoryConnectorHostEvents(this);
+        }
+
+        /// <summary>
+        /// Gets the application host that we're attached to.
+        /// </summary>
+        public ApplicationHost ApplicationHost { get; }
+
+        /// <summary>
+        /// Gets the interface used to access vault data from the server.
+        /// </summary>
+        public IServerVaultDataAccess ServerVaultDataAccess => this.ApplicationHost.ServerVaultDataAccess;
+
+        /// <summary>
+        /// Gets the events of the host and its connections.
+        /// </summary>
+        public RepositoryConnectorHostEvents Events { get; }
+
+        /// <summary>
+        /// Gets the token that is cancelled when the host prepares to stop.
+        /// </summary>
+        public CancellationToken StopToken => this.stop.Token;
+
+        /// <summary>
+        /// Start the service host and open the connections of the given services.
+        /// </summary>
+        /// <param name="systemAdminVault">The vault used when creating the connections.</param>
+        /// <param name="nativeConverter">Converter for server-related legacy API objects.</param>
+        /// <param name="domainMap">Access to the application domains.</param>
+        /// <param name="appInfoWithServiceHandles">The services with their applications.</param>
+        public void Start(
+            Vault systemAdminVault,
+            INativeConverter nativeConverter,
+            IRemoteDomainMap domainMap,
+            IEnumerable<Tuple<VaultApplicationInfo, RemoteHandle<IService>>> appInfoWithServiceHandles)
+        {
+            this.domainMap = domainMap;
+            this.nativeConverter = nativeConverter;
+            this.objectTracker = new ObjectTracker();
+            this.contentIndexers = new ContentIndexerCollection(this, this.ServerVaultDataAccess);
+            this.connections = new ConnectionCache(this, this.contentIndexers, this.objectTracker, this.domainMap);
+            this.connectionProbe = new ConnectionCacheProbe(this.connections);
+            this.sessions = new RepositorySessionCache(this);
+            this.sessionProbe = new SessionCacheProbe(this.sessions);
+
+            foreach (var item in appInfoWithServiceHandles)
+            {
+                if (IsRecognizableService(item.Item2.Value))
+                {
+                    this.CreateConnectionsFromService(systemAdminVault, item.Item2, item.Item1);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Call this before <see cref="Stop"/>: no critical tasks are started after this.
+        /// </summary>
+        public void PrepareToStop()
+        {
+            this.stop.Cancel();
+        }
+
+        /// <summary>
+        /// Stop the service host: the indexers are cancelled, waited for and disposed.
+        /// </summary>
+        public void Stop(Vault permanentVault)
+        {
+            if (!this.stop.IsCancellationRequested)
+            {
+                this.stop.Cancel();
+            }
+            this.contentIndexers?.Dispose();
+        }
+
+        public void Dispose()
+        {
+            if (!this.disposed)
+            {
+                this.disposed = true;
+                this.contentIndexers?.Dispose();
+                this.Events.Dispose();
+                this.stop.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Opens the connections that the given service declares.
+        /// </summary>
+        public void CreateConnectionsFromService(Vault adminVault, RemoteHandle<IService> service, IApplicationContext appInfo)
+        {
+            this.connections.CreateConnectionsFromService(adminVault, service, appInfo);
+        }
+
+        /// <summary>
+        /// Gets the ids of the open connections that are not among the given ones.
+        /// </summary>
+        public IEnumerable<string> FindRemovedConnections(HashSet<string> existingConnectionIds)
+        {
+            return this.connections.FindRemovedConnections(existingConnectionIds);
+        }
+
+        /// <summary>
+        /// Recreates (recreate true) or drops the connection.
+        /// </summary>
+        public void InvalidateConnection(
+            IOperationContext operationContext,
+            IRepositoryConnectorService serviceCbn,
+            IApplicationContext applicationContextCbn,
+            Guid applicationGuid,
+            string connectionId,
+            bool recreate)
+        {
+            this.connections.InvalidateConnection(operationContext, serviceCbn, applicationContextCbn, applicationGuid, connectionId, recreate);
+        }
+
+        /// <summary>
+        /// Gets the status of the connection.
+        /// </summary>
+        public ConnectionStatus GetConnectionStatus(string connectionId)
+        {
+            return this.connections.GetConnectionStatus(connectionId);
+        }
+
+        /// <summary>
+        /// Gets the terms of a connection's thesaurus.
+        /// </summary>
+        public IEnumerable<Term> GetSupportedTerms(CallContext ctx, string instance, string baseTerm, TermRelationFlags flags)
+        {
+            throw new NotImplementedException("Terms of a repository connection: issue 10.");
+        }
+
+        /// <summary>
+        /// Creates the context of a call that the server makes for the given user.
+        /// </summary>
+        public CallContext CreateCallContext(CallInformation callInformation)
+        {
+            return new CallContext(callInformation, this.ServerVaultDataAccess);
+        }
+
+        public void DeleteObjects(CallContext ctx, ObjVerCollection objVers, bool destroyPermanently, bool cancellable, ref IEnumerable<ExtObjectInfo> results, ref Exception error)
+        {
+            throw new NotImplementedException("Deleting external objects: issue 11.");
+        }
+
+        public void UndeleteObjects(CallContext ctx, ObjVerCollection objVers, bool cancellable, ref IEnumerable<ExtObjectInfo> results, ref Exception error)
+        {
+            throw new NotImplementedException("Undeleting external objects: issue 11.");
+        }
+
+        public void LockObjects(CallContext ctx, ObjVerCollection objVers, bool cancellable, ref ObjVerCollection lockedObjVers, ref Exception error)
+        {
+            throw new NotImplementedException("Locking external objects: issue 11.");
+        }
+
+        public void ReleaseLockForObjects(CallContext ctx, ObjVerCollection objVers, bool cancellable, ref ObjVerCollection releasedObjVers, ref Exception error)
+        {
+            throw new NotImplementedException("Releasing locks of external objects: issue 11.");
+        }
+
+        public void DiscardLockForObjects(CallContext ctx, ObjVerCollection objVers, bool force, bool cancellable, ref ObjVerCollection discardedObjVers, ref Exception error)
+        {
+            throw new NotImplementedException("Discarding locks of external objects: issue 11.");
+        }
+
+        /// <summary>
+        /// Gets a name of the connection for reports. Never throws: an unknown or unusable
+        /// connection is named by its id.
+        /// </summary>
+        public string GetConnectionFullNameAndId(string connectionId)
+        {
+            try
+            {
+                StoredConnection connection = this.connections?.GetConnection(connectionId, false);
+                return connection?.GetConnectionFullNameAndId() ?? connectionId;
+            }
+            catch (Exception)
+            {
+                return connectionId;
+            }
+        }
+
+        /// <summary>
+        /// Gets the events of one connection; the same object on every call.
+        /// </summary>
+        public ConnectionEvents ConnectionEvents(string connectionId)
+        {
+            return this.Events.ForSystem(connectionId);
+        }
+
+        /// <summary>
+        /// Gets a usable connection.
+        /// </summary>
+        /// <param name="connectionId">The connection id.</param>
+        /// <param name="throwIfNotFound">Whether to throw, rather than return null, when the connection is unknown, disabled or non-responsive.</param>
+        public StoredConnection GetConnection(string connectionId, bool throwIfNotFound = true)
+        {
+            return this.connections.GetConnection(connectionId, throwIfNotFound);
+        }
+
+        /// <summary>
+        /// Tries to get a usable connection.
+        /// </summary>
+        public bool TryGetConnection(string connectionId, out StoredConnection connection)
+        {
+            return this.connectionProbe.TryGetConnection(connectionId, out connection);
+        }
+
+        /// <summary>
+        /// Gets the GUID of the vault.
+        /// </summary>
+        public string GetVaultGuid()
+        {
+            return this.ApplicationHost.ErrorReporter.VaultGuid;
+        }
+
+        /// <summary>
+        /// Makes a cheap call to the connection without user interaction; throws if it fails.
+        /// </summary>
+        public void PingNoUserInteraction(CallContext ctx, StoredConnection connection)
+        {
+            throw new NotImplementedException("Responsiveness pings: issue 10.");
+        }
+
+        /// <summary>
+        /// Gets a context with a session of the call's user to the connection.
+        /// </summary>
+        public RepositoryConnectorContext GetContext(CallContext ctx, string connectionId)
+        {
+            throw new NotImplementedException("Per-user sessions: issue 10.");
+        }
+
+        public IEnumerable<MappedObjectInfoAndProperties> GetObjectInfoAndPropertiesFromSingleProviderIfAvailable(
+            CallContext ctx,
+            MissingValues missingValues,
+            string connectionId,
+            List<ObjectVersionIdentity> objectVersions,
+            RequestPartUsage aclUsage,
+            RequestPartUsage propertiesUsage)
+        {
+            throw new NotImplementedException("Object data for indexing: issue 12.");
+        }
+
+        public IEnumerable<(MappedObjectInfoAndProperties Mapped, ObjectVersionData Connector)> GetObjectInfosFromSingleProviderIfAvailable(
+            CallContext ctx,
+            List<ObjectVersionIdentity> objectVersions,
+            string connectionId,
+            RequestPartUsage metadataUsage,
+            RequestPartUsage filesUsage)
+        {
+            throw new NotImplementedException("Object data for indexing: issue 12.");
+        }
+
+        public IEnumerable<ObjectVersionEx> SearchForObjectsById(CallInformation callInformation, IEnumerable<ObjID> objIds)
+        {
+            throw new NotImplementedException("Server objects for indexing: issue 12.");
+        }
+
+        public void NotifyIndexers(IndexInfo indexInfo, IndexerEventType eventType)
+        {
+            throw new NotImplementedException("Indexer notifications: issue 12.");
+        }
+
+        public void NotifyObjectsChangedInRepository(List<ObjID> objIds)
+        {
+            throw new NotImplementedException("Change notifications: issue 12.");
+        }
+
+        public void VerifyVersionVisibility(CallContext ctx, VersionVisibilityCheckContext checkContext, ObjVerCollection objVers)
+        {
+            throw new NotImplementedException("Visibility checks of removed versions: issue 12.");
+        }
+    }
+}
