@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Reflection;
+using CyviRel.Common.Types;
+
+/// <summary>
+/// The native helpers that hand managed results and errors to native memory.
+/// </summary>
+internal partial class Module1
+{
+    /// <summary>
+    /// The managed type of a native timestamp's tag; an unknown tag is not supported.
+    /// </summary>
+    internal static unsafe LogicalTimestampType jbr(CMF_LogicalTimestamp* p)
+    {
+        switch (p->Type)
+        {
+            case CMF_LogicalTimestampType.CMF_LTT_None:
+                return LogicalTimestampType.None;
+            case CMF_LogicalTimestampType.CMF_LTT_BinaryTime:
+                return LogicalTimestampType.BinaryTime;
+            case CMF_LogicalTimestampType.CMF_LTT_SerialNumber:
+                return LogicalTimestampType.SerialNumber;
+            case CMF_LogicalTimestampType.CMF_LTT_MThreeEvents:
+                return LogicalTimestampType.MThreeEvents;
+            case CMF_LogicalTimestampType.CMF_LTT_CyviRelEventID:
+                return LogicalTimestampType.CyviRelEventId;
+            default:
+                throw new NotSupportedException();
+        }
+    }
+
+    /// <summary>
+    /// Allocates count zeroed items for a native array, or none for zero.
+    /// </summary>
+    private static unsafe void* AllocateItems(int count, int size)
+    {
+        if (count == 0)
+        {
+            return null;
+        }
+        void* items = calloc((uint)count, (uint)size);
+        if (items == null)
+        {
+            AfxThrowMemoryException();
+        }
+        return items;
+    }
+
+    /// <summary>
+    /// Writes the object infos into the (empty) native array; null gives an empty array. The
+    /// array owns its items as they are written.
+    /// </summary>
+    internal static unsafe void gjs(IEnumerable<ExtObjectInfo> infos, ExtArray_ExtObjectInfo* array)
+    {
+        List<ExtObjectInfo> items = infos != null ? new List<ExtObjectInfo>(infos) : new List<ExtObjectInfo>();
+        CMF_ExtObjectInfo* target = (CMF_ExtObjectInfo*)AllocateItems(items.Count, sizeof(CMF_ExtObjectInfo));
+        array->Items = (int)target;
+        array->Count = (uint)items.Count;
+        for (int i = 0; i < items.Count; i++)
+        {
+            gdb(items[i], target + i);
+        }
+    }
+
+    /// <summary>
+    /// Writes the object versions into the (empty) native array; null gives an empty array.
+    /// </summary>
+    internal static unsafe void gjt(ObjVerCollection versions, CMF_ExtArray_ObjVer* array)
+    {
+        List<ObjVer> items = versions != null ? new List<ObjVer>(versions) : new List<ObjVer>();
+        CMF_ObjVer* target = (CMF_ObjVer*)AllocateItems(items.Count, sizeof(CMF_ObjVer));
+        array->Items = (int)target;
+        array->Count = (uint)items.Count;
+        for (int i = 0; i < items.Count; i++)
+        {
+            gdb(items[i], target + i);
+        }
+    }
+
+    /// <summary>
+    /// Records the exception chain in the error, for native code to read.
+    /// </summary>
+    internal static unsafe void gxz(CManagedError* error, Exception ex)
+    {
+        StoreException((CManagedErrorScope*)error, ex);
+    }
+
+    /// <summary>
+    /// Appends one exception record: HRESULT, message, type, source, stack trace and its frames.
+    /// </summary>
+    internal static unsafe void gya(CManagedError* error, Exception ex)
+    {
+        CManagedError.CManagedException* record = AppendRecord(error, ex.HResult, ex.Message);
+        record->TypeName = ToBstr(ex.GetType().FullName);
+        record->Source = ToBstr(ex.Source);
+        record->StackTrace = ToBstr(ex.StackTrace);
+        StackFrame[] frames = new StackTrace(ex, true).GetFrames();
+        if (frames == null)
+        {
+            return;
+        }
+        record->Lines = (int)AllocateItems(frames.Length, 4);
+        foreach (StackFrame frame in frames)
+        {
+            CManagedError.CManagedException.CErrorLineData* line = (CManagedError.CManagedException.CErrorLineData*)AllocateItems(1, sizeof(CManagedError.CManagedException.CErrorLineData));
+            ((int*)record->Lines)[record->LineCount++] = (int)line;
+            MethodBase method = frame.GetMethod();
+            if (method != null)
+            {
+                line->Method = ToBstr(method.DeclaringType != null ? method.DeclaringType.FullName + "." + method.Name : method.Name);
+            }
+            line->FileName = ToBstr(frame.GetFileName());
+            line->Column = frame.GetFileColumnNumber();
+            line->Line = frame.GetFileLineNumber();
+        }
+    }
+
+    /// <summary>
+    /// Appends a record with only a message and an HRESULT.
+    /// </summary>
+    internal static unsafe void gyb(CManagedError* error, string message, int hr)
+    {
+        AppendRecord(error, hr, message);
+    }
+
+    private static unsafe CManagedError.CManagedException* AppendRecord(CManagedError* error, int hr, string message)
+    {
+        if (error->Count == error->Capacity)
+        {
+            int capacity = Math.Max(4, error->Capacity * 2);
+            void* grown = _recalloc((void*)error->Exceptions, (uint)capacity, 4);
+            if (grown == null)
+            {
+                AfxThrowMemoryException();
+            }
+            error->Exceptions = (int)grown;
+            error->Capacity = capacity;
+        }
+        CManagedError.CManagedException* record = (CManagedError.CManagedException*)AllocateItems(1, sizeof(CManagedError.CManagedException));
+        ((int*)error->Exceptions)[error->Count++] = (int)record;
+        record->HResult = hr;
+        record->Message = ToBstr(message);
+        return record;
+    }
+}
