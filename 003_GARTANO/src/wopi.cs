@@ -32,7 +32,7 @@ namespace GARTANO
         private const string EcosystemRequestPath = "ecosystem";
         private const string RootContainerRequestPath = "/root_container_pointer";
         private const string EcosystemPointerRequestPath = "/ecosystem_pointer";
-        // This folder container is based off of containers/{vaultGUID}/{folderID}-{folderVersion}
+        // This folder container is based off of containers/{vaultGUID}/{objectType};{objectID}
         private const string ContainersRequestPath = "containers/";
         private const string WopiBootstrapperRequestPath = "wopibootstrapper";
         internal const string LocalStoragePath = @"d:\WopiStorage\";
@@ -266,6 +266,9 @@ namespace GARTANO
                         case "GET_SHARE_URL":
                             requestData.Type = RequestType.GetShareUrl;
                             break;
+                        case "RENAME_FILE":
+                            requestData.Type = RequestType.RenameFile;
+                            break;
                     }
                 }
             }
@@ -322,6 +325,7 @@ namespace GARTANO
                     switch (httpMethodOverride)
                     {
                         case "CREATE_CHILD_FILE":
+                            if (path.EndsWith(ChildrenRequestPath)) { path = path.Remove(path.Length - ChildrenRequestPath.Length); }
                             var folderContainerPath = path.Substring(ContainersRequestPath.Length);
                             requestData.Id = (folderContainerPath.IndexOf("/") != -1) ? folderContainerPath.Substring(folderContainerPath.IndexOf("/") + 1) : "";
                             requestData.Type = RequestType.CreateChildFile;
@@ -406,7 +410,7 @@ namespace GARTANO
                 baseForWindowTitle = currentURL;
                 currentURL = String.Concat(currentURL, "?", String.Format("select={0}", requestData.AccessToken));
                 // under circumstances where we cannot redirect, we need to pass in the current JWT, and other options through the window.opener.postmessage()
-                currentURL += (string)requestData.objInfo["returnURI"];
+                currentURL += (string)requestData.objInfo?["returnURI"];
 
                 var refFile = objHandler.GetObject(requestData.objVer.toMFType());
                 var OwnerId = String.Empty;
@@ -456,7 +460,7 @@ namespace GARTANO
                 {
                     var actionIndex = currentURL.IndexOf("&wopi-action");
                     currentURL = currentURL.Substring(0, actionIndex);
-                    currentURL += (string)requestData.objInfo["returnURI"];
+                    currentURL += (string)requestData.objInfo?["returnURI"];
                 }
                 if (requestData.WopiEndPoint != null && requestData.MainAppURL != null)
                 {
@@ -509,7 +513,7 @@ namespace GARTANO
                 var insertPosition = currentURL.IndexOf("#");
                 currentURL = (insertPosition != -1) ? currentURL.Substring(0, insertPosition) : currentURL;
                 // document gets cached by office web so need to distinguish between viewing and editing sessions
-                currentURL = String.Concat(currentURL, "&wopi-action=", requestData.Action, (string)requestData.objInfo["returnURI"]);
+                currentURL = String.Concat(currentURL, "&wopi-action=", requestData.Action, (string)requestData.objInfo?["returnURI"]);
 
                 responseData.HostEditUrl = currentURL;
                 responseData.HostViewUrl = currentURL;
@@ -783,7 +787,7 @@ namespace GARTANO
             // If a LockInfo exists and it is the same session even if it is expired, relock it
             LockInfo currentLock;
             var hasLock = Locks.TryGetValue(requestData.RawID, out currentLock);
-            if (hasLock && string.IsNullOrEmpty(currentLock.Lock))
+            if (hasLock && !string.IsNullOrEmpty(currentLock.Lock))
             {
                 currentLock.DateCreated = DateTime.UtcNow;
             }
@@ -1015,11 +1019,11 @@ namespace GARTANO
                     requestData.headers.TryGetValue("X-WOPI-WopiSrc", out wopiSrc);
                     var path = wopiSrc.Substring(wopiSrc.IndexOf(WopiPath) + WopiPath.Length);
                     if (path.StartsWith("/")) { path = path.Substring(1); }
-                    // For file var uri the format is files/{vaultGUID}/{objectType}-{objectID}-{objectVersion}-{fileID}
+                    // For file var uri the format is files/{vaultGUID}/{objectType};{objectID};{fileID}
                     if (path.StartsWith(FilesRequestPath))
                     {
                         var testPath = HttpUtility.UrlDecode(path.Substring(FilesRequestPath.Length));
-                        var splitPaths = testPath.Split(';');
+                        var splitPaths = testPath.Substring(testPath.IndexOf('/') + 1).Split(';');
                         var objVer = fileHandler.Parser.GetObjVer(splitPaths[0], splitPaths[1], "latest");
                         var fileDetails = fileHandler.GetFileInfo(objVer, splitPaths[2]);
                         //return a requestData structure
@@ -1028,7 +1032,7 @@ namespace GARTANO
                         tokenInfo.Add("ObjVer", (new ObjVer(objVer)));
                         tokenInfo.Add("fileObj", fileDetails);
                     }
-                    // For folder container uri's the format is containers/{vaultGUID}/{folderID}-{folderVersion} or /root_folder
+                    // For folder container uri's the format is containers/{vaultGUID}/{objectType};{objectID} or containers/{vaultGUID} for the root
                     else
                     {
                         tokenInfo = GetTokenRequestData(context.Request, requestData);
@@ -1108,7 +1112,7 @@ namespace GARTANO
                 if (f.Title + "." + f.Extension == filename)
                 {
                     var lastIndex = filename.LastIndexOf(".");
-                    lastIndex = lastIndex != -1 ? lastIndex : filename.Length - 1;
+                    lastIndex = lastIndex != -1 ? lastIndex : filename.Length;
                     filename = ValidateFileName(objectVersion, filename.Insert(lastIndex, "_1"));
                     break;
                 }
@@ -1134,7 +1138,7 @@ namespace GARTANO
             {
                 DateTime accessTokenExpiry = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(requestData.AccessTokenExpiry);
                 // if over the expiry, then we disallow the request completely
-                if (DateTime.Now > accessTokenExpiry.ToUniversalTime())
+                if (DateTime.UtcNow > accessTokenExpiry)
                 {
                     return false;
                 }
@@ -1146,7 +1150,7 @@ namespace GARTANO
                 var localAbsPath = new Uri(requestData.EndpointURL).AbsolutePath;
                 var aaa = HttpUtility.UrlDecode(localAbsPath);
                 var bbb = HttpUtility.UrlDecode(request.Url.AbsolutePath);
-                if (!bbb.StartsWith(aaa))
+                if (bbb != aaa && !bbb.StartsWith(aaa.TrimEnd('/') + "/"))
                 {
                     return false;
                 }
