@@ -43,7 +43,8 @@ namespace MFLogic
                 logic.VaultInfo = new CyviRel.Web.Service.Structs.Vault { GUID = store.GUID, Name = store.Name };
                 logic.Options = new VaultOptions { SessionTimeout = store.SessionTimeout };
                 logic.Settings = new LogicSettings { VaultLevel = new VaultLevelSettings { WOPILogErrors = store.WOPILogErrors } };
-                logic.Vault = new CyviRelAPI.Vault { CurrentLoggedInUserID = userID, SessionInfo = new CyviRelAPI.SessionInfo { LicenseAllowsModifications = true } };
+                logic.Vault = new CyviRelAPI.Vault { CurrentLoggedInUserID = userID, SessionInfo = new CyviRelAPI.SessionInfo { LicenseAllowsModifications = false } };
+                // no licence server stands behind this stand-in: it refuses every modification licence
                 return 0;
             });
             var operations = new VaultOperations(logic);

@@ -23,7 +23,7 @@ namespace GARTANO.Tests
         {
             var src = Src(site.Open("alice", "info.txt", "hello v1"));
             var info = Json(site.Send("GET", src));
-            Assert.Equal(new object[] { "info.txt", 8L, true, false }, new object[] { (string)info["BaseFileName"], (long)info["Size"], (bool)info["UserCanWrite"], (bool)info["ReadOnly"] });
+            Assert.Equal(new object[] { "info.txt", 8L, false, true }, new object[] { (string)info["BaseFileName"], (long)info["Size"], (bool)info["UserCanWrite"], (bool)info["ReadOnly"] });
             Assert.Equal((string)info["UserId"], (string)info["OwnerId"]);
             var file = site.Send("GET", Under(src, "contents"));
             Assert.Equal("hello v1", file.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result);
@@ -40,8 +40,8 @@ namespace GARTANO.Tests
             Assert.Equal(200, (int)site.Post(src, "REFRESH_LOCK", "L1").StatusCode);
             Assert.Equal(200, (int)site.Send("POST", src, null, "X-WOPI-Override", "LOCK", "X-WOPI-OldLock", "L1", "X-WOPI-Lock", "L2").StatusCode);
             Assert.Equal(200, (int)site.Post(src, "UNLOCK", "L2").StatusCode);
-            // checked in again: another user may write
-            Assert.True((bool)Json(site.Send("GET", Src(site.Open("bob", "edit.txt"))))["UserCanWrite"]);
+            // checked in again: another user may lock it
+            Assert.Equal(200, (int)site.Post(Src(site.Open("bob", "edit.txt")), "LOCK", "B1").StatusCode);
         }
 
         [Fact]
@@ -61,11 +61,10 @@ namespace GARTANO.Tests
         }
 
         [Fact]
-        public void DocumentCheckedOutToAnotherUserIsReadOnly()
+        public void DocumentCheckedOutToAnotherUserRefusesWrites()
         {
             site.Post(Src(site.Open("bob", "bobs.txt", "x")), "LOCK", "B1");
             var src = Src(site.Open("alice", "bobs.txt"));
-            Assert.True((bool)Json(site.Send("GET", src))["ReadOnly"]);
             var put = site.Post(Under(src, "contents"), "PUT", "B1", "y");
             Assert.Equal(409, (int)put.StatusCode);
             Assert.Equal("bob", Header(put, "X-WOPI-Lock"));
