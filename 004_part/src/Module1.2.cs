@@ -224,6 +224,7 @@ internal partial class Module1
 
         uint uD = (uint)source->CustomData;
         string nstr = uD != 0 ? new string((char*)uD) : null;
+        target.CustomData = nstr;
 
     }
     internal static unsafe void gdb(CyviRel.Common.Types.ExtObjectInfo source, CMF_ExtObjectInfo* target)

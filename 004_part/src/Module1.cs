@@ -105,11 +105,12 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Storage release is a no-op in this bridge, so the deleting destructors run only the
-    /// destructor step.
+    /// Releases the storage of the object a deleting destructor has destroyed; the size is the
+    /// object's.
     /// </summary>
     internal static unsafe void delete(void* pointer, void* size)
     {
+        free(pointer);
     }
 
     /// <summary>

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using CyviRel.Common.Types;
+using CyviRel.ExternalConnectorHost.ApplicationServiceHosts;
+using CyviRel.ExternalConnectorHost.IntelligenceServiceHosting;
+using CyviRel.ExternalConnectorHost.RepositoryConnectorHosting;
 
 /// <summary>
 /// The native helpers that hand managed results and errors to native memory.
@@ -76,6 +79,33 @@ internal partial class Module1
         for (int i = 0; i < items.Count; i++)
         {
             gdb(items[i], target + i);
+        }
+    }
+
+    /// <summary>
+    /// Builds the native holder of each service host into the server's array, one entry per host
+    /// in list order: the kind of the host and a holder from the heap whose GCHandle targets it.
+    /// The server releases a holder with FreeServiceHostHandle and free.
+    /// </summary>
+    internal static unsafe void gxp(List<IServiceHost> serviceHosts, CServiceHost* array)
+    {
+        for (int i = 0; i < serviceHosts.Count; i++)
+        {
+            if (serviceHosts[i] is RepositoryConnectorHost repositoryConnectorHost)
+            {
+                array[i].Kind = CServiceHostKind.RepositoryConnector;
+                array[i].Holder = (int)SetRepositoryConnectorHost(AllocRepositoryConnectorHostRoot((CRepositoryConnectorHostHandle*)AllocateItems(1, sizeof(CRepositoryConnectorHostHandle))), repositoryConnectorHost);
+            }
+            else if (serviceHosts[i] is IntelligenceServiceHost intelligenceServiceHost)
+            {
+                array[i].Kind = CServiceHostKind.Intelligence;
+                array[i].Holder = (int)SetIntelligenceServiceHost(AllocIntelligenceServiceHostRoot((CIntelligenceServiceHost*)AllocateItems(1, sizeof(CIntelligenceServiceHost))), intelligenceServiceHost);
+            }
+            else if (serviceHosts[i] is ObjectIndexerServiceHost objectIndexerServiceHost)
+            {
+                array[i].Kind = CServiceHostKind.ObjectIndexer;
+                array[i].Holder = (int)SetObjectIndexerServiceHost(AllocIndexerServiceHostRoot((CIndexerServiceHost*)AllocateItems(1, sizeof(CIndexerServiceHost))), objectIndexerServiceHost);
+            }
         }
     }
 

@@ -128,12 +128,20 @@ internal struct CContentProviderHost
     public int Handle;
 }
 
+internal enum CServiceHostKind
+{
+    None,
+    RepositoryConnector,
+    Intelligence,
+    ObjectIndexer
+}
+
 /// <summary>
 /// One entry of the service-host array: the kind of host and the address of its native holder.
 /// </summary>
 internal struct CServiceHost
 {
-    public int Kind;
+    public CServiceHostKind Kind;
     public int Holder;
 }
 

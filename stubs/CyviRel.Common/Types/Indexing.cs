@@ -6,12 +6,41 @@ using System.Linq;
 
 namespace CyviRel.Common.Types
 {
+    /// <summary>
+    /// The host's names and, as aliases, the native bridge's names of the same types: a string
+    /// position (incremental) is MThreeEvents, an event id with a string position (metadata
+    /// changes) CyviRelEventId, a server-specific position SerialNumber. BinaryTime has no value.
+    /// </summary>
     public enum LogicalTimestampType
     {
         Undefined,
         IncrementalLogicalTimestampTag,
         MetadataChangesLogicalTimestampTag,
-        ServerSpecific
+        ServerSpecific,
+        BinaryTime,
+        None = Undefined,
+        SerialNumber = ServerSpecific,
+        MThreeEvents = IncrementalLogicalTimestampTag,
+        CyviRelEventId = MetadataChangesLogicalTimestampTag
+    }
+
+    [Serializable]
+    public class Int64Collection : Collection<long>
+    {
+        public Int64Collection()
+        {
+        }
+
+        public Int64Collection(IList<long> values)
+            : base(values)
+        {
+        }
+    }
+
+    [Serializable]
+    public class LogicalTimestampInteger
+    {
+        public Int64Collection Values { get; set; } = new Int64Collection();
     }
 
     [Serializable]
@@ -51,7 +80,8 @@ namespace CyviRel.Common.Types
             var otherString = other.Value?.String;
             this.Value = other.Value == null ? null : new ValueData
             {
-                String = otherString == null ? null : new LogicalTimestampString { CreatedAtUtc = otherString.CreatedAtUtc, Timestamp = otherString.Timestamp }
+                String = otherString == null ? null : new LogicalTimestampString { CreatedAtUtc = otherString.CreatedAtUtc, Timestamp = otherString.Timestamp },
+                Integer = other.Value.Integer == null ? null : new LogicalTimestampInteger { Values = new Int64Collection(other.Value.Integer.Values.ToList()) }
             };
         }
 
@@ -101,6 +131,8 @@ namespace CyviRel.Common.Types
         public class ValueData
         {
             public LogicalTimestampString String { get; set; } = new LogicalTimestampString();
+
+            public LogicalTimestampInteger Integer { get; set; } = new LogicalTimestampInteger();
         }
     }
 
@@ -127,9 +159,15 @@ namespace CyviRel.Common.Types
         public bool AcceptDestructions { get; set; }
     }
 
+    public enum IndexerPartitioningMode
+    {
+    }
+
     [Serializable]
     public class IndexerPartitioningRule
     {
+        public IndexerPartitioningMode PartitioningMode { get; set; }
+
         public uint PartitionCount { get; set; }
     }
 
@@ -221,9 +259,35 @@ namespace CyviRel.Common.Types
         public uint MoreObjects { get; set; }
     }
 
+    public enum SearchEngine
+    {
+        MFileDBIndexer,
+        Idol,
+        ExtremeSearch5,
+        ExtremeSearch6,
+        ExtremeSearch7
+    }
+
+    /// <summary>
+    /// The stand-in's engine options carry no settings.
+    /// </summary>
+    [Serializable]
+    public class IdolOptions
+    {
+    }
+
     [Serializable]
     public class SearchEngineOptions
     {
+        public SearchEngine Engine { get; set; }
+
+        public SpecificOptions EngineSpecificOptions { get; set; } = new SpecificOptions();
+
+        [Serializable]
+        public class SpecificOptions
+        {
+            public IdolOptions Idol { get; set; } = new IdolOptions();
+        }
     }
 
     [Serializable]
@@ -300,6 +364,14 @@ namespace CyviRel.Common.Types
     [Serializable]
     public class FolderCollection : Collection<Folder>
     {
+    }
+
+    [Serializable]
+    public class FolderDataRequestFlags
+    {
+        public bool FolderInfoRequested { get; set; }
+
+        public bool LocationRequested { get; set; }
     }
 
     [Serializable]
@@ -406,9 +478,13 @@ namespace CyviRel.Common.Types
 
         public bool Destroyed { get; set; }
 
-        public ObjectVersionExWithProperties ObjectData { get; set; }
+        public ObjectVersionExWithProperties ObjectData { get; set; } = new ObjectVersionExWithProperties();
+
+        public PropertyValue VersionCommentHistory { get; set; } = new PropertyValue();
 
         public FileIdCollection UpdatedFiles { get; set; }
+
+        public ObjIDCollection ObjIdAliases { get; set; } = new ObjIDCollection();
 
         public ObjectIndexMetadata IndexMetadata { get; set; }
     }

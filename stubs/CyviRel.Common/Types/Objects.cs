@@ -151,8 +151,36 @@ namespace CyviRel.Common.Types
     }
 
     [Serializable]
+    public class ObjIDCollection : Collection<ObjID>
+    {
+    }
+
+    [Serializable]
     public class ItemFlags
     {
+        public bool IsStub { get; set; }
+
+        public bool IsDeleted { get; set; }
+
+        public bool IsAccessedByValid { get; set; }
+
+        public bool HasSharedFiles { get; set; }
+
+        public bool IsConflict { get; set; }
+
+        public bool IsNormal { get; set; }
+
+        public bool IsView { get; set; }
+
+        public bool HasExternalData { get; set; }
+    }
+
+    [Serializable]
+    public class ExtIdInfo
+    {
+        public ExtIdStatus ExtIDStatus { get; set; }
+
+        public string ExtId { get; set; }
     }
 
     [Serializable]
@@ -162,14 +190,29 @@ namespace CyviRel.Common.Types
 
         public string Name { get; set; }
 
+        public ExtIdInfo ExtIdInfo { get; set; } = new ExtIdInfo();
+
+        public Guid Guid { get; set; }
+
         public ItemFlags ItemFlags { get; set; } = new ItemFlags();
 
+        public string IconID { get; set; }
+
         public ObjID OriginalObjID { get; set; }
+    }
+
+    public enum FileIdType
+    {
     }
 
     [Serializable]
     public class FileId
     {
+        public FileIdType FileIdType { get; set; }
+
+        public int File { get; set; }
+
+        public string RepositoryFileId { get; set; }
     }
 
     [Serializable]
@@ -181,16 +224,36 @@ namespace CyviRel.Common.Types
         }
     }
 
+    public enum FileVerType
+    {
+    }
+
     [Serializable]
     public class FileVer
     {
         public FileId FileId { get; set; } = new FileId();
+
+        public FileVerType FileVerType { get; set; }
+
+        public int FileVersion { get; set; }
+
+        public string RepositoryFileVersionId { get; set; }
+
+        public long VersionSortKey { get; set; }
     }
 
     [Serializable]
     public class ObjectFile
     {
         public FileVer FileVersion { get; set; } = new FileVer();
+
+        public string Title { get; set; }
+
+        public string Extension { get; set; }
+
+        public long LogicalSize { get; set; }
+
+        public DateTime LastModifiedUtc { get; set; }
     }
 
     [Serializable]
@@ -207,8 +270,18 @@ namespace CyviRel.Common.Types
     }
 
     [Serializable]
-    public class AccessControlList
+    public class AccessControlList : Collection<Acl.AccessControlEntry>
     {
+    }
+
+    [Serializable]
+    public class ObjectVersionFlags
+    {
+        public bool IsCompleted { get; set; }
+
+        public bool HasRelatedObjects { get; set; }
+
+        public bool IsCompletedByRejecting { get; set; }
     }
 
     /// <summary>
@@ -225,6 +298,10 @@ namespace CyviRel.Common.Types
 
         public ExternalRepositoryID ExternalRepositoryID => this.ObjVer;
 
+        public string Title { get; set; }
+
+        public ObjectVersionFlags ObjectVersionFlags { get; set; } = new ObjectVersionFlags();
+
         public ObjectFileCollection Files { get; set; } = new ObjectFileCollection();
     }
 
@@ -237,14 +314,21 @@ namespace CyviRel.Common.Types
     [Serializable]
     public class SearchResultsItem : ObjectVersionEx
     {
+        public int Score { get; set; }
     }
 
     [Serializable]
     public class ObjectVersionExWithProperties : ObjectVersionEx
     {
+        public ObjectVersionExWithProperties()
+        {
+        }
+
         public ObjectVersionExWithProperties(ObjectVersionEx objectVersion, PropertyValueCollection propertyValues, AccessControlList acl)
         {
             this.ObjVer = objectVersion.ObjVer;
+            this.Title = objectVersion.Title;
+            this.ObjectVersionFlags = objectVersion.ObjectVersionFlags;
             this.Files = objectVersion.Files;
             this.ObjectLevelInfo = objectVersion.ObjectLevelInfo;
             this.PropertyValues = propertyValues;
@@ -278,6 +362,135 @@ namespace CyviRel.Common.Types
     [Serializable]
     public class ExtObjectInfo
     {
+        public bool ObjectVisible { get; set; }
+
+        public ItemInfo ObjectLevelInfo { get; set; } = new ItemInfo();
+
+        public bool LatestVisible { get; set; }
+
+        /// <summary>
+        /// Null when the latest version is not visible.
+        /// </summary>
+        public ObjectVersionExWithProperties LatestObjectVersionInfo { get; set; }
+
+        public ObjVer OriginalObjVer { get; set; } = new ObjVer();
+    }
+
+    [Serializable]
+    public class VersionVisibilityCheckResult
+    {
+        public ObjVer ObjVer { get; set; } = new ObjVer();
+
+        public bool VersionVisible { get; set; }
+
+        /// <summary>
+        /// Null when no version is visible.
+        /// </summary>
+        public ObjVer LatestVisibleVersion { get; set; }
+    }
+
+    [Serializable]
+    public class ObjectCapabilityFlags
+    {
+        public bool CanHaveHistory { get; set; }
+
+        public bool CanHaveRelationships { get; set; }
+
+        public bool EditableOldVersionDetails { get; set; }
+
+        public bool CanBeDeleted { get; set; }
+
+        public bool CanBeDestroyed { get; set; }
+
+        public bool CanBeUndeleted { get; set; }
+
+        public bool CanBeRenamed { get; set; }
+
+        public bool EditableMetadata { get; set; }
+
+        public bool EditableAssignments { get; set; }
+
+        public bool EditableWorkflows { get; set; }
+
+        public bool EditableFiles { get; set; }
+
+        public bool EditableVersionComments { get; set; }
+
+        public bool SingleFileMultiFileConversion { get; set; }
+
+        public bool AddAndRemoveFiles { get; set; }
+    }
+
+    [Serializable]
+    public class ObjectDataRequestFlags
+    {
+        public bool ObjectInfoRequested { get; set; }
+
+        public bool PropertyValuesRequested { get; set; }
+
+        public bool AclRequested { get; set; }
+    }
+
+    [Serializable]
+    public class ObjectTypeFlags
+    {
+        public bool CanHaveFiles { get; set; }
+
+        public bool AllowAdding { get; set; }
+
+        public bool IsExternal { get; set; }
+
+        public bool ShowCreationCommandInTaskPane { get; set; }
+
+        public bool ExternalConnectionDisabled { get; set; }
+
+        public bool IsTranslatable { get; set; }
+
+        public bool SeparatePropertyStorage { get; set; }
+
+        public bool DisallowAsGroupingLevel { get; set; }
+    }
+
+    [Serializable]
+    public class ObjectTypeBasic
+    {
+        public int ID { get; set; }
+
+        public string Name { get; set; }
+
+        public ObjectTypeFlags ObjectTypeFlags { get; set; } = new ObjectTypeFlags();
+
+        public string ValueListName { get; set; }
+
+        public bool RealObjectType { get; set; }
+
+        public bool Hierarchical { get; set; }
+
+        public bool HasOwner { get; set; }
+
+        public int Owner { get; set; }
+
+        public int OwnerPropertyDef { get; set; }
+
+        public int DefaultPropertyDef { get; set; }
+
+        public AccessControlList AccessControlList { get; set; } = new AccessControlList();
+
+        public AccessControlList AccessControlListForNewObjects { get; set; }
+
+        public Guid Guid { get; set; }
+    }
+
+    [Serializable]
+    public class Class
+    {
+        public int DefaultWorkflow { get; set; }
+
+        public int ObjectType { get; set; }
+
+        public int NamePropertyDef { get; set; }
+
+        public bool ForceWorkflow { get; set; }
     }
 
     public enum ExtIdStatus

@@ -15,6 +15,8 @@ namespace CyviRel.Common.Types
     [Serializable]
     public class Lookup : ItemInfo
     {
+        public ObjVerVersion Version { get; set; } = new ObjVerVersion();
+
         public override bool Equals(object obj)
         {
             return obj is Lookup other && ObjID.EqualityComparer.Equals(this.ObjID, other.ObjID) && this.Name == other.Name;
@@ -106,10 +108,36 @@ namespace CyviRel.Common.Types
     {
     }
 
+    public enum AutomaticPropertyValueType
+    {
+    }
+
     [Serializable]
     public class PropertyDef
     {
+        public int ID { get; set; }
+
         public string Name { get; set; }
+
+        public DataType Datatype { get; set; }
+
+        public bool IsBasedOnValueList { get; set; }
+
+        public int ValueList { get; set; }
+
+        public bool AllowForAllObjectTypes { get; set; }
+
+        public int AllowedObjectType { get; set; }
+
+        public AutomaticPropertyValueType AutomaticPropertyValueType { get; set; }
+
+        public bool IsPredefinedPropertyDef { get; set; }
+
+        public bool IsOwnerPropertyDef { get; set; }
+
+        public bool IsDefaultPropertyDef { get; set; }
+
+        public AccessControlList Acl { get; set; }
     }
 
     [Serializable]
@@ -157,7 +185,11 @@ namespace CyviRel.Common.Types
     [Serializable]
     public class AutomaticMetadataRequest
     {
+        public IntegerCollection UploadSessionIds { get; set; } = new IntegerCollection();
+
         public int ObjectType { get; set; }
+
+        public ObjVer ObjVer { get; set; } = new ObjVer();
 
         public string CustomData { get; set; }
 
@@ -216,7 +248,35 @@ namespace CyviRel.Common.Types
 
         public ExtensionAuthenticationSpecialUserType SpecialUserType { get; set; }
 
+        public bool HasSession { get; set; }
+
+        public byte[] SessionID { get; set; } = new byte[64];
+
+        public Guid CallerActivityId { get; set; }
+
         public bool UserCanSeeAllObjects { get; set; }
+
+        public bool UserCanEditAndDeleteAllObjects { get; set; }
+
+        public bool UserCanSeeDeletedObjects { get; set; }
+
+        public ClientCapabilities ClientCapabilities { get; set; } = new ClientCapabilities();
+    }
+
+    [Serializable]
+    public class ClientCapabilities
+    {
+        public bool PropertyDefSearchabilitySupported { get; set; }
+
+        public bool UnmanagedObjectsSupported { get; set; }
+
+        public bool ExtensionAuthenticationDataPushSupported { get; set; }
+
+        public bool CustomApiDataPushSupported { get; set; }
+
+        public bool UnknownFileSizeSupported { get; set; }
+
+        public bool TypedMetadataSuggestionsSupported { get; set; }
     }
 
     [Serializable]
@@ -237,5 +297,9 @@ namespace CyviRel.Common.Types
         public string RepositorySubjectName { get; set; }
 
         public Acl.AccessControlEntrySubjectType RepositorySubjectType { get; set; }
+
+        public Acl.AccessControlEntrySubjectType InternalSubjectType { get; set; }
+
+        public int InternalSubjectId { get; set; }
     }
 }
