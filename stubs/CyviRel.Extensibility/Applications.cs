@@ -70,6 +70,11 @@ namespace CyviRel.Extensibility.Applications
         /// A folder where the application may write temporary files.
         /// </summary>
         string TempPath { get; }
+
+        /// <summary>
+        /// The server's services offered to the application.
+        /// </summary>
+        IServerAccess ServerAccess { get; }
     }
 
     public interface IOperationContext

@@ -162,7 +162,8 @@ namespace CyviRelAPI
         MFApplicationLicenseStatusNotNeeded,
         MFApplicationLicenseStatusValid,
         MFApplicationLicenseStatusGrace,
-        MFApplicationLicenseStatusValidWithWarnings
+        MFApplicationLicenseStatusValidWithWarnings,
+        MFApplicationLicenseStatusInvalid
     }
 
     /// <summary>

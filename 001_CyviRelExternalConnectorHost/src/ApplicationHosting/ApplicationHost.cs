@@ -624,11 +624,10 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
                             // Initialize connections and providers that have been defined in the service:
                             foreach (var iterService in allNewServices)
                             {
-                                // These calls go through the host properties, which are null when
-                                // no host of that type was created, for example when the
-                                // metadata-layer license is unavailable.
-                                RepositoryConnectorHost.CreateConnectionsFromService(vault, iterService, appInfo.VaultApplicationInfo);
-                                IntelligenceServiceHost.CreateProvidersFromService(vault, iterService, appInfo.VaultApplicationInfo);
+                                // A host that was not created, for example when the
+                                // metadata-layer license is unavailable, gets nothing.
+                                RepositoryConnectorHost?.CreateConnectionsFromService(vault, iterService, appInfo.VaultApplicationInfo);
+                                IntelligenceServiceHost?.CreateProvidersFromService(vault, iterService, appInfo.VaultApplicationInfo);
                             }
                         }
 
@@ -822,8 +821,8 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
 
                             try
                             {
-                                // RepositoryConnectorHost is not null-checked before this call.
-                                this.RepositoryConnectorHost.InvalidateConnection(
+                                // Nothing to invalidate when no repository connector host exists.
+                                this.RepositoryConnectorHost?.InvalidateConnection(
                                     operationContext,
                                     asRepo,
                                     appInfo.VaultApplicationInfo,
@@ -848,7 +847,7 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
                             {
                                 // Each provider instance is invalidated separately, so one failure
                                 // is reported and the remaining instances are still handled.
-                                IntelligenceServiceHost.InvalidateProvider(appInfo.VaultApplicationInfo, operationContext, asIntelligence, applicationGuid, iterInstanceId, recreateConnectionsAndProviders);
+                                IntelligenceServiceHost?.InvalidateProvider(appInfo.VaultApplicationInfo, operationContext, asIntelligence, applicationGuid, iterInstanceId, recreateConnectionsAndProviders);
                             }
                             catch (Exception ex)
                             {
