@@ -12,7 +12,7 @@ namespace SampleApplication
     /// A vault application whose services are the ones its definition file lists; each service
     /// entry names the class that implements it.
     /// </summary>
-    public class SampleVaultApplication : MarshalByRefObject, IApplication
+    public partial class SampleVaultApplication : MarshalByRefObject, IApplication
     {
         public IEnumerable<IService> Services { get; private set; }
 

@@ -13,7 +13,7 @@ namespace ServerStandIn
     /// The server's side of the host, over a <see cref="ServerVaultStore"/>. It is handed into
     /// application domains, so it lives as long as the process.
     /// </summary>
-    public class ServerVaultDataAccess : MarshalByRefObject, IServerVaultDataAccess
+    public partial class ServerVaultDataAccess : MarshalByRefObject, IServerVaultDataAccess
     {
         private static readonly object eventLogSync = new object();
 

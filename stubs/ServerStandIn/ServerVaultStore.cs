@@ -13,7 +13,7 @@ namespace ServerStandIn
     /// What the server keeps about one vault: its identity and licence, the property definitions,
     /// the licence codes of its applications and the authentication data of extensions.
     /// </summary>
-    public class ServerVaultStore : IPropertyDefs
+    public partial class ServerVaultStore : IPropertyDefs
     {
         private string file;
 
