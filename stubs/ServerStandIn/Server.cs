@@ -72,6 +72,8 @@ namespace ServerStandIn
             {
                 Directory.CreateDirectory(definition.ToApplicationInfo(null).TempPath);
             }
+            // The server's own feature switch: this server hands objects to applications' object indexers.
+            CyviRel.Common.FlaggedFeatures.Server.ObjectIndexerVaultApp = true;
             this.CreateHost();
             this.started = true;
             this.Host.Start(this.Vault, this.GetSystemUsers(), this.DataAccess, null);

@@ -24,9 +24,9 @@ public class ApplicationHostTests
             var host = vault.Host;
             Assert.Equal("Sample Vault", host.ErrorReporter.VaultName);
             var domains = vault.Server.Definitions.Select(d => host.GetRemoteDomainByApplicationGuid(d.Guid).AppDomain).ToList();
-            Assert.Equal(new[] { "Intelligence Sample Application", "Licensed Sample Application", "Sample Application" }, domains.Select(d => d.FriendlyName));
+            Assert.Equal(new[] { "Object Indexer Sample Application", "Intelligence Sample Application", "Licensed Sample Application", "Sample Application" }, domains.Select(d => d.FriendlyName));
             Assert.DoesNotContain(AppDomain.CurrentDomain, domains);
-            Assert.Equal(Path.Combine(vault.Folder, "apps", "sample", "SampleApplication.dll.config"), domains[2].SetupInformation.ConfigurationFile);
+            Assert.Equal(Path.Combine(vault.Folder, "apps", "sample", "SampleApplication.dll.config"), domains[3].SetupInformation.ConfigurationFile);
             // The application's copy of the SDK gives way to the host's.
             Assert.False(File.Exists(Path.Combine(vault.Folder, "apps", "sample", "CyviRel.Extensibility.dll")));
             var applications = host.Applications.Select(h => h.Value).ToList();
@@ -47,12 +47,12 @@ public class ApplicationHostTests
     {
         using (var vault = new TestVault())
         {
-            Assert.Empty(vault.Server.ServiceHosts);
+            Assert.Empty(vault.Server.ServiceHosts.OfType<IntelligenceServiceHost>());
             Assert.Contains("Intelligence Sample Application: ", Assert.Single(vault.Events, e => e.Contains(NoLicenseForIML)));
         }
         using (var vault = new TestVault(metadataLayerLicensed: true))
         {
-            Assert.IsType<IntelligenceServiceHost>(Assert.Single(vault.Server.ServiceHosts));
+            Assert.Single(vault.Server.ServiceHosts.OfType<IntelligenceServiceHost>());
             Assert.DoesNotContain(vault.Events, e => e.Contains(NoLicenseForIML));
         }
     }
