@@ -56,6 +56,11 @@ namespace CyviRel.ExternalConnectorHost
         public CallInformation CallInformation { get; }
 
         /// <summary>
+        /// Gets the server access through which the user's data is kept.
+        /// </summary>
+        public IServerVaultDataAccess ServerVaultDataAccess => this.serverVaultDataAccess;
+
+        /// <summary>
         /// Sets the system users and the server access for the contexts of this domain.
         /// </summary>
         /// <param name="systemUsers">The system users; the first one is used for background work.</param>

@@ -70,6 +70,11 @@ namespace CyviRel.ExternalConnectorHost
         void AddOrUpdateExtensionAuthentication(int userId, ExtensionAuthenticationSpecialUserType userType, string extensionName, string loginAccount, ExtensionAuthenticationResponse data);
 
         /// <summary>
+        /// Removes the authentication data stored for a user of an extension, e.g. when it proved invalid.
+        /// </summary>
+        void RemoveExtensionAuthentication(int userId, ExtensionAuthenticationSpecialUserType userType, string extensionName);
+
+        /// <summary>
         /// Associates the calling user, and optionally groups, with subjects of a repository.
         /// </summary>
         void AssociateUser(CallInformation callInformation, string connectionId, RepositoryAclSubject user, List<RepositoryAclSubject> groups);

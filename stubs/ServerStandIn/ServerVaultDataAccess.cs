@@ -103,6 +103,7 @@ namespace ServerStandIn
         public void AssociateUser(CallInformation callInformation, string connectionId, RepositoryAclSubject user, List<RepositoryAclSubject> groups)
         {
             this.store.Record(string.Format("AssociateUser {0} {1} {2}", callInformation.UserID, connectionId, user?.RepositorySubjectId));
+            this.store.Associate(new UserAssociation { UserId = callInformation.UserID, ConnectionId = connectionId, User = user, Groups = groups });
         }
 
         public void RemoveObjects(CallInformation callInformation, IEnumerable<ObjID> objIds)

@@ -24,9 +24,9 @@ public class ApplicationHostTests
             var host = vault.Host;
             Assert.Equal("Sample Vault", host.ErrorReporter.VaultName);
             var domains = vault.Server.Definitions.Select(d => host.GetRemoteDomainByApplicationGuid(d.Guid).AppDomain).ToList();
-            Assert.Equal(new[] { "Intelligence Sample Application", "Licensed Sample Application", "Sample Application" }, domains.Select(d => d.FriendlyName));
+            Assert.Equal(new[] { "Intelligence Sample Application", "Licensed Sample Application", "Repository Sample Application", "Sample Application" }, domains.Select(d => d.FriendlyName));
             Assert.DoesNotContain(AppDomain.CurrentDomain, domains);
-            Assert.Equal(Path.Combine(vault.Folder, "apps", "sample", "SampleApplication.dll.config"), domains[2].SetupInformation.ConfigurationFile);
+            Assert.Equal(Path.Combine(vault.Folder, "apps", "sample", "SampleApplication.dll.config"), domains[3].SetupInformation.ConfigurationFile);
             // The application's copy of the SDK gives way to the host's.
             Assert.False(File.Exists(Path.Combine(vault.Folder, "apps", "sample", "CyviRel.Extensibility.dll")));
             var applications = host.Applications.Select(h => h.Value).ToList();
@@ -37,8 +37,8 @@ public class ApplicationHostTests
             {
                 Assert.Throws<AppDomainUnloadedException>(() => application.Services);
             }
-            // Nothing but the refused metadata-layer licence was reported.
-            Assert.Contains(NoLicenseForIML, Assert.Single(vault.Events));
+            // Nothing but the refused metadata-layer licence (intelligence, repository) was reported.
+            Assert.Equal(new[] { true, true }, vault.Events.Select(e => e.Contains(NoLicenseForIML)));
         }
     }
 
@@ -48,11 +48,11 @@ public class ApplicationHostTests
         using (var vault = new TestVault())
         {
             Assert.Empty(vault.Server.ServiceHosts);
-            Assert.Contains("Intelligence Sample Application: ", Assert.Single(vault.Events, e => e.Contains(NoLicenseForIML)));
+            Assert.Contains("Intelligence Sample Application: ", vault.Events.First(e => e.Contains(NoLicenseForIML)));
         }
         using (var vault = new TestVault(metadataLayerLicensed: true))
         {
-            Assert.IsType<IntelligenceServiceHost>(Assert.Single(vault.Server.ServiceHosts));
+            Assert.Single(vault.Server.ServiceHosts.OfType<IntelligenceServiceHost>());
             Assert.DoesNotContain(vault.Events, e => e.Contains(NoLicenseForIML));
         }
     }
@@ -115,8 +115,8 @@ public class ApplicationHostTests
             vault.Host.NotifyMetadataStructureChange(vault.Server.Vault);
             Assert.Equal(2, application.ReinitializeCount);
             Assert.Equal(new[] { "ClearMetadataStructureCaches" }, vault.Server.Store.Requests);
-            // Re-initializing the intelligence application, which has no host, reported nothing.
-            Assert.Single(vault.Events);
+            // Re-initializing the intelligence and repository applications, which have no host, reported nothing.
+            Assert.Equal(2, vault.Events.Length);
         }
     }
 

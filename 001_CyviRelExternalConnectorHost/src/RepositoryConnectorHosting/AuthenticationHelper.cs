@@ -7,6 +7,7 @@ using CyviRel.ExternalConnectorHost.RepositoryConnectorHosting.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ExtensionAuthenticationSpecialUserType = CyviRel.Common.Types.ExtensionAuthenticationSpecialUserType;
 
 namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 {
@@ -41,7 +42,24 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             RepositoryConnectorHost host,
             Func<UserConfiguration, T> codeDelegate)
         {
-            throw new NotImplementedException("Authentication of repository users: issue 10.");
+            // What the connector refreshes goes to the server through this store, as the user's data.
+            var store = new RepositoryConnectorAuthenticationRefreshCallback(connectionId, host.ServerVaultDataAccess, effectiveUser);
+            AuthenticationData data = null;
+            if (!forceAnonymousAuthentication)
+            {
+                // Data given with the call comes first, else the data the server keeps for the user.
+                data = earData != null
+                    ? new AuthenticationData(earData.ConfigurationName, new AuthenticationProperties(earData.Output.ToDictionary(v => v.Name, v => v.Value.Value.Text)))
+                    : store.RetrieveAuthenticationData(null);
+            }
+            if (data == null && forceDataAuthentication)
+            {
+                return new AuthenticationHelperResult<T>(default(T), false, null);
+            }
+            T result = codeDelegate(new UserConfiguration { AuthenticationData = data, AuthenticationDataStore = store });
+
+            // Data given with the call is to be stored once it worked, unless the connector stored its refreshed data.
+            return new AuthenticationHelperResult<T>(result, data != null && earData != null && !store.AuthenticationDataUpdated, earData);
         }
 
         /// <summary>
@@ -54,7 +72,16 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             OnError onError,
             Func<UserConfiguration, T> codeDelegate)
         {
-            throw new NotImplementedException("Authentication of the background user: issue 10.");
+            CallContext ctx = CallContext.Background;
+            EffectiveUser user = ResolveEffectiveUser(ctx, connectionId, connectionHandle, out bool serviceAccountInUse);
+            try
+            {
+                return ForUser(user, ctx, connectionId, null, false, false, ExplicitLogin.No, DenyUserInteraction.Yes, connectionHandle, host, codeDelegate);
+            }
+            catch (ConnectorException ex) when (onError == OnError.ReturnDefault && ex.AreCredentialsInvalid())
+            {
+                return new AuthenticationHelperResult<T>(default(T), false, null);
+            }
         }
 
         /// <summary>
@@ -62,15 +89,42 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         /// </summary>
         public static bool IsBackgroundUserAccessible(string connectionId, RemoteHandle<IRepositoryConnection> connectionHandle, IServerVaultDataAccess serverVaultDataAccess)
         {
-            throw new NotImplementedException("Authentication of the background user: issue 10.");
+            return serverVaultDataAccess.IsExtensionAuthenticationSet(CallContext.Background.CallInformation, ExtensionAuthenticationSpecialUserType.ServiceAccount, connectionId);
         }
 
         /// <summary>
-        /// Gets the user that the call runs as at the connection.
+        /// Gets the user that the call runs as at the connection: an ordinary user as self, or with
+        /// the vault's shared data when the server keeps that but none of the user's own; the
+        /// anonymous, owner, vault and configured users as themselves; the system's other users
+        /// as the service account. Special users are one user each, whatever the user id.
         /// </summary>
         public static EffectiveUser ResolveEffectiveUser(CallContext ctx, string connectionId, RemoteHandle<IRepositoryConnection> connectionHandle, out bool serviceAccountInUse)
         {
-            throw new NotImplementedException("Effective users of repository calls: issue 10.");
+            CallInformation caller = ctx.CallInformation;
+            ExtensionAuthenticationSpecialUserType userType = caller.SpecialUserType;
+            if (userType == ExtensionAuthenticationSpecialUserType.None)
+            {
+                IServerVaultDataAccess server = ctx.ServerVaultDataAccess;
+                if (server.IsExtensionAuthenticationSet(caller, userType, connectionId)
+                    || !server.IsExtensionAuthenticationSet(caller, ExtensionAuthenticationSpecialUserType.Vault, connectionId))
+                {
+                    serviceAccountInUse = false;
+                    return new EffectiveUser(userType, caller.UserID, AuthenticationReason.Owner);
+                }
+                userType = ExtensionAuthenticationSpecialUserType.Vault;
+            }
+            switch (userType)
+            {
+                case ExtensionAuthenticationSpecialUserType.Anyone:
+                case ExtensionAuthenticationSpecialUserType.Owner:
+                case ExtensionAuthenticationSpecialUserType.Vault:
+                case ExtensionAuthenticationSpecialUserType.Configured:
+                    serviceAccountInUse = false;
+                    return new EffectiveUser(userType, 0, EffectiveUser.ToAuthenticationReason(userType));
+                default:
+                    serviceAccountInUse = true;
+                    return new EffectiveUser(ExtensionAuthenticationSpecialUserType.ServiceAccount, 0, AuthenticationReason.Configured);
+            }
         }
 
         /// <summary>
@@ -87,7 +141,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         /// </summary>
         public static void RemoveInvalidCredentials(CallContext ctx, EffectiveUser user, string connectionId, RemoteHandle<IRepositoryConnection> connectionHandle, RepositoryConnectorHost host)
         {
-            throw new NotImplementedException("Removing invalid credentials: issue 10.");
+            host.ServerVaultDataAccess.RemoveExtensionAuthentication(user.UserId, user.UserType, connectionId);
         }
 
         /// <summary>

@@ -382,7 +382,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                     {
                         // Also covers recreate being false: the previous entry is always dropped
                         // when there is no replacement.
-                        this.connectionHandles.TryRemove(connectionId, out storedConnectionPrevious);
+                        this.connectionHandles.TryRemove(connectionId, out _);
                     }
 
                     // If connection disabled or there was an error creating a new connection, this will stay blank.
@@ -585,7 +585,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                     // Rechecks after taking the lock, since another test may have recorded a newer
                     // result while this task was queued.
                     if(this.unresponsiveConnections.TryGetValue(connection.Id, out latestUnresponsiveStatus)
-                        && this.HasTestedResponsivenessRecently(connection, lastTimeoutTestAt, latestUnresponsiveStatus.UnresponsiveAt))
+                        && this.HasTestedResponsivenessRecently(connection, latestUnresponsiveStatus.UnresponsiveAt, testStartedAt))
                     {
                         return;
                     }

@@ -14,6 +14,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
     {
         private readonly CacheableSession session;
         private readonly Action<CacheableSession> returnSessionToCache;
+        private MappedRepositoryConnectorDeclaration mappedDeclaration;
         private bool closed;
 
         internal RepositoryConnectorContext(
@@ -22,7 +23,6 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             bool canUserSeeAllObjects,
             RemoteHandle<IRepositoryConnection> connection,
             RemoteHandle<RepositoryConnectorDeclaration> declaration,
-            MappedRepositoryConnectorDeclaration mappedDeclaration,
             CacheableSession session,
             Action<CacheableSession> returnSessionToCache)
         {
@@ -31,7 +31,6 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             this.CanUserSeeAllObjects = canUserSeeAllObjects;
             this.Connection = connection;
             this.Declaration = declaration;
-            this.MappedDeclaration = mappedDeclaration;
             this.session = session;
             this.returnSessionToCache = returnSessionToCache;
         }
@@ -49,7 +48,10 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
         public RemoteHandle<RepositoryConnectorDeclaration> Declaration { get; }
 
-        public MappedRepositoryConnectorDeclaration MappedDeclaration { get; }
+        /// <summary>
+        /// Gets the declaration mapped onto the vault; mapped on first use.
+        /// </summary>
+        public MappedRepositoryConnectorDeclaration MappedDeclaration => this.mappedDeclaration ?? (this.mappedDeclaration = new MappedRepositoryConnectorDeclaration(this.Declaration));
 
         /// <summary>
         /// Gets the user's session.

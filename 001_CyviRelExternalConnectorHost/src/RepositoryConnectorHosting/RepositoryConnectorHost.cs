@@ -1,11 +1,14 @@
 using CyviRel.Common.Types;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.ExternalRepositories;
+using CyviRel.Extensibility.ExternalRepositories.Exceptions;
+using CyviRel.Extensibility.Hosting.Common;
 using CyviRel.Extensibility.Terminologies;
 using CyviRel.ExternalConnectorHost.ApplicationHosting;
 using CyviRel.ExternalConnectorHost.ApplicationHosting.CrossDomain;
 using CyviRel.ExternalConnectorHost.ApplicationServiceHosts;
 using CyviRel.ExternalConnectorHost.RepositoryConnectorHosting.SessionCache;
+using CyviRel.ExternalConnectorHost.TerminologyProviderHosting;
 using CyviRelAPI;
 using System;
 using System.Collections.Generic;
@@ -182,7 +185,9 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         /// </summary>
         public IEnumerable<Term> GetSupportedTerms(CallContext ctx, string instance, string baseTerm, TermRelationFlags flags)
         {
-            throw new NotImplementedException("Terms of a repository connection: issue 10.");
+            // An unknown or unusable connection, or one without a terminology, has no terms.
+            IThesaurus thesaurus = (this.connections?.GetConnection(instance, false)?.Connection as ITerminology)?.Thesaurus;
+            return thesaurus != null ? TermHelper.GetTerms(baseTerm, flags, thesaurus) : new List<Term>();
         }
 
         /// <summary>
@@ -274,15 +279,40 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         /// </summary>
         public void PingNoUserInteraction(CallContext ctx, StoredConnection connection)
         {
-            throw new NotImplementedException("Responsiveness pings: issue 10.");
+            // A new session of the background user, so that neither the cache nor the connection's
+            // status stands in the way; refused credentials are an answer too.
+            AuthenticationHelper.ForBackgroundUser(connection.Id, connection.ConnectionHandle, this, AuthenticationHelper.OnError.ReturnDefault,
+                userConfiguration => connection.Connection.Open(userConfiguration).GetCurrentUserData(new HostUserDataRequest().SetUserInfo(RequestPartUsage.Required)));
         }
 
         /// <summary>
-        /// Gets a context with a session of the call's user to the connection.
+        /// Gets a context with a session of the call's user to the connection: a cached session,
+        /// or a new one opened with the given authentication data or else the data the server keeps.
+        /// Closing the context gives the session back to the cache.
         /// </summary>
-        public RepositoryConnectorContext GetContext(CallContext ctx, string connectionId)
+        public RepositoryConnectorContext GetContext(CallContext ctx, string connectionId, ExtensionAuthenticationResponse earData = null)
         {
-            throw new NotImplementedException("Per-user sessions: issue 10.");
+            StoredConnection connection = this.GetConnection(connectionId);
+            EffectiveUser user = AuthenticationHelper.ResolveEffectiveUser(ctx, connectionId, connection.ConnectionHandle, out bool serviceAccountInUse);
+            CacheableSession session;
+            try
+            {
+                session = this.sessions.GetSession(user, ctx, new ConnectionContext(connection), earData, false, false, ExplicitLogin.No, DenyUserInteraction.No);
+            }
+            catch (Exception ex)
+            {
+                // Stored credentials that the connector refused are removed; a failure that may be
+                // a timeout gets the connection's responsiveness tested.
+                if (earData == null && ex is ConnectorException connectorException && AuthenticationHelper.CanRemoveInvalidCredentials(user, connectorException))
+                {
+                    AuthenticationHelper.RemoveInvalidCredentials(ctx, user, connectionId, connection.ConnectionHandle, this);
+                }
+                this.Events.RaiseOperationFailedEvent(connectionId, ex);
+                throw;
+            }
+            return new RepositoryConnectorContext(this, connectionId, ctx.CallInformation.UserCanSeeAllObjects, connection.ConnectionHandle,
+                new RemoteHandle<RepositoryConnectorDeclaration>(connection.Connection.Declaration, connection.ConnectionHandle.RemoteDomain),
+                session, returned => this.sessions.ReturnSessionToCache(user, connectionId, returned));
         }
 
         public IEnumerable<MappedObjectInfoAndProperties> GetObjectInfoAndPropertiesFromSingleProviderIfAvailable(
