@@ -83,7 +83,7 @@ public class ObjectIndexerTests
             {
                 Assert.Equal("error: ArgumentException: Invalid indexer id", vault.Server.Execute("index " + id + " 0:1"));
             }
-            Assert.Single(vault.Events);
+            Assert.All(vault.Events, e => Assert.Contains("intelligent metadata layer", e));
         }
     }
 
