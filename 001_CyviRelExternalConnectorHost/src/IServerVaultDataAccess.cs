@@ -23,6 +23,18 @@ namespace CyviRel.ExternalConnectorHost
         IPropertyDefs PropertyDefs { get; }
 
         /// <summary>
+        /// Gets an object type of the vault.
+        /// </summary>
+        /// <returns>The object type; or <c>null</c> if the vault has none with that id.</returns>
+        ObjectTypeBasic GetObjectType(int objectType);
+
+        /// <summary>
+        /// Gets the items of a value list; those of an object type's value list are its objects.
+        /// </summary>
+        /// <returns>The items; empty if the vault has no such value list.</returns>
+        List<Lookup> GetValueListItems(int valueList);
+
+        /// <summary>
         /// Reports an exception through the server.
         /// </summary>
         /// <param name="contextName">Where the exception occurred.</param>

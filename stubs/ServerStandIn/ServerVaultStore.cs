@@ -80,6 +80,8 @@ namespace ServerStandIn
                 lock (this)
                 {
                     this.PropertyDefs = stored.PropertyDefs;
+                    this.ObjectTypes = stored.ObjectTypes;
+                    this.ValueListItems = stored.ValueListItems;
                 }
             }
         }

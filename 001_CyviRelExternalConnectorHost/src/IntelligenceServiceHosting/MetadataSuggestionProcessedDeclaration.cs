@@ -1,6 +1,9 @@
+using CyviRel.Common.Types;
 using CyviRel.Extensibility.IntelligenceServices;
+using CyviRel.Extensibility.Terminologies;
 using CyviRel.ExternalConnectorHost.ApplicationHosting.CrossDomain;
 using System;
+using System.Collections.Generic;
 
 namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 {
@@ -16,11 +19,26 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
         public RemoteHandle<AdvancedSettings> AdvancedSettings { get; set; }
 
         /// <summary>
-        /// Resolves the property definitions the declaration maps onto.
+        /// Gets the property definition the suggestions map onto; null if the vault has none.
+        /// </summary>
+        public PropertyDef Property { get; private set; }
+
+        /// <summary>
+        /// Gets the items of the property's value list by name (case-insensitive); a name may
+        /// stand for several items.
+        /// </summary>
+        public Dictionary<string, List<Lookup>> ValueTermMappings { get; } = new Dictionary<string, List<Lookup>>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Resolves the property definitions the declaration maps onto: the declared property, or
+        /// the default property of the declared object type.
         /// </summary>
         public void PopulateProperties(IServerVaultDataAccess serverVaultDataAccess, MetadataSuggestionDeclaration suggestion)
         {
-            throw new NotImplementedException("Mapping suggestions onto property definitions: issue 8.");
+            int? propertyDefId = suggestion.Mode == TermMode.Object
+                ? serverVaultDataAccess.GetObjectType(suggestion.TypeId.Value)?.DefaultPropertyDef
+                : suggestion.PropertyDefId;
+            this.Property = propertyDefId == null ? null : serverVaultDataAccess.PropertyDefs[propertyDefId.Value];
         }
 
         /// <summary>
@@ -28,7 +46,19 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
         /// </summary>
         public void PopulateValueTermMappings(IServerVaultDataAccess serverVaultDataAccess, MetadataSuggestionDeclaration suggestion)
         {
-            throw new NotImplementedException("Mapping value terms onto value list items: issue 8.");
+            if (this.Property?.Datatype != DataType.Lookup)
+            {
+                return;
+            }
+            foreach (var item in serverVaultDataAccess.GetValueListItems(this.Property.ValueList))
+            {
+                List<Lookup> items;
+                if (!this.ValueTermMappings.TryGetValue(item.Name, out items))
+                {
+                    this.ValueTermMappings[item.Name] = items = new List<Lookup>();
+                }
+                items.Add(item);
+            }
         }
     }
 }
