@@ -70,12 +70,12 @@ namespace CyviRel.ExternalConnectorHost
         CyviRel.Extensibility.Common.ServerCapabilities.IntelligenceServiceCapabilities IServerCapabilities.IntelligenceServices
         {
             get;
-        }
+        } = new IntelligenceServiceHosting.IntelligenceServiceSupportedCapabilities();
 
         CyviRel.Extensibility.Common.ServerCapabilities.RepositoryConnectorCapabilities IServerCapabilities.RepositoryConnectors
         {
             get;
-        }
+        } = new CyviRel.Extensibility.Common.ServerCapabilities.RepositoryConnectorCapabilities();
 
         public IObjectIndexerOperations ObjectIndexes { get { return this; } }
 

@@ -1,4 +1,5 @@
 // Stand-in for CyviRel.Common.FlaggedFeatures, the server's feature switches.
+using System;
 using System.Runtime.InteropServices;
 
 namespace CyviRel.Common.FlaggedFeatures
@@ -8,7 +9,15 @@ namespace CyviRel.Common.FlaggedFeatures
     /// </summary>
     public static class Server
     {
-        public static bool TypedMetadataSuggestions { get; set; }
+        /// <summary>
+        /// Read in the applications' domains too (through the host's capabilities), so it is kept
+        /// in the process environment, which every domain shares.
+        /// </summary>
+        public static bool TypedMetadataSuggestions
+        {
+            get { return Environment.GetEnvironmentVariable("CYVIREL_FEATURE_TYPEDMETADATASUGGESTIONS") == "1"; }
+            set { Environment.SetEnvironmentVariable("CYVIREL_FEATURE_TYPEDMETADATASUGGESTIONS", value ? "1" : null); }
+        }
 
         public static bool ObjectIndexerVaultApp { get; set; }
     }

@@ -69,8 +69,10 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 
 		/// <summary>
 		/// Sync access to intelligence providers
+		/// (recursive: a failed creation is reported under the write lock through
+		/// GetIntelligenceProviderFullNameAndId, which takes the read lock).
 		/// </summary>
-		private System.Threading.ReaderWriterLockSlim intelligenceProvidersRwLock = new System.Threading.ReaderWriterLockSlim();
+		private System.Threading.ReaderWriterLockSlim intelligenceProvidersRwLock = new System.Threading.ReaderWriterLockSlim(System.Threading.LockRecursionPolicy.SupportsRecursion);
 
 		/// <summary>
 		/// The collection of intelligence providers that are being hosted.
@@ -692,10 +694,10 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 			{
 				// Check if the service is already existing in providers and dispose it in that
 				// case.
-				var provider = this.intelligenceProviders.FirstOrDefault(o => o.Provider.Value.Name == providerId);
+				var provider = this.intelligenceProviders.FirstOrDefault(o => o.InstanceId == providerId);
 				// A new list is assigned instead of removing in place; readers never see a partly
 				// changed list because this runs under the write lock.
-				this.intelligenceProviders = this.intelligenceProviders.Where(o => o.Provider.Value.Name != providerId).ToList();
+				this.intelligenceProviders = this.intelligenceProviders.Where(o => o.InstanceId != providerId).ToList();
 				(provider?.Provider?.Value as IDisposable)?.Dispose();
 
 				// Create a fresh instance of the provider if so requested and it's supposed to be
