@@ -45,7 +45,7 @@ namespace CyviRel.Extensibility.IntelligenceServices
 
         public uint TimeoutInSeconds { get; set; }
 
-        public uint MaxNumberOfSuggestionsPerTerm { get; set; }
+        public uint MaxNumberOfSuggestionsPerTerm { get; set; } = 10;
     }
 
     /// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for a third-party vault application's intelligence service: its instances come from its settings.
+// Stand-in for a third-party vault application's intelligence service: its instances and thesaurus come from its settings.
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.Extensibility.Terminologies;
@@ -11,10 +11,11 @@ namespace SampleApplication
 {
     /// <summary>
     /// An intelligence service; the host needs the metadata-layer licence to use it. Its settings
-    /// hold the configured instances under "Instances", each with its own settings; "Enabled":
-    /// false disables one. It creates no providers yet.
+    /// hold the configured instances under "Instances", each the settings of its provider
+    /// ("Enabled": true enables one), and the terms of its thesaurus under "Thesaurus". Its
+    /// extension methods call the server's intelligence operations for one of its instances.
     /// </summary>
-    public class IntelligenceService : SampleService, IIntelligenceService
+    public class IntelligenceService : SampleService, IIntelligenceService, IExtensionMethodTarget
     {
         public IntelligenceService(SampleVaultApplication application, JObject settings)
             : base(application, settings)
@@ -29,17 +30,62 @@ namespace SampleApplication
         public bool IsProviderEnabled(IOperationContext operationContext, string instance)
         {
             var settings = (JObject)this.Settings["Instances"]?[instance];
-            return settings != null && ((bool?)settings["Enabled"] ?? true);
+            return settings != null && (bool?)settings["Enabled"] == true;
         }
 
         public IIntelligenceProvider CreateProvider(IOperationContext operationContext, string instance)
         {
-            throw new NotSupportedException("The sample intelligence service has no providers.");
+            return new IntelligenceProvider(instance, (JObject)this.Settings["Instances"][instance], this.GetThesaurus());
         }
 
         public ITerminology GetTerminology(IOperationContext operationContext, string instance)
         {
-            throw new NotSupportedException("The sample intelligence service has no terminology.");
+            return this.GetThesaurus();
+        }
+
+        public bool CheckExtensionMethodAccess(IOperationContext operationContext, string instance, string method)
+        {
+            return this.GetConfiguredInstances().Contains(instance);
+        }
+
+        public string ExecuteExtensionMethod(IOperationContext operationContext, string instance, string method, string input)
+        {
+            IServerAccess server = this.Application.Context.ServerAccess;
+            switch (method)
+            {
+                case "terms":
+                    // BASETERM [RELATION,...] with the relations sub, super, instance, type, attribute, synonym
+                    string[] words = input.Split(new[] { ' ' }, 2);
+                    string[] relations = words.Length > 1 ? words[1].Split(',') : new string[0];
+                    var flags = new TermRelationFlags
+                    {
+                        HasSubTerms = relations.Contains("sub"),
+                        HasSuperTerms = relations.Contains("super"),
+                        HasInstanceTerms = relations.Contains("instance"),
+                        HasTypeTerms = relations.Contains("type"),
+                        HasAttributeTerms = relations.Contains("attribute"),
+                        HasSynonymTerms = relations.Contains("synonym")
+                    };
+                    return string.Join(", ", server.Terminology.GetTerms(operationContext, this, instance, words[0], flags).Select(t => t.Name));
+                case "atomic":
+                    // NAME: the provider's name and the terms it suggests values for
+                    var atomic = server.IntelligenceServices.GetAtomicIntelligenceProvider(input);
+                    return atomic == null ? "none" : atomic.NameAsAtomicProvider + ": " + string.Join(", ", ((IIntelligenceProvider)atomic).Declaration.Suggestions.Select(s => s.Term));
+                case "invalidate":
+                    // RECREATE: true or false
+                    server.IntelligenceServices.InvalidateIntelligenceProvider(operationContext, this, instance, bool.Parse(input));
+                    return "invalidated";
+                case "capabilities":
+                    return string.Format("typed value suggestions {0}, repository connector capabilities {1}",
+                        server.Capabilities.IntelligenceServices.HostAcceptsTypedValueSuggestions, server.Capabilities.RepositoryConnectors != null);
+                default:
+                    throw new ArgumentException("No extension method " + method);
+            }
+        }
+
+        private SampleThesaurus GetThesaurus()
+        {
+            return new SampleThesaurus((JObject)this.Settings["Thesaurus"] ?? new JObject());
         }
     }
 }
