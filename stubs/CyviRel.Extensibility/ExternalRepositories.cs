@@ -34,7 +34,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
     /// <summary>
     /// One user's session with a repository.
     /// </summary>
-    public interface IRepositorySession
+    public partial interface IRepositorySession
     {
         UserData GetCurrentUserData(UserDataRequest request);
 

@@ -21,7 +21,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
     /// declare: it keeps the connections, their sessions, events and indexers, and serves the
     /// server's calls on external objects.
     /// </summary>
-    public sealed class RepositoryConnectorHost : MarshalByRefObject, IServiceHost, IDisposable
+    public sealed partial class RepositoryConnectorHost : MarshalByRefObject, IServiceHost, IDisposable
     {
         /// <summary>
         /// Determines whether a service is recognizable by this host.

@@ -13,7 +13,7 @@ namespace SampleApplication.Repository
     /// A session of an account (null: anonymous) with a folder connection: the user's data, and
     /// the data of the files (objects, whose one version is their last write time) and folders.
     /// </summary>
-    public class FolderSession : MarshalByRefObject, IRepositorySession
+    public partial class FolderSession : MarshalByRefObject, IRepositorySession
     {
         private static int opened;
 
