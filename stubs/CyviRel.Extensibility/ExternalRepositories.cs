@@ -172,6 +172,32 @@ namespace CyviRel.Extensibility.ExternalRepositories
         public DebugOptionsDeclaration DebugOptions { get; set; } = new DebugOptionsDeclaration();
 
         public ResponsivenessCheckOptions ResponsivenessCheck { get; set; } = new ResponsivenessCheckOptions();
+
+        /// <summary>
+        /// The repository's object types, each with the vault object type it is mapped onto.
+        /// </summary>
+        public List<ObjectTypeDeclaration> ObjectTypes { get; set; } = new List<ObjectTypeDeclaration>();
+
+        /// <summary>
+        /// The repository's properties, each with the vault property definition it is mapped onto.
+        /// </summary>
+        public List<PropertyDeclaration> Properties { get; set; } = new List<PropertyDeclaration>();
+    }
+
+    [Serializable]
+    public class ObjectTypeDeclaration
+    {
+        public string Name { get; set; }
+
+        public int ObjectTypeId { get; set; }
+    }
+
+    [Serializable]
+    public class PropertyDeclaration
+    {
+        public string Name { get; set; }
+
+        public int PropertyDefId { get; set; }
     }
 
     /// <summary>

@@ -25,7 +25,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         /// </summary>
         public static ObjID ToObjId(this ObjectVersionIdentity identity, MappedRepositoryConnectorDeclaration mappedDeclaration, string connectionId)
         {
-            throw new NotImplementedException("Vault ids of external objects: issue 12.");
+            return new ObjID { Type = mappedDeclaration.ObjectType, RepositoryConnectionId = connectionId, RepositoryItemId = identity.Id };
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using CyviRel.Extensibility.ExternalRepositories.Exceptions;
 using CyviRel.Extensibility.Terminologies;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -15,7 +16,9 @@ namespace SampleApplication.Repository
     /// A connection to a root folder: its files are the repository's objects, its folders its
     /// folders, with ids that are paths from the root ("/" is the root). Settings: "DisplayName",
     /// "Enabled", "PingPeriodInSeconds" (0: no responsiveness checks), "TimeoutInSeconds",
-    /// "Users" (account: { "Password", "Groups" }), "Thesaurus" (term: [narrower terms]).
+    /// "Users" (account: { "Password", "Groups" }), "Thesaurus" (term: [narrower terms]),
+    /// "ObjectTypes" ("file", "folder": the vault object type each is mapped onto) and "Properties"
+    /// (property name: the vault property definition it is mapped onto).
     /// A session opens anonymously without authentication data. While a file named
     /// <see cref="StallFileName"/> lies in the root, the connection does not answer: each call
     /// fails after waiting longer than the timeout.
@@ -36,7 +39,9 @@ namespace SampleApplication.Repository
             {
                 DisplayName = (string)settings["DisplayName"] ?? id,
                 AssociationOptions = new AssociationOptions { LoginUserAssociation = true },
-                ResponsivenessCheck = new ResponsivenessCheckOptions { Enabled = period > 0, PeriodInSeconds = period, TimeoutInSeconds = (int?)settings["TimeoutInSeconds"] ?? 5, ReportErrors = true }
+                ResponsivenessCheck = new ResponsivenessCheckOptions { Enabled = period > 0, PeriodInSeconds = period, TimeoutInSeconds = (int?)settings["TimeoutInSeconds"] ?? 5, ReportErrors = true },
+                ObjectTypes = Mapping(settings["ObjectTypes"]).Select(m => new ObjectTypeDeclaration { Name = m.Name, ObjectTypeId = (int)m.Value }).ToList(),
+                Properties = Mapping(settings["Properties"]).Select(m => new PropertyDeclaration { Name = m.Name, PropertyDefId = (int)m.Value }).ToList()
             };
         }
 
@@ -85,6 +90,11 @@ namespace SampleApplication.Repository
         public string PathOf(Identity identity)
         {
             return Path.Combine(this.Root, identity.Id.TrimStart('/'));
+        }
+
+        private static IEnumerable<JProperty> Mapping(JToken names)
+        {
+            return ((JObject)names ?? new JObject()).Properties();
         }
 
         /// <summary>
