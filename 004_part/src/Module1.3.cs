@@ -443,6 +443,19 @@ internal partial class Module1
 	}
 
 	/// <summary>
+	/// Allocates gc root in native helper structure.
+	/// </summary>
+	[SecuritySafeCritical]
+	[DebuggerStepThrough]
+	internal unsafe static CFileTransferSessionHandle* AllocFileTransferSessionRoot(CFileTransferSessionHandle* p)
+	{
+		IntPtr handlePointer;
+		handlePointer = (IntPtr)GCHandle.Alloc(null);
+		*(int*)p = (int)handlePointer.ToPointer();
+		return p;
+	}
+
+	/// <summary>
 	/// Constructs generated wrappers for service hosts.
 	/// </summary>
 	/// <param name="serviceHosts">Service host wrappers.</param>
