@@ -70,6 +70,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting.Exceptions
                     // argument, so it is put in front of the arguments.
                     constructorParams = (new object[] { errorType }).Union(constructorParams).ToArray();
                     break;
+                case ErrorType.ObjectNotFound:
+                case ErrorType.FolderNotFound:
                 case ErrorType.NotFound: type = typeof(NotFoundException) ; break;
 				case ErrorType.AccessDenied: type = typeof(AccessDeniedException); break;
 				case ErrorType.InvalidParameter:
