@@ -81,7 +81,7 @@ namespace SampleApplication.Repository
             return new FolderContents
             {
                 Folders = Directory.GetDirectories(path).OrderBy(d => d, StringComparer.Ordinal).Select(d => FolderData(prefix + Path.GetFileName(d))).ToList(),
-                Objects = Directory.GetFiles(path).Select(Path.GetFileName).Where(f => f != FolderConnection.StallFileName)
+                Objects = Directory.GetFiles(path).Select(Path.GetFileName).Where(IsObjectFile)
                     .OrderBy(f => f, StringComparer.Ordinal).Select(f => this.ObjectData(prefix + f)).ToList()
             };
         }
