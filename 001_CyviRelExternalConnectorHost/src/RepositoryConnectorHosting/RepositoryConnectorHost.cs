@@ -198,31 +198,6 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             return new CallContext(callInformation, this.ServerVaultDataAccess);
         }
 
-        public void DeleteObjects(CallContext ctx, ObjVerCollection objVers, bool destroyPermanently, bool cancellable, ref IEnumerable<ExtObjectInfo> results, ref Exception error)
-        {
-            throw new NotImplementedException("Deleting external objects: issue 11.");
-        }
-
-        public void UndeleteObjects(CallContext ctx, ObjVerCollection objVers, bool cancellable, ref IEnumerable<ExtObjectInfo> results, ref Exception error)
-        {
-            throw new NotImplementedException("Undeleting external objects: issue 11.");
-        }
-
-        public void LockObjects(CallContext ctx, ObjVerCollection objVers, bool cancellable, ref ObjVerCollection lockedObjVers, ref Exception error)
-        {
-            throw new NotImplementedException("Locking external objects: issue 11.");
-        }
-
-        public void ReleaseLockForObjects(CallContext ctx, ObjVerCollection objVers, bool cancellable, ref ObjVerCollection releasedObjVers, ref Exception error)
-        {
-            throw new NotImplementedException("Releasing locks of external objects: issue 11.");
-        }
-
-        public void DiscardLockForObjects(CallContext ctx, ObjVerCollection objVers, bool force, bool cancellable, ref ObjVerCollection discardedObjVers, ref Exception error)
-        {
-            throw new NotImplementedException("Discarding locks of external objects: issue 11.");
-        }
-
         /// <summary>
         /// Gets a name of the connection for reports. Never throws: an unknown or unusable
         /// connection is named by its id.

@@ -178,9 +178,9 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 						// New object discovered / added.
 						newObjects.Add(annV);
 					}
-					// Is the object updated (=Has a new version v2 that differs from the one in CyviRel (v1 incl. deletion))
+					// Is the object updated (=Has a new version v2 that differs from the one in CyviRel (v1)); without a current version it is removed
 					// Object updated
-					else if (!annV.OriginalObjectVersionIdentity.IsLatest && annV.CurrentObjectVersionIdentity != annV.OriginalObjectVersionIdentity)
+					else if (annV.CurrentObjectVersionIdentity != null && !annV.OriginalObjectVersionIdentity.IsLatest && annV.CurrentObjectVersionIdentity != annV.OriginalObjectVersionIdentity)
 					{
 						// Changed: The object has a new latest version as far as this user is concerned: Add it to updated object list
 						updatedObjects.Add(annV);
