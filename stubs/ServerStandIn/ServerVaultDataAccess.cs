@@ -108,7 +108,7 @@ namespace ServerStandIn
 
         public void RemoveObjects(CallInformation callInformation, IEnumerable<ObjID> objIds)
         {
-            this.store.Record("RemoveObjects " + string.Join(" ", objIds.Select(o => o.Type + "-" + o.ID)));
+            this.store.Record("RemoveObjects " + string.Join(" ", objIds.Select(o => o.Type + "-" + (o.RepositoryItemId != null ? o.RepositoryConnectionId + ":" + o.RepositoryItemId : o.ID.ToString()))));
         }
 
         public void NotifyIndexingOptionsChange(CallInformation callInformation, string repositoryName)
