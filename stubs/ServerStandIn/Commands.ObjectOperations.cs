@@ -158,25 +158,5 @@ namespace ServerStandIn
             NativeHeap.Free(array);
             return lines;
         }
-
-        /// <summary>
-        /// Reads CONNECTIONID:ITEMID[@VERSION]; without a version, the latest one.
-        /// </summary>
-        private static ObjVer ParseObjVer(string text)
-        {
-            string[] parts = text.Split(new[] { ':' }, 2);
-            int at = parts[1].LastIndexOf('@');
-            return new ObjVer
-            {
-                RepositoryConnectionId = parts[0],
-                RepositoryItemId = at < 0 ? parts[1] : parts[1].Substring(0, at),
-                Version = at < 0 ? ObjVerVersion.Latest() : new ObjVerVersion { RepositoryObjectVersionId = parts[1].Substring(at + 1) }
-            };
-        }
-
-        private static string ShowObjVer(ObjVer objVer)
-        {
-            return objVer.RepositoryConnectionId + ":" + objVer.RepositoryItemId + "@" + objVer.Version.RepositoryObjectVersionId;
-        }
     }
 }
