@@ -67,12 +67,36 @@ namespace CyviRel.Extensibility.ExternalRepositories
         IFullCrawler CreateFullCrawler(UserConfiguration userConfiguration);
     }
 
-    public interface IDeltaCrawler : IDisposable
+    /// <summary>
+    /// A crawler of the changes since its position, used once the full crawl is done.
+    /// </summary>
+    public interface IDeltaCrawler : IFullCrawler
     {
     }
 
+    /// <summary>
+    /// A crawler of all objects of a repository, batch by batch, from a position it saves as a string.
+    /// </summary>
     public interface IFullCrawler : IDisposable
     {
+        bool HasMoreObjects { get; }
+
+        CrawlerBatch GetNextBatch(int preferredBatchSize);
+
+        string GetCurrentPosition();
+
+        /// <returns>False if the crawler cannot continue from the position.</returns>
+        bool MoveToPosition(string position);
+
+        void MoveToFirstPosition();
+    }
+
+    [Serializable]
+    public class CrawlerBatch
+    {
+        public List<ObjectVersionIdentity> NewAndModifiedObjects { get; set; } = new List<ObjectVersionIdentity>();
+
+        public List<ObjectVersionIdentity> RemovedObjects { get; set; } = new List<ObjectVersionIdentity>();
     }
 
     /// <summary>

@@ -327,10 +327,40 @@ namespace CyviRel.Extensibility.ExternalRepositories
 
         public ObjectVersionInfo ObjectInfo { get; set; }
 
+        /// <summary>
+        /// The repository's name of the object's type.
+        /// </summary>
+        public string ObjectType { get; set; }
+
+        public string Title { get; set; }
+
+        /// <summary>
+        /// The property values by the repository's property name.
+        /// </summary>
+        public Dictionary<string, string> Properties { get; set; } = new Dictionary<string, string>();
+
+        public List<FileData> Files { get; set; } = new List<FileData>();
+
         public bool IsValid()
         {
             return this.Identity != null;
         }
+    }
+
+    [Serializable]
+    public class FileData
+    {
+        public string Id { get; set; }
+
+        public string Version { get; set; }
+
+        public string Title { get; set; }
+
+        public string Extension { get; set; }
+
+        public long Size { get; set; }
+
+        public DateTime LastModifiedUtc { get; set; }
     }
 
     [Serializable]

@@ -18,7 +18,8 @@ namespace SampleApplication.Repository
     /// "Enabled", "PingPeriodInSeconds" (0: no responsiveness checks), "TimeoutInSeconds",
     /// "Users" (account: { "Password", "Groups" }), "Thesaurus" (term: [narrower terms]),
     /// "ObjectTypes" ("file", "folder": the vault object type each is mapped onto) and "Properties"
-    /// (property name: the vault property definition it is mapped onto).
+    /// (property name: the vault property definition it is mapped onto), "SearchIndexOptions" and
+    /// "DebugOptions" as declared.
     /// A session opens anonymously without authentication data. While a file named
     /// <see cref="StallFileName"/> lies in the root, the connection does not answer: each call
     /// fails after waiting longer than the timeout.
@@ -41,7 +42,9 @@ namespace SampleApplication.Repository
                 AssociationOptions = new AssociationOptions { LoginUserAssociation = true },
                 ResponsivenessCheck = new ResponsivenessCheckOptions { Enabled = period > 0, PeriodInSeconds = period, TimeoutInSeconds = (int?)settings["TimeoutInSeconds"] ?? 5, ReportErrors = true },
                 ObjectTypes = Mapping(settings["ObjectTypes"]).Select(m => new ObjectTypeDeclaration { Name = m.Name, ObjectTypeId = (int)m.Value }).ToList(),
-                Properties = Mapping(settings["Properties"]).Select(m => new PropertyDeclaration { Name = m.Name, PropertyDefId = (int)m.Value }).ToList()
+                Properties = Mapping(settings["Properties"]).Select(m => new PropertyDeclaration { Name = m.Name, PropertyDefId = (int)m.Value }).ToList(),
+                SearchIndexOptions = settings["SearchIndexOptions"]?.ToObject<SearchIndexOptions>() ?? new SearchIndexOptions(),
+                DebugOptions = settings["DebugOptions"]?.ToObject<DebugOptionsDeclaration>() ?? new DebugOptionsDeclaration()
             };
         }
 

@@ -11,7 +11,8 @@ namespace SampleApplication.Repository
 {
     /// <summary>
     /// A session of an account (null: anonymous) with a folder connection: the user's data, and
-    /// the data of the files (objects, whose one version is their last write time) and folders.
+    /// the data of the objects (files, and the folders below the root, whose one version is their
+    /// last write time) and of the folders.
     /// </summary>
     public partial class FolderSession : MarshalByRefObject, IRepositorySession
     {
@@ -56,7 +57,7 @@ namespace SampleApplication.Repository
         public IEnumerable<ObjectVersionDataResponse> GetObjectData(IReadOnlyList<ObjectVersionIdentity> identities, ObjectVersionDataRequest request)
         {
             this.connection.Answer();
-            return identities.Select(i => File.Exists(this.connection.PathOf(i))
+            return identities.Select(i => this.Exists(i.Id)
                 ? new ObjectVersionDataResponse(i, this.ObjectData(i.Id))
                 : new ObjectVersionDataResponse(i, new ErrorInfo(ErrorType.ObjectNotFound, "No file " + i.Id))).ToList();
         }
@@ -65,7 +66,7 @@ namespace SampleApplication.Repository
         {
             this.connection.Answer();
             return identities.Select(i => Directory.Exists(this.connection.PathOf(i))
-                ? new FolderDataResponse(i, FolderData(i.Id))
+                ? new FolderDataResponse(i, this.FolderData(i.Id))
                 : new FolderDataResponse(i, new ErrorInfo(ErrorType.FolderNotFound, "No folder " + i.Id))).ToList();
         }
 
@@ -80,27 +81,27 @@ namespace SampleApplication.Repository
             string prefix = folder.Id.TrimEnd('/') + "/";
             return new FolderContents
             {
-                Folders = Directory.GetDirectories(path).OrderBy(d => d, StringComparer.Ordinal).Select(d => FolderData(prefix + Path.GetFileName(d))).ToList(),
+                Folders = Directory.GetDirectories(path).OrderBy(d => d, StringComparer.Ordinal).Select(d => this.FolderData(prefix + Path.GetFileName(d))).ToList(),
                 Objects = Directory.GetFiles(path).Select(Path.GetFileName).Where(f => f != FolderConnection.StallFileName)
                     .OrderBy(f => f, StringComparer.Ordinal).Select(f => this.ObjectData(prefix + f)).ToList()
             };
         }
 
-        private static FolderData FolderData(string id)
+        private FolderData FolderData(string id)
         {
             var identity = new FolderIdentity(id);
-            return new FolderData { Identity = identity, FolderInfo = new FolderInfo { Identity = identity } };
+            return new FolderData { Identity = identity, FolderInfo = new FolderInfo { Identity = identity }, ObjectData = this.Exists(id) ? this.ObjectData(id) : null };
         }
 
         private ObjectVersionData ObjectData(string id)
         {
             DateTime lastWrite = File.GetLastWriteTimeUtc(this.connection.PathOf(new Identity(id)));
-            return new ObjectVersionData
+            return this.Describe(new ObjectVersionData
             {
                 Identity = new ObjectVersionIdentity(id, lastWrite.Ticks.ToString(), lastWrite.Ticks),
                 IndexingInfo = new IndexingInfo { LastChangeUtc = lastWrite },
                 ObjectInfo = new ObjectVersionInfo { LastModifiedUtc = lastWrite }
-            };
+            });
         }
     }
 }
