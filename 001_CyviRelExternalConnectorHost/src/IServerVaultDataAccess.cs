@@ -10,7 +10,7 @@ namespace CyviRel.ExternalConnectorHost
     /// Implemented by the server; it is passed into application domains, so an implementation
     /// must be remotable.
     /// </summary>
-    public interface IServerVaultDataAccess
+    public partial interface IServerVaultDataAccess
     {
         /// <summary>
         /// Gets the vault.

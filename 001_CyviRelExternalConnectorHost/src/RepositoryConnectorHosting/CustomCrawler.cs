@@ -2,6 +2,7 @@ using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.ExternalConnectorHost.Json;
 using Newtonsoft.Json;
 using System;
+using System.Linq;
 
 namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 {
@@ -28,6 +29,17 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         /// </summary>
         /// <returns>Whether the error was handled.</returns>
         protected abstract bool ReportError(string msg, ErrorLevel errorLevel);
+
+        CrawlerBatch IFullCrawler.GetNextBatch(int preferredBatchSize)
+        {
+            CrawlerResponse response = this.GetNextBatch(preferredBatchSize);
+            return new CrawlerBatch { NewAndModifiedObjects = response.NewAndModifiedObjects.ToList(), RemovedObjects = response.RemovedObjects.ToList() };
+        }
+
+        string IFullCrawler.GetCurrentPosition()
+        {
+            return this.GetCurrentPositionAsString();
+        }
 
         protected virtual void Dispose(bool disposing)
         {

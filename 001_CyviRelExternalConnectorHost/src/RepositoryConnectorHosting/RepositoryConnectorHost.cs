@@ -314,46 +314,5 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                 new RemoteHandle<RepositoryConnectorDeclaration>(connection.Connection.Declaration, connection.ConnectionHandle.RemoteDomain),
                 session, returned => this.sessions.ReturnSessionToCache(user, connectionId, returned));
         }
-
-        public IEnumerable<MappedObjectInfoAndProperties> GetObjectInfoAndPropertiesFromSingleProviderIfAvailable(
-            CallContext ctx,
-            MissingValues missingValues,
-            string connectionId,
-            List<ObjectVersionIdentity> objectVersions,
-            RequestPartUsage aclUsage,
-            RequestPartUsage propertiesUsage)
-        {
-            throw new NotImplementedException("Object data for indexing: issue 12.");
-        }
-
-        public IEnumerable<(MappedObjectInfoAndProperties Mapped, ObjectVersionData Connector)> GetObjectInfosFromSingleProviderIfAvailable(
-            CallContext ctx,
-            List<ObjectVersionIdentity> objectVersions,
-            string connectionId,
-            RequestPartUsage metadataUsage,
-            RequestPartUsage filesUsage)
-        {
-            throw new NotImplementedException("Object data for indexing: issue 12.");
-        }
-
-        public IEnumerable<ObjectVersionEx> SearchForObjectsById(CallInformation callInformation, IEnumerable<ObjID> objIds)
-        {
-            throw new NotImplementedException("Server objects for indexing: issue 12.");
-        }
-
-        public void NotifyIndexers(IndexInfo indexInfo, IndexerEventType eventType)
-        {
-            throw new NotImplementedException("Indexer notifications: issue 12.");
-        }
-
-        public void NotifyObjectsChangedInRepository(List<ObjID> objIds)
-        {
-            throw new NotImplementedException("Change notifications: issue 12.");
-        }
-
-        public void VerifyVersionVisibility(CallContext ctx, VersionVisibilityCheckContext checkContext, ObjVerCollection objVers)
-        {
-            throw new NotImplementedException("Visibility checks of removed versions: issue 12.");
-        }
     }
 }
