@@ -1025,6 +1025,10 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                         {
                             allIndexerKeys.Add(key);
                         }
+                        foreach (var key in this.CombinedIndexers.Keys)
+                        {
+                            allIndexerKeys.Add(key);
+                        }
                         foreach (var key in allIndexerKeys)
                         {
                             UpdateAndDisposeIndexersOfConnection(key.ExternalRepositoryId, null, null, null);
@@ -1035,6 +1039,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
                 MetadataIndexers = null;
                 FileDataIndexers = null;
+                CombinedIndexers = null;
             }
         }
         public void Dispose()

@@ -49,8 +49,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             // than only when needed.
             var availableAsReadOnly = this.RepositoryIndexerOptionsCbn?.IndexAccessControlLists ?? false;
 
-            // The loop below pairs metadatas[i] with foundObjects[i], so this call must return one
-            // entry per found object in the same order.
+            // Objects that are not available are left out, so each result takes its object's
+            // identity from the connector's data of it.
             var metadatas = this.Host.GetObjectInfosFromSingleProviderIfAvailable(CallContext.Background, foundObjects.ToList(), this.RepositoryConnectionId,
                 availableAsReadOnly ? RequestPartUsage.Optional : RequestPartUsage.NotRequired, RequestPartUsage.Required).ToList();
 
@@ -59,7 +59,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             var lastChange = LogicalTimestamp.Ignored();
             for (int i = 0; i < metadatas.Count; i++)
             {
-                var objectIdentity = foundObjects[i];
+                var objectIdentity = metadatas[i].Connector.Identity;
                 var objectData = metadatas[i].Mapped;
 
                 // The connector's last change time falls back to the DateTime default when the

@@ -197,12 +197,13 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             FolderIdentity currentFolder = null;
             try
             {
-                // Modified-only is the default. The iteration switches to new-object checking only
-                // after a previous check exists and its period has passed; ShouldObjectBeIndexed
-                // applies the same rule per object.
+                // Crawling (new and modified objects only, which the server may be told of) is the
+                // default. The iteration switches to new-object checking only after a previous
+                // check exists and its period has passed; ShouldObjectBeIndexed applies the same
+                // rule per object.
                 var response = new CrawlerResponse
                 {
-                    Iteration = CrawlerResponse.CrawlerIteration.CheckForModifiedObjects
+                    Iteration = CrawlerResponse.CrawlerIteration.Crawling
                 };
                 // Is there a need to periodically collect all data again?
                 if (PreviousNewObjectCheckStartedUtc != null)

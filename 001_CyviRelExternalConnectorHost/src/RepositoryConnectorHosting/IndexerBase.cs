@@ -676,8 +676,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                         {
                             if (stopTokenCapture.IsCancellationRequested) return;
 
-                            Host.ApplicationHost.ErrorReporter.ReportError(
-                                Host.GetConnectionFullNameAndId(externalRepository), resultingTask.Exception);
+                            hostCapture.ApplicationHost.ErrorReporter.ReportError(
+                                hostCapture.GetConnectionFullNameAndId(externalRepository), resultingTask.Exception);
                         }, TaskContinuationOptions.OnlyOnFaulted);
                     }
 
