@@ -28,21 +28,12 @@ public class IndexingTests
     static List<string> Requests(TestVault vault, params string[] awaited)
     {
         var requests = vault.Server.Store.Requests;
-        for (int i = 0; i < 100; i++)
+        Func<List<string>> copy = () => { lock (requests) return requests.ToList(); };
+        for (int i = 0; i < 100 && !awaited.All(a => copy().Any(r => r == a || r.Split(' ').Contains(a))); i++)
         {
-            lock (requests)
-            {
-                if (awaited.All(a => requests.Any(r => r == a || r.Split(' ').Contains(a))))
-                {
-                    break;
-                }
-            }
             Thread.Sleep(50);
         }
-        lock (requests)
-        {
-            return requests.ToList();
-        }
+        return copy();
     }
 
     [Fact]

@@ -54,7 +54,8 @@ public class RepositoryConnectionTests
             Assert.Empty(host.FindRemovedConnections(new HashSet<string>()));
             Assert.Equal(ConnectionState.Disabled, host.GetConnectionStatus("docs").State);
             Assert.Equal(1, Told(vault, 1));
-            Assert.Empty(vault.Events);
+            // Only the warning that docs is indexed without the indexer user's authentication.
+            Assert.All(vault.Events, e => Assert.Contains("the indexer user has not been authenticated", e));
         }
     }
 
