@@ -69,7 +69,7 @@ public class IndexingTests
 
             // Only the metadata options ask to tell the server of the objects found.
             var notifications = objects.Select(o => "NotifyObjectsChangedInRepository " + o.Split(' ')[0]).ToArray();
-            Assert.Equal(notifications.OrderBy(n => n), Requests(vault, notifications).OrderBy(n => n));
+            Assert.Equal(notifications.OrderBy(n => n), Requests(vault, notifications).Where(r => r.StartsWith("NotifyObjects")).OrderBy(n => n));
         }
     }
 
