@@ -87,13 +87,6 @@ namespace ServerStandIn
             return this.GetRepositoryConnectorHost().CreateCallContext(arguments.Length > 3 ? ParseUser(arguments[3]) : this.GetSystemUsers()[0]);
         }
 
-        private RepositoryConnectorHost GetRepositoryConnectorHost()
-        {
-            var holder = (CRepositoryConnectorHostHandle*)this.GetServiceHostHolder(CServiceHostKind.RepositoryConnector);
-            return holder != null ? Module1.GetRepositoryConnectorHost(holder)
-                : throw new InvalidOperationException("No repository connector host runs: the metadata-layer licence is refused.");
-        }
-
         /// <summary>
         /// Reads CONNECTIONID:ITEMID[@VERSION]; without a version, the latest one.
         /// </summary>
