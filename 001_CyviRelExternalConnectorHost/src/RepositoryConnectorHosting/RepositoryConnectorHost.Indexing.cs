@@ -133,7 +133,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             ObjID objID = data.Identity.ToObjId(mapped, connectionId);
             var objectInfo = new SearchResultsItem
             {
-                ObjVer = new ObjVer(objID, new ObjVerVersion { RepositoryObjectVersionId = data.Identity.Version, SortKey = data.Identity.SortKey }),
+                ObjVer = ToObjVer(objID, data.Identity),
                 Title = data.Title,
                 ObjectLevelInfo = new ItemInfo { ObjID = objID, Name = data.Title, OriginalObjID = objID }
             };

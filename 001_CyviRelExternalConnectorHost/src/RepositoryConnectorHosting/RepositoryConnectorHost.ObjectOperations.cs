@@ -132,7 +132,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
         private static ObjVer ToObjVer(ObjVer requested, ObjID objId, ObjectVersionData data)
         {
-            return new ObjVer(objId, new ObjVerVersion { RepositoryObjectVersionId = data.Identity.Version, SortKey = data.Identity.SortKey });
+            return ToObjVer(objId, data.Identity);
         }
     }
 }
