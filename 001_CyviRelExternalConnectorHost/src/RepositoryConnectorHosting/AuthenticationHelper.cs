@@ -49,7 +49,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             {
                 // Data given with the call comes first, else the data the server keeps for the user.
                 data = earData != null
-                    ? new AuthenticationData(earData.ConfigurationName, new AuthenticationProperties(earData.Output.ToDictionary(v => v.Name, v => v.Value.Value.Text)))
+                    ? RepositoryConnectorAuthenticationRefreshCallback.ToAuthenticationData(earData)
                     : store.RetrieveAuthenticationData(null);
             }
             if (data == null && forceDataAuthentication)

@@ -90,6 +90,16 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 			Boolean tooNew;
 			// The tooNew output is read into a local but does not affect the result.
 			var data = this.ServerAccess.GetExtensionAuthenticationFromCache(this.ExtensionUser.UserId, this.ExtensionUser.UserType, this.ExtensionName, plugins1, true, out tooNew);
+			return ToAuthenticationData(data);
+		}
+
+		/// <summary>
+		/// Reads authentication data as the server keeps it.
+		/// </summary>
+		/// <param name="data">The data the server keeps. May be null.</param>
+		/// <returns>The authentication data. May be null.</returns>
+		internal static AuthenticationData ToAuthenticationData(ExtensionAuthenticationResponse data)
+		{
 			AuthenticationData data1 = null;
 			if (data != null)
 			{
