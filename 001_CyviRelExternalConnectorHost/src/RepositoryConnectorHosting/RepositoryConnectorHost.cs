@@ -286,7 +286,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                 throw;
             }
             return new RepositoryConnectorContext(this, connectionId, ctx.CallInformation.UserCanSeeAllObjects, connection.ConnectionHandle,
-                new RemoteHandle<RepositoryConnectorDeclaration>(connection.Connection.Declaration, connection.ConnectionHandle.RemoteDomain),
+                connection.Declaration,
                 session, returned => this.sessions.ReturnSessionToCache(user, connectionId, returned));
         }
     }

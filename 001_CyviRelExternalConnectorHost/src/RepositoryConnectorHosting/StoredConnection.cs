@@ -21,8 +21,9 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             this.ConnectionHandle = connectionHandle;
             this.ApplicationContext = applicationContext;
             this.ServiceHandle = serviceHandle;
-            // The declaration is a serialized copy, so what is needed of it is read once.
+            // The declaration is a serialized copy, so it is read once.
             var declaration = connectionHandle.Value.Declaration;
+            this.Declaration = new RemoteHandle<RepositoryConnectorDeclaration>(declaration, connectionHandle.RemoteDomain);
             this.ResponsivenessCheck = declaration?.ResponsivenessCheck ?? new ResponsivenessCheckOptions();
             this.displayName = declaration?.DisplayName ?? "";
         }
@@ -41,6 +42,11 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         /// Gets the connection.
         /// </summary>
         public IRepositoryConnection Connection => this.ConnectionHandle.Value;
+
+        /// <summary>
+        /// Gets the declaration of the connection, as read when it was stored.
+        /// </summary>
+        public RemoteHandle<RepositoryConnectorDeclaration> Declaration { get; }
 
         /// <summary>
         /// Gets the application that provides the connection.
