@@ -58,9 +58,7 @@ internal partial class Module1
     internal static unsafe void gjs(IEnumerable<ExtObjectInfo> infos, ExtArray_ExtObjectInfo* array)
     {
         List<ExtObjectInfo> items = infos != null ? new List<ExtObjectInfo>(infos) : new List<ExtObjectInfo>();
-        CMF_ExtObjectInfo* target = (CMF_ExtObjectInfo*)AllocateItems(items.Count, sizeof(CMF_ExtObjectInfo));
-        array->Items = (int)target;
-        array->Count = (uint)items.Count;
+        CMF_ExtObjectInfo* target = AllocateArray<CMF_ExtObjectInfo>(items.Count, &array->Items, &array->Count);
         for (int i = 0; i < items.Count; i++)
         {
             gdb(items[i], target + i);
@@ -72,13 +70,10 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void gjt(ObjVerCollection versions, CMF_ExtArray_ObjVer* array)
     {
-        List<ObjVer> items = versions != null ? new List<ObjVer>(versions) : new List<ObjVer>();
-        CMF_ObjVer* target = (CMF_ObjVer*)AllocateItems(items.Count, sizeof(CMF_ObjVer));
-        array->Items = (int)target;
-        array->Count = (uint)items.Count;
-        for (int i = 0; i < items.Count; i++)
+        CMF_ObjVer* target = AllocateArray<CMF_ObjVer>(versions?.Count ?? 0, &array->Items, &array->Count);
+        for (int i = 0; i < array->Count; i++)
         {
-            gdb(items[i], target + i);
+            gdb(versions[i], target + i);
         }
     }
 
