@@ -224,8 +224,7 @@ internal partial class Module1
     /// </summary>
     private static unsafe void ReleaseArray(int* items, uint* count)
     {
-        free((void*)*items);
-        *items = 0;
+        ReleaseSlot(items);
         *count = 0;
     }
 
