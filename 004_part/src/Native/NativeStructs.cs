@@ -161,16 +161,13 @@ internal struct CMF_File
 }
 
 /// <summary>
-/// A typed value: the data type, then the value by type (numbers, dates and times at +8, text
-/// at +16, lookups at +20 with their count at +24).
+/// A typed value: the data type, then the value by type (text at +16, lookups at +20 with their
+/// count at +24).
 /// </summary>
 [StructLayout(LayoutKind.Explicit, Size = 104)]
 internal struct CMF_TypedValue
 {
     [FieldOffset(0)] public int DataType;
-    [FieldOffset(8)] public int Integer;
-    [FieldOffset(8)] public long Integer64;
-    [FieldOffset(8)] public double Real;
     [FieldOffset(16)] public int Text;
     [FieldOffset(20)] public int Lookups;
     [FieldOffset(24)] public uint LookupCount;
