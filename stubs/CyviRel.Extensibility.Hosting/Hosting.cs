@@ -6,8 +6,8 @@ using CyviRel.Extensibility.ExternalRepositories;
 namespace CyviRel.Extensibility.Hosting.ExternalRepositories
 {
     /// <summary>
-    /// Asks a session for object data; the vault's object types and properties that the
-    /// connection's are mapped onto go with the request.
+    /// Asks a session for object data. The stand-in's connectors give every part they have, so
+    /// these requests keep nothing of what they are built with.
     /// </summary>
     [Serializable]
     public class HostObjectVersionDataRequest : ObjectVersionDataRequest
@@ -17,32 +17,15 @@ namespace CyviRel.Extensibility.Hosting.ExternalRepositories
             IReadOnlyDictionary<string, int> objectTypes,
             IReadOnlyDictionary<string, int> propertyDefs)
         {
-            this.Declaration = declaration;
-            this.ObjectTypes = objectTypes;
-            this.PropertyDefs = propertyDefs;
         }
-
-        public RepositoryConnectorDeclaration Declaration { get; }
-
-        /// <summary>
-        /// Vault object type ids by the repository's type name.
-        /// </summary>
-        public IReadOnlyDictionary<string, int> ObjectTypes { get; }
-
-        /// <summary>
-        /// Vault property definition ids by the repository's property name.
-        /// </summary>
-        public IReadOnlyDictionary<string, int> PropertyDefs { get; }
 
         public HostObjectVersionDataRequest SetIndexingInfoRequest(RequestPartUsage usage)
         {
-            this.IndexingInfoUsage = usage;
             return this;
         }
 
         public HostObjectVersionDataRequest SetObjectInfoRequest(RequestPartUsage usage)
         {
-            this.ObjectInfoUsage = usage;
             return this;
         }
     }
@@ -52,24 +35,15 @@ namespace CyviRel.Extensibility.Hosting.ExternalRepositories
     {
         public HostFolderDataRequest(RepositoryConnectorDeclaration declaration)
         {
-            this.Declaration = declaration;
         }
-
-        public RepositoryConnectorDeclaration Declaration { get; }
 
         public HostFolderDataRequest SetFolderInfoRequest(RequestPartUsage usage)
         {
-            this.FolderInfoUsage = usage;
             return this;
         }
 
-        /// <summary>
-        /// Also asks for the object data of each folder, with the given object request.
-        /// </summary>
         public HostFolderDataRequest SetObjectDataRequest(RequestPartUsage usage, HostObjectVersionDataRequest objectRequest)
         {
-            this.ObjectDataUsage = usage;
-            this.ObjectDataRequest = objectRequest;
             return this;
         }
     }
@@ -79,10 +53,7 @@ namespace CyviRel.Extensibility.Hosting.ExternalRepositories
     {
         public HostFolderContentsRequest(RepositoryConnectorDeclaration declaration)
         {
-            this.Declaration = declaration;
         }
-
-        public RepositoryConnectorDeclaration Declaration { get; }
     }
 
     /// <summary>
@@ -101,13 +72,11 @@ namespace CyviRel.Extensibility.Hosting.Common
     {
         public HostUserDataRequest SetUserInfo(RequestPartUsage usage)
         {
-            this.UserInfoUsage = usage;
             return this;
         }
 
         public HostUserDataRequest SetGroupMemberships(RequestPartUsage usage)
         {
-            this.GroupMembershipsUsage = usage;
             return this;
         }
     }

@@ -321,7 +321,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
         public ObjectVersionIdentity Identity { get; set; }
 
         /// <summary>
-        /// Null unless requested and supported.
+        /// Null when the connector does not give it.
         /// </summary>
         public IndexingInfo IndexingInfo { get; set; }
 
@@ -418,19 +418,11 @@ namespace CyviRel.Extensibility.ExternalRepositories
     [Serializable]
     public class ObjectVersionDataRequest
     {
-        public RequestPartUsage ObjectInfoUsage { get; protected set; }
-
-        public RequestPartUsage IndexingInfoUsage { get; protected set; }
     }
 
     [Serializable]
     public class FolderDataRequest
     {
-        public RequestPartUsage FolderInfoUsage { get; protected set; }
-
-        public RequestPartUsage ObjectDataUsage { get; protected set; }
-
-        public ObjectVersionDataRequest ObjectDataRequest { get; protected set; }
     }
 
     [Serializable]
@@ -441,9 +433,6 @@ namespace CyviRel.Extensibility.ExternalRepositories
     [Serializable]
     public class UserDataRequest
     {
-        public RequestPartUsage UserInfoUsage { get; protected set; }
-
-        public RequestPartUsage GroupMembershipsUsage { get; protected set; }
     }
 
     [Serializable]
