@@ -79,10 +79,6 @@ namespace CyviRel.Extensibility.Applications
 
     public interface IOperationContext
     {
-        /// <summary>
-        /// The vault login under which the operation runs.
-        /// </summary>
-        Vault TransactionVault { get; }
     }
 
     /// <summary>
@@ -114,8 +110,6 @@ namespace CyviRel.Extensibility.Applications
 
     public interface ILogOperations
     {
-        void WriteToEventLog(string source, Exception ex);
-
         void WriteToEventLog(string source, Exception ex, bool supressRepeatingSimilarErrors);
     }
 

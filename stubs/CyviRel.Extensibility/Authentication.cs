@@ -59,12 +59,10 @@ namespace CyviRel.Extensibility.Authentication
     }
 
     /// <summary>
-    /// Where a connector stores and finds a user's authentication data; the host implements it.
+    /// Where a connector stores a user's authentication data; the host implements it.
     /// </summary>
     public interface IAuthenticationDataStore
     {
         void UpdateAuthenticationData(AuthenticationData data, string loginAccount);
-
-        AuthenticationData RetrieveAuthenticationData(AuthenticationInfoCollection plugins);
     }
 }

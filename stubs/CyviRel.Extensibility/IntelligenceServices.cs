@@ -1,7 +1,6 @@
 // Stand-in for CyviRel.Extensibility.IntelligenceServices, .Terminologies and .AtomicIntelligenceProvider: the metadata suggestion SDK.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using CyviRel.Common.Types;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.Terminologies;
@@ -121,15 +120,6 @@ namespace CyviRel.Extensibility.IntelligenceServices
 
     public interface IFileContentSource
     {
-        /// <summary>
-        /// The file name extension without the dot.
-        /// </summary>
-        string Extension { get; }
-
-        long Size { get; }
-
-        Stream GetFileStream();
-
         string GetAsText(int maxLength = int.MaxValue);
     }
 
