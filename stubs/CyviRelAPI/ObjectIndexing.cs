@@ -23,6 +23,7 @@ namespace CyviRelAPI
         }
     }
 
+    [Serializable]
     public partial class ObjIDs : List<ObjectID>
     {
     }
@@ -38,6 +39,7 @@ namespace CyviRelAPI
         public Dictionary<int, object> Properties { get; set; } = new Dictionary<int, object>();
     }
 
+    [Serializable]
     public partial class ObjectVersionAndPropertiesOfMultipleObjects : List<ObjectVersionAndProperties>
     {
     }

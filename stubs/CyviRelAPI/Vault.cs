@@ -178,14 +178,4 @@ namespace CyviRelAPI
     public partial class PropertyValues
     {
     }
-
-    [Serializable]
-    public partial class ObjIDs
-    {
-    }
-
-    [Serializable]
-    public partial class ObjectVersionAndPropertiesOfMultipleObjects
-    {
-    }
 }
