@@ -1,4 +1,4 @@
-// Stand-in for a third-party vault application's thesaurus: terms and their relations, from its intelligence service's settings.
+// Stand-in for a third-party vault application's thesaurus: terms and their relations, from the settings of its intelligence service or folder connection.
 using CyviRel.Extensibility.Terminologies;
 using Newtonsoft.Json.Linq;
 using System;
@@ -8,9 +8,9 @@ using System.Linq;
 namespace SampleApplication
 {
     /// <summary>
-    /// The terms of an intelligence service: each term may list its "Sub" terms, "Instances",
-    /// "Attributes" and "Synonyms"; super terms and type terms are read the other way round.
-    /// The root terms are those that are no other term's sub term.
+    /// The terms of an intelligence service or a folder connection: each term may list its "Sub"
+    /// terms, "Instances", "Attributes" and "Synonyms"; super terms and type terms are read the
+    /// other way round. The root terms are those that are no other term's sub term.
     /// </summary>
     public class SampleThesaurus : MarshalByRefObject, ITerminology, IThesaurus
     {

@@ -16,7 +16,7 @@ namespace SampleApplication.Repository
     /// A connection to a root folder: its files are the repository's objects, its folders its
     /// folders, with ids that are paths from the root ("/" is the root). Settings: "DisplayName",
     /// "Enabled", "PingPeriodInSeconds" (0: no responsiveness checks), "TimeoutInSeconds",
-    /// "Users" (account: { "Password", "Groups" }), "Thesaurus" (term: [narrower terms]),
+    /// "Users" (account: { "Password", "Groups" }), "Thesaurus" (as a <see cref="SampleThesaurus"/>),
     /// "ObjectTypes" ("file", "folder": the vault object type each is mapped onto) and "Properties"
     /// (property name: the vault property definition it is mapped onto), "SearchIndexOptions" and
     /// "DebugOptions" as declared.
@@ -56,7 +56,7 @@ namespace SampleApplication.Repository
 
         public RepositoryConnectorDeclaration Declaration { get; }
 
-        public IThesaurus Thesaurus => new FolderThesaurus((JObject)this.settings["Thesaurus"] ?? new JObject());
+        public IThesaurus Thesaurus => new SampleThesaurus((JObject)this.settings["Thesaurus"] ?? new JObject());
 
         /// <summary>
         /// Opens a session of the account the authentication data names ("Account", "Password"),
