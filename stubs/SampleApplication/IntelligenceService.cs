@@ -54,19 +54,7 @@ namespace SampleApplication
             switch (method)
             {
                 case "terms":
-                    // BASETERM [RELATION,...] with the relations sub, super, instance, type, attribute, synonym
-                    string[] words = input.Split(new[] { ' ' }, 2);
-                    string[] relations = words.Length > 1 ? words[1].Split(',') : new string[0];
-                    var flags = new TermRelationFlags
-                    {
-                        HasSubTerms = relations.Contains("sub"),
-                        HasSuperTerms = relations.Contains("super"),
-                        HasInstanceTerms = relations.Contains("instance"),
-                        HasTypeTerms = relations.Contains("type"),
-                        HasAttributeTerms = relations.Contains("attribute"),
-                        HasSynonymTerms = relations.Contains("synonym")
-                    };
-                    return string.Join(", ", server.Terminology.GetTerms(operationContext, this, instance, words[0], flags).Select(t => t.Name));
+                    return this.GetTerms(operationContext, instance, input);
                 case "atomic":
                     // NAME: the provider's name and the terms it suggests values for
                     var atomic = server.IntelligenceServices.GetAtomicIntelligenceProvider(input);

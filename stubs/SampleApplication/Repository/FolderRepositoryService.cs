@@ -1,7 +1,6 @@
 // Stand-in for a third-party vault application's repository connector service: connections to folders on disk.
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.ExternalRepositories;
-using CyviRel.Extensibility.Terminologies;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -43,12 +42,11 @@ namespace SampleApplication.Repository
         }
 
         /// <summary>
-        /// status; invalidate [drop]; terms [BASE [sub|super]]; sessions (how many this domain opened).
+        /// status; invalidate [drop]; terms [BASE [RELATION,...]]; sessions (how many this domain opened).
         /// </summary>
         public string ExecuteExtensionMethod(IOperationContext operationContext, string instance, string method, string input)
         {
             IServerAccess server = this.Application.Context.ServerAccess;
-            string[] words = input.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             switch (method)
             {
                 case "status":
@@ -58,8 +56,7 @@ namespace SampleApplication.Repository
                     server.RepositoryConnectors.InvalidateRepositoryConnection(operationContext, this, instance, input != "drop");
                     return input == "drop" ? "dropped" : "recreated";
                 case "terms":
-                    var flags = new TermRelationFlags { HasSubTerms = words.ElementAtOrDefault(1) == "sub", HasSuperTerms = words.ElementAtOrDefault(1) == "super" };
-                    return string.Join(", ", server.Terminology.GetTerms(operationContext, this, instance, words.ElementAtOrDefault(0) ?? "", flags).Select(t => t.Name));
+                    return this.GetTerms(operationContext, instance, input);
                 case "sessions":
                     return FolderSession.Opened.ToString();
                 default:
