@@ -92,11 +92,7 @@ namespace ServerStandIn
                 {
                     Module1.gdb(objVers[i], nativeObjVers + i);
                 }
-                // A user of the vault, or the system user with its rights.
-                CallInformation managedUser = user != null ? ParseUser(user) : null;
-                callInformation->UserID = managedUser?.UserID ?? -1;
-                callInformation->SpecialUserType = (int)(managedUser?.SpecialUserType ?? ExtensionAuthenticationSpecialUserType.ServiceAccount);
-                callInformation->UserCanSeeAllObjects = callInformation->UserCanEditAndDeleteAllObjects = callInformation->UserCanSeeDeletedObjects = managedUser == null;
+                WriteUser(user != null ? ParseUser(user) : null, callInformation);
 
                 operation(holder, callInformation, (uint)objVers.Count, nativeObjVers, flag, results, error);
 

@@ -60,11 +60,7 @@ namespace ServerStandIn
         private List<CallInformation> GetSystemUsers()
         {
             var systemUser = (CMF_ExtensionCallInformation*)NativeHeap.Allocate((uint)sizeof(CMF_ExtensionCallInformation));
-            systemUser->UserID = -1;
-            systemUser->SpecialUserType = (int)ExtensionAuthenticationSpecialUserType.ServiceAccount;
-            systemUser->UserCanSeeAllObjects = true;
-            systemUser->UserCanEditAndDeleteAllObjects = true;
-            systemUser->UserCanSeeDeletedObjects = true;
+            WriteUser(null, systemUser);
             try
             {
                 return new List<CallInformation> { Module1.ConvertFromNative(systemUser) };
@@ -73,6 +69,16 @@ namespace ServerStandIn
             {
                 NativeHeap.Free(systemUser);
             }
+        }
+
+        /// <summary>
+        /// Writes a user of the vault, or (null) the system user with its rights, in its native form.
+        /// </summary>
+        private static void WriteUser(CallInformation user, CMF_ExtensionCallInformation* target)
+        {
+            target->UserID = user?.UserID ?? -1;
+            target->SpecialUserType = (int)(user?.SpecialUserType ?? ExtensionAuthenticationSpecialUserType.ServiceAccount);
+            target->UserCanSeeAllObjects = target->UserCanEditAndDeleteAllObjects = target->UserCanSeeDeletedObjects = user == null;
         }
 
         /// <summary>
