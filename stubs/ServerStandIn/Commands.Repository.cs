@@ -22,7 +22,7 @@ namespace ServerStandIn
         [Command("session", "CONNECTIONID USER [PROVIDER] [NAME=VALUE...]", "opens a repository session of a user (an id, or a special user type such as ServiceAccount), with the given authentication data or else the kept data, and lists the root folder")]
         private string Session(string[] arguments)
         {
-            var host = this.Host.RepositoryConnectorHost ?? throw new InvalidOperationException("No repository connector host");
+            var host = this.GetRepositoryConnectorHost();
             using (var context = host.GetContext(host.CreateCallContext(ParseUser(arguments[1])), arguments[0],
                 arguments.Length > 2 ? ParseAuthentication(arguments[2], arguments.ElementAtOrDefault(3)) : null))
             {
