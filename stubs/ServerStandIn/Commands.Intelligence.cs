@@ -43,13 +43,7 @@ namespace ServerStandIn
                         files.Add(Path.GetFullPath(words[i]));
                     }
                 }
-                var names = (CMF_String*)NativeHeap.Allocate((uint)(services.Length * sizeof(CMF_String)));
-                request->IntelligenceServices = (int)names;
-                request->IntelligenceServicesCount = (uint)services.Length;
-                for (int i = 0; i < services.Length; i++)
-                {
-                    names[i].Value = (int)NativeHeap.AllocateString(services[i]);
-                }
+                ToNative(services, &request->IntelligenceServices, &request->IntelligenceServicesCount);
                 result = Module1.GetIntelligenceServiceHost(holder).GetAutomaticMetadataForFiles(
                     this.Vault, this.GetSystemUsers()[0], Module1.gdc(request), null, null, files);
             }

@@ -4,6 +4,7 @@ using CyviRel.ExternalConnectorHost.ApplicationServiceHosts;
 using CyviRelAPI;
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
@@ -124,12 +125,20 @@ namespace ServerStandIn
 
         private static void ToNative(WrappedStringCollection texts, CMF_StringArray* target)
         {
-            var items = (CMF_String*)Module1.calloc((uint)texts.Count, (uint)sizeof(CMF_String));
-            target->Items = (int)items;
-            target->Count = (uint)texts.Count;
+            ToNative(texts.Select(t => t.Value).ToList(), &target->Items, &target->Count);
+        }
+
+        /// <summary>
+        /// Writes texts into the (empty) native string array given by its items and count slots.
+        /// </summary>
+        private static void ToNative(IList<string> texts, int* items, uint* count)
+        {
+            var strings = (CMF_String*)Module1.calloc((uint)texts.Count, (uint)sizeof(CMF_String));
+            *items = (int)strings;
+            *count = (uint)texts.Count;
             for (int i = 0; i < texts.Count; i++)
             {
-                items[i].Value = (int)NativeHeap.AllocateString(texts[i].Value);
+                strings[i].Value = (int)NativeHeap.AllocateString(texts[i]);
             }
         }
 
