@@ -5,7 +5,6 @@ using CyviRelAPI;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 
 namespace ServerStandIn
@@ -63,9 +62,9 @@ namespace ServerStandIn
         /// </summary>
         private string WithNewEvents(Action request, string answer)
         {
-            int known = File.Exists(ServerVaultDataAccess.EventLogPath) ? File.ReadAllLines(ServerVaultDataAccess.EventLogPath).Length : 0;
+            int known = ServerVaultDataAccess.ReadEvents().Length;
             request();
-            var events = File.Exists(ServerVaultDataAccess.EventLogPath) ? File.ReadAllLines(ServerVaultDataAccess.EventLogPath).Skip(known) : new string[0];
+            var events = ServerVaultDataAccess.ReadEvents().Skip(known);
             return string.Join("\n", new[] { answer }.Concat(events.Select(e => "event: " + e)));
         }
 

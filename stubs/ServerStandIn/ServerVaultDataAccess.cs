@@ -37,6 +37,14 @@ namespace ServerStandIn
             }
         }
 
+        /// <summary>
+        /// The events written to the event log file so far, one a line.
+        /// </summary>
+        public static string[] ReadEvents()
+        {
+            return File.Exists(EventLogPath) ? File.ReadAllLines(EventLogPath) : new string[0];
+        }
+
         public Vault Vault { get; }
 
         public IPropertyDefs PropertyDefs => this.store;

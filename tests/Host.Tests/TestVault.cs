@@ -42,7 +42,7 @@ sealed class TestVault : IDisposable
 
     public ApplicationHost Host => this.Server.Host;
 
-    public string[] Events => File.Exists(ServerVaultDataAccess.EventLogPath) ? File.ReadAllLines(ServerVaultDataAccess.EventLogPath) : new string[0];
+    public string[] Events => ServerVaultDataAccess.ReadEvents();
 
     public Guid Guid(string application) => this.Server.Definitions.Single(d => d.Id == application).Guid;
 
