@@ -13,10 +13,6 @@ public class FileTransferTests
 {
     static RepositoryConnectorHost Host(TestVault vault) => vault.Host.RepositoryConnectorHost;
 
-    static string Docs(TestVault vault, string path) => Path.Combine(vault.Folder, "apps", "repository", "docs", path);
-
-    static string Version(TestVault vault, string path) => File.GetLastWriteTimeUtc(Docs(vault, path)).Ticks.ToString();
-
     static FileTransferSession Open(TestVault vault, bool upload, string path)
     {
         var ctx = Host(vault).CreateCallContext(new CallInformation { UserID = 5 });
@@ -38,9 +34,9 @@ public class FileTransferTests
         using (var vault = Start())
         {
             byte[] content = Enumerable.Range(0, 2500).Select(i => (byte)i).ToArray();
-            File.WriteAllBytes(Docs(vault, "big.bin"), content);
+            File.WriteAllBytes(vault.Docs("big.bin"), content);
             string output = Path.Combine(vault.Folder, "out.bin");
-            Assert.Equal("2500 bytes of docs:/big.bin@" + Version(vault, "big.bin") + " big.bin written to " + output,
+            Assert.Equal("2500 bytes of docs:/big.bin@" + vault.Version("big.bin") + " big.bin written to " + output,
                 vault.Server.Execute("download docs:/big.bin big.bin " + output + " 5"));
             Assert.Equal(content, File.ReadAllBytes(output));
             string opened = vault.Server.Execute("ext repository Folders docs sessions");
@@ -57,11 +53,11 @@ public class FileTransferTests
         {
             string input = Path.Combine(vault.Folder, "in.txt");
             File.WriteAllText(input, new string('x', 1500));
-            string before = Version(vault, "reports/q1.txt");
+            string before = vault.Version("reports/q1.txt");
             string answer = vault.Server.Execute("upload docs:/reports/q1.txt@" + before + " q1.txt " + input + " 5");
-            Assert.Equal("docs:/reports/q1.txt@" + Version(vault, "reports/q1.txt"), answer);
+            Assert.Equal("docs:/reports/q1.txt@" + vault.Version("reports/q1.txt"), answer);
             Assert.NotEqual("docs:/reports/q1.txt@" + before, answer);
-            Assert.Equal(new string('x', 1500), File.ReadAllText(Docs(vault, "reports/q1.txt")));
+            Assert.Equal(new string('x', 1500), File.ReadAllText(vault.Docs("reports/q1.txt")));
         }
     }
 
@@ -77,7 +73,7 @@ public class FileTransferTests
             download.Read(10, out int third);
             download.Close();
             Assert.Equal(Tuple.Create(size - 3, 3, 0, 10), Tuple.Create(first, second, third, last.Length));
-            Assert.Equal(File.ReadAllBytes(Docs(vault, "readme.txt")).Skip(size - 3), last.Take(3));
+            Assert.Equal(File.ReadAllBytes(vault.Docs("readme.txt")).Skip(size - 3), last.Take(3));
         }
     }
 
@@ -86,7 +82,7 @@ public class FileTransferTests
     {
         using (var vault = Start())
         {
-            byte[] before = File.ReadAllBytes(Docs(vault, "reports/q1.txt"));
+            byte[] before = File.ReadAllBytes(vault.Docs("reports/q1.txt"));
             var download = Open(vault, false, "readme.txt");
             var upload = Open(vault, true, "reports/q1.txt");
             download.Read(1, out _);
@@ -96,7 +92,7 @@ public class FileTransferTests
             Assert.Throws<OperationCanceledException>(() => upload.Write(new byte[] { 4 }));
             Assert.Throws<OperationCanceledException>(() => upload.Close());
             Assert.Null(upload.GetUpdatedObjVer());
-            Assert.Equal(before, File.ReadAllBytes(Docs(vault, "reports/q1.txt")));
+            Assert.Equal(before, File.ReadAllBytes(vault.Docs("reports/q1.txt")));
         }
     }
 
@@ -107,11 +103,11 @@ public class FileTransferTests
         {
             string input = Path.Combine(vault.Folder, "in.txt");
             File.WriteAllText(input, "new");
-            byte[] before = File.ReadAllBytes(Docs(vault, "reports/q1.txt"));
-            string version = Version(vault, "reports/q1.txt");
+            byte[] before = File.ReadAllBytes(vault.Docs("reports/q1.txt"));
+            string version = vault.Version("reports/q1.txt");
             Assert.StartsWith("error: AccessDeniedException", vault.Server.Execute("upload docs:/reports/q1.txt q1.txt " + input + " 6"));
-            Assert.Equal(before, File.ReadAllBytes(Docs(vault, "reports/q1.txt")));
-            Assert.Equal(version, Version(vault, "reports/q1.txt"));
+            Assert.Equal(before, File.ReadAllBytes(vault.Docs("reports/q1.txt")));
+            Assert.Equal(version, vault.Version("reports/q1.txt"));
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using CyviRel.Common.Types;
 using CyviRel.ExternalConnectorHost.ApplicationHosting;
 using ServerStandIn;
@@ -43,6 +44,28 @@ sealed class TestVault : IDisposable
     public ApplicationHost Host => this.Server.Host;
 
     public string[] Events => ServerVaultDataAccess.ReadEvents();
+
+    /// <summary>
+    /// A path in the folder of the repository application's connection "docs".
+    /// </summary>
+    public string Docs(string path = "") => Path.Combine(this.Folder, "apps", "repository", "docs", path);
+
+    /// <summary>
+    /// The version the sample connector gives a file of "docs": its last write time.
+    /// </summary>
+    public string Version(string path) => File.GetLastWriteTimeUtc(this.Docs(path)).Ticks.ToString();
+
+    /// <summary>
+    /// Reads until what is read is done, for ten seconds at most, and gives the last read.
+    /// </summary>
+    public static T Until<T>(Func<T> read, Func<T, bool> done)
+    {
+        for (int i = 0; i < 100 && !done(read()); i++)
+        {
+            Thread.Sleep(100);
+        }
+        return read();
+    }
 
     public Guid Guid(string application) => this.Server.Definitions.Single(d => d.Id == application).Guid;
 

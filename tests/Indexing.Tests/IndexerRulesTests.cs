@@ -169,7 +169,7 @@ public class IndexerRulesTests
 
             // It finds the objects changed since the previous crawl, and all of them once the full
             // check period has passed.
-            File.SetLastWriteTimeUtc(Path.Combine(vault.Folder, "apps", "repository", "docs", "readme.txt"), DateTime.UtcNow.AddDays(-5));
+            File.SetLastWriteTimeUtc(vault.Docs("readme.txt"), DateTime.UtcNow.AddDays(-5));
             var twoDays = TimeSpan.FromDays(2);
             var modified = Completed(Crawler(vault, 1, 24), twoDays, TimeSpan.FromHours(1)).GetNextBatch(10);
             Assert.Equal(CrawlerResponse.CrawlerIteration.Crawling, modified.Iteration);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using CyviRel.Common.Types;
 using CyviRel.ExternalConnectorHost;
 using Newtonsoft.Json.Linq;
@@ -19,8 +18,6 @@ public class IndexingTests
 
     static string[] Ix(TestVault vault, string arguments) => vault.Server.Execute("ix " + arguments).Split('\n');
 
-    static string Docs(TestVault vault, string path) => Path.Combine(vault.Folder, "apps", "repository", "docs", path);
-
     /// <summary>
     /// The requests the server got (some come from background tasks), once it got those awaited:
     /// each a request, or a word of one.
@@ -28,12 +25,7 @@ public class IndexingTests
     static List<string> Requests(TestVault vault, params string[] awaited)
     {
         var requests = vault.Server.Store.Requests;
-        Func<List<string>> copy = () => { lock (requests) return requests.ToList(); };
-        for (int i = 0; i < 100 && !awaited.All(a => copy().Any(r => r == a || r.Split(' ').Contains(a))); i++)
-        {
-            Thread.Sleep(50);
-        }
-        return copy();
+        return TestVault.Until(() => { lock (requests) return requests.ToList(); }, copy => awaited.All(a => copy.Any(r => r == a || r.Split(' ').Contains(a))));
     }
 
     [Fact]
@@ -81,10 +73,10 @@ public class IndexingTests
             Ix(vault, "docs metadata");
             Ix(vault, "docs files");
             var indexed = vault.Server.Store.FindIndexed(new[] { "/readme.txt", "/reports/q1.txt" }.Select(id => new ObjID { RepositoryConnectionId = "docs", RepositoryItemId = id }));
-            File.AppendAllText(Docs(vault, "readme.txt"), "more");
-            File.SetLastWriteTimeUtc(Docs(vault, "readme.txt"), DateTime.UtcNow.AddSeconds(5));
-            File.Delete(Docs(vault, "reports/q1.txt"));
-            File.WriteAllText(Docs(vault, "new.txt"), "new");
+            File.AppendAllText(vault.Docs("readme.txt"), "more");
+            File.SetLastWriteTimeUtc(vault.Docs("readme.txt"), DateTime.UtcNow.AddSeconds(5));
+            File.Delete(vault.Docs("reports/q1.txt"));
+            File.WriteAllText(vault.Docs("new.txt"), "new");
 
             // The versions the server has are checked: one is replaced, one is gone.
             vault.Host.RepositoryConnectorHost.VerifyVersionVisibility(CallContext.Background, VersionVisibilityCheckContext.PotentiallyRemovedObjectsFromIndexing,

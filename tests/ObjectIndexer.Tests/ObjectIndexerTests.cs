@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using CyviRel.ExternalConnectorHost.ApplicationServiceHosts;
 using Newtonsoft.Json.Linq;
 using ServerStandIn;
@@ -126,10 +125,7 @@ public class ObjectIndexerTests
                 "NotifyVaultStructureChange"
             };
             // The two notifications run in the background.
-            for (int i = 0; i < 100 && vault.Server.Store.Requests.Count < expected.Count; i++)
-            {
-                Thread.Sleep(50);
-            }
+            TestVault.Until(() => vault.Server.Store.Requests.Count, count => count >= expected.Count);
             Assert.Equal(expected.OrderBy(r => r), vault.Server.Execute("requests").Split('\n').OrderBy(r => r));
             Assert.Equal(expected.Take(3), vault.Server.Store.Requests.Where(r => r.StartsWith("Request")));
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using CyviRel.ExternalConnectorHost.RepositoryConnectorHosting;
 using SampleApplication.Repository;
 using Xunit;
@@ -22,27 +21,14 @@ public class ObjectOperationsTests
         return vault;
     }
 
-    static string Docs(TestVault vault, string file = "") => Path.Combine(vault.Folder, "apps", "repository", "docs", file);
-
-    static string Version(TestVault vault, string file) => File.GetLastWriteTimeUtc(Docs(vault, file)).Ticks.ToString();
-
-    static T Until<T>(Func<T> read, Func<T, bool> done)
-    {
-        for (int i = 0; i < 100 && !done(read()); i++)
-        {
-            Thread.Sleep(100);
-        }
-        return read();
-    }
-
     [Fact]
     public void DeletedObjectsAreMovedAsideUntilUndeletedOrDestroyed()
     {
         using (var vault = Start())
         {
-            string version = Version(vault, "readme.txt");
+            string version = vault.Version("readme.txt");
             Assert.Equal("docs:/readme.txt deleted", vault.Server.Execute("delete docs:/readme.txt"));
-            Assert.True(File.Exists(Docs(vault, "readme.txt.deleted")));
+            Assert.True(File.Exists(vault.Docs("readme.txt.deleted")));
             Assert.Equal("alice [staff]: /reports/", vault.Server.Execute("session docs 5"));
             Assert.Equal("error: ConnectorException: No file readme.txt", vault.Server.Execute("delete docs:/readme.txt"));
 
@@ -50,7 +36,7 @@ public class ObjectOperationsTests
             Assert.Equal("error: ConnectorException: No deleted file readme.txt", vault.Server.Execute("undelete docs:/readme.txt"));
 
             Assert.Equal("docs:/readme.txt destroyed\ndocs:/reports/q1.txt destroyed", vault.Server.Execute("delete docs:/readme.txt docs:/reports/q1.txt --destroy"));
-            Assert.Empty(Directory.GetFiles(Docs(vault), "*", SearchOption.AllDirectories));
+            Assert.Empty(Directory.GetFiles(vault.Docs(), "*", SearchOption.AllDirectories));
         }
     }
 
@@ -59,7 +45,7 @@ public class ObjectOperationsTests
     {
         using (var vault = Start())
         {
-            string locked = "docs:/readme.txt@" + Version(vault, "readme.txt");
+            string locked = "docs:/readme.txt@" + vault.Version("readme.txt");
             Assert.Equal(locked, vault.Server.Execute("lock docs:/readme.txt"));
             Assert.Equal(locked, vault.Server.Execute("lock docs:/readme.txt"));
             Assert.Equal("alice [staff]: /reports/, /readme.txt", vault.Server.Execute("session docs 5"));
@@ -72,7 +58,7 @@ public class ObjectOperationsTests
 
             Assert.Equal(locked, vault.Server.Execute("lock docs:/readme.txt --user 5"));
             Assert.Equal(locked, vault.Server.Execute("release docs:/readme.txt --user 5"));
-            Assert.False(File.Exists(Docs(vault, "readme.txt.lock")));
+            Assert.False(File.Exists(vault.Docs("readme.txt.lock")));
         }
     }
 
@@ -81,7 +67,7 @@ public class ObjectOperationsTests
     {
         using (var vault = Start())
         {
-            Assert.Equal("docs:/readme.txt@" + Version(vault, "readme.txt") + "\ndocs:/reports/q1.txt@" + Version(vault, "reports/q1.txt") + "\nerror: NotFoundException: The repository connection 'other' was not found.",
+            Assert.Equal("docs:/readme.txt@" + vault.Version("readme.txt") + "\ndocs:/reports/q1.txt@" + vault.Version("reports/q1.txt") + "\nerror: NotFoundException: The repository connection 'other' was not found.",
                 vault.Server.Execute("lock other:/x docs:/readme.txt docs:/nothing.txt docs:/reports/q1.txt"));
             Assert.Equal("docs:/readme.txt deleted\nerror: ConnectorException: No file nothing.txt", vault.Server.Execute("delete docs:/readme.txt docs:/nothing.txt other:/x"));
         }
@@ -94,7 +80,7 @@ public class ObjectOperationsTests
         {
             var changes = new List<ObjectEventArgs>();
             vault.Host.RepositoryConnectorHost.ConnectionEvents("docs").ObjectsChanged += (sender, args) => { lock (changes) changes.Add(args); };
-            Func<int, ObjectEventArgs> change = n => Until(() => { lock (changes) return changes.Count; }, count => count >= n) >= n ? changes[n - 1] : null;
+            Func<int, ObjectEventArgs> change = n => TestVault.Until(() => { lock (changes) return changes.Count; }, count => count >= n) >= n ? changes[n - 1] : null;
             Func<IReadOnlyCollection<ConnectorCallResult>, string> ids = results => string.Join(" ", results.Select(r => r.OriginalObjVer.RepositoryItemId));
 
             // A version other than the current one is updated; a removed object of an old version is removed, not updated.
@@ -102,14 +88,14 @@ public class ObjectOperationsTests
             Assert.Equal(("", "/readme.txt", ""), (ids(change(1).NewObjects), ids(change(1).UpdatedObjects), ids(change(1).RemovedObjects)));
             vault.Server.Execute("delete docs:/readme.txt@1 docs:/nothing.txt");
             Assert.Equal(("", "", "/readme.txt /nothing.txt"), (ids(change(2).NewObjects), ids(change(2).UpdatedObjects), ids(change(2).RemovedObjects)));
-            Assert.Contains("RemoveObjects 0-docs:/readme.txt 0-docs:/nothing.txt", Until(() => { lock (vault.Server.Store.Requests) return vault.Server.Store.Requests.ToList(); }, r => r.Any(l => l.StartsWith("RemoveObjects 0-docs"))));
+            Assert.Contains("RemoveObjects 0-docs:/readme.txt 0-docs:/nothing.txt", TestVault.Until(() => { lock (vault.Server.Store.Requests) return vault.Server.Store.Requests.ToList(); }, r => r.Any(l => l.StartsWith("RemoveObjects 0-docs"))));
             vault.Server.Execute("undelete docs:/readme.txt");
             Assert.Equal(("/readme.txt", "", ""), (ids(change(3).NewObjects), ids(change(3).UpdatedObjects), ids(change(3).RemovedObjects)));
 
             // A call the connection does not answer has it tested and marked unresponsive.
-            File.WriteAllText(Docs(vault, FolderConnection.StallFileName), "");
+            File.WriteAllText(vault.Docs(FolderConnection.StallFileName), "");
             Assert.Equal("error: ConnectorException: The folder repository docs did not answer.", vault.Server.Execute("lock docs:/readme.txt"));
-            Assert.Equal("docs: NonResponsive (The folder repository docs did not answer.)", Until(() => vault.Server.Execute("status docs"), status => !status.EndsWith("Enabled")));
+            Assert.Equal("docs: NonResponsive (The folder repository docs did not answer.)", TestVault.Until(() => vault.Server.Execute("status docs"), status => !status.EndsWith("Enabled")));
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using CyviRel.Common.Types;
 using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.Extensibility.ExternalRepositories.Exceptions;
@@ -25,22 +24,13 @@ public class RepositoryConnectionTests
 
     static int Number(RepositoryConnectorContext context) => ((FolderSession)context.Session).Number;
 
-    static T Until<T>(Func<T> read, Func<T, bool> done)
-    {
-        for (int i = 0; i < 100 && !done(read()); i++)
-        {
-            Thread.Sleep(100);
-        }
-        return read();
-    }
-
     /// <summary>
     /// How often the server was told that the indexing options of docs changed, once at least as often as given.
     /// </summary>
     static int Told(TestVault vault, int atLeast)
     {
         var requests = vault.Server.Store.Requests;
-        return Until(() => { lock (requests) return requests.Count(r => r == "NotifyIndexingOptionsChange docs"); }, n => n >= atLeast);
+        return TestVault.Until(() => { lock (requests) return requests.Count(r => r == "NotifyIndexingOptionsChange docs"); }, n => n >= atLeast);
     }
 
     [Fact]
@@ -83,18 +73,18 @@ public class RepositoryConnectionTests
     {
         using (var vault = new TestVault(metadataLayerLicensed: true))
         {
-            string stall = Path.Combine(vault.Folder, "apps", "repository", "docs", FolderConnection.StallFileName);
+            string stall = vault.Docs(FolderConnection.StallFileName);
             File.WriteAllText(stall, "");
             Assert.Equal(ErrorType.ConnectorFailed, Assert.ThrowsAny<ConnectorException>(() => Open(vault, 5)).ErrorType);
             // The failure has the connection pinged in the background, where it does not answer either.
-            Assert.Equal("docs: NonResponsive (The folder repository docs did not answer.)", Until(() => vault.Server.Execute("status docs"), status => !status.EndsWith("Enabled")));
+            Assert.Equal("docs: NonResponsive (The folder repository docs did not answer.)", TestVault.Until(() => vault.Server.Execute("status docs"), status => !status.EndsWith("Enabled")));
             Assert.Equal(1, Told(vault, 1));
             Assert.ThrowsAny<AccessDeniedException>(() => Open(vault, 5));
             Assert.Contains(vault.Events, e => e.Contains("Repository Sample Application: Documents (docs): ") && e.Contains("did not answer"));
 
             // Looked up after its period, the connection is pinged again and answers.
             File.Delete(stall);
-            Assert.Equal("docs: Enabled", Until(() => vault.Server.Execute("status docs"), status => status.EndsWith("Enabled")));
+            Assert.Equal("docs: Enabled", TestVault.Until(() => vault.Server.Execute("status docs"), status => status.EndsWith("Enabled")));
             Assert.Equal(2, Told(vault, 2));
 
             // Of two failures the later one is kept, whichever is recorded last; only the first tells the server.
