@@ -4,7 +4,7 @@ using CyviRel.ExternalConnectorHost.ApplicationServiceHosts;
 using CyviRelAPI;
 using System;
 using System.Collections;
-using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace ServerStandIn
@@ -62,9 +62,9 @@ namespace ServerStandIn
         /// </summary>
         private string WithNewEvents(Action request, string answer)
         {
-            int known = File.Exists(ServerVaultDataAccess.EventLogPath) ? File.ReadAllLines(ServerVaultDataAccess.EventLogPath).Length : 0;
+            int known = ServerVaultDataAccess.ReadEvents().Length;
             request();
-            var events = File.Exists(ServerVaultDataAccess.EventLogPath) ? File.ReadAllLines(ServerVaultDataAccess.EventLogPath).Skip(known) : new string[0];
+            var events = ServerVaultDataAccess.ReadEvents().Skip(known);
             return string.Join("\n", new[] { answer }.Concat(events.Select(e => "event: " + e)));
         }
 
@@ -124,12 +124,20 @@ namespace ServerStandIn
 
         private static void ToNative(WrappedStringCollection texts, CMF_StringArray* target)
         {
-            var items = (CMF_String*)Module1.calloc((uint)texts.Count, (uint)sizeof(CMF_String));
-            target->Items = (int)items;
-            target->Count = (uint)texts.Count;
+            ToNative(texts.Select(t => t.Value).ToList(), &target->Items, &target->Count);
+        }
+
+        /// <summary>
+        /// Writes texts into the (empty) native string array given by its items and count slots.
+        /// </summary>
+        private static void ToNative(IList<string> texts, int* items, uint* count)
+        {
+            var strings = (CMF_String*)Module1.calloc((uint)texts.Count, (uint)sizeof(CMF_String));
+            *items = (int)strings;
+            *count = (uint)texts.Count;
             for (int i = 0; i < texts.Count; i++)
             {
-                items[i].Value = (int)NativeHeap.AllocateString(texts[i].Value);
+                strings[i].Value = (int)NativeHeap.AllocateString(texts[i]);
             }
         }
 
