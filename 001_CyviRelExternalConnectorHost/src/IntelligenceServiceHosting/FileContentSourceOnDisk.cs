@@ -75,6 +75,10 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
             }
             this.filePath = filePath;
             this.hostAccess = hostAccess;
+            // Marshaled once here: the providers receive this source from several threads at once,
+            // and Mono's first marshaling of an object under concurrent calls can give a broken
+            // reference (SerializationException on IObjectReference) in the provider's domain.
+            System.Runtime.Remoting.RemotingServices.Marshal(this);
         }
     }
 }
