@@ -46,7 +46,6 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         private ConnectionCache connections;
         private ConnectionCacheProbe connectionProbe;
         private RepositorySessionCache sessions;
-        private SessionCacheProbe sessionProbe;
         private bool disposed;
 
         /// <summary>
@@ -100,7 +99,6 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             this.connections = new ConnectionCache(this, this.contentIndexers, this.objectTracker, this.domainMap);
             this.connectionProbe = new ConnectionCacheProbe(this.connections);
             this.sessions = new RepositorySessionCache(this);
-            this.sessionProbe = new SessionCacheProbe(this.sessions);
 
             foreach (var item in appInfoWithServiceHandles)
             {
