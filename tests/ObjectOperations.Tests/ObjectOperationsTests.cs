@@ -30,7 +30,7 @@ public class ObjectOperationsTests
             Assert.Equal("docs:/readme.txt deleted", vault.Server.Execute("delete docs:/readme.txt"));
             Assert.True(File.Exists(vault.Docs("readme.txt.deleted")));
             Assert.Equal("alice [staff]: /reports/", vault.Server.Execute("session docs 5"));
-            Assert.Equal("error: ConnectorException: No file readme.txt", vault.Server.Execute("delete docs:/readme.txt"));
+            Assert.Equal("error: NotFoundException: No file readme.txt", vault.Server.Execute("delete docs:/readme.txt"));
 
             Assert.Equal("docs:/readme.txt@" + version, vault.Server.Execute("undelete docs:/readme.txt"));
             Assert.Equal("error: ConnectorException: No deleted file readme.txt", vault.Server.Execute("undelete docs:/readme.txt"));
@@ -49,10 +49,10 @@ public class ObjectOperationsTests
             Assert.Equal(locked, vault.Server.Execute("lock docs:/readme.txt"));
             Assert.Equal(locked, vault.Server.Execute("lock docs:/readme.txt"));
             Assert.Equal("alice [staff]: /reports/, /readme.txt", vault.Server.Execute("session docs 5"));
-            Assert.Equal("error: ConnectorException: readme.txt is locked by carol", vault.Server.Execute("lock docs:/readme.txt --user 5"));
-            Assert.Equal("error: ConnectorException: readme.txt is locked by carol", vault.Server.Execute("release docs:/readme.txt --user 5"));
-            Assert.Equal("error: ConnectorException: readme.txt is locked by carol", vault.Server.Execute("discard docs:/readme.txt --user 5"));
-            Assert.Equal("error: ConnectorException: readme.txt is locked by carol", vault.Server.Execute("delete docs:/readme.txt --user 5"));
+            Assert.Equal("error: AccessDeniedException: readme.txt is locked by carol", vault.Server.Execute("lock docs:/readme.txt --user 5"));
+            Assert.Equal("error: AccessDeniedException: readme.txt is locked by carol", vault.Server.Execute("release docs:/readme.txt --user 5"));
+            Assert.Equal("error: AccessDeniedException: readme.txt is locked by carol", vault.Server.Execute("discard docs:/readme.txt --user 5"));
+            Assert.Equal("error: AccessDeniedException: readme.txt is locked by carol", vault.Server.Execute("delete docs:/readme.txt --user 5"));
             Assert.Equal(locked, vault.Server.Execute("discard docs:/readme.txt --force --user 5"));
             Assert.Equal("error: ConnectorException: readme.txt is not locked", vault.Server.Execute("release docs:/readme.txt"));
 
@@ -69,7 +69,7 @@ public class ObjectOperationsTests
         {
             Assert.Equal("docs:/readme.txt@" + vault.Version("readme.txt") + "\ndocs:/reports/q1.txt@" + vault.Version("reports/q1.txt") + "\nerror: NotFoundException: The repository connection 'other' was not found.",
                 vault.Server.Execute("lock other:/x docs:/readme.txt docs:/nothing.txt docs:/reports/q1.txt"));
-            Assert.Equal("docs:/readme.txt deleted\nerror: ConnectorException: No file nothing.txt", vault.Server.Execute("delete docs:/readme.txt docs:/nothing.txt other:/x"));
+            Assert.Equal("docs:/readme.txt deleted\nerror: NotFoundException: No file nothing.txt", vault.Server.Execute("delete docs:/readme.txt docs:/nothing.txt other:/x"));
         }
     }
 

@@ -94,7 +94,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                             }
                             else
                             {
-                                failures.Add(failure.Exception ?? new ConnectorException(failure.Type, failure.Message));
+                                failures.Add(failure.Exception ?? failure.Type.CreateException(failure.Message));
                                 trap.TrapError(failures.Last());
                             }
                         }
