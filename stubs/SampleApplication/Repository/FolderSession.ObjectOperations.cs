@@ -47,7 +47,7 @@ namespace SampleApplication.Repository
             {
                 if (!File.Exists(path + DeletedSuffix))
                 {
-                    throw new ConnectorException(ErrorType.ObjectNotFound, "No deleted file " + Path.GetFileName(path));
+                    throw new ConnectorException(File.Exists(path) ? ErrorType.InvalidParameter : ErrorType.ObjectNotFound, "No deleted file " + Path.GetFileName(path));
                 }
                 File.Move(path + DeletedSuffix, path);
                 return path;
