@@ -29,11 +29,23 @@ namespace ServerStandIn
                 return this.Index(host, arguments[0], null, arguments[1], Option("--partition"), batch);
             }
             var settings = this.GetObjectIndexerHost().GetObjectIndexerConfigurations().Select(ThroughNative).Where(s => s.ExternalRepositoryPaths.Any()).ToList();
-            host.SetAuxiliaryIndexersForMetadataIx(settings);
+            // The server sets the auxiliary indexers when they change, not on each run: setting them recreates the connections' indexers.
+            string auxiliaryIndexers = host.GetHashCode() + " " + string.Join(" ", settings.Select(s => s.IndexerId + "="
+                + string.Join(",", s.ExternalRepositoryPaths.Select(p => p.Info.ExternalViewID.RepositoryConnectionId + ":" + p.Info.ExternalViewID.RepositoryItemId))));
+            if (auxiliaryIndexers != this.auxiliaryIndexers)
+            {
+                host.SetAuxiliaryIndexersForMetadataIx(settings);
+                this.auxiliaryIndexers = auxiliaryIndexers;
+            }
             AuxObjectIndexerSettings indexer = settings.FirstOrDefault(s => s.IndexerId == arguments[1]) ?? throw new ArgumentException("No object indexer " + arguments[1] + " with external paths");
             return string.Join("\n", indexer.ExternalRepositoryPaths.Select(p => p.Info.ExternalViewID.RepositoryConnectionId).Distinct()
                 .Select(connectionId => this.Index(host, connectionId, indexer.IndexerId, "metadata", null, batch)));
         }
+
+        /// <summary>
+        /// The auxiliary indexers last set, with the host they were set on.
+        /// </summary>
+        private string auxiliaryIndexers;
 
         /// <summary>
         /// Gets the timestamp each index was last given, by connection, index (or auxiliary
