@@ -1109,7 +1109,7 @@ namespace GARTANO
         {
             foreach (CyviRelAPI.ObjectFile f in objectVersion.Files)
             {
-                if (f.Title + "." + f.Extension == filename)
+                if ((String.IsNullOrEmpty(f.Extension) ? f.Title : f.Title + "." + f.Extension) == filename)
                 {
                     var lastIndex = filename.LastIndexOf(".");
                     lastIndex = lastIndex != -1 ? lastIndex : filename.Length;
