@@ -172,7 +172,7 @@ public class IndexerRulesTests
             File.SetLastWriteTimeUtc(vault.Docs("readme.txt"), DateTime.UtcNow.AddDays(-5));
             var twoDays = TimeSpan.FromDays(2);
             var modified = Completed(Crawler(vault, 1, 24), twoDays, TimeSpan.FromHours(1)).GetNextBatch(10);
-            Assert.Equal(CrawlerResponse.CrawlerIteration.Crawling, modified.Iteration);
+            Assert.Equal(CrawlerResponse.CrawlerIteration.CheckForModifiedObjects, modified.Iteration);
             Assert.Equal(new[] { "/reports", "/reports/q1.txt" }, Ids(modified));
             var all = Completed(Crawler(vault, 1, 24), twoDays, twoDays).GetNextBatch(10);
             Assert.Equal(CrawlerResponse.CrawlerIteration.CheckForNewObjects, all.Iteration);

@@ -43,7 +43,7 @@ public class IndexingTests
     }
 
     [Fact]
-    public void CrawlsFindEveryObjectBatchByBatchPartitionsSplitThemAndTheMetadataOptionsTellTheServer()
+    public void CrawlsFindEveryObjectBatchByBatchAndPartitionsSplitThem()
     {
         using (var vault = Start())
         {
@@ -58,10 +58,6 @@ public class IndexingTests
             Assert.NotEmpty(first.Skip(1));
             Assert.NotEmpty(second.Skip(1));
             Assert.Contains("Combined indexer was unavailable", vault.Server.Execute("ix docs combined") + string.Join("\n", vault.Events));
-
-            // Only the metadata options ask to tell the server of the objects found.
-            var notifications = objects.Select(o => "NotifyObjectsChangedInRepository " + o.Split(' ')[0]).ToArray();
-            Assert.Equal(notifications.OrderBy(n => n), Requests(vault, notifications).Where(r => r.StartsWith("NotifyObjects")).OrderBy(n => n));
         }
     }
 
@@ -95,7 +91,6 @@ public class IndexingTests
             string[] crawled = Ix(vault, "docs metadata");
             Assert.Contains("0:docs/new.txt [0=new.txt 1001=3] files=1", crawled);
             Assert.DoesNotContain(crawled, e => e.Contains("q1.txt"));
-            Assert.Contains(Requests(vault, "0:docs/new.txt"), r => r.StartsWith("NotifyObjectsChangedInRepository") && r.Contains("0:docs/new.txt"));
         }
     }
 

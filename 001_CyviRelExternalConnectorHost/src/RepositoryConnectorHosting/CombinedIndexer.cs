@@ -27,7 +27,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 				mappedDeclaration,
 				crawler,
 				host,
-				searchIndexOptionsCbn?.Value.CombinedIndexingOptions.NotifyServerAboutChangesDuringIndexing ?? false
+				searchIndexOptionsCbn?.Value.MetadataIndexingOptions.NotifyServerAboutChangesDuringIndexing ?? false
 				)
 		{ }
 

@@ -197,13 +197,12 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             FolderIdentity currentFolder = null;
             try
             {
-                // Crawling (new and modified objects only, which the server may be told of) is the
-                // default. The iteration switches to new-object checking only after a previous
-                // check exists and its period has passed; ShouldObjectBeIndexed applies the same
-                // rule per object.
+                // Modified-only is the default. The iteration switches to new-object checking only
+                // after a previous check exists and its period has passed; ShouldObjectBeIndexed
+                // applies the same rule per object.
                 var response = new CrawlerResponse
                 {
-                    Iteration = CrawlerResponse.CrawlerIteration.Crawling
+                    Iteration = CrawlerResponse.CrawlerIteration.CheckForModifiedObjects
                 };
                 // Is there a need to periodically collect all data again?
                 if (PreviousNewObjectCheckStartedUtc != null)
