@@ -95,6 +95,30 @@ public class IndexingTests
     }
 
     [Fact]
+    public void ConnectorCrawlersListTheConnectionThenReportItsChangesFromTheirSavedPositionsAndTellTheServer()
+    {
+        using (var vault = new TestVault(v => v.Server.Execute("setauth mirror ServiceAccount password Account=carol Password=indexer"), true))
+        {
+            Assert.Equal(new[] { "0:mirror/readme.txt [0=readme.txt 1001=24] files=1", "0:mirror/reports [0=reports] files=0", "0:mirror/reports/q1.txt [0=q1.txt 1001=15] files=1",
+                "mirror metadata: 2 batches, 3 entries" }, Ix(vault, "mirror metadata --batch 2"));
+            Assert.Equal("mirror metadata: 0 batches, 0 entries", vault.Server.Execute("ix mirror metadata"));
+
+            // Indexers made anew continue from the positions in the timestamp: only the changes come.
+            vault.Server.Execute("ext repository Folders mirror invalidate");
+            File.AppendAllText(vault.Docs("readme.txt"), "more");
+            File.SetLastWriteTimeUtc(vault.Docs("readme.txt"), DateTime.UtcNow.AddSeconds(5));
+            File.Delete(vault.Docs("reports/q1.txt"));
+            File.WriteAllText(vault.Docs("new.txt"), "new");
+            Assert.Equal(new[] { "0:mirror/new.txt [0=new.txt 1001=3] files=1", "0:mirror/readme.txt [0=readme.txt 1001=28] files=1", "0:mirror/reports [0=reports] files=0",
+                "0:mirror/reports/q1.txt destroyed", "mirror metadata: 1 batches, 4 entries" }, Ix(vault, "mirror metadata"));
+            Assert.Equal("mirror metadata: 0 batches, 0 entries", vault.Server.Execute("ix mirror metadata"));
+
+            // Their crawls tell the server of the objects found.
+            Assert.Contains(Requests(vault, "0:mirror/new.txt"), r => r.StartsWith("NotifyObjectsChangedInRepository") && r.Contains("0:mirror/reports/q1.txt"));
+        }
+    }
+
+    [Fact]
     public void AuxiliaryIndexersOfObjectIndexersWithExternalPathsCrawlTheirConnection()
     {
         using (var vault = Start())

@@ -39,7 +39,7 @@ public class RepositoryConnectionTests
         using (var vault = new TestVault(metadataLayerLicensed: true))
         {
             var host = Host(vault);
-            Assert.Equal(new[] { "docs" }, host.FindRemovedConnections(new HashSet<string>()));
+            Assert.Equal(new[] { "docs", "mirror" }, host.FindRemovedConnections(new HashSet<string>()).OrderBy(c => c));
             vault.Server.Stop();
             Assert.Empty(host.FindRemovedConnections(new HashSet<string>()));
             Assert.Equal(ConnectionState.Disabled, host.GetConnectionStatus("docs").State);
@@ -59,7 +59,7 @@ public class RepositoryConnectionTests
         }
         using (var vault = new TestVault(metadataLayerLicensed: true))
         {
-            Assert.Equal("docs: Enabled", vault.Server.Execute("status"));
+            Assert.Equal(new[] { "docs: Enabled", "mirror: Enabled" }, vault.Server.Execute("status").Split('\n').OrderBy(c => c));
             Assert.Equal("archive: Disabled", vault.Server.Execute("status archive"));
             Assert.Equal("other: Undefined", vault.Server.Execute("status other"));
             Assert.Equal("Disabled", vault.Server.Execute("ext repository Folders archive status"));

@@ -13,7 +13,7 @@ namespace SampleApplication.Repository
     /// Offers one connection per entry of its "Connections" setting: a folder on disk (its "Root",
     /// relative to the application folder) with its users, thesaurus and ping period (see
     /// <see cref="FolderConnection"/>); "Enabled": false declares a connection that cannot open
-    /// sessions. Its extension methods, on a connection id as the instance, call the server's
+    /// sessions, "CustomCrawling": true one that crawls itself (see <see cref="CrawledFolderConnection"/>). Its extension methods, on a connection id as the instance, call the server's
     /// repository operations for the connection.
     /// </summary>
     public class FolderRepositoryService : SampleService, IRepositoryConnectorService, IExtensionMethodTarget
@@ -33,7 +33,8 @@ namespace SampleApplication.Repository
         public IRepositoryConnection CreateRepositoryConnection(IOperationContext operationContext, string connectionId)
         {
             var settings = (JObject)this.Connections[connectionId] ?? throw new ArgumentException("No connection " + connectionId);
-            return new FolderConnection(connectionId, Path.Combine(Path.GetDirectoryName(this.GetType().Assembly.Location), (string)settings["Root"]), settings);
+            string root = Path.Combine(Path.GetDirectoryName(this.GetType().Assembly.Location), (string)settings["Root"]);
+            return (bool?)settings["CustomCrawling"] == true ? new CrawledFolderConnection(connectionId, root, settings) : new FolderConnection(connectionId, root, settings);
         }
 
         public bool CheckExtensionMethodAccess(IOperationContext operationContext, string instance, string method)

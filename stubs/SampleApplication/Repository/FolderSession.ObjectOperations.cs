@@ -89,7 +89,7 @@ namespace SampleApplication.Repository
         /// <summary>
         /// Whether a file of a folder is an object, and not the stall mark, a deleted file or a lock.
         /// </summary>
-        private static bool IsObjectFile(string name)
+        internal static bool IsObjectFile(string name)
         {
             return name != FolderConnection.StallFileName && !name.EndsWith(DeletedSuffix) && !name.EndsWith(LockSuffix);
         }
