@@ -30,9 +30,9 @@ namespace ServerStandIn
             }
             var settings = this.GetObjectIndexerHost().GetObjectIndexerConfigurations().Select(ThroughNative).Where(s => s.ExternalRepositoryPaths.Any()).ToList();
             // The server sets the auxiliary indexers when they change, not on each run: setting them recreates the connections' indexers.
-            string auxiliaryIndexers = host.GetHashCode() + " " + string.Join(" ", settings.Select(s => s.IndexerId + "="
-                + string.Join(",", s.ExternalRepositoryPaths.Select(p => p.Info.ExternalViewID.RepositoryConnectionId + ":" + p.Info.ExternalViewID.RepositoryItemId))));
-            if (auxiliaryIndexers != this.auxiliaryIndexers)
+            var auxiliaryIndexers = Tuple.Create(host, string.Join(" ", settings.Select(s => s.IndexerId + "="
+                + string.Join(",", s.ExternalRepositoryPaths.Select(p => p.Info.ExternalViewID.RepositoryConnectionId + ":" + p.Info.ExternalViewID.RepositoryItemId)))));
+            if (!auxiliaryIndexers.Equals(this.auxiliaryIndexers))
             {
                 host.SetAuxiliaryIndexersForMetadataIx(settings);
                 this.auxiliaryIndexers = auxiliaryIndexers;
@@ -45,7 +45,7 @@ namespace ServerStandIn
         /// <summary>
         /// The auxiliary indexers last set, with the host they were set on.
         /// </summary>
-        private string auxiliaryIndexers;
+        private Tuple<RepositoryConnectorHost, string> auxiliaryIndexers;
 
         /// <summary>
         /// Gets the timestamp each index was last given, by connection, index (or auxiliary

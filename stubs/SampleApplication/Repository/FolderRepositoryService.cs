@@ -13,8 +13,9 @@ namespace SampleApplication.Repository
     /// Offers one connection per entry of its "Connections" setting: a folder on disk (its "Root",
     /// relative to the application folder) with its users, thesaurus and ping period (see
     /// <see cref="FolderConnection"/>); "Enabled": false declares a connection that cannot open
-    /// sessions, "CustomCrawling": true one that crawls itself (see <see cref="CrawledFolderConnection"/>). Its extension methods, on a connection id as the instance, call the server's
-    /// repository operations for the connection.
+    /// sessions, "CustomCrawling": true one that crawls itself (see <see cref="CrawledFolderConnection"/>).
+    /// Its extension methods, on a connection id as the instance, call the server's repository
+    /// operations for the connection.
     /// </summary>
     public class FolderRepositoryService : SampleService, IRepositoryConnectorService, IExtensionMethodTarget
     {
