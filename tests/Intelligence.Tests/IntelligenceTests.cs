@@ -47,6 +47,10 @@ public class IntelligenceTests
     {
         string file = Path.GetTempFileName();
         File.WriteAllText(file, Text);
+        // A later call asking for more of a file's text than an earlier one gets all it asks for.
+        var source = new FileContentSourceOnDisk(new CyviRel.ExternalConnectorHost.ServerAccess(new ServerVaultDataAccess(new ServerVaultStore(), null), null, null), file);
+        Assert.Equal("Invoice", source.GetAsText(7));
+        Assert.Equal(Text, source.GetAsText());
         using (var vault = new TestVault())
         {
             Assert.Equal("no intelligence host runs (it needs the metadata-layer licence)", vault.Server.Execute("suggest " + file));

@@ -17,6 +17,8 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
         // ReSharper disable once InconsistentNaming
         private string extractedText;
         // ReSharper disable once InconsistentNaming
+        private int extractedTextMaxLength;
+        // ReSharper disable once InconsistentNaming
         private readonly IServerAccess hostAccess;
 
         // This should always be accessed while holding the lock
@@ -57,12 +59,14 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
         {
             lock (extractedTextLock)
             {
-                // The first extracted text is cached, so maxLength from later calls is ignored.
-                if (extractedText == null)
+                // The extracted text is cached with the maxLength it was extracted with; a later call
+                // asking for more extracts it again, one asking for less gets the cached text cut.
+                if (extractedText == null || maxLength > extractedTextMaxLength)
                 {
                     extractedText = hostAccess.IntelligenceServices.GetTextContent(filePath, maxLength);
+                    extractedTextMaxLength = maxLength;
                 }
-                return extractedText;
+                return extractedText.Length > maxLength ? extractedText.Substring(0, maxLength) : extractedText;
             }
         }
 
