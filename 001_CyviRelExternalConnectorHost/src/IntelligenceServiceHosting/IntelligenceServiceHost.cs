@@ -470,9 +470,13 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 		{
 			List<CyviRel.Extensibility.Terminologies.Term> terms = new List<CyviRel.Extensibility.Terminologies.Term>();
 
-			// The first service whose configured instances contain the name is used; this lookup
-			// takes no lock on the services list.
-			var relevantService = this.services.Find(o => o.Value.GetConfiguredInstances().Contains(providerName));
+			// The first service whose configured instances contain the name is used; the services
+			// list is read under the providers' read lock, as it is changed under the write lock.
+			RemoteHandle<IIntelligenceService> relevantService;
+			using (this.intelligenceProvidersRwLock.Read())
+			{
+				relevantService = this.services.Find(o => o.Value.GetConfiguredInstances().Contains(providerName));
+			}
 
 			if (relevantService != null)
 			{
@@ -678,7 +682,7 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 			{
 				// Returns the matching provider's FullNameAndId, or the given string unchanged
 				// when no provider matches.
-				var intelligenceProvider = this.intelligenceProviders.FirstOrDefault(o => o.FullNameAndId == id);
+				var intelligenceProvider = this.intelligenceProviders.FirstOrDefault(o => o.InstanceId == id || o.FullNameAndId == id);
 				if (intelligenceProvider != null)
 				{
 					return intelligenceProvider.FullNameAndId;
