@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Net;
+using CyviRel.Common.Types.Acl;
 using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.Extensibility.ExternalRepositories.Exceptions;
 using CyviRel.ExternalConnectorHost.RepositoryConnectorHosting;
@@ -56,6 +57,14 @@ public class ConnectorErrorTests
         Assert.Equal(ErrorType.InternalError, AggregateConnectorException.ParseErrorType(
             new AggregateException(new NotFoundException("a"), new IOException("b"))));
         Assert.Equal(ErrorType.InternalError, AggregateConnectorException.ParseErrorType(new AggregateException()));
+    }
+
+    [Fact]
+    public void DeniedItemsAreHiddenAsMissing()
+    {
+        var denied = new ObjectVersionDataResponse(new ObjectVersionIdentity("/secret.txt", "1", 1), new ErrorInfo(ErrorType.AccessDenied, "denied"));
+        denied.ThrowIfFailed(ObjectAccess.Read, true);
+        Assert.IsType<NotFoundException>(Record.Exception(() => denied.ThrowIfFailed(ObjectAccess.Read, false)));
     }
 
     [Theory]

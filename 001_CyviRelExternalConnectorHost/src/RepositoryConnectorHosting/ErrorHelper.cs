@@ -74,8 +74,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             ErrorInfo e = result.Error;
             if (e != null)
             {
-                // Only the two not-found types are covered; denied access is not checked here.
-                bool missingOrDenied = e.Type == ErrorType.ObjectNotFound || e.Type == ErrorType.FolderNotFound;
+                // Denied access counts as missing, so a denied item does not reveal that it exists.
+                bool missingOrDenied = e.Type == ErrorType.ObjectNotFound || e.Type == ErrorType.FolderNotFound || e.Type == ErrorType.AccessDenied;
 
                 // If we can accept missing items, don't even throw
                 if (canAcceptMissingItems && missingOrDenied)
@@ -97,11 +97,11 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
                     // The thrown error type follows the required access rather than the original
                     // error: Read always becomes ObjectNotFound and any other access
-                    // FolderNotFound.
+                    // AccessDenied.
                     if (requiredAccess == ObjectAccess.Read)
                         throw ExtensionMethods.CreateException(ErrorType.ObjectNotFound, error);
                     else
-                        throw ExtensionMethods.CreateException(ErrorType.FolderNotFound, error);
+                        throw ExtensionMethods.CreateException(ErrorType.AccessDenied, error);
                 }
 
                 // Other error types should simply use the general exception logic,
