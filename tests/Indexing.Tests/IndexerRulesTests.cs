@@ -174,6 +174,10 @@ public class IndexerRulesTests
             var modified = Completed(Crawler(vault, 1, 24), twoDays, TimeSpan.FromHours(1)).GetNextBatch(10);
             Assert.Equal(CrawlerResponse.CrawlerIteration.CheckForModifiedObjects, modified.Iteration);
             Assert.Equal(new[] { "/reports", "/reports/q1.txt" }, Ids(modified));
+            // A crawl loaded before its refresh period has passed keeps its start as the next crawl's cutoff.
+            var idle = Completed(Crawler(vault, 3, 24), twoHours, TimeSpan.FromHours(1));
+            idle.CrawlingCompletedUtc = DateTime.UtcNow - twoDays;
+            Assert.Equal(new[] { "/reports", "/reports/q1.txt" }, Ids(idle.GetNextBatch(10)));
             var all = Completed(Crawler(vault, 1, 24), twoDays, twoDays).GetNextBatch(10);
             Assert.Equal(CrawlerResponse.CrawlerIteration.CheckForNewObjects, all.Iteration);
             Assert.Equal(new[] { "/reports", "/readme.txt", "/reports/q1.txt" }, Ids(all));

@@ -468,9 +468,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             // Get the provided position (data). 
             try
             {
-                // Restores the saved state. The crawl start times are restored only if work is
-                // still queued; otherwise a new crawl starts and the saved start becomes the
-                // previous start.
+                // Restores the saved state. The crawl start times are restored unless a new crawl
+                // starts now, in which case the saved start becomes the previous start.
                 Folders = position.GetFoldersAsStack();
                 KnownObjects = position.GetObjectsAsQueue();
                 CrawlingCompletedUtc = position.CrawlingCompletedUtc;
@@ -491,6 +490,12 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                     // Restarts only after the refresh period has passed. Otherwise the loaded
                     // position stays idle and HasMoreObjects remains false.
                     RestartCrawling(position.CrawlingStartedUtc);
+                }
+                else
+                {
+                    // A finished crawl keeps its start, the cutoff of the crawl that follows it.
+                    CrawlingStartedUtc = position.CrawlingStartedUtc;
+                    PreviousCrawlingStartedUtc = position.PreviousCrawlingStartedUtc;
                 }
                 return true;
             }
