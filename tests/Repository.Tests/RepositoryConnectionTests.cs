@@ -4,8 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using CyviRel.Common.Types;
+using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.Extensibility.ExternalRepositories.Exceptions;
+using CyviRel.ExternalConnectorHost.ApplicationHosting.CrossDomain;
 using CyviRel.ExternalConnectorHost.RepositoryConnectorHosting;
 using SampleApplication.Repository;
 using Xunit;
@@ -16,6 +18,24 @@ using Xunit;
 /// </summary>
 public class RepositoryConnectionTests
 {
+    /// <summary>
+    /// The sample's repository service, failing to create its connections.
+    /// </summary>
+    sealed class FailingToCreate : IRepositoryConnectorService
+    {
+        readonly IRepositoryConnectorService service;
+
+        public FailingToCreate(IRepositoryConnectorService service) => this.service = service;
+
+        public Guid Guid => this.service.Guid;
+
+        public string Name => this.service.Name;
+
+        public IEnumerable<string> GetRepositoryConnectionIds(IOperationContext operationContext, bool includeDisabled) => this.service.GetRepositoryConnectionIds(operationContext, includeDisabled);
+
+        public IRepositoryConnection CreateRepositoryConnection(IOperationContext operationContext, string connectionId) => throw new InvalidOperationException("The connector failed.");
+    }
+
     static RepositoryConnectorHost Host(TestVault vault) => vault.Host.RepositoryConnectorHost;
 
     static RepositoryConnectorContext Open(TestVault vault, CallInformation user) => Host(vault).GetContext(Host(vault).CreateCallContext(user), "docs");
@@ -119,6 +139,11 @@ public class RepositoryConnectionTests
                 Assert.NotEqual(pooled, Number(context));
             }
             int told = Told(vault, 2);
+
+            // The service's connections loaded again, failing, leave those already open working.
+            var service = vault.Host.Applications.SelectMany(a => a.Value.Services).OfType<IRepositoryConnectorService>().Single();
+            Host(vault).CreateConnectionsFromService(vault.Server.Vault, new RemoteHandle<IService>(new FailingToCreate(service), null), null);
+            Assert.Equal("docs: Enabled", vault.Server.Execute("status docs"));
 
             // A working connection that cannot be recreated is dropped, and the server told so.
             string definition = Path.Combine(vault.Folder, "apps", "repository", "application.json");

@@ -274,7 +274,11 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                     // Remove entries of hashtables put into effect by the indexer update above.
                     // There's no 100% assurance that they are cleaned up due to the
                     // earlier exception, but if the indexer update succeeded, this won't remove the Handlers.
-                    CleanConnectionDependencies(id);
+                    // An id that is already cached keeps its working connection.
+                    if (!this.connectionHandles.ContainsKey(id))
+                    {
+                        CleanConnectionDependencies(id);
+                    }
 
                     host.ApplicationHost.ErrorReporter.ReportError(
                         host.GetConnectionFullNameAndId(id),
@@ -407,7 +411,9 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                     {
                         // Runs on a separate task so that the server call is not made while the
                         // connectionHandles lock is held.
-                        Task.Run(() => this.NotifyIndexingOptionsChange(connectionId));
+                        Task.Run(() => host.ApplicationHost.ErrorReporter.ReportError(
+                            host.GetConnectionFullNameAndId(connectionId),
+                            () => this.NotifyIndexingOptionsChange(connectionId)));
                     }
 
                     // The id list is refreshed, so a connection that was removed but is still
