@@ -100,75 +100,85 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting.SessionCache
 
                 var handle = RemoteHandle.Wrap(sessionResult.Result, connection.Handle.RemoteDomain);
 
-                var userData = new HostUserDataRequest().SetUserInfo(RequestPartUsage.Required).SetGroupMemberships(RequestPartUsage.Required);
-                // Requires both user info and group memberships, because the associations below
-                // need the user name, ID and groups.
-                var user = handle.Value.GetCurrentUserData(userData);
-                var userName = user.UserInfo.UserName;
-
-                // Special users such as service accounts do not get per-user authentication data
-                // stored.
-                if (effectiveUser.UserType == ExtensionAuthenticationSpecialUserType.None && sessionResult.UpdateAuthenticationDataToCache)
+                try
                 {
-                    ctx.AddOrUpdateExtensionAuthentication(
-                        effectiveUser.UserId,
-                        effectiveUser.UserType,
-                        connection.Id,
-                        userName,
-                        sessionResult.UpdatedResponse);
-                }
+                    var userData = new HostUserDataRequest().SetUserInfo(RequestPartUsage.Required).SetGroupMemberships(RequestPartUsage.Required);
+                    // Requires both user info and group memberships, because the associations below
+                    // need the user name, ID and groups.
+                    var user = handle.Value.GetCurrentUserData(userData);
+                    var userName = user.UserInfo.UserName;
 
-                // Tagged with the generation read at creation; if the cache is invalidated
-                // meanwhile, this session is disposed when returned.
-                session = new CacheableSession(sessionCache.Generation, handle);
-
-                using (var declarationHandle = new RemoteHandle<RepositoryConnectorDeclaration>(connection.GetConnection().Declaration, connection.Handle.RemoteDomain)) // Avoid MarshalByRef checks
-                {
-                    // Connect and add the associations. We may need to add associations always, whether or not we created a new session now.
-                    // login-user only modes (or replicated groups with user missin) result into only the active user getting added. No group replication.
-                    // login-group only modes result into groups getting added (if the groups cannot be replicated and the user doesn't exist), but there's no association between the login users and the repository subjects.
-                    // Full-replication modes result in users and groups replicated from repository users and groups. There's a hard association between the two.
-
-                    if (declarationHandle.Value.AssociationOptions.LoginUserAssociation &&
-                        declarationHandle.Value.AuthenticationMode == ExtensionAuthenticationMode.Integrated &&
-                        effectiveUser.UserType == ExtensionAuthenticationSpecialUserType.None)
+                    // Special users such as service accounts do not get per-user authentication data
+                    // stored.
+                    if (effectiveUser.UserType == ExtensionAuthenticationSpecialUserType.None && sessionResult.UpdateAuthenticationDataToCache)
                     {
-                        var reposSubject = new RepositoryAclSubject
-                        {
-                            RepositoryDisplayName = declarationHandle.Value.DisplayName,
-                            RepositoryName = connection.Id,
-                            RepositorySubjectId = user.Identity.Id,
-                            RepositorySubjectName = user.UserInfo.UserName,
-                            RepositorySubjectType = AccessControlEntrySubjectType.User
-                        };
-
-                        // True when a service account authentication is stored for this
-                        // connection; group replication depends on it.
-                        var listOfUsers = host.ServerVaultDataAccess.IsExtensionAuthenticationSet(CallContext.Background.CallInformation, ExtensionAuthenticationSpecialUserType.ServiceAccount, connection.Id);
-
-                        var associationOption = declarationHandle.Value.AssociationOptions.LoginGroupAssociation;
-                        bool doUserReplication = (handle.Value is IUserDataSource && declarationHandle.Value.AssociationOptions.GroupReplication) && listOfUsers;
-                        // Groups are linked when selected groups are configured, or when no
-                        // login-group association is set and user replication is off.
-                        bool associateGroups =
-                            associationOption == LoginGroupAssociation.SelectedGroups ||
-                            associationOption == LoginGroupAssociation.None && (!doUserReplication);
-
-                        // Null instead of an empty list when groups are not associated or the user
-                        // has no memberships.
-                        var logInGroups = user.Memberships != null && associateGroups ? user.Memberships.UserGroups.Select
-                        (ug => new RepositoryAclSubject
-                        {
-                            RepositoryDisplayName = declarationHandle.Value.DisplayName,
-                            RepositoryName = connection.Id,
-                            RepositorySubjectId = ug.Identity.Id,
-                            RepositorySubjectName = ug.Name,
-                            RepositorySubjectType = AccessControlEntrySubjectType.UserGroup
-                        })
-                            .ToList() : null;
-
-                        host.ServerVaultDataAccess.AssociateUser(ctx.CallInformation, connection.Id, reposSubject, logInGroups);
+                        ctx.AddOrUpdateExtensionAuthentication(
+                            effectiveUser.UserId,
+                            effectiveUser.UserType,
+                            connection.Id,
+                            userName,
+                            sessionResult.UpdatedResponse);
                     }
+
+                    // Tagged with the generation read at creation; if the cache is invalidated
+                    // meanwhile, this session is disposed when returned.
+                    session = new CacheableSession(sessionCache.Generation, handle);
+
+                    using (var declarationHandle = new RemoteHandle<RepositoryConnectorDeclaration>(connection.GetConnection().Declaration, connection.Handle.RemoteDomain)) // Avoid MarshalByRef checks
+                    {
+                        // Connect and add the associations. We may need to add associations always, whether or not we created a new session now.
+                        // login-user only modes (or replicated groups with user missin) result into only the active user getting added. No group replication.
+                        // login-group only modes result into groups getting added (if the groups cannot be replicated and the user doesn't exist), but there's no association between the login users and the repository subjects.
+                        // Full-replication modes result in users and groups replicated from repository users and groups. There's a hard association between the two.
+
+                        if (declarationHandle.Value.AssociationOptions.LoginUserAssociation &&
+                            declarationHandle.Value.AuthenticationMode == ExtensionAuthenticationMode.Integrated &&
+                            effectiveUser.UserType == ExtensionAuthenticationSpecialUserType.None)
+                        {
+                            var reposSubject = new RepositoryAclSubject
+                            {
+                                RepositoryDisplayName = declarationHandle.Value.DisplayName,
+                                RepositoryName = connection.Id,
+                                RepositorySubjectId = user.Identity.Id,
+                                RepositorySubjectName = user.UserInfo.UserName,
+                                RepositorySubjectType = AccessControlEntrySubjectType.User
+                            };
+
+                            // True when a service account authentication is stored for this
+                            // connection; group replication depends on it.
+                            var listOfUsers = host.ServerVaultDataAccess.IsExtensionAuthenticationSet(CallContext.Background.CallInformation, ExtensionAuthenticationSpecialUserType.ServiceAccount, connection.Id);
+
+                            var associationOption = declarationHandle.Value.AssociationOptions.LoginGroupAssociation;
+                            bool doUserReplication = (handle.Value is IUserDataSource && declarationHandle.Value.AssociationOptions.GroupReplication) && listOfUsers;
+                            // Groups are linked when selected groups are configured, or when no
+                            // login-group association is set and user replication is off.
+                            bool associateGroups =
+                                associationOption == LoginGroupAssociation.SelectedGroups ||
+                                associationOption == LoginGroupAssociation.None && (!doUserReplication);
+
+                            // Null instead of an empty list when groups are not associated or the user
+                            // has no memberships.
+                            var logInGroups = user.Memberships != null && associateGroups ? user.Memberships.UserGroups.Select
+                            (ug => new RepositoryAclSubject
+                            {
+                                RepositoryDisplayName = declarationHandle.Value.DisplayName,
+                                RepositoryName = connection.Id,
+                                RepositorySubjectId = ug.Identity.Id,
+                                RepositorySubjectName = ug.Name,
+                                RepositorySubjectType = AccessControlEntrySubjectType.UserGroup
+                            })
+                                .ToList() : null;
+
+                            host.ServerVaultDataAccess.AssociateUser(ctx.CallInformation, connection.Id, reposSubject, logInGroups);
+                        }
+                    }
+                }
+                catch
+                {
+                    // A new session whose user data, authentication data or associations fail is
+                    // released instead of leaked.
+                    handle.Dispose();
+                    throw;
                 }
             }
             return session;
