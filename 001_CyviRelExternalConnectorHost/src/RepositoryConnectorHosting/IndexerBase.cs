@@ -25,6 +25,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         private HighResolutionTimestampSource timestampSource;
 
         private CancellationTokenSource cancelToken = new CancellationTokenSource();
+        private CancellationTokenSource stopTokenSource;
         private CancellationToken stopToken;
         private bool notifyChangesToServer;
 
@@ -91,7 +92,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             this.timestampSource = new HighResolutionTimestampSource(Host.ApplicationHost);
             this.Crawler = crawler;
 
-            stopToken = CancellationTokenSource.CreateLinkedTokenSource(host.StopToken, cancelToken.Token).Token;
+            stopTokenSource = CancellationTokenSource.CreateLinkedTokenSource(host.StopToken, cancelToken.Token);
+            stopToken = stopTokenSource.Token;
             this.notifyChangesToServer = notifyChangesToServer;
 
             if (this.searchIndexOptionsCbn != null)
@@ -866,7 +868,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                     // so each Id appears at most once from the incoming side.
                     foreach (var resultIdx in resultsToMerge.Results)
                     {
-                        if (resultsIndexes.ContainsKey(resultIdx.ObjectIdentity.Id) == true)
+                        if (resultsIndexes.Remove(resultIdx.ObjectIdentity.Id) == true)
                             updateResults.Add(resultIdx);
                     }
 
@@ -1025,6 +1027,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                     }
                     catch (Exception) { } //Ignore exceptions from here.
                 }
+                stopTokenSource.Dispose();
                 cancelToken.Dispose();
 
                 if (Crawler != null) Crawler.Dispose();
