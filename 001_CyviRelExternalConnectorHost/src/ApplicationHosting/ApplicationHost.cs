@@ -183,6 +183,9 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
             {
                 foreach (var applicationToInitialize in applicationsToInitialize)
                 {
+                    // The application's domain; one created here is unloaded again when the
+                    // application fails to initialize.
+                    AppDomain appDomain = AppDomain.CurrentDomain;
                     try
                     {
                         // Add the given information.
@@ -191,7 +194,6 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
 
                         // Initialize an app domain for the application plugin, and instantiate/load it
                         // there.
-                        AppDomain appDomain = AppDomain.CurrentDomain;
                         // Under unit tests the application runs in the current domain, so no
                         // separate domain is created, no config file is applied and no code base
                         // is added.
@@ -248,14 +250,18 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
                         var newDomain = new RemoteDomain(appDomain, assemblyResolver, remoteHost);
                         var instantiatedApplication = remoteHost.CreateAndInitializeApplication(applicationToInitialize.AssemblyPath, applicationToInitialize.ApplicationClassName, applicationToInitialize, operationContext);
                         // The application is recorded only after CreateAndInitializeApplication
-                        // returns. If that call throws, the error is reported and no
-                        // RunningApplicationInfo is added for it, but the domain created above
-                        // stays loaded.
+                        // returns. If that call throws, the error is reported, no
+                        // RunningApplicationInfo is added for it and the domain created above is
+                        // unloaded.
                         this.StoreApplicationNts(newDomain, instantiatedApplication, applicationToInitialize);
                     }
                     catch (Exception ex)
                     {
                         this.ErrorReporter.ReportError(applicationToInitialize.Name, ex);
+                        if (appDomain != AppDomain.CurrentDomain)
+                        {
+                            this.ErrorReporter.ReportError(applicationToInitialize.Name, () => AppDomain.Unload(appDomain));
+                        }
                     }
                 }
             }
