@@ -200,6 +200,14 @@ namespace NativeBridge.Tests
         }
 
         [Fact]
+        public void AutomaticMetadataRequestKeepsItsCustomData()
+        {
+            var request = New<CMF_AutomaticMetadataRequest>();
+            request->CustomData = (int)NativeHeap.AllocateString("hints");
+            Assert.Equal("hints", Module1.gdc(request).CustomData);
+        }
+
+        [Fact]
         public void ObjectVersionsWrittenBackReadAsTheSame()
         {
             var versions = new ObjVerCollection
