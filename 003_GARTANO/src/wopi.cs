@@ -20,7 +20,7 @@ namespace GARTANO
 {
     public partial class wopi : IHttpHandler, IRequiresSessionState
     {
-        public bool IsReusable { get { return true; } }
+        public bool IsReusable { get { return false; } }
         private static Boolean WOPILogErrors = false;
 
         private const string WopiPath = "wopi.ashx";
@@ -95,16 +95,16 @@ namespace GARTANO
                     HandleCheckFileInfoRequest(context, requestData);
                     break;
                 case RequestType.Lock:
-                    HandleLockRequest(context, requestData);
+                    lock (Locks) { HandleLockRequest(context, requestData); }
                     break;
                 case RequestType.Unlock:
-                    HandleUnlockRequest(context, requestData);
+                    lock (Locks) { HandleUnlockRequest(context, requestData); }
                     break;
                 case RequestType.RefreshLock:
-                    HandleRefreshLockRequest(context, requestData);
+                    lock (Locks) { HandleRefreshLockRequest(context, requestData); }
                     break;
                 case RequestType.UnlockAndRelock:
-                    HandleUnlockAndRelockRequest(context, requestData);
+                    lock (Locks) { HandleUnlockAndRelockRequest(context, requestData); }
                     break;
                 case RequestType.GetFile:
                     HandleGetFileRequest(context, requestData);
@@ -586,22 +586,25 @@ namespace GARTANO
             requestData.headers.TryGetValue("X-WOPI-Lock", out xWOPILock);
             log(xWOPILock, true);
             // Check for the lock mismatch
-            if (Locks.ContainsKey(requestData.RawID))
+            lock (Locks)
             {
-                LockInfo currentLock;
-                Locks.TryGetValue(requestData.RawID, out currentLock);
-                if (currentLock != null)
+                if (Locks.ContainsKey(requestData.RawID))
                 {
-                    // LOCK was released by server
-                    if (string.IsNullOrEmpty(currentLock.Lock))
+                    LockInfo currentLock;
+                    Locks.TryGetValue(requestData.RawID, out currentLock);
+                    if (currentLock != null)
                     {
-                        ReturnFileUnknown(context.Response);
-                        return;
-                    } //our editor caused LOCK mismatch
-                    if (currentLock.Lock != xWOPILock)
-                    {
-                        ReturnLockMismatch(context.Response, currentLock.Lock);
-                        return;
+                        // LOCK was released by server
+                        if (string.IsNullOrEmpty(currentLock.Lock))
+                        {
+                            ReturnFileUnknown(context.Response);
+                            return;
+                        } //our editor caused LOCK mismatch
+                        if (currentLock.Lock != xWOPILock)
+                        {
+                            ReturnLockMismatch(context.Response, currentLock.Lock);
+                            return;
+                        }
                     }
                 }
             }
@@ -703,8 +706,9 @@ namespace GARTANO
                 {
                     targetId = "U" + Uri.EscapeDataString(requestData.File.ExternalRepositoryFileID);
                 }
-                // Check if the already exists, if it does not exist, attempt to lock it
-                if (!Locks.ContainsKey(requestData.RawID))
+                // Check if the already exists, if it does not exist or it is expired, attempt to lock it
+                LockInfo staleLock;
+                if (!Locks.TryGetValue(requestData.RawID, out staleLock) || staleLock.Expired)
                 {
                     var checkOut = false;
                     if (!objVer.ObjectCheckedOut)
@@ -737,7 +741,7 @@ namespace GARTANO
                         }
                     }
 
-                    Locks.Add(requestData.RawID, new LockInfo() { Lock = xWOPILock, CheckedOutDuringLock = checkOut });
+                    Locks[requestData.RawID] = new LockInfo() { Lock = xWOPILock, DateCreated = DateTime.UtcNow, CheckedOutDuringLock = checkOut || (staleLock != null && staleLock.CheckedOutDuringLock) };
                 }
                 else // Attempt to relock it
                 {
@@ -746,7 +750,7 @@ namespace GARTANO
                     {
                         Locks[requestData.RawID].DateCreated = DateTime.UtcNow;
                     }
-                    else // If it is expired and it is not by the same session, send back the lock mismatch
+                    else // If it is not expired and it is not by the same session, send back the lock mismatch
                     {
                         LockInfo currentLock;
                         currentLock = Locks[requestData.RawID];
@@ -867,7 +871,7 @@ namespace GARTANO
                 if (currentLock.Lock == xWOPILockOld)
                 {
                     Locks.Remove(requestData.RawID);
-                    Locks[requestData.RawID] = new LockInfo() { Lock = xWOPILock, CheckedOutDuringLock = currentLock.CheckedOutDuringLock };
+                    Locks[requestData.RawID] = new LockInfo() { Lock = xWOPILock, DateCreated = DateTime.UtcNow, CheckedOutDuringLock = currentLock.CheckedOutDuringLock };
                 }
                 else
                 {

@@ -61,6 +61,25 @@ namespace GARTANO.Tests
         }
 
         [Fact]
+        public void ConcurrentRequestsKeepTheirUser()
+        {
+            var users = new[] { "alice", "bob" };
+            var srcs = users.Select(user => Src(site.Open(user, "both.txt", "x"))).ToArray();
+            var seen = Enumerable.Range(0, 40).AsParallel().WithDegreeOfParallelism(8).Select(i => (string)Json(site.Send("GET", srcs[i % 2]))["UserFriendlyName"] == users[i % 2]);
+            Assert.All(seen, Assert.True);
+        }
+
+        [Fact]
+        public void ConcurrentLocksOfADocumentGrantOne()
+        {
+            for (var i = 0; i < 8; i++)
+            {
+                var srcs = new[] { "L1", "L2" }.ToDictionary(l => l, l => Src(site.Open("alice", $"race{i}.txt", "x")));
+                Assert.Equal(new[] { 200, 409 }, srcs.AsParallel().WithDegreeOfParallelism(2).Select(s => (int)site.Post(s.Value, "LOCK", s.Key).StatusCode).OrderBy(c => c));
+            }
+        }
+
+        [Fact]
         public void DocumentCheckedOutToAnotherUserRefusesWrites()
         {
             site.Post(Src(site.Open("bob", "bobs.txt", "x")), "LOCK", "B1");
