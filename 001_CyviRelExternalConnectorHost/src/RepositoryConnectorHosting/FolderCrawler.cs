@@ -478,24 +478,19 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                 reportedFailedObjects = position.ReportedFailedObjects;
 
                 // Setting the start time of the current crawling process based on the given position. 
-                if (Folders.Count > 0 || KnownObjects.Count > 0)
+                // A finished crawl whose refresh period has not passed stays idle and keeps its
+                // start, the cutoff of the crawl that follows it.
+                if (Folders.Count > 0 || KnownObjects.Count > 0 || !HasMoreObjects)
                 {
                     CrawlingStartedUtc = position.CrawlingStartedUtc;
                     PreviousCrawlingStartedUtc = position.PreviousCrawlingStartedUtc;
                 }
                 // End of the previous (or currently the first ever) crawling 
                 // process was reached and a new crawl should be launched.
-                else if (HasMoreObjects)
-                {
-                    // Restarts only after the refresh period has passed. Otherwise the loaded
-                    // position stays idle and HasMoreObjects remains false.
-                    RestartCrawling(position.CrawlingStartedUtc);
-                }
                 else
                 {
-                    // A finished crawl keeps its start, the cutoff of the crawl that follows it.
-                    CrawlingStartedUtc = position.CrawlingStartedUtc;
-                    PreviousCrawlingStartedUtc = position.PreviousCrawlingStartedUtc;
+                    // Restarts only after the refresh period has passed.
+                    RestartCrawling(position.CrawlingStartedUtc);
                 }
                 return true;
             }
