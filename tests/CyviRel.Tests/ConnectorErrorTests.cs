@@ -9,6 +9,10 @@ using CyviRel.ExternalConnectorHost.RepositoryConnectorHosting;
 using CyviRel.ExternalConnectorHost.RepositoryConnectorHosting.Exceptions;
 using Xunit;
 
+// Under Mono 6.8 the test host crashed now and then (about one run in thirty) while these classes
+// ran in parallel, and never in a hundred runs one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class ConnectorErrorTests
 {
     [Theory]
