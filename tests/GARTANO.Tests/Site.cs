@@ -11,7 +11,7 @@ using Newtonsoft.Json.Linq;
 namespace GARTANO.Tests
 {
     /// <summary>
-    /// The WOPI site, started by its script on a free loopback port over a copy of 003_GARTANO/site whose App_Data
+    /// The WOPI site, started by its script on a free loopback port over a copy of GARTANO/site whose App_Data
     /// holds the tests' documents; in a zone east of UTC, so local time and UTC differ.
     /// </summary>
     public sealed class Site : IDisposable
@@ -26,7 +26,7 @@ namespace GARTANO.Tests
         {
             var repository = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(repository, "Program.slnx"))) { repository = Path.GetDirectoryName(repository); }
-            var site = Path.Combine(repository, "003_GARTANO", "site");
+            var site = Path.Combine(repository, "GARTANO", "site");
             Directory.CreateDirectory(Path.Combine(Root, "bin"));
             Directory.CreateDirectory(Path.Combine(Root, "App_Data", "vault"));
             File.Copy(Path.Combine(site, "web.config"), Path.Combine(Root, "web.config"));
