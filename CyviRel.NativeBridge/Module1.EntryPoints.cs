@@ -29,8 +29,8 @@ internal partial class Module1
 		_LARGE_INTEGER* values;
 		// Items are appended; arrTarget is not cleared first. Elements are 8 bytes wide, so index
 		// 3 is at byte offset 24. A count of zero adds nothing.
-		values = jbl(arrSource);
-		count = jbm(arrSource);
+		values = GetItems(arrSource);
+		count = GetCount(arrSource);
 		index = 0u;
 		if (index < count)
 		{
@@ -76,7 +76,7 @@ internal partial class Module1
 	/// <param name="flags">Deletion flags.</param>
 	internal unsafe static void* DestroyAcl(CMF_ACL* p, uint flags)
 	{
-		jlk(p);
+		Destructor(p);
 		// Bit 0 of flags also frees the 8-byte structure. Without it only the contents are
 		// destroyed.
 		if ((flags & 1u) != 0u)
@@ -108,8 +108,8 @@ internal partial class Module1
 			CallInformation callInfo;
 			// The native input is converted inside the try, so a conversion failure is reported
 			// through error like a failure of the connector call.
-			ObjVerCollection tmpObjVers = gdc(ulObjVerCount, pobjverObjVers);
-			callInfo = gdc(callinfo);
+			ObjVerCollection tmpObjVers = ConvertFromNative(ulObjVerCount, pobjverObjVers);
+			callInfo = ConvertFromNative(callinfo);
 			callContext = GetRepositoryConnectorHost((CRepositoryConnectorHostHandle*)p).CreateCallContext(callInfo);
 			resultInfos = null;
 			ex = null;
@@ -117,16 +117,16 @@ internal partial class Module1
 			GetRepositoryConnectorHost((CRepositoryConnectorHostHandle*)p).DeleteObjects(callContext, tmpObjVers, bDestroyPermanently, bCancellable, ref resultInfos, ref ex);
 			// Results are copied to native code before the error is recorded, so whatever the
 			// connector returned reaches the caller even when ex is set.
-			gjs(resultInfos, arrExtObjectInfos);
+			WriteExtObjectInfos(resultInfos, arrExtObjectInfos);
 			if (ex != null)
 			{
-				gxz(error, ex);
+				StoreException(error, ex);
 			}
 		}
 		catch (Exception caught)
 		{
 			// No exception leaves this method; native code learns of failures only through error.
-			gxz(error, caught);
+			StoreException(error, caught);
 		}
 	}
 
@@ -149,22 +149,22 @@ internal partial class Module1
 		{
 			CyviRel.ExternalConnectorHost.CallContext callContext;
 			CallInformation callInfo;
-			ObjVerCollection tmpObjVers = gdc(ulObjVerCount, pobjverObjVers);
-			callInfo = gdc(callinfo);
+			ObjVerCollection tmpObjVers = ConvertFromNative(ulObjVerCount, pobjverObjVers);
+			callInfo = ConvertFromNative(callinfo);
 			callContext = GetRepositoryConnectorHost((CRepositoryConnectorHostHandle*)p).CreateCallContext(callInfo);
 			resultInfos = null;
 			ex = null;
 			GetRepositoryConnectorHost((CRepositoryConnectorHostHandle*)p).UndeleteObjects(callContext, tmpObjVers, bCancellable, ref resultInfos, ref ex);
 			// As in DeleteObjects, results are copied before ex is recorded.
-			gjs(resultInfos, arrExtObjectInfos);
+			WriteExtObjectInfos(resultInfos, arrExtObjectInfos);
 			if (ex != null)
 			{
-				gxz(error, ex);
+				StoreException(error, ex);
 			}
 		}
 		catch (Exception caught)
 		{
-			gxz(error, caught);
+			StoreException(error, caught);
 		}
 	}
 
@@ -187,22 +187,22 @@ internal partial class Module1
 		{
 			CyviRel.ExternalConnectorHost.CallContext callContext;
 			CallInformation callInfo;
-			ObjVerCollection tmpObjVers = gdc(ulObjVerCount, pobjverObjVers);
-			callInfo = gdc(callinfo);
+			ObjVerCollection tmpObjVers = ConvertFromNative(ulObjVerCount, pobjverObjVers);
+			callInfo = ConvertFromNative(callinfo);
 			callContext = GetRepositoryConnectorHost((CRepositoryConnectorHostHandle*)p).CreateCallContext(callInfo);
 			lockedVersions = null;
 			ex = null;
 			GetRepositoryConnectorHost((CRepositoryConnectorHostHandle*)p).LockObjects(callContext, tmpObjVers, bCancellable, ref lockedVersions, ref ex);
 			// As in DeleteObjects, results are copied before ex is recorded.
-			gjt(lockedVersions, arrLockedObjVers);
+			WriteObjVers(lockedVersions, arrLockedObjVers);
 			if (ex != null)
 			{
-				gxz(error, ex);
+				StoreException(error, ex);
 			}
 		}
 		catch (Exception caught)
 		{
-			gxz(error, caught);
+			StoreException(error, caught);
 		}
 	}
 
@@ -225,22 +225,22 @@ internal partial class Module1
 		{
 			CyviRel.ExternalConnectorHost.CallContext callContext;
 			CallInformation callInfo;
-			ObjVerCollection tmpObjVers = gdc(ulObjVerCount, pobjverObjVers);
-			callInfo = gdc(callinfo);
+			ObjVerCollection tmpObjVers = ConvertFromNative(ulObjVerCount, pobjverObjVers);
+			callInfo = ConvertFromNative(callinfo);
 			callContext = GetRepositoryConnectorHost((CRepositoryConnectorHostHandle*)p).CreateCallContext(callInfo);
 			releasedVersions = null;
 			ex = null;
 			GetRepositoryConnectorHost((CRepositoryConnectorHostHandle*)p).ReleaseLockForObjects(callContext, tmpObjVers, bCancellable, ref releasedVersions, ref ex);
 			// As in DeleteObjects, results are copied before ex is recorded.
-			gjt(releasedVersions, arrReleasedObjVers);
+			WriteObjVers(releasedVersions, arrReleasedObjVers);
 			if (ex != null)
 			{
-				gxz(error, ex);
+				StoreException(error, ex);
 			}
 		}
 		catch (Exception caught)
 		{
-			gxz(error, caught);
+			StoreException(error, caught);
 		}
 	}
 
@@ -264,22 +264,22 @@ internal partial class Module1
 		{
 			CyviRel.ExternalConnectorHost.CallContext callContext;
 			CallInformation callInfo;
-			ObjVerCollection tmpObjVers = gdc(ulObjVerCount, pobjverObjVers);
-			callInfo = gdc(callinfo);
+			ObjVerCollection tmpObjVers = ConvertFromNative(ulObjVerCount, pobjverObjVers);
+			callInfo = ConvertFromNative(callinfo);
 			callContext = GetRepositoryConnectorHost((CRepositoryConnectorHostHandle*)p).CreateCallContext(callInfo);
 			discardedVersions = null;
 			ex = null;
 			GetRepositoryConnectorHost((CRepositoryConnectorHostHandle*)p).DiscardLockForObjects(callContext, tmpObjVers, bForce, bCancellable, ref discardedVersions, ref ex);
 			// As in DeleteObjects, results are copied before ex is recorded.
-			gjt(discardedVersions, arrDiscardedObjVers);
+			WriteObjVers(discardedVersions, arrDiscardedObjVers);
 			if (ex != null)
 			{
-				gxz(error, ex);
+				StoreException(error, ex);
 			}
 		}
 		catch (Exception caught)
 		{
-			gxz(error, caught);
+			StoreException(error, caught);
 		}
 	}
 
@@ -289,7 +289,7 @@ internal partial class Module1
 	/// <param name="p">Pointer to the native wrapper.</param>
 	internal unsafe static void DestroyContentProviderHost(CContentProviderHostWrapper* p)
 	{
-		jjv((std.ContentProviderHostPtr*)p);
+		Destructor((std.ContentProviderHostPtr*)p);
 	}
 
 	/// <summary>
@@ -298,7 +298,7 @@ internal partial class Module1
 	/// <param name="p">Pointer to the native wrapper.</param>
 	internal unsafe static void DestroyEventReceiverHost(CEventReceiverHost* p)
 	{
-		jjg((std.EventReceiverHostPtr*)p);
+		Destructor((std.EventReceiverHostPtr*)p);
 	}
 
 	/// <summary>
@@ -307,7 +307,7 @@ internal partial class Module1
 	/// <param name="p">Pointer to the native wrapper.</param>
 	internal unsafe static void DestroyServerApplicationHost(CServerApplicationHost* p)
 	{
-		jjc((std.ServerApplicationHostPtr*)p);
+		Destructor((std.ServerApplicationHostPtr*)p);
 	}
 
 	/// <summary>
@@ -316,7 +316,7 @@ internal partial class Module1
 	/// <param name="p">Pointer to the native wrapper.</param>
 	internal unsafe static void DestroyVaultHost(CVaultHost* p)
 	{
-		jix((std.VaultHostPtr*)p);
+		Destructor((std.VaultHostPtr*)p);
 	}
 
 	/// <summary>
@@ -462,7 +462,7 @@ internal partial class Module1
 	/// <param name="arrServiceHosts">Native service hosts.</param>
 	internal unsafe static void ConstructGeneratedWrappers(List<IServiceHost> serviceHosts, CServiceHost* arrServiceHosts)
 	{
-		gxp(serviceHosts, arrServiceHosts);
+		BuildServiceHostHolders(serviceHosts, arrServiceHosts);
 	}
 
 	/// <summary>
@@ -756,9 +756,9 @@ internal partial class Module1
 				size = (uint)(*(int*)((byte*)p + 4));
 				if (nNewSize > size)
 				{
-					// gzd gets the address just past the current data and the number of added
+					// ZeroMemory gets the address just past the current data and the number of added
 					// bytes. Going from size 10 to 16 passes buffer+10 and 6.
-					gzd((int)size + *(int*)p, nNewSize - size);
+					ZeroMemory((int)size + *(int*)p, nNewSize - size);
 				}
 				*(int*)((byte*)p + 4) = (int)nNewSize;
 				return true;
@@ -770,7 +770,7 @@ internal partial class Module1
 				return false;
 			}
 			size = (uint)(*(int*)((byte*)p + 4));
-			gzd((int)size + *(int*)p, nNewSize - size);
+			ZeroMemory((int)size + *(int*)p, nNewSize - size);
 			*(int*)((byte*)p + 4) = (int)nNewSize;
 			return true;
 		}
@@ -800,18 +800,18 @@ internal partial class Module1
 	internal unsafe static void AllocateAnsiBuffer(sbyte** ppBuff, int nLength, sbyte* pszFixedBuffer, int nFixedBufferLength)
 	{
 		// -2147024809 is E_INVALIDARG and -2147024882 is E_OUTOFMEMORY; these codes are handed to
-		// fep.
+		// ThrowHResult.
 		if (ppBuff == null)
 		{
-			fep(-2147024809);
+			ThrowHResult(-2147024809);
 		}
 		if (nLength < 0)
 		{
-			fep(-2147024809);
+			ThrowHResult(-2147024809);
 		}
 		if (pszFixedBuffer == null)
 		{
-			fep(-2147024809);
+			ThrowHResult(-2147024809);
 		}
 		uint current;
 		current = (uint)(*(int*)ppBuff);
@@ -829,7 +829,7 @@ internal partial class Module1
 				reallocated = (sbyte*)_recalloc((void*)current, (uint)nLength, 1u);
 				if (reallocated == null)
 				{
-					fep(-2147024882);
+					ThrowHResult(-2147024882);
 				}
 				*(int*)ppBuff = (int)reallocated;
 			}
@@ -851,7 +851,7 @@ internal partial class Module1
 		// length of 129 always needs the heap.
 		if (*(int*)ppBuff == 0)
 		{
-			fep(-2147024882);
+			ThrowHResult(-2147024882);
 		}
 	}
 
@@ -982,7 +982,7 @@ internal partial class Module1
 		{
 			hr = unchecked((int)(lastError & 65535) | -2147024896);
 		}
-		fep(hr);
+		ThrowHResult(hr);
 	}
 
 	/// <summary>
@@ -1016,8 +1016,8 @@ internal partial class Module1
 	internal unsafe static bool StringNotEquals(ATL.CSimpleStringW* str1, char* psz2)
 	{
 		int result;
-		// Any nonzero result from iuy counts as a difference.
-		if (iuy(str1, psz2) == 0)
+		// Any nonzero result from Compare counts as a difference.
+		if (Compare(str1, psz2) == 0)
 		{
 			result = 0;
 		}
@@ -1066,11 +1066,11 @@ internal partial class Module1
 			char* bstr;
 			bstr = SysAllocString(pSrc);
 			*(int*)p = (int)bstr;
-			// The field is stored before the check, so it is null when fep is called with
+			// The field is stored before the check, so it is null when ThrowHResult is called with
 			// E_OUTOFMEMORY.
 			if (bstr == null)
 			{
-				fep(-2147024882);
+				ThrowHResult(-2147024882);
 			}
 		}
 		return p;
@@ -1225,7 +1225,7 @@ internal partial class Module1
 		while (current != null)
 		{
 			// Each exception in the InnerException chain is recorded in order, outermost first.
-			gya((CManagedError*)p, current);
+			AppendException((CManagedError*)p, current);
 			byte[] serializedData;
 			BinaryFormatter formatter;
 			MemoryStream stream;
@@ -1266,7 +1266,7 @@ internal partial class Module1
 				{
 					if (current != null)
 					{
-						gyb((CManagedError*)p, current.Message, -2146233088);
+						AppendRecord((CManagedError*)p, -2146233088, current.Message);
 					}
 				}
 			}
@@ -1279,7 +1279,7 @@ internal partial class Module1
 	/// <param name="p">Pointer to the module.</param>
 	internal unsafe static ATL.CConnectorModule* ConstructConnectorModule(ATL.CConnectorModule* p)
 	{
-		hrg((ATL.CAtlModule*)p);
+		ConstructAtlModule((ATL.CAtlModule*)p);
 		return p;
 	}
 
@@ -1290,7 +1290,7 @@ internal partial class Module1
 	/// <param name="flags">Deletion flags.</param>
 	internal unsafe static void* DestroyKeyValuePair(RegisterServerHelper.KeyValuePair* p, uint flags)
 	{
-		jnf(p);
+		Destructor(p);
 		// Bit 0 of flags also frees the 8-byte pair after its contents are destroyed.
 		if ((flags & 1u) != 0u)
 		{
@@ -1475,11 +1475,11 @@ internal partial class Module1
 	{
 		int result;
 		ATL.CRegObject* criticalSection;
-		// The critical section is at offset 16 and the vector at offset 4. hpc runs while the
+		// The critical section is at offset 16 and the vector at offset 4. ClearReplacements runs while the
 		// section is held.
 		criticalSection = (ATL.CRegObject*)((byte*)p + 16);
 		EnterCriticalSection((_RTL_CRITICAL_SECTION*)criticalSection);
-		result = hpc((ATL.CExpansionVector*)((byte*)p + 4));
+		result = ClearReplacements((ATL.CExpansionVector*)((byte*)p + 4));
 		LeaveCriticalSection((_RTL_CRITICAL_SECTION*)criticalSection);
 		return result;
 	}

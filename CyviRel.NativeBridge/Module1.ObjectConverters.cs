@@ -7,7 +7,7 @@ internal partial class Module1
     /// ignored. For example, 0x2001 sets CanHaveHistory (bit 0) and AddAndRemoveFiles (bit 13).
     /// Every listed flag is overwritten, so a reused target keeps no stale values.
     /// </summary>
-    internal static unsafe void gdc(uint* source, CyviRel.Common.Types.ObjectCapabilityFlags target)
+    internal static unsafe void ConvertFromNative(uint* source, CyviRel.Common.Types.ObjectCapabilityFlags target)
     {
         target.CanHaveHistory = (*source & 1) != 0;
         target.CanHaveRelationships = (*source >> 1 & 1) != 0;
@@ -25,35 +25,35 @@ internal partial class Module1
         target.AddAndRemoveFiles = (*source >> 13 & 1) != 0;
 
     }
-    internal static unsafe void gdb(CyviRel.Common.Types.ObjectDataForIX source, CMF_ObjectDataForIX* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.ObjectDataForIX source, CMF_ObjectDataForIX* target)
     {
-        Module1.gdb(source.PrimaryId, &(target->PrimaryId));
+        ConvertToNative(source.PrimaryId, &(target->PrimaryId));
         target->Destroyed = source.Destroyed;
-        Module1.gdb(source.ObjectData, &(target->ObjectData));        
+        ConvertToNative(source.ObjectData, &(target->ObjectData));        
         // The comment history is copied inline: the definition ID is set, and then the value is
         // converted into the embedded native value.
         CyviRel.Common.Types.PropertyValue pProp = source.VersionCommentHistory;
         CMF_PropertyValue* pCS = &(target->VersionCommentHistory);
         pCS->PropertyDef = pProp.PropertyDef;
-        Module1.gdb(pProp.Value, &(pCS->Value));
-        Module1.gdb(source.UpdatedFiles, &(target->UpdatedFiles));
-        Module1.gdb(source.ObjIdAliases, &(target->ObjIdAliases));
-        Module1.gdb(source.IndexMetadata, &(target->IndexMetadata));
+        ConvertToNative(pProp.Value, &(pCS->Value));
+        ConvertToNative(source.UpdatedFiles, &(target->UpdatedFiles));
+        ConvertToNative(source.ObjIdAliases, &(target->ObjIdAliases));
+        ConvertToNative(source.IndexMetadata, &(target->IndexMetadata));
 
     }
-    internal static unsafe void gdc(uint* source, CyviRel.Common.Types.ObjectDataRequestFlags target)
+    internal static unsafe void ConvertFromNative(uint* source, CyviRel.Common.Types.ObjectDataRequestFlags target)
     {
         target.ObjectInfoRequested = (*source & 1) != 0;
         target.PropertyValuesRequested = (*source >> 1 & 1) != 0;
         target.AclRequested = (*source >> 2 & 1) != 0;
     }
-    internal static unsafe CyviRel.Common.Types.ObjectTypeBasic gdc(CMF_ObjectTypeBasic* source)
+    internal static unsafe CyviRel.Common.Types.ObjectTypeBasic ConvertFromNative(CMF_ObjectTypeBasic* source)
     {
         CyviRel.Common.Types.ObjectTypeBasic pOTB = new CyviRel.Common.Types.ObjectTypeBasic();
-        gdc(source, pOTB);
+        ConvertFromNative(source, pOTB);
         return pOTB;
     }
-    internal static unsafe void gdc(CMF_ObjectTypeBasic* source, CyviRel.Common.Types.ObjectTypeBasic target)
+    internal static unsafe void ConvertFromNative(CMF_ObjectTypeBasic* source, CyviRel.Common.Types.ObjectTypeBasic target)
     {
         string pSz;
         string pSz2;
@@ -65,7 +65,7 @@ internal partial class Module1
         // applies to every string field in this file.
         pSz = (uint)source->Name != 0U ? new string((char*)source->Name) : null;
         target.Name = pSz;
-        Module1.gdc(&(source->ObjectTypeFlags), target.ObjectTypeFlags);
+        ConvertFromNative(&(source->ObjectTypeFlags), target.ObjectTypeFlags);
         pSz2 = (uint)source->ValueListName != 0 ? new string((char*)source->ValueListName) : (string)null;
         target.ValueListName = pSz2;
         // Native booleans are integers, and any nonzero value counts as true.
@@ -75,11 +75,11 @@ internal partial class Module1
         target.Owner = source->Owner;
         target.OwnerPropertyDef = source->OwnerPropertyDef;
         target.DefaultPropertyDef = source->DefaultPropertyDef;
-        Module1.gdc(&(source->AccessControlList), target.AccessControlList);
+        ConvertFromNative(&(source->AccessControlList), target.AccessControlList);
         // The nested list is passed by reference, so the reader may replace or create the
         // instance. The result is then stored back on the property.
         nacl = target.AccessControlListForNewObjects;
-        Module1.gdc(&(source->AccessControlListForNewObjects), ref nacl);
+        ConvertFromNative(&(source->AccessControlListForNewObjects), ref nacl);
         target.AccessControlListForNewObjects = nacl;
 
         // The GUID is rebuilt field by field from the native Data1 to Data4 layout. Data4 keeps
@@ -91,7 +91,7 @@ internal partial class Module1
     /// Bits 0 to 7 map to the object type flags in declaration order. For example, 0x21 sets
     /// CanHaveFiles and IsTranslatable.
     /// </summary>
-    internal static unsafe void gdc(uint* source, CyviRel.Common.Types.ObjectTypeFlags target)
+    internal static unsafe void ConvertFromNative(uint* source, CyviRel.Common.Types.ObjectTypeFlags target)
     {
         target.CanHaveFiles = (*source & 1) != 0;
         target.AllowAdding = (*source >> 1 & 1) != 0;
@@ -102,26 +102,26 @@ internal partial class Module1
         target.SeparatePropertyStorage = (*source >> 6 & 1) != 0;
         target.DisallowAsGroupingLevel = (*source >> 7 & 1) != 0;
     }
-    internal static unsafe void gdb(CyviRel.Common.Types.ObjFileVer source, CMF_ObjFileVer* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.ObjFileVer source, CMF_ObjFileVer* target)
     {
-        Module1.gdb(source.ObjId, &(target->ObjId));
-        Module1.gdb(source.FileVer, &(target->FileVer));
+        ConvertToNative(source.ObjId, &(target->ObjId));
+        ConvertToNative(source.FileVer, &(target->FileVer));
     }
-    internal static unsafe CyviRel.Common.Types.ObjFileVer gdc(CMF_ObjFileVer* source)
+    internal static unsafe CyviRel.Common.Types.ObjFileVer ConvertFromNative(CMF_ObjFileVer* source)
     {
         CyviRel.Common.Types.ObjFileVer ov = new CyviRel.Common.Types.ObjFileVer();
-        gdc(source, ov);
+        ConvertFromNative(source, ov);
         return ov;
     }
-    internal static unsafe void gdc(CMF_ObjFileVer* source, CyviRel.Common.Types.ObjFileVer target)
+    internal static unsafe void ConvertFromNative(CMF_ObjFileVer* source, CyviRel.Common.Types.ObjFileVer target)
     {
-        Module1.gdc(&(source->ObjId), target.ObjId);
-        Module1.gdc(&(source->FileVer), target.FileVer);
+        ConvertFromNative(&(source->ObjId), target.ObjId);
+        ConvertFromNative(&(source->FileVer), target.FileVer);
     }
-    internal static unsafe CyviRel.Common.Types.ObjVerCollection gdc(uint count, CMF_ObjVer* sourceArray)
+    internal static unsafe CyviRel.Common.Types.ObjVerCollection ConvertFromNative(uint count, CMF_ObjVer* sourceArray)
     {
         CyviRel.Common.Types.ObjVerCollection coll = new CyviRel.Common.Types.ObjVerCollection();
-        gdc(count, sourceArray, coll);
+        ConvertFromNative(count, sourceArray, coll);
         return coll;
     }
     /// <summary>
@@ -129,7 +129,7 @@ internal partial class Module1
     /// them. A count of 0 reads nothing and leaves the collection untouched. Items are appended, so
     /// existing entries stay.
     /// </summary>
-    internal static unsafe void gdc(uint count, CMF_ObjVer* sourceArray, CyviRel.Common.Types.ObjVerCollection arrTarget)
+    internal static unsafe void ConvertFromNative(uint count, CMF_ObjVer* sourceArray, CyviRel.Common.Types.ObjVerCollection arrTarget)
     {
         if (0 < count)
         {
@@ -138,7 +138,7 @@ internal partial class Module1
             do
             {
                 CyviRel.Common.Types.ObjVer pProp = new CyviRel.Common.Types.ObjVer();
-                Module1.gdc(pSource, pProp);
+                ConvertFromNative(pSource, pProp);
                 arrTarget.Add(pProp);
                 ++pSource;
                 --count1;
@@ -146,23 +146,23 @@ internal partial class Module1
             while (0 < count1);
         }
     }
-    internal static unsafe void gdb(CyviRel.Common.Types.ObjVerDataForMIX source, CMF_ObjVerDataForMIX* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.ObjVerDataForMIX source, CMF_ObjVerDataForMIX* target)
     {
-        Module1.gdb(source.ObjVerInfoForMIX, &(target->ObjVerInfoForMIX));
-        Module1.gdb(source.ObjectData, &(target->ObjectData));
-        Module1.gdb(source.PropertyValues, &(target->PropertyValues));
+        ConvertToNative(source.ObjVerInfoForMIX, &(target->ObjVerInfoForMIX));
+        ConvertToNative(source.ObjectData, &(target->ObjectData));
+        ConvertToNative(source.PropertyValues, &(target->PropertyValues));
         // The same inline copy of the comment history as for the indexer data. The managed
         // property name keeps its spelling as declared.
         CyviRel.Common.Types.PropertyValue pProp = source.VersionCommnentHistory;
         CMF_PropertyValue* pCS = &(target->VersionCommentHistory);
         pCS->PropertyDef = pProp.PropertyDef;
-        Module1.gdb(pProp.Value, &(pCS->Value));
+        ConvertToNative(pProp.Value, &(pCS->Value));
     }
     /// <summary>
     /// Values are appended in native order, and an empty array adds nothing. The collection is not
     /// cleared first, so the caller must pass an empty one to get an exact copy.
     /// </summary>
-    internal static unsafe void gdc(CMF_PropertyValueArray* arrSource, CyviRel.Common.Types.PropertyValueCollection arrTarget)
+    internal static unsafe void ConvertFromNative(CMF_PropertyValueArray* arrSource, CyviRel.Common.Types.PropertyValueCollection arrTarget)
     {
         CyviRel.Common.Types.PropertyValue pPV1;
         uint uD;
@@ -176,7 +176,7 @@ internal partial class Module1
             {
                 pPV1 = new CyviRel.Common.Types.PropertyValue();
                 pPV1.PropertyDef = pPVX->PropertyDef;
-                Module1.gdc((&(pPVX->Value)), pPV1.Value);
+                ConvertFromNative((&(pPVX->Value)), pPV1.Value);
                 arrTarget.Add(pPV1);
                 ++pPVX;
                 --uC;
@@ -184,17 +184,17 @@ internal partial class Module1
             while (0 < uC);
         }
     }
-    internal static unsafe CyviRel.Common.Types.AutomaticMetadataRequest gdc(CMF_AutomaticMetadataRequest* source)
+    internal static unsafe CyviRel.Common.Types.AutomaticMetadataRequest ConvertFromNative(CMF_AutomaticMetadataRequest* source)
     {
         CyviRel.Common.Types.AutomaticMetadataRequest rf = new CyviRel.Common.Types.AutomaticMetadataRequest();
-        gdc(source, rf);
+        ConvertFromNative(source, rf);
         return rf;
     }
     /// <summary>
     /// The session ID and intelligence service lists are cleared before filling, so a reused target
     /// does not mix old and new entries. The session IDs are read as 32-bit signed integers.
     /// </summary>
-    internal static unsafe void gdc(CMF_AutomaticMetadataRequest* source, CyviRel.Common.Types.AutomaticMetadataRequest target)
+    internal static unsafe void ConvertFromNative(CMF_AutomaticMetadataRequest* source, CyviRel.Common.Types.AutomaticMetadataRequest target)
     {
         target.UploadSessionIds.Clear();
         uint x;
@@ -208,8 +208,8 @@ internal partial class Module1
             while (t < source->UploadSessionIdCount);
 
         target.ObjectType = source->ObjectType;
-        Module1.gdc(&(source->ObjVer), target.ObjVer);
-        Module1.gdc(&(source->PropertyValues), target.PropertyValues);
+        ConvertFromNative(&(source->ObjVer), target.ObjVer);
+        ConvertFromNative(&(source->PropertyValues), target.PropertyValues);
         target.IntelligenceServices.Clear();
         x = 0;
         if (0 < source->IntelligenceServicesCount)
@@ -227,35 +227,35 @@ internal partial class Module1
         target.CustomData = nstr;
 
     }
-    internal static unsafe void gdb(CyviRel.Common.Types.ExtObjectInfo source, CMF_ExtObjectInfo* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.ExtObjectInfo source, CMF_ExtObjectInfo* target)
     {
         
         *(&((*target).ObjectVisible)) = source.ObjectVisible;
-        Module1.gdb(source.ObjectLevelInfo, &(target->ObjectLevelInfo));
+        ConvertToNative(source.ObjectLevelInfo, &(target->ObjectLevelInfo));
         target->LatestVisible = source.LatestVisible;
-        Module1.gdb(source.LatestObjectVersionInfo, &(target->LatestObjectVersionInfo));
-        Module1.gdb(source.OriginalObjVer, &(target->OriginalObjVer));
+        ConvertToNative(source.LatestObjectVersionInfo, &(target->LatestObjectVersionInfo));
+        ConvertToNative(source.OriginalObjVer, &(target->OriginalObjVer));
     }
     /// <summary>
     /// The numeric file ID type is cast straight to the managed enum, so both sides must share the
     /// same numeric values.
     /// </summary>
-    internal static unsafe void gdc(CMF_FileID* source, CyviRel.Common.Types.FileId target)
+    internal static unsafe void ConvertFromNative(CMF_FileID* source, CyviRel.Common.Types.FileId target)
     {
         target.FileIdType = (CyviRel.Common.Types.FileIdType)source->FileIdType;
         target.File = source->File;
         string pSz = (uint)source->RepositoryFileId != 0 ? new string((char*)source->RepositoryFileId) : (string)null;
         target.RepositoryFileId = pSz;
     }
-    internal static unsafe CyviRel.Common.Types.FileVer gdc(CMF_FileVer* source)
+    internal static unsafe CyviRel.Common.Types.FileVer ConvertFromNative(CMF_FileVer* source)
     {
         CyviRel.Common.Types.FileVer fv = new CyviRel.Common.Types.FileVer();
-        Module1.gdc(source, fv);
+        ConvertFromNative(source, fv);
         return fv;
     }
-    internal static unsafe void gdc(CMF_FileVer* source, CyviRel.Common.Types.FileVer target)
+    internal static unsafe void ConvertFromNative(CMF_FileVer* source, CyviRel.Common.Types.FileVer target)
     {
-        Module1.gdc(&(source->FileID), target.FileId);
+        ConvertFromNative(&(source->FileID), target.FileId);
         target.FileVerType = (CyviRel.Common.Types.FileVerType)source->FileVerType;
         target.FileVersion = source->FileVersion;
         string str = (uint)source->RepositoryFileVersionId != 0 ? new string((char*)source->RepositoryFileVersionId) : null;
@@ -268,7 +268,7 @@ internal partial class Module1
     /// is cleared first, so bits left over from earlier use do not survive. For example, a deleted
     /// normal view gives 2 | 64 | 128 = 194.
     /// </summary>
-    internal static unsafe void gdb(CyviRel.Common.Types.ItemFlags source, uint* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.ItemFlags source, uint* target)
     {
         *target = 0;
         if (source.IsStub)
@@ -292,7 +292,7 @@ internal partial class Module1
     /// This is the inverse of the writer above and uses the same bit positions. Bit 5 (value 32) is
     /// ignored, so 194 reads back as IsDeleted, IsNormal and IsView.
     /// </summary>
-    internal static unsafe void gdc(uint* source, CyviRel.Common.Types.ItemFlags target)
+    internal static unsafe void ConvertFromNative(uint* source, CyviRel.Common.Types.ItemFlags target)
     {
         target.IsStub = (*source & 1) != 0;
         target.IsDeleted = (*source >> 1 & 1) != 0;
@@ -303,64 +303,64 @@ internal partial class Module1
         target.IsView = (*source >> 7 & 1) != 0;
         target.HasExternalData = (*source >> 8 & 1) != 0;
     }
-    internal static unsafe CyviRel.Common.Types.ItemInfo gdc(CMF_ItemInfo* source)
+    internal static unsafe CyviRel.Common.Types.ItemInfo ConvertFromNative(CMF_ItemInfo* source)
     {
         CyviRel.Common.Types.ItemInfo ii = new CyviRel.Common.Types.ItemInfo();
-        gdc(source, ii);
+        ConvertFromNative(source, ii);
         return ii;
     }
-    internal static unsafe void gdc(CMF_ItemInfo* source, CyviRel.Common.Types.ItemInfo target)
+    internal static unsafe void ConvertFromNative(CMF_ItemInfo* source, CyviRel.Common.Types.ItemInfo target)
     {
         string pSz;
         string strA;
-        gdc((&(source->ObjID)), target.ObjID);
+        ConvertFromNative((&(source->ObjID)), target.ObjID);
         strA = (uint)source->Name != 0 ? new string((char*)source->Name) : (string)null;
         target.Name = strA;
-        gdf(source, target.ExtIdInfo);
+        CopyExtIdInfo(source, target.ExtIdInfo);
         target.Guid = new Guid(source->GUID.Data1, source->GUID.Data2, source->GUID.Data3, source->GUID.Data4[0], source->GUID.Data4[1], source->GUID.Data4[2], source->GUID.Data4[3], source->GUID.Data4[4], source->GUID.Data4[5], source->GUID.Data4[6], source->GUID.Data4[7]);
-        gdc((uint*)&(source->Flags), target.ItemFlags);
+        ConvertFromNative((uint*)&(source->Flags), target.ItemFlags);
         pSz = (uint)source->IconID != 0 ? new string((char*)source->IconID) : (string)null;
         target.IconID = pSz;
     }
-    internal static unsafe void gdb(CyviRel.Common.Types.Lookup source, CMF_Lookup* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.Lookup source, CMF_Lookup* target)
     {
         // Lookup derives from ItemInfo, so the base part is converted into the embedded native
         // ItemInfo, and then the version is added.
-        Module1.gdb((CyviRel.Common.Types.ItemInfo)source, &(target->ItemInfo));
-        Module1.gdb(source.Version, &(target->Version));
+        ConvertToNative((CyviRel.Common.Types.ItemInfo)source, &(target->ItemInfo));
+        ConvertToNative(source.Version, &(target->Version));
     }
-    internal static unsafe void gdc(CMF_Lookup* source, CyviRel.Common.Types.Lookup target)
+    internal static unsafe void ConvertFromNative(CMF_Lookup* source, CyviRel.Common.Types.Lookup target)
     {
-        Module1.gdc((&(source->ItemInfo)), (CyviRel.Common.Types.ItemInfo)target);
-        Module1.gdc((&(source->Version)), target.Version);
+        ConvertFromNative((&(source->ItemInfo)), (CyviRel.Common.Types.ItemInfo)target);
+        ConvertFromNative((&(source->Version)), target.Version);
     }
-    internal static unsafe CyviRel.Common.Types.ObjectFile gdc(CMF_File* source)
+    internal static unsafe CyviRel.Common.Types.ObjectFile ConvertFromNative(CMF_File* source)
     {
         CyviRel.Common.Types.ObjectFile of = new CyviRel.Common.Types.ObjectFile();
-        Module1.gdc(source, of);
+        ConvertFromNative(source, of);
         return of;
     }
-    internal static unsafe void gdb(CyviRel.Common.Types.ObjectVersionEx source, CMF_ObjectVersionEx* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.ObjectVersionEx source, CMF_ObjectVersionEx* target)
     {
-        Module1.gdb((CyviRel.Common.Types.ObjectVersion)source, &(target->ObjectVersion));
-        Module1.gdb(source.ObjectLevelInfo, &(target->ObjectLevelInfo));
+        ConvertToNative((CyviRel.Common.Types.ObjectVersion)source, &(target->ObjectVersion));
+        ConvertToNative(source.ObjectLevelInfo, &(target->ObjectLevelInfo));
     }
-    internal static unsafe void gdc(CMF_ObjectVersionEx* source, CyviRel.Common.Types.ObjectVersionEx target)
+    internal static unsafe void ConvertFromNative(CMF_ObjectVersionEx* source, CyviRel.Common.Types.ObjectVersionEx target)
     {
-        Module1.gdc((&(source->ObjectVersion)), (CyviRel.Common.Types.ObjectVersion)target);
-        Module1.gdc((&(source->ObjectLevelInfo)), target.ObjectLevelInfo);
+        ConvertFromNative((&(source->ObjectVersion)), (CyviRel.Common.Types.ObjectVersion)target);
+        ConvertFromNative((&(source->ObjectLevelInfo)), target.ObjectLevelInfo);
     }
-    internal static unsafe void gdb(CyviRel.Common.Types.ObjectVersionExWithProperties source, CMF_ObjectVersionExWP* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.ObjectVersionExWithProperties source, CMF_ObjectVersionExWP* target)
     {
-        Module1.gdb((CyviRel.Common.Types.ObjectVersionEx)source, &(target->ObjectVersionEx));
-        Module1.gdb(source.PropertyValues, &(target->PropertyValues));
-        Module1.gdb(source.Acl, &(target->Acl));
+        ConvertToNative((CyviRel.Common.Types.ObjectVersionEx)source, &(target->ObjectVersionEx));
+        ConvertToNative(source.PropertyValues, &(target->PropertyValues));
+        ConvertToNative(source.Acl, &(target->Acl));
     }
     /// <summary>
     /// IsCompleted is bit 0, HasRelatedObjects bit 1 and IsCompletedByRejecting bit 2. A version
     /// completed by rejecting would normally have value 5 (1 | 4).
     /// </summary>
-    internal static unsafe void gdb(CyviRel.Common.Types.ObjectVersionFlags source, uint* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.ObjectVersionFlags source, uint* target)
     {
         *target = 0;
         if (source.IsCompleted)
@@ -370,49 +370,49 @@ internal partial class Module1
         if (source.IsCompletedByRejecting)
             *target |= 4;
     }
-    internal static unsafe void gdc(uint* source, CyviRel.Common.Types.ObjectVersionFlags target)
+    internal static unsafe void ConvertFromNative(uint* source, CyviRel.Common.Types.ObjectVersionFlags target)
     {
         target.IsCompleted = (*source & 1) != 0;
         target.HasRelatedObjects = (*source >> 1 & 1) != 0;
         target.IsCompletedByRejecting = (*source >> 2 & 1) != 0;
     }
-    internal static unsafe void gdb(CyviRel.Common.Types.ObjID source, CMF_ObjID* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.ObjID source, CMF_ObjID* target)
     {
         // ObjID derives from the repository and item ID types. The repository part and the numeric
         // ID fill the nested native ItemID, and Type is stored alongside it.
-        Module1.gdb((CyviRel.Common.Types.ExternalRepositoryID)source, &(target->ItemID.RepositoryID));
+        ConvertToNative((CyviRel.Common.Types.ExternalRepositoryID)source, &(target->ItemID.RepositoryID));
         target->ItemID.ID = ((CyviRel.Common.Types.ItemID)source).ID;
         target->Type = source.Type;
     }
-    internal static unsafe CyviRel.Common.Types.ObjID gdc(CMF_ObjID* source)
+    internal static unsafe CyviRel.Common.Types.ObjID ConvertFromNative(CMF_ObjID* source)
     {
         CyviRel.Common.Types.ObjID oi = new CyviRel.Common.Types.ObjID();
-        gdc(source, oi);
+        ConvertFromNative(source, oi);
         return oi;
     }
-    internal static unsafe void gdc(CMF_ObjID* source, CyviRel.Common.Types.ObjID target)
+    internal static unsafe void ConvertFromNative(CMF_ObjID* source, CyviRel.Common.Types.ObjID target)
     {
-        Module1.gdc((&(source->ItemID.RepositoryID)), (CyviRel.Common.Types.ExternalRepositoryID)target);
+        ConvertFromNative((&(source->ItemID.RepositoryID)), (CyviRel.Common.Types.ExternalRepositoryID)target);
         ((CyviRel.Common.Types.ItemID)target).ID = source->ItemID.ID;
         target.Type = source->Type;
     }
-    internal static unsafe void gdb(CyviRel.Common.Types.ObjVer source, CMF_ObjVer* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.ObjVer source, CMF_ObjVer* target)
     {
-        Module1.gdb((CyviRel.Common.Types.ObjID)source, &(target->ObjID));
-        Module1.gdb(source.Version, &(target->Version));
+        ConvertToNative((CyviRel.Common.Types.ObjID)source, &(target->ObjID));
+        ConvertToNative(source.Version, &(target->Version));
     }
-    internal static unsafe CyviRel.Common.Types.ObjVer gdc(CMF_ObjVer* source)
+    internal static unsafe CyviRel.Common.Types.ObjVer ConvertFromNative(CMF_ObjVer* source)
     {
         CyviRel.Common.Types.ObjVer ov = new CyviRel.Common.Types.ObjVer();
-        Module1.gdc(source, ov);
+        ConvertFromNative(source, ov);
         return ov;
     }
-    internal static unsafe void gdc(CMF_ObjVer* source, CyviRel.Common.Types.ObjVer target)
+    internal static unsafe void ConvertFromNative(CMF_ObjVer* source, CyviRel.Common.Types.ObjVer target)
     {
-        Module1.gdc((&(source->ObjID)), (CyviRel.Common.Types.ObjID)target);
-        Module1.gdc((&(source->Version)), target.Version);
+        ConvertFromNative((&(source->ObjID)), (CyviRel.Common.Types.ObjID)target);
+        ConvertFromNative((&(source->Version)), target.Version);
     }
-    internal static unsafe void gdc(CMF_ObjVerVersion* source, CyviRel.Common.Types.ObjVerVersion target)
+    internal static unsafe void ConvertFromNative(CMF_ObjVerVersion* source, CyviRel.Common.Types.ObjVerVersion target)
     {
         target.Version = source->Version;
         string pSz = (uint)source->RepositoryObjectVersionId != 0 ? new string((char*)source->RepositoryObjectVersionId) : (string)null;
@@ -422,13 +422,13 @@ internal partial class Module1
         // aligned.
         target.VersionSpecifier = (CyviRel.Common.Types.ObjVerVersionType)source->VersionSpecifier;
     }
-    internal static unsafe CyviRel.Common.Types.PropertyDef gdc(CMF_PropertyDef* source)
+    internal static unsafe CyviRel.Common.Types.PropertyDef ConvertFromNative(CMF_PropertyDef* source)
     {
         CyviRel.Common.Types.PropertyDef pd = new CyviRel.Common.Types.PropertyDef();
-        gdc(source, pd);
+        ConvertFromNative(source, pd);
         return pd;
     }
-    internal static unsafe void gdc(CMF_PropertyDef* source, CyviRel.Common.Types.PropertyDef target)
+    internal static unsafe void ConvertFromNative(CMF_PropertyDef* source, CyviRel.Common.Types.PropertyDef target)
     {
         string pSz;
         CyviRel.Common.Types.AccessControlList nacl = null;
@@ -445,16 +445,16 @@ internal partial class Module1
         target.IsOwnerPropertyDef = source->IsOwnerPropertyDef != 0;
         target.IsDefaultPropertyDef = source->IsDefaultPropertyDef != 0;
         nacl = target.Acl;
-        Module1.gdc(&(source->Acl), ref nacl);
+        ConvertFromNative(&(source->Acl), ref nacl);
         target.Acl = nacl;
     }
-    internal static unsafe CyviRel.Common.Types.RepositoryAclSubject gdc(CMF_RepositoryACLSubject* source)
+    internal static unsafe CyviRel.Common.Types.RepositoryAclSubject ConvertFromNative(CMF_RepositoryACLSubject* source)
     {
         CyviRel.Common.Types.RepositoryAclSubject ras = new CyviRel.Common.Types.RepositoryAclSubject();
-        Module1.gdc(source, ras);
+        ConvertFromNative(source, ras);
         return ras;
     }
-    internal static unsafe void gdc(CMF_RepositoryACLSubject* source, CyviRel.Common.Types.RepositoryAclSubject target)
+    internal static unsafe void ConvertFromNative(CMF_RepositoryACLSubject* source, CyviRel.Common.Types.RepositoryAclSubject target)
     {
         string pSz;
         string strA;
@@ -472,9 +472,9 @@ internal partial class Module1
         target.InternalSubjectType = (CyviRel.Common.Types.Acl.AccessControlEntrySubjectType)source->InternalSubjectType;
         target.InternalSubjectId = source->InternalSubjectId;
     }
-    internal static unsafe void gdb(CyviRel.Common.Types.RepositoryIndexerOptions source, CMF_RepositoryIndexerOptions* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.RepositoryIndexerOptions source, CMF_RepositoryIndexerOptions* target)
     {
-        Module1.gdb(source.IndexInfo, &(target->IndexInfo));
+        ConvertToNative(source.IndexInfo, &(target->IndexInfo));
         *(&((*target).IndexAccessControlLists)) = source.IndexAccessControlLists;
         CyviRel.Common.Types.IndexerPartitioningRule pSource;
         CMF_IndexerPartitioningRule* pds = &(target->PartitioningRule);
@@ -482,8 +482,8 @@ internal partial class Module1
         // The partitioning mode and count are narrowed to int for the native rule structure.
         pds->PartitioningMode = (int)pSource.PartitioningMode;
         pds->PartitionCount = (int)pSource.PartitionCount;
-        Module1.gdb(source.SearchEngineOptions, &(target->SearchEngineOptions));
-        Module1.gdb(source.RelevantObjectTypes, &(target->RelevantObjectTypes));
+        ConvertToNative(source.SearchEngineOptions, &(target->SearchEngineOptions));
+        ConvertToNative(source.RelevantObjectTypes, &(target->RelevantObjectTypes));
     }
 
     /// <summary>
@@ -491,46 +491,46 @@ internal partial class Module1
     /// (36 bytes) only when bit 0 of the flag argument is set. It returns the same pointer in both
     /// cases, so the caller must not use the object after freeing was requested.
     /// </summary>
-    internal static unsafe void* gdd(CMF_RepositoryUserGroup* p, uint A_0)
+    internal static unsafe void* ScalarDeletingDestructor(CMF_RepositoryUserGroup* p, uint flags)
     {
-        jhz(p);
-        if ((A_0 & 1U) != 0U)
+        Destructor(p);
+        if ((flags & 1U) != 0U)
         {
             delete(p, 36U);
         }
         return (void*)p;
     }
-    internal static unsafe void gdb(CyviRel.Common.Types.SearchResultsItem source, CMF_SearchResultsItem* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.SearchResultsItem source, CMF_SearchResultsItem* target)
     {
-        Module1.gdb((CyviRel.Common.Types.ObjectVersionEx)source, &(target->ObjectVersionEx));
+        ConvertToNative((CyviRel.Common.Types.ObjectVersionEx)source, &(target->ObjectVersionEx));
         target->Score = source.Score;
     }
-    internal static unsafe CyviRel.Common.Types.SearchResultsItem gdc(CMF_SearchResultsItem* source)
+    internal static unsafe CyviRel.Common.Types.SearchResultsItem ConvertFromNative(CMF_SearchResultsItem* source)
     {
         CyviRel.Common.Types.SearchResultsItem ri = new CyviRel.Common.Types.SearchResultsItem();
         // The shared ObjectVersionEx part is filled through the base type, and then the score is
         // set.
-        Module1.gdc(&(source->ObjectVersionEx), (CyviRel.Common.Types.ObjectVersionEx)ri);
+        ConvertFromNative(&(source->ObjectVersionEx), (CyviRel.Common.Types.ObjectVersionEx)ri);
         ri.Score = source->Score;
         return ri;
     }
-    internal static unsafe CyviRel.Common.Types.ServiceHostInitializationContext gdc(CMF_ServiceHostInitializationContext* source)
+    internal static unsafe CyviRel.Common.Types.ServiceHostInitializationContext ConvertFromNative(CMF_ServiceHostInitializationContext* source)
     {
         CyviRel.Common.Types.ServiceHostInitializationContext shic = new CyviRel.Common.Types.ServiceHostInitializationContext();
         // Only the first byte of the context is read. Any nonzero byte means the license is valid.
         shic.IntelligentMetadataLayerLicenseValid = *(byte*)source != 0;
         return shic;
     }
-    internal static unsafe void gdb(CyviRel.Common.Types.VersionVisibilityCheckResult source, CMF_VersionVisibilityCheckResult* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.VersionVisibilityCheckResult source, CMF_VersionVisibilityCheckResult* target)
     {
-        Module1.gdb(source.ObjVer, &(target->ObjVer));
+        ConvertToNative(source.ObjVer, &(target->ObjVer));
         target->VersionVisible = source.VersionVisible;
-        Module1.gdb(source.LatestVisibleVersion, &(target->LatestVisibleVersion));
+        ConvertToNative(source.LatestVisibleVersion, &(target->LatestVisibleVersion));
     }
     /// <summary>
     /// A zero value pointer gives a wrapper that holds null, not an empty string.
     /// </summary>
-    internal static unsafe CyviRel.Common.Types.WrappedString gdc(CMF_String* source)
+    internal static unsafe CyviRel.Common.Types.WrappedString ConvertFromNative(CMF_String* source)
     {
         uint uD1;
         CyviRel.Common.Types.WrappedString wrappedString = new CyviRel.Common.Types.WrappedString();
@@ -538,13 +538,13 @@ internal partial class Module1
         wrappedString.Value = uD1 != 0U ? new string((char*)uD1) : null;
         return wrappedString;
     }
-    internal static unsafe void gdb(CyviRel.Common.Types.Acl.AccessControlEntry source, CMF_AccessControlEntry* target)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.Acl.AccessControlEntry source, CMF_AccessControlEntry* target)
     {
-        Module1.gdb(source.Subject, &(target->Subject));
+        ConvertToNative(source.Subject, &(target->Subject));
         // Permissions are narrowed to 16 bits, so any bit above 15 is lost.
         target->Permissions = (short)source.Permissions;
     }
-    internal static unsafe void gdb(CyviRel.Common.Types.LogicalTimestamp netltSource, CMF_LogicalTimestamp* ltTarget)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.LogicalTimestamp netltSource, CMF_LogicalTimestamp* ltTarget)
     {
         // The native timestamp is a tagged union whose type tag is written through the start of
         // the structure. Each branch fills the payload first and sets the tag last, so the tag
@@ -554,40 +554,40 @@ internal partial class Module1
         switch (netltSource.TimestampType)
         {
             case CyviRel.Common.Types.LogicalTimestampType.None:
-                jhv(ltTarget);
+                SetNone(ltTarget);
                 break;
             case CyviRel.Common.Types.LogicalTimestampType.BinaryTime:
-                jhu(ltTarget);
+                SetBinaryTime(ltTarget);
                 break;
             case CyviRel.Common.Types.LogicalTimestampType.SerialNumber:
-                CMF_LogicalTimestampInteger* pS3 = jbs(ltTarget);
-                Module1.gdb(netltSource.Value.Integer.Values, &(pS3->Value));
+                CMF_LogicalTimestampInteger* pS3 = GetIntegerPayload(ltTarget);
+                ConvertToNative(netltSource.Value.Integer.Values, &(pS3->Value));
                 *(CMF_LogicalTimestampType*)ltTarget = CMF_LogicalTimestampType.CMF_LTT_SerialNumber;
                 break;
             case CyviRel.Common.Types.LogicalTimestampType.MThreeEvents:
                 CyviRel.Common.Types.LogicalTimestampString pProp3 = netltSource.Value.String;
-                Module1.gdb(pProp3, jbu(ltTarget));
+                ConvertToNative(pProp3, GetStringPayload(ltTarget));
                 *(CMF_LogicalTimestampType*)ltTarget = CMF_LogicalTimestampType.CMF_LTT_MThreeEvents;
                 break;
             // CyviRelEventId carries both an integer part and a string part in one nested payload,
             // so both the integer and the string values are copied, and the tag is set only after
             // both.
             case CyviRel.Common.Types.LogicalTimestampType.CyviRelEventId:
-                CMF_LogicalTimestampInteger* pS4 = jsv(jbw(ltTarget));
-                Module1.gdb(netltSource.Value.Integer.Values, &(pS4->Value));
+                CMF_LogicalTimestampInteger* pS4 = GetIntegerPayload(GetEventIdPayload(ltTarget));
+                ConvertToNative(netltSource.Value.Integer.Values, &(pS4->Value));
                 CyviRel.Common.Types.LogicalTimestampString pProp4 = netltSource.Value.String;
-                Module1.gdb(pProp4, jsw(jbw(ltTarget)));
+                ConvertToNative(pProp4, GetStringPayload(GetEventIdPayload(ltTarget)));
                 *(CMF_LogicalTimestampType*)ltTarget = CMF_LogicalTimestampType.CMF_LTT_CyviRelEventID;
                 break;
             default:
                 throw new System.NotSupportedException();
         }
     }
-    internal static unsafe void gdc(CMF_LogicalTimestamp* ltSource, CyviRel.Common.Types.LogicalTimestamp netltTarget)
+    internal static unsafe void ConvertFromNative(CMF_LogicalTimestamp* ltSource, CyviRel.Common.Types.LogicalTimestamp netltTarget)
     {
         // The managed type is taken from the native tag before the switch, so the branch chosen
         // always matches how the source union was filled.
-        netltTarget.TimestampType = jbr(ltSource);
+        netltTarget.TimestampType = GetTimestampType(ltSource);
         switch (netltTarget.TimestampType)
         {
             // None and BinaryTime carry no value here, so Value is set to null and an older
@@ -600,13 +600,13 @@ internal partial class Module1
                 break;
             case CyviRel.Common.Types.LogicalTimestampType.SerialNumber:
                 netltTarget.Value = new CyviRel.Common.Types.LogicalTimestamp.ValueData();
-                netltTarget.Value.Integer = gdc(jbt(ltSource));
+                netltTarget.Value.Integer = ConvertFromNative(GetIntegerPayload(ltSource));
                 break;
             case CyviRel.Common.Types.LogicalTimestampType.MThreeEvents:
                 netltTarget.Value = new CyviRel.Common.Types.LogicalTimestamp.ValueData();
-                CMF_LogicalTimestampString* pS1 = jbv(ltSource);
+                CMF_LogicalTimestampString* pS1 = GetStringPayload(ltSource);
                 CyviRel.Common.Types.LogicalTimestampString pProp1 = new CyviRel.Common.Types.LogicalTimestampString();
-                Module1.gdc(pS1, pProp1);
+                ConvertFromNative(pS1, pProp1);
                 netltTarget.Value.String = pProp1;
                 break;
             // This is the inverse of the CyviRelEventId branch in the writer: a fresh ValueData
@@ -614,10 +614,10 @@ internal partial class Module1
             // payload.
             case CyviRel.Common.Types.LogicalTimestampType.CyviRelEventId:
                 netltTarget.Value = new CyviRel.Common.Types.LogicalTimestamp.ValueData();
-                netltTarget.Value.Integer = gdc(jbp(jbx(ltSource)));
-                CMF_LogicalTimestampString* pS2 = jbq(jbx(ltSource));
+                netltTarget.Value.Integer = ConvertFromNative(GetIntegerPayload(GetEventIdPayload(ltSource)));
+                CMF_LogicalTimestampString* pS2 = GetStringPayload(GetEventIdPayload(ltSource));
                 CyviRel.Common.Types.LogicalTimestampString pProp2 = new CyviRel.Common.Types.LogicalTimestampString();
-                Module1.gdc(pS2, pProp2);
+                ConvertFromNative(pS2, pProp2);
                 netltTarget.Value.String = pProp2;
                 break;
             default:
@@ -629,7 +629,7 @@ internal partial class Module1
     /// is zeroed. User and UserGroup put their identifier in that same word. Pseudo users and any
     /// other type throw before anything is written to the target.
     /// </summary>
-    internal static unsafe void gdb(CyviRel.Common.Types.Acl.AccessControlEntrySubject netaclSource, CMF_AccessControlSubject* aclTarget)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.Acl.AccessControlEntrySubject netaclSource, CMF_AccessControlSubject* aclTarget)
     {
         if (netaclSource.Type == CyviRel.Common.Types.Acl.AccessControlEntrySubjectType.Everyone)
         {
@@ -662,23 +662,23 @@ internal partial class Module1
     /// ExtremeSearch6 and ExtremeSearch7 throw NotImplementedException, and unlisted engines throw
     /// NotSupportedException.
     /// </summary>
-    internal static unsafe void gdb(CyviRel.Common.Types.SearchEngineOptions netseoSource, CMF_SearchEngineOptions* seoTarget)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.SearchEngineOptions netseoSource, CMF_SearchEngineOptions* seoTarget)
     {
         switch (netseoSource.Engine)
         {
             case CyviRel.Common.Types.SearchEngine.MFileDBIndexer:
                 {
-                    jhp(seoTarget);
+                    SetMFileDBIndexer(seoTarget);
                     break;
                 }
             case CyviRel.Common.Types.SearchEngine.Idol:
                 {
-                    jho(seoTarget);
+                    SetIdol(seoTarget);
                     break;
                 }
             case CyviRel.Common.Types.SearchEngine.ExtremeSearch5:
                 {
-                    Module1.gdb(netseoSource.EngineSpecificOptions.Idol, jel(seoTarget));
+                    ConvertToNative(netseoSource.EngineSpecificOptions.Idol, GetIdolOptions(seoTarget));
                     *(CMF_SearchEngine*)seoTarget = CMF_SearchEngine.CMF_SE_ExtremeSearch5;
                     break;
                 }

@@ -10,17 +10,17 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void DestroyContainer(std.av* p)
     {
-        iuj((std.co*)p);
+        Destructor((std.co*)p);
     }
 
     internal static unsafe void MakeUpper(ContentPackage.CPackageFeature* p)
     {
-        CharUpperW(ivi((ATL.cu*)p, ivh((ATL.cu*)p)));
-        iuz((ATL.cu*)p, -1);
+        CharUpperW(GetBuffer((ATL.CSimpleStringW*)p, GetLength((ATL.CSimpleStringW*)p)));
+        ReleaseBuffer((ATL.CSimpleStringW*)p, -1);
     }
 
     [System.Security.SecuritySafeCritical]
-    internal static unsafe CyviRel.ExternalConnectorHost.ApplicationHosting.ApplicationHost GetApplicationHost(cp* p)
+    internal static unsafe CyviRel.ExternalConnectorHost.ApplicationHosting.ApplicationHost GetApplicationHost(CApplicationHostHandle* p)
     {
         // The first 4-byte slot of the native holder stores a GCHandle as a 32-bit integer, so
         // this bridge assumes 32-bit pointers; on 64-bit the cast would truncate the handle.
@@ -31,7 +31,7 @@ internal partial class Module1
 
     [System.Security.SecurityCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe cp* SetApplicationHost(cp* p, CyviRel.ExternalConnectorHost.ApplicationHosting.ApplicationHost t)
+    internal static unsafe CApplicationHostHandle* SetApplicationHost(CApplicationHostHandle* p, CyviRel.ExternalConnectorHost.ApplicationHosting.ApplicationHost t)
     {
         // The handle slot must already hold a live handle from AllocApplicationHostHandle; here
         // the handle is retargeted, and no new handle is allocated.
@@ -43,7 +43,7 @@ internal partial class Module1
 
     [System.Security.SecurityCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe void FreeApplicationHostHandle(cp* p)
+    internal static unsafe void FreeApplicationHostHandle(CApplicationHostHandle* p)
     {
         // Frees the handle stored in the holder and zeroes the slot, so later reads see an empty
         // handle instead of a freed one; calling this twice frees a zero handle.
@@ -55,7 +55,7 @@ internal partial class Module1
 
     [System.Security.SecuritySafeCritical]
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe cp* AllocApplicationHostHandle(cp* p)
+    internal static unsafe CApplicationHostHandle* AllocApplicationHostHandle(CApplicationHostHandle* p)
     {
         // A normal-strength handle with no target is allocated up front so SetApplicationHost can
         // retarget it later without changing the stored integer.
@@ -66,7 +66,7 @@ internal partial class Module1
 
     internal static unsafe void DestroyContainer(std.cv* p)
     {
-        iup((std.cw*)p);
+        Destructor((std.cw*)p);
     }
 
     /// <summary>
@@ -76,7 +76,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void* ScalarDeletingDestructor(CManagedError.CManagedException* p, uint flags)
     {
-        fel(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)40u);
@@ -84,9 +84,9 @@ internal partial class Module1
         return (void*)p;
     }
 
-    internal static unsafe void* ScalarDeletingDestructor(ATL.ap* p, uint flags)
+    internal static unsafe void* ScalarDeletingDestructor(ATL.CStringW* p, uint flags)
     {
-        ive(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)4u);
@@ -96,7 +96,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CManagedError.CManagedException.CErrorLineData* p, uint flags)
     {
-        fej(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)20u);
@@ -139,11 +139,11 @@ internal partial class Module1
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static unsafe bool IsLessThan(ATL.ap* str1, ATL.ap* str2)
+    internal static unsafe bool IsLessThan(ATL.CStringW* str1, ATL.CStringW* str2)
     {
         // Ordering is by the string comparison helper: a negative result means str1 sorts before
         // str2.
-        return (iuy(str1, ivd((ATL.cu*)str2)) < 0);
+        return (Compare(str1, GetString((ATL.CSimpleStringW*)str2)) < 0);
     }
 
     /// <summary>
@@ -160,7 +160,7 @@ internal partial class Module1
         AfxThrowOleException(hr);
     }
 
-    internal static unsafe CyviRelAPIExternalConnectors.IVault* GetVaultPointer(ATL.ez* p)
+    internal static unsafe CyviRelAPIExternalConnectors.IVault* GetVaultPointer(ATL.CComPtrVault* p)
     {
         // The smart pointer's first 4 bytes hold the raw interface pointer; no AddRef is done, so
         // the caller does not own a reference.
@@ -181,7 +181,7 @@ internal partial class Module1
     {
         uint lastError;
         int result = 0;
-        if ((ivo(((_RTL_CRITICAL_SECTION*)p), 0u, 0u) == 0))
+        if ((InitializeCriticalSectionEx(((_RTL_CRITICAL_SECTION*)p), 0u, 0u) == 0))
         {
             lastError = GetLastError();
             uint hresult;
@@ -342,7 +342,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_PropertyValueArray* p, uint flags)
     {
-        iwg(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)8u);
@@ -352,7 +352,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_ObjectVersionEx* p, uint flags)
     {
-        iwf(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)272u);
@@ -362,7 +362,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_ObjectVersionExWP* p, uint flags)
     {
-        iwe(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)296u);
@@ -372,7 +372,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_ExternalView* p, uint flags)
     {
-        iwd(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)28u);
@@ -382,7 +382,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_ObjVer* p, uint flags)
     {
-        iwh(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)40u);
@@ -390,7 +390,7 @@ internal partial class Module1
         return (void*)p;
     }
 
-    internal static unsafe IErrorInfo* DetachErrorInfo(ATL.hg* p)
+    internal static unsafe IErrorInfo* DetachErrorInfo(ATL.CComPtrErrorInfo* p)
     {
         // Hands ownership of the error info to the caller and clears the slot so the holder will
         // not release it.
@@ -401,7 +401,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_ExtensionAuthenticationTarget* p, uint flags)
     {
-        iwc(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)24u);
@@ -411,7 +411,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_ObjectDataForIX* p, uint flags)
     {
-        iwb(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)496u);
@@ -421,7 +421,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_ObjVerDataForMIX* p, uint flags)
     {
-        iwa(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)208u);
@@ -431,7 +431,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_ObjIDInfoForMIX* p, uint flags)
     {
-        ivz(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)144u);
@@ -441,7 +441,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_FileInfoForFIX* p, uint flags)
     {
-        ivy(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)128u);
@@ -451,7 +451,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_RepositoryIndexerOptions* p, uint flags)
     {
-        ivx(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)104u);
@@ -461,7 +461,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_FolderData* p, uint flags)
     {
-        ivw(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)240u);
@@ -471,7 +471,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_ExtObjectInfo* p, uint flags)
     {
-        ivv(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)544u);
@@ -481,7 +481,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_VersionVisibilityCheckResult* p, uint flags)
     {
-        ivu(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)48u);
@@ -491,7 +491,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_SearchResultsItem* p, uint flags)
     {
-        ivt(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)296u);
@@ -499,13 +499,13 @@ internal partial class Module1
         return (void*)p;
     }
 
-    internal static unsafe IErrorInfo* PeekErrorInfo(ATL.hg* p)
+    internal static unsafe IErrorInfo* PeekErrorInfo(ATL.CComPtrErrorInfo* p)
     {
         // Returns the error info without moving ownership; the holder still releases it.
         return ((IErrorInfo*)(((int*)p)[0]));
     }
 
-    internal static unsafe IErrorInfo** GetErrorInfoAddress(ATL.hg* p)
+    internal static unsafe IErrorInfo** GetErrorInfoAddress(ATL.CComPtrErrorInfo* p)
     {
         // The returned address lets a callee write an interface pointer straight into the holder;
         // any pointer already there is overwritten without release.
@@ -520,12 +520,12 @@ internal partial class Module1
 
     internal static unsafe void DestroyContainer(bb* p)
     {
-        jgq((std.cg*)p);
+        Destructor((std.cg*)p);
     }
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_Folder* p, uint flags)
     {
-        jiq(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)144u);
@@ -535,12 +535,12 @@ internal partial class Module1
 
     internal static unsafe void DestroyContainer(bh* p)
     {
-        jgj((std.bu*)p);
+        Destructor((std.bu*)p);
     }
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_PluginInfo* p, uint flags)
     {
-        jio(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)52u);
@@ -550,12 +550,12 @@ internal partial class Module1
 
     internal static unsafe void DestroyContainer(be* p)
     {
-        jgg((std.cb*)p);
+        Destructor((std.cb*)p);
     }
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_FileID* p, uint flags)
     {
-        jim(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)12u);
@@ -565,12 +565,12 @@ internal partial class Module1
 
     internal static unsafe void DestroyContainer(bd* p)
     {
-        jga((std.cd*)p);
+        Destructor((std.cd*)p);
     }
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_File* p, uint flags)
     {
-        jil(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)136u);
@@ -580,17 +580,17 @@ internal partial class Module1
 
     internal static unsafe void DestroyContainer(bf* p)
     {
-        jfw((std.ca*)p);
+        Destructor((std.ca*)p);
     }
 
     internal static unsafe void DestroyContainer(bk* p)
     {
-        jfj((std.br*)p);
+        Destructor((std.br*)p);
     }
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_PropertyValueSuggestion* p, uint flags)
     {
-        jii(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)136u);
@@ -600,12 +600,12 @@ internal partial class Module1
 
     internal static unsafe void DestroyContainer(bl* p)
     {
-        jff((std.bp*)p);
+        Destructor((std.bp*)p);
     }
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_RepositoryACLSubject* p, uint flags)
     {
-        jig(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)28u);
@@ -615,12 +615,12 @@ internal partial class Module1
 
     internal static unsafe void DestroyContainer(bg* p)
     {
-        jfb((std.bw*)p);
+        Destructor((std.bw*)p);
     }
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_AccessControlEntry* p, uint flags)
     {
-        jif(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)12u);
@@ -630,7 +630,7 @@ internal partial class Module1
 
     internal static unsafe void* ScalarDeletingDestructor(CMF_AuxObjectIndexerSettings* p, uint flags)
     {
-        jie(p);
+        Destructor(p);
         if (((flags & 1) != 0))
         {
             delete((void*)p, (void*)68u);
@@ -677,9 +677,9 @@ internal partial class Module1
         target.IndexDocumentVault = (indexDocumentVault != 0);
         // The path and object-type lists are appended to the target's existing collections, not
         // replacing them, so reusing a target accumulates entries.
-        gdc(ize(source), target.ExternalRepositoryPaths);
-        gdc(izf(source), target.ExternalRepositoryPathsToExclude);
-        gdc(izg(source), target.ObjectTypeFilter);
+        ConvertFromNative(GetExternalRepositoryPaths(source), target.ExternalRepositoryPaths);
+        ConvertFromNative(GetExternalRepositoryPathsToExclude(source), target.ExternalRepositoryPathsToExclude);
+        ConvertFromNative(GetObjectTypeFilter(source), target.ObjectTypeFilter);
         byte rawIndexObjectsWithNoFiles;
         if ((((byte*)source)[32] == 0))
         {
@@ -782,12 +782,12 @@ internal partial class Module1
         uint requiredIndex = 0;
         // The count is read again on every pass; the array holds 4-byte string pointers, and a
         // null element gives a WrappedString whose Value is null.
-        if ((requiredIndex < izj(source)))
+        if ((requiredIndex < GetRequiredFileExtensionCount(source)))
         {
             do
             {
                 CyviRel.Common.Types.WrappedString requiredExtension = new CyviRel.Common.Types.WrappedString();
-                uint requiredPointer = ((uint)(*((int*)((byte*)izi(source) + requiredIndex * 4))));
+                uint requiredPointer = ((uint)(*((int*)((byte*)GetRequiredFileExtensions(source) + requiredIndex * 4))));
                 string requiredValue;
                 if ((requiredPointer != 0))
                 {
@@ -801,15 +801,15 @@ internal partial class Module1
                 ((System.Collections.ObjectModel.Collection<CyviRel.Common.Types.WrappedString>)target.RequiredFileExtensions).Add(requiredExtension);
                 requiredIndex = (requiredIndex + 1);
             }
-            while ((requiredIndex < izj(source)));
+            while ((requiredIndex < GetRequiredFileExtensionCount(source)));
         }
         uint ignoredIndex = 0;
-        if ((ignoredIndex < izm(source)))
+        if ((ignoredIndex < GetIgnoredFileExtensionCount(source)))
         {
             do
             {
                 CyviRel.Common.Types.WrappedString ignoredExtension = new CyviRel.Common.Types.WrappedString();
-                uint ignoredPointer = ((uint)(*((int*)((byte*)izl(source) + ignoredIndex * 4))));
+                uint ignoredPointer = ((uint)(*((int*)((byte*)GetIgnoredFileExtensions(source) + ignoredIndex * 4))));
                 string ignoredValue;
                 if ((ignoredPointer != 0))
                 {
@@ -823,7 +823,7 @@ internal partial class Module1
                 ((System.Collections.ObjectModel.Collection<CyviRel.Common.Types.WrappedString>)target.IgnoredFileExtensions).Add(ignoredExtension);
                 ignoredIndex = (ignoredIndex + 1);
             }
-            while ((ignoredIndex < izm(source)));
+            while ((ignoredIndex < GetIgnoredFileExtensionCount(source)));
         }
         // Both intervals are read as raw 32-bit values with no range check; zero passes through as
         // zero.
@@ -898,7 +898,7 @@ internal partial class Module1
         }
         byte userCanSeeDeletedObjects = rawUserCanSeeDeletedObjects;
         target.UserCanSeeDeletedObjects = (userCanSeeDeletedObjects != 0);
-        ConvertFromNative(izn(source), target.ClientCapabilities);
+        ConvertFromNative(GetClientCapabilities(source), target.ClientCapabilities);
     }
 
     internal static unsafe CyviRel.Common.Types.Class ConvertFromNative(CMF_Class* source)
@@ -1034,7 +1034,7 @@ internal partial class Module1
             configurationName = null;
         }
         target.ConfigurationName = configurationName;
-        ConvertFromNative(izp(source), target.Output);
+        ConvertFromNative(GetOutput(source), target.Output);
     }
 
     internal static unsafe CyviRel.Common.Types.ExternalRepositoryID ConvertFromNative(CMF_ExternalRepositoryID* source)
@@ -1076,8 +1076,8 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void ConvertFromNative(CMF_FolderArray* arrSource, CyviRel.Common.Types.FolderCollection arrTarget)
     {
-        CMF_Folder* items = iyy(arrSource);
-        uint count = iyz(arrSource);
+        CMF_Folder* items = GetItems(arrSource);
+        uint count = GetCount(arrSource);
         if ((count > 0))
         {
             CMF_Folder* current = items;
@@ -1085,7 +1085,7 @@ internal partial class Module1
             do
             {
                 CyviRel.Common.Types.Folder folder = new CyviRel.Common.Types.Folder();
-                gdc(current, folder);
+                ConvertFromNative(current, folder);
                 ((System.Collections.ObjectModel.Collection<CyviRel.Common.Types.Folder>)arrTarget).Add(folder);
                 current = (CMF_Folder*)(((byte*)current) + 144);
                 remaining--;
@@ -1126,7 +1126,7 @@ internal partial class Module1
             // non-null PartitioningRule.
             CyviRel.Common.Types.IndexerPartitioningRule rule = target.PartitioningRule;
             CMF_IndexerPartitioningRule* nativeRule;
-            nativeRule = jcs(psource);
+            nativeRule = GetPartitioningRule(psource);
             rule.PartitioningMode = ((CyviRel.Common.Types.IndexerPartitioningMode)((int)(*((int*)nativeRule))));
             rule.PartitionCount = ((uint)(*((int*)((byte*)nativeRule + 4))));
             target.PartitionId = ((uint)(*((int*)((byte*)psource + 8))));
@@ -1169,9 +1169,9 @@ internal partial class Module1
         // Passing the current partition lets the conversion reuse it, and a null native partition
         // resets it to null.
         partition = target.Partition;
-        ConvertFromNative(jcu(source), ref partition);
+        ConvertFromNative(GetPartition(source), ref partition);
         target.Partition = partition;
-        gdc(jcv(source), target.LastVersion);
+        ConvertFromNative(GetLastVersion(source), target.LastVersion);
     }
 
     /// <summary>
@@ -1188,8 +1188,8 @@ internal partial class Module1
 
     internal static unsafe void ConvertFromNative(CMF_IntegerArray* arrSource, CyviRel.Common.Types.IntegerCollection arrTarget)
     {
-        int* items = izb(arrSource);
-        uint count = izc(arrSource);
+        int* items = GetItems(arrSource);
+        uint count = GetCount(arrSource);
         uint index = 0;
         if ((index < count))
         {
@@ -1218,7 +1218,7 @@ internal partial class Module1
             {
                 target = new CyviRel.Common.Types.ItemID();
             }
-            ConvertFromNative(iwn(psource), ((CyviRel.Common.Types.ExternalRepositoryID)target));
+            ConvertFromNative(GetRepositoryID(psource), ((CyviRel.Common.Types.ExternalRepositoryID)target));
             target.ID = ((int)(*((int*)psource)));
         }
     }
@@ -1226,7 +1226,7 @@ internal partial class Module1
     internal static unsafe CyviRel.Common.Types.LogicalTimestampInteger ConvertFromNative(CMF_LogicalTimestampInteger* source)
     {
         CyviRel.Common.Types.LogicalTimestampInteger target = new CyviRel.Common.Types.LogicalTimestampInteger();
-        ConvertFromNative(jbn(source), target.Values);
+        CopyInt64Array(GetValue(source), target.Values);
         return target;
     }
 
@@ -1243,13 +1243,13 @@ internal partial class Module1
             name = null;
         }
         target.Name = name;
-        gdc(iyb(source), target.Value);
+        ConvertFromNative(GetValue(source), target.Value);
     }
 
     internal static unsafe void ConvertFromNative(CMF_NamedValueArray* arrSource, CyviRel.Common.Types.NamedValueCollection arrTarget)
     {
-        CMF_NamedValue* items = iye(arrSource);
-        uint count = iyf(arrSource);
+        CMF_NamedValue* items = GetItems(arrSource);
+        uint count = GetCount(arrSource);
         if ((count > 0))
         {
             CMF_NamedValue* current = items;

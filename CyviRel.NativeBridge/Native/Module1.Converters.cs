@@ -3,30 +3,16 @@ using CyviRel.Common.Types;
 using CyviRel.Common.Types.Acl;
 
 /// <summary>
-/// The converters Module1 calls but does not define: gdb writes a managed value into an empty
-/// (zeroed) native structure, which then owns the texts and arrays written into it (taken from
-/// NativeHeap); gdc reads a native structure into a managed one. Null managed collections are
-/// written as empty arrays; dates are written as their ticks.
+/// The converters of the structures in NativeStructs.cs: ConvertToNative writes a managed value into
+/// an empty (zeroed) native structure, which then owns the texts and arrays written into it (taken
+/// from NativeHeap); ConvertFromNative reads a native structure into a managed one. Null managed
+/// collections are written as empty arrays; dates are written as their ticks.
 /// </summary>
 internal partial class Module1
 {
-    // Calls under the other name of an existing converter or of delete.
+    // Callers pass the size of the freed object as a number or as a pointer.
 
     internal static unsafe void delete(void* pointer, uint size) => delete(pointer, (void*)size);
-
-    internal static unsafe CallInformation gdc(CMF_ExtensionCallInformation* source) => ConvertFromNative(source);
-
-    internal static unsafe LogicalTimestampInteger gdc(CMF_LogicalTimestampInteger* source) => ConvertFromNative(source);
-
-    internal static unsafe void gdc(CMF_ExternalRepositoryID* source, ExternalRepositoryID target) => ConvertFromNative(source, target);
-
-    internal static unsafe void gdc(CMF_FolderArray* source, FolderCollection target) => ConvertFromNative(source, target);
-
-    internal static unsafe void gdc(CMF_IntegerArray* source, IntegerCollection target) => ConvertFromNative(source, target);
-
-    internal static unsafe void gdf(CMF_ItemInfo* source, ExtIdInfo target) => CopyExtIdInfo(source, target);
-
-    internal static unsafe void ConvertFromNative(CMF_Int64Array* source, Int64Collection target) => CopyInt64Array(source, target);
 
     /// <summary>
     /// Allocates count zeroed items and stores them and their count in an array's slots.
@@ -39,13 +25,13 @@ internal partial class Module1
         return target;
     }
 
-    internal static unsafe void gdb(ExternalRepositoryID source, CMF_ExternalRepositoryID* target)
+    internal static unsafe void ConvertToNative(ExternalRepositoryID source, CMF_ExternalRepositoryID* target)
     {
         target->RepositoryConnectionId = (int)NativeHeap.AllocateString(source.RepositoryConnectionId);
         target->RepositoryItemId = (int)NativeHeap.AllocateString(source.RepositoryItemId);
     }
 
-    internal static unsafe void gdb(ObjVerVersion source, CMF_ObjVerVersion* target)
+    internal static unsafe void ConvertToNative(ObjVerVersion source, CMF_ObjVerVersion* target)
     {
         target->Version = source.Version;
         target->RepositoryObjectVersionId = (int)NativeHeap.AllocateString(source.RepositoryObjectVersionId);
@@ -56,62 +42,62 @@ internal partial class Module1
     /// <summary>
     /// A null version leaves the slot empty; otherwise the slot owns a new native ObjVer.
     /// </summary>
-    internal static unsafe void gdb(ObjVer source, CMF_ObjVerPtr* target)
+    internal static unsafe void ConvertToNative(ObjVer source, CMF_ObjVerPtr* target)
     {
         if (source != null)
         {
             CMF_ObjVer* objVer = (CMF_ObjVer*)AllocateItems(1, sizeof(CMF_ObjVer));
             target->Value = (int)objVer;
-            Module1.gdb(source, objVer);
+            ConvertToNative(source, objVer);
         }
     }
 
-    internal static unsafe void gdb(ObjIDCollection source, CMF_ObjIDArray* target)
+    internal static unsafe void ConvertToNative(ObjIDCollection source, CMF_ObjIDArray* target)
     {
         CMF_ObjID* items = AllocateArray<CMF_ObjID>(source?.Count ?? 0, &target->Items, &target->Count);
         for (int i = 0; i < target->Count; i++)
         {
-            Module1.gdb(source[i], items + i);
+            ConvertToNative(source[i], items + i);
         }
     }
 
-    internal static unsafe void gdb(FileId source, CMF_FileID* target)
+    internal static unsafe void ConvertToNative(FileId source, CMF_FileID* target)
     {
         target->FileIdType = (int)source.FileIdType;
         target->File = source.File;
         target->RepositoryFileId = (int)NativeHeap.AllocateString(source.RepositoryFileId);
     }
 
-    internal static unsafe void gdb(FileIdCollection source, CMF_FileIDArray* target)
+    internal static unsafe void ConvertToNative(FileIdCollection source, CMF_FileIDArray* target)
     {
         CMF_FileID* items = AllocateArray<CMF_FileID>(source?.Count ?? 0, &target->Items, &target->Count);
         for (int i = 0; i < target->Count; i++)
         {
-            Module1.gdb(source[i], items + i);
+            ConvertToNative(source[i], items + i);
         }
     }
 
-    internal static unsafe void gdb(FileVer source, CMF_FileVer* target)
+    internal static unsafe void ConvertToNative(FileVer source, CMF_FileVer* target)
     {
-        Module1.gdb(source.FileId, &(target->FileID));
+        ConvertToNative(source.FileId, &(target->FileID));
         target->FileVerType = (int)source.FileVerType;
         target->FileVersion = source.FileVersion;
         target->RepositoryFileVersionId = (int)NativeHeap.AllocateString(source.RepositoryFileVersionId);
         target->VersionSortKey = source.VersionSortKey;
     }
 
-    internal static unsafe void gdb(ObjectFile source, CMF_File* target)
+    internal static unsafe void ConvertToNative(ObjectFile source, CMF_File* target)
     {
-        Module1.gdb(source.FileVersion, &(target->FileVer));
+        ConvertToNative(source.FileVersion, &(target->FileVer));
         target->Title = (int)NativeHeap.AllocateString(source.Title);
         target->Extension = (int)NativeHeap.AllocateString(source.Extension);
         target->LogicalSize = source.LogicalSize;
         target->LastModifiedUtc = source.LastModifiedUtc.Ticks;
     }
 
-    internal static unsafe void gdc(CMF_File* source, ObjectFile target)
+    internal static unsafe void ConvertFromNative(CMF_File* source, ObjectFile target)
     {
-        Module1.gdc(&(source->FileVer), target.FileVersion);
+        ConvertFromNative(&(source->FileVer), target.FileVersion);
         target.Title = (uint)source->Title != 0 ? new string((char*)source->Title) : null;
         target.Extension = (uint)source->Extension != 0 ? new string((char*)source->Extension) : null;
         target.LogicalSize = source->LogicalSize;
@@ -121,56 +107,56 @@ internal partial class Module1
     /// <summary>
     /// Writes the files into the (empty) native array given by its items and count slots.
     /// </summary>
-    private static unsafe void gdb(ObjectFileCollection source, int* items, uint* count)
+    private static unsafe void ConvertToNative(ObjectFileCollection source, int* items, uint* count)
     {
         CMF_File* files = AllocateArray<CMF_File>(source?.Count ?? 0, items, count);
         for (int i = 0; i < *count; i++)
         {
-            Module1.gdb(source[i], files + i);
+            ConvertToNative(source[i], files + i);
         }
     }
 
     /// <summary>
     /// The text and the first lookup of the value; the native value keeps a lookup as an array.
     /// </summary>
-    internal static unsafe void gdb(TypedValue source, CMF_TypedValue* target)
+    internal static unsafe void ConvertToNative(TypedValue source, CMF_TypedValue* target)
     {
         target->DataType = (int)source.DataType;
         target->Text = (int)NativeHeap.AllocateString(source.Value.Text);
         if (source.Value.Lookup != null)
         {
-            Module1.gdb(source.Value.Lookup, AllocateArray<CMF_Lookup>(1, &target->Lookups, &target->LookupCount));
+            ConvertToNative(source.Value.Lookup, AllocateArray<CMF_Lookup>(1, &target->Lookups, &target->LookupCount));
         }
     }
 
-    internal static unsafe void gdc(CMF_TypedValue* source, TypedValue target)
+    internal static unsafe void ConvertFromNative(CMF_TypedValue* source, TypedValue target)
     {
         target.DataType = (DataType)source->DataType;
         target.Value.Text = (uint)source->Text != 0 ? new string((char*)source->Text) : null;
         if (source->LookupCount > 0)
         {
             Lookup lookup = new Lookup();
-            Module1.gdc((CMF_Lookup*)source->Lookups, lookup);
+            ConvertFromNative((CMF_Lookup*)source->Lookups, lookup);
             target.Value.Lookup = lookup;
         }
     }
 
-    internal static unsafe void gdb(PropertyValueCollection source, CMF_PropertyValueArray* target)
+    internal static unsafe void ConvertToNative(PropertyValueCollection source, CMF_PropertyValueArray* target)
     {
         CMF_PropertyValue* values = AllocateArray<CMF_PropertyValue>(source?.Count ?? 0, &target->ValuesSlot, &target->ValueCount);
         for (int i = 0; i < target->ValueCount; i++)
         {
             values[i].PropertyDef = source[i].PropertyDef;
-            Module1.gdb(source[i].Value, &(values[i].Value));
+            ConvertToNative(source[i].Value, &(values[i].Value));
         }
     }
 
-    internal static unsafe void gdb(AccessControlList source, CMF_ACL* target)
+    internal static unsafe void ConvertToNative(AccessControlList source, CMF_ACL* target)
     {
         CMF_AccessControlEntry* entries = AllocateArray<CMF_AccessControlEntry>(source?.Count ?? 0, &target->Entries, &target->EntryCount);
         for (int i = 0; i < target->EntryCount; i++)
         {
-            Module1.gdb(source[i], entries + i);
+            ConvertToNative(source[i], entries + i);
         }
     }
 
@@ -178,7 +164,7 @@ internal partial class Module1
     /// Entries are appended. The native subject types have the managed types' numbers; a user or
     /// group id is taken from the subject's data word.
     /// </summary>
-    internal static unsafe void gdc(CMF_ACL* source, AccessControlList target)
+    internal static unsafe void ConvertFromNative(CMF_ACL* source, AccessControlList target)
     {
         for (uint i = 0; i < source->EntryCount; i++)
         {
@@ -201,118 +187,118 @@ internal partial class Module1
     /// <summary>
     /// A missing list is created.
     /// </summary>
-    internal static unsafe void gdc(CMF_ACL* source, ref AccessControlList target)
+    internal static unsafe void ConvertFromNative(CMF_ACL* source, ref AccessControlList target)
     {
         if (target == null)
         {
             target = new AccessControlList();
         }
-        Module1.gdc(source, target);
+        ConvertFromNative(source, target);
     }
 
-    internal static unsafe void gdb(ItemInfo source, CMF_ItemInfo* target)
+    internal static unsafe void ConvertToNative(ItemInfo source, CMF_ItemInfo* target)
     {
-        Module1.gdb(source.ObjID, &(target->ObjID));
+        ConvertToNative(source.ObjID, &(target->ObjID));
         target->Name = (int)NativeHeap.AllocateString(source.Name);
         target->ExtIDStatus = (int)source.ExtIdInfo.ExtIDStatus;
         target->ExtId = (int)NativeHeap.AllocateString(source.ExtIdInfo.ExtId);
         *(Guid*)&(target->GUID) = source.Guid;
-        Module1.gdb(source.ItemFlags, &(target->Flags));
+        ConvertToNative(source.ItemFlags, &(target->Flags));
         target->IconID = (int)NativeHeap.AllocateString(source.IconID);
     }
 
     /// <summary>
     /// The object-level part of an item: its id, flags and, when it has one, its original id.
     /// </summary>
-    internal static unsafe void gdb(ItemInfo source, CMF_ObjectLevelInfo* target)
+    internal static unsafe void ConvertToNative(ItemInfo source, CMF_ObjectLevelInfo* target)
     {
-        Module1.gdb(source.ObjID, &(target->ObjID));
-        Module1.gdb(source.ItemFlags, &(target->ItemFlags));
+        ConvertToNative(source.ObjID, &(target->ObjID));
+        ConvertToNative(source.ItemFlags, &(target->ItemFlags));
         if (source.OriginalObjID != null)
         {
-            Module1.gdb(source.OriginalObjID, &(target->OriginalObjID));
+            ConvertToNative(source.OriginalObjID, &(target->OriginalObjID));
         }
     }
 
-    internal static unsafe void gdc(CMF_ObjectLevelInfo* source, ItemInfo target)
+    internal static unsafe void ConvertFromNative(CMF_ObjectLevelInfo* source, ItemInfo target)
     {
-        Module1.gdc(&(source->ObjID), target.ObjID);
-        Module1.gdc(&(source->ItemFlags), target.ItemFlags);
-        target.OriginalObjID = Module1.gdc(&(source->OriginalObjID));
+        ConvertFromNative(&(source->ObjID), target.ObjID);
+        ConvertFromNative(&(source->ItemFlags), target.ItemFlags);
+        target.OriginalObjID = ConvertFromNative(&(source->OriginalObjID));
     }
 
-    internal static unsafe void gdb(ObjectVersion source, CMF_ObjectVersion* target)
+    internal static unsafe void ConvertToNative(ObjectVersion source, CMF_ObjectVersion* target)
     {
-        Module1.gdb(source.ObjVer, &(target->ObjVer));
+        ConvertToNative(source.ObjVer, &(target->ObjVer));
         target->Title = (int)NativeHeap.AllocateString(source.Title);
-        Module1.gdb(source.ObjectVersionFlags, &(target->ObjectVersionFlags));
-        Module1.gdb(source.Files, &(target->Files), &(target->FileCount));
+        ConvertToNative(source.ObjectVersionFlags, &(target->ObjectVersionFlags));
+        ConvertToNative(source.Files, &(target->Files), &(target->FileCount));
     }
 
     /// <summary>
     /// Files are appended to the target's.
     /// </summary>
-    internal static unsafe void gdc(CMF_ObjectVersion* source, ObjectVersion target)
+    internal static unsafe void ConvertFromNative(CMF_ObjectVersion* source, ObjectVersion target)
     {
-        Module1.gdc(&(source->ObjVer), target.ObjVer);
+        ConvertFromNative(&(source->ObjVer), target.ObjVer);
         target.Title = (uint)source->Title != 0 ? new string((char*)source->Title) : null;
-        Module1.gdc(&(source->ObjectVersionFlags), target.ObjectVersionFlags);
+        ConvertFromNative(&(source->ObjectVersionFlags), target.ObjectVersionFlags);
         for (uint i = 0; i < source->FileCount; i++)
         {
-            target.Files.Add(Module1.gdc((CMF_File*)source->Files + i));
+            target.Files.Add(ConvertFromNative((CMF_File*)source->Files + i));
         }
     }
 
     /// <summary>
     /// A null object version leaves the slot empty; otherwise the slot owns a new native one.
     /// </summary>
-    internal static unsafe void gdb(ObjectVersionEx source, CMF_ObjectVersionExPtr* target)
+    internal static unsafe void ConvertToNative(ObjectVersionEx source, CMF_ObjectVersionExPtr* target)
     {
         if (source != null)
         {
             CMF_ObjectVersionEx* objectVersion = (CMF_ObjectVersionEx*)AllocateItems(1, sizeof(CMF_ObjectVersionEx));
             target->Value = (int)objectVersion;
-            Module1.gdb(source, objectVersion);
+            ConvertToNative(source, objectVersion);
         }
     }
 
     /// <summary>
     /// A null version info (latest version not visible) leaves the native one empty.
     /// </summary>
-    internal static unsafe void gdb(ObjectVersionExWithProperties source, CMF_ObjectVersionInfo* target)
+    internal static unsafe void ConvertToNative(ObjectVersionExWithProperties source, CMF_ObjectVersionInfo* target)
     {
         if (source != null)
         {
-            Module1.gdb(source, &(target->ObjectData));
+            ConvertToNative(source, &(target->ObjectData));
         }
     }
 
-    internal static unsafe void gdb(ObjVerInfoForMIX source, CMF_ObjVerInfoForMIX* target)
+    internal static unsafe void ConvertToNative(ObjVerInfoForMIX source, CMF_ObjVerInfoForMIX* target)
     {
-        Module1.gdb(source.ObjVer, &(target->ObjVer));
+        ConvertToNative(source.ObjVer, &(target->ObjVer));
         if (source.OriginalObjID != null)
         {
-            Module1.gdb(source.OriginalObjID, &(target->OriginalObjID));
+            ConvertToNative(source.OriginalObjID, &(target->OriginalObjID));
         }
-        Module1.gdb(source.Acl, &(target->Acl));
+        ConvertToNative(source.Acl, &(target->Acl));
         target->ExtIdStatus = (int)source.ExtIdStatus;
         target->ExtId = (int)NativeHeap.AllocateString(source.ExtId);
-        Module1.gdb(source.Files, &(target->Files), &(target->FileCount));
+        ConvertToNative(source.Files, &(target->Files), &(target->FileCount));
     }
 
-    internal static unsafe void gdb(ObjectIndexMetadata source, CMF_ObjectIndexMetadata* target)
+    internal static unsafe void ConvertToNative(ObjectIndexMetadata source, CMF_ObjectIndexMetadata* target)
     {
         target->LastModifiedForIndexing = source.LastModifiedForIndexing.Ticks;
-        Module1.gdb(source.VersionForIX, &(target->VersionForIX));
+        ConvertToNative(source.VersionForIX, &(target->VersionForIX));
     }
 
-    internal static unsafe void gdb(IndexInfo source, CMF_IndexInfo* target)
+    internal static unsafe void ConvertToNative(IndexInfo source, CMF_IndexInfo* target)
     {
         target->ExternalRepository = (int)NativeHeap.AllocateString(source.ExternalRepository);
         target->IndexedDataType = (int)source.IndexedDataType;
     }
 
-    internal static unsafe void gdb(IntegerCollection source, CMF_IntegerArray* target)
+    internal static unsafe void ConvertToNative(IntegerCollection source, CMF_IntegerArray* target)
     {
         int* items = AllocateArray<int>(source?.Count ?? 0, &target->Items, &target->Count);
         for (int i = 0; i < target->Count; i++)
@@ -321,7 +307,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void gdb(Int64Collection source, CMF_Int64Array* target)
+    internal static unsafe void ConvertToNative(Int64Collection source, CMF_Int64Array* target)
     {
         long* items = AllocateArray<long>(source?.Count ?? 0, &target->Items, &target->Count);
         for (int i = 0; i < target->Count; i++)
@@ -330,13 +316,13 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void gdb(LogicalTimestampString source, CMF_LogicalTimestampString* target)
+    internal static unsafe void ConvertToNative(LogicalTimestampString source, CMF_LogicalTimestampString* target)
     {
         target->Timestamp = (int)NativeHeap.AllocateString(source.Timestamp);
         target->CreatedAtUtc = source.CreatedAtUtc.Ticks;
     }
 
-    internal static unsafe void gdc(CMF_LogicalTimestampString* source, LogicalTimestampString target)
+    internal static unsafe void ConvertFromNative(CMF_LogicalTimestampString* source, LogicalTimestampString target)
     {
         target.Timestamp = (uint)source->Timestamp != 0 ? new string((char*)source->Timestamp) : null;
         target.CreatedAtUtc = new DateTime(source->CreatedAtUtc, DateTimeKind.Utc);
@@ -345,7 +331,7 @@ internal partial class Module1
     /// <summary>
     /// The managed options carry no settings, so the native ones are left at their defaults.
     /// </summary>
-    internal static unsafe void gdb(IdolOptions source, CMF_IdolOptions* target)
+    internal static unsafe void ConvertToNative(IdolOptions source, CMF_IdolOptions* target)
     {
         NativeHeap.Clear((byte*)target, (uint)sizeof(CMF_IdolOptions));
     }
@@ -353,7 +339,7 @@ internal partial class Module1
     /// <summary>
     /// A folder is read as the external repository id of its view.
     /// </summary>
-    internal static unsafe void gdc(CMF_Folder* source, Folder target)
+    internal static unsafe void ConvertFromNative(CMF_Folder* source, Folder target)
     {
         target.SetExternalRepositoryID(ConvertFromNative(&(source->ID)));
     }

@@ -8,62 +8,62 @@ using System.Threading;
 /// </summary>
 internal partial class Module1
 {
-    internal static unsafe CMF_FolderArray* ize(CMF_AuxObjectIndexerSettings* p)
+    internal static unsafe CMF_FolderArray* GetExternalRepositoryPaths(CMF_AuxObjectIndexerSettings* p)
     {
         return &p->ExternalRepositoryPaths;
     }
 
-    internal static unsafe CMF_FolderArray* izf(CMF_AuxObjectIndexerSettings* p)
+    internal static unsafe CMF_FolderArray* GetExternalRepositoryPathsToExclude(CMF_AuxObjectIndexerSettings* p)
     {
         return &p->ExternalRepositoryPathsToExclude;
     }
 
-    internal static unsafe CMF_IntegerArray* izg(CMF_AuxObjectIndexerSettings* p)
+    internal static unsafe CMF_IntegerArray* GetObjectTypeFilter(CMF_AuxObjectIndexerSettings* p)
     {
         return &p->ObjectTypeFilter;
     }
 
-    internal static unsafe CMF_String* izi(CMF_AuxObjectIndexerSettings* p)
+    internal static unsafe CMF_String* GetRequiredFileExtensions(CMF_AuxObjectIndexerSettings* p)
     {
         return (CMF_String*)p->RequiredFileExtensions.Items;
     }
 
-    internal static unsafe uint izj(CMF_AuxObjectIndexerSettings* p)
+    internal static unsafe uint GetRequiredFileExtensionCount(CMF_AuxObjectIndexerSettings* p)
     {
         return p->RequiredFileExtensions.Count;
     }
 
-    internal static unsafe CMF_String* izl(CMF_AuxObjectIndexerSettings* p)
+    internal static unsafe CMF_String* GetIgnoredFileExtensions(CMF_AuxObjectIndexerSettings* p)
     {
         return (CMF_String*)p->IgnoredFileExtensions.Items;
     }
 
-    internal static unsafe uint izm(CMF_AuxObjectIndexerSettings* p)
+    internal static unsafe uint GetIgnoredFileExtensionCount(CMF_AuxObjectIndexerSettings* p)
     {
         return p->IgnoredFileExtensions.Count;
     }
 
-    internal static unsafe CMF_ClientCapabilities* izn(CMF_ExtensionCallInformation* p)
+    internal static unsafe CMF_ClientCapabilities* GetClientCapabilities(CMF_ExtensionCallInformation* p)
     {
         return &p->ClientCapabilities;
     }
 
-    internal static unsafe CMF_NamedValueArray* izp(CMF_ExtensionAuthenticationResponse* p)
+    internal static unsafe CMF_NamedValueArray* GetOutput(CMF_ExtensionAuthenticationResponse* p)
     {
         return &p->Output;
     }
 
-    internal static unsafe CMF_Folder* iyy(CMF_FolderArray* p)
+    internal static unsafe CMF_Folder* GetItems(CMF_FolderArray* p)
     {
         return (CMF_Folder*)p->Items;
     }
 
-    internal static unsafe uint iyz(CMF_FolderArray* p)
+    internal static unsafe uint GetCount(CMF_FolderArray* p)
     {
         return p->Count;
     }
 
-    internal static unsafe CMF_IndexerPartitioningRule* jcs(CMF_IndexerPartition* p)
+    internal static unsafe CMF_IndexerPartitioningRule* GetPartitioningRule(CMF_IndexerPartition* p)
     {
         return &p->PartitioningRule;
     }
@@ -71,57 +71,57 @@ internal partial class Module1
     /// <summary>
     /// The request's partition, or null when it has none.
     /// </summary>
-    internal static unsafe CMF_IndexerPartition* jcu(CMF_IndexingRequest* p)
+    internal static unsafe CMF_IndexerPartition* GetPartition(CMF_IndexingRequest* p)
     {
         return (CMF_IndexerPartition*)p->Partition;
     }
 
-    internal static unsafe CMF_LogicalTimestamp* jcv(CMF_IndexingRequest* p)
+    internal static unsafe CMF_LogicalTimestamp* GetLastVersion(CMF_IndexingRequest* p)
     {
         return &p->LastVersion;
     }
 
-    internal static unsafe int* izb(CMF_IntegerArray* p)
+    internal static unsafe int* GetItems(CMF_IntegerArray* p)
     {
         return (int*)p->Items;
     }
 
-    internal static unsafe uint izc(CMF_IntegerArray* p)
+    internal static unsafe uint GetCount(CMF_IntegerArray* p)
     {
         return p->Count;
     }
 
-    internal static unsafe CMF_ExternalRepositoryID* iwn(CMF_ItemID* p)
+    internal static unsafe CMF_ExternalRepositoryID* GetRepositoryID(CMF_ItemID* p)
     {
         return &p->RepositoryID;
     }
 
-    internal static unsafe CMF_Int64Array* jbn(CMF_LogicalTimestampInteger* p)
+    internal static unsafe CMF_Int64Array* GetValue(CMF_LogicalTimestampInteger* p)
     {
         return &p->Value;
     }
 
-    internal static unsafe CMF_TypedValue* iyb(CMF_NamedValue* p)
+    internal static unsafe CMF_TypedValue* GetValue(CMF_NamedValue* p)
     {
         return &p->Value;
     }
 
-    internal static unsafe CMF_NamedValue* iye(CMF_NamedValueArray* p)
+    internal static unsafe CMF_NamedValue* GetItems(CMF_NamedValueArray* p)
     {
         return (CMF_NamedValue*)p->Items;
     }
 
-    internal static unsafe uint iyf(CMF_NamedValueArray* p)
+    internal static unsafe uint GetCount(CMF_NamedValueArray* p)
     {
         return p->Count;
     }
 
-    internal static unsafe _LARGE_INTEGER* jbl(CMF_Int64Array* p)
+    internal static unsafe _LARGE_INTEGER* GetItems(CMF_Int64Array* p)
     {
         return (_LARGE_INTEGER*)p->Items;
     }
 
-    internal static unsafe uint jbm(CMF_Int64Array* p)
+    internal static unsafe uint GetCount(CMF_Int64Array* p)
     {
         return p->Count;
     }
@@ -129,7 +129,7 @@ internal partial class Module1
     /// <summary>
     /// Sets the timestamp to None, releasing the payload it had.
     /// </summary>
-    internal static unsafe void jhv(CMF_LogicalTimestamp* p)
+    internal static unsafe void SetNone(CMF_LogicalTimestamp* p)
     {
         ReleaseTimestamp(p);
     }
@@ -137,75 +137,50 @@ internal partial class Module1
     /// <summary>
     /// Sets the timestamp to BinaryTime, releasing the payload it had.
     /// </summary>
-    internal static unsafe void jhu(CMF_LogicalTimestamp* p)
+    internal static unsafe void SetBinaryTime(CMF_LogicalTimestamp* p)
     {
         ReleaseTimestamp(p);
         p->Type = CMF_LogicalTimestampType.CMF_LTT_BinaryTime;
     }
 
-    // Payload accessors for writing (jbs, jbu, jbw, jsv, jsw) and reading (jbt, jbv, jbx, jbp, jbq).
+    // Payload accessors of the tagged union.
 
-    internal static unsafe CMF_LogicalTimestampInteger* jbs(CMF_LogicalTimestamp* p)
+    internal static unsafe CMF_LogicalTimestampInteger* GetIntegerPayload(CMF_LogicalTimestamp* p)
     {
         return &p->Integer;
     }
 
-    internal static unsafe CMF_LogicalTimestampString* jbu(CMF_LogicalTimestamp* p)
+    internal static unsafe CMF_LogicalTimestampString* GetStringPayload(CMF_LogicalTimestamp* p)
     {
         return &p->String;
     }
 
-    internal static unsafe CMF_LogicalTimestampEventId* jbw(CMF_LogicalTimestamp* p)
+    internal static unsafe CMF_LogicalTimestampEventId* GetEventIdPayload(CMF_LogicalTimestamp* p)
     {
         return &p->EventId;
     }
 
-    internal static unsafe CMF_LogicalTimestampInteger* jsv(CMF_LogicalTimestampEventId* p)
+    internal static unsafe CMF_LogicalTimestampInteger* GetIntegerPayload(CMF_LogicalTimestampEventId* p)
     {
         return &p->Integer;
     }
 
-    internal static unsafe CMF_LogicalTimestampString* jsw(CMF_LogicalTimestampEventId* p)
+    internal static unsafe CMF_LogicalTimestampString* GetStringPayload(CMF_LogicalTimestampEventId* p)
     {
         return &p->String;
     }
 
-    internal static unsafe CMF_LogicalTimestampInteger* jbt(CMF_LogicalTimestamp* p)
-    {
-        return jbs(p);
-    }
-
-    internal static unsafe CMF_LogicalTimestampString* jbv(CMF_LogicalTimestamp* p)
-    {
-        return jbu(p);
-    }
-
-    internal static unsafe CMF_LogicalTimestampEventId* jbx(CMF_LogicalTimestamp* p)
-    {
-        return jbw(p);
-    }
-
-    internal static unsafe CMF_LogicalTimestampInteger* jbp(CMF_LogicalTimestampEventId* p)
-    {
-        return jsv(p);
-    }
-
-    internal static unsafe CMF_LogicalTimestampString* jbq(CMF_LogicalTimestampEventId* p)
-    {
-        return jsw(p);
-    }
-
-    internal static unsafe void jhp(CMF_SearchEngineOptions* p)
+    internal static unsafe void SetMFileDBIndexer(CMF_SearchEngineOptions* p)
     {
         p->Engine = CMF_SearchEngine.CMF_SE_MFileDBIndexer;
     }
 
-    internal static unsafe void jho(CMF_SearchEngineOptions* p)
+    internal static unsafe void SetIdol(CMF_SearchEngineOptions* p)
     {
         p->Engine = CMF_SearchEngine.CMF_SE_Idol;
     }
 
-    internal static unsafe CMF_IdolOptions* jel(CMF_SearchEngineOptions* p)
+    internal static unsafe CMF_IdolOptions* GetIdolOptions(CMF_SearchEngineOptions* p)
     {
         return &p->Idol;
     }
@@ -241,7 +216,7 @@ internal partial class Module1
 
     private static unsafe void ReleaseFileVer(CMF_FileVer* p)
     {
-        jim(&p->FileID);
+        Destructor(&p->FileID);
         ReleaseSlot(&p->RepositoryFileVersionId);
     }
 
@@ -249,7 +224,7 @@ internal partial class Module1
     {
         for (uint i = 0; i < *count; i++)
         {
-            jil((CMF_File*)*files + i);
+            Destructor((CMF_File*)*files + i);
         }
         ReleaseArray(files, count);
     }
@@ -301,25 +276,25 @@ internal partial class Module1
         NativeHeap.Clear((byte*)p, (uint)sizeof(CMF_LogicalTimestamp));
     }
 
-    internal static unsafe void iwh(CMF_ObjVer* p)
+    internal static unsafe void Destructor(CMF_ObjVer* p)
     {
         ReleaseObjID(&p->ObjID);
         ReleaseSlot(&p->Version.RepositoryObjectVersionId);
     }
 
-    internal static unsafe void jim(CMF_FileID* p)
+    internal static unsafe void Destructor(CMF_FileID* p)
     {
         ReleaseSlot(&p->RepositoryFileId);
     }
 
-    internal static unsafe void jil(CMF_File* p)
+    internal static unsafe void Destructor(CMF_File* p)
     {
         ReleaseFileVer(&p->FileVer);
         ReleaseSlot(&p->Title);
         ReleaseSlot(&p->Extension);
     }
 
-    internal static unsafe void iwg(CMF_PropertyValueArray* p)
+    internal static unsafe void Destructor(CMF_PropertyValueArray* p)
     {
         for (uint i = 0; i < p->ValueCount; i++)
         {
@@ -328,45 +303,45 @@ internal partial class Module1
         ReleaseArray(&p->ValuesSlot, &p->ValueCount);
     }
 
-    internal static unsafe void jlk(CMF_ACL* p)
+    internal static unsafe void Destructor(CMF_ACL* p)
     {
         ReleaseArray(&p->Entries, &p->EntryCount);
     }
 
-    internal static unsafe void iwf(CMF_ObjectVersionEx* p)
+    internal static unsafe void Destructor(CMF_ObjectVersionEx* p)
     {
-        iwh(&p->ObjectVersion.ObjVer);
+        Destructor(&p->ObjectVersion.ObjVer);
         ReleaseSlot(&p->ObjectVersion.Title);
         ReleaseFiles(&p->ObjectVersion.Files, &p->ObjectVersion.FileCount);
         ReleaseObjectLevelInfo(&p->ObjectLevelInfo);
     }
 
-    internal static unsafe void iwe(CMF_ObjectVersionExWP* p)
+    internal static unsafe void Destructor(CMF_ObjectVersionExWP* p)
     {
-        iwf(&p->ObjectVersionEx);
-        iwg(&p->PropertyValues);
-        jlk(&p->Acl);
+        Destructor(&p->ObjectVersionEx);
+        Destructor(&p->PropertyValues);
+        Destructor(&p->Acl);
     }
 
-    internal static unsafe void iwd(CMF_ExternalView* p)
+    internal static unsafe void Destructor(CMF_ExternalView* p)
     {
         ReleaseRepositoryId(&p->ID);
         ReleaseSlot(&p->Name);
     }
 
-    internal static unsafe void iwc(CMF_ExtensionAuthenticationTarget* p)
+    internal static unsafe void Destructor(CMF_ExtensionAuthenticationTarget* p)
     {
         ReleaseSlot(&p->ConfigurationName);
     }
 
-    internal static unsafe void iwb(CMF_ObjectDataForIX* p)
+    internal static unsafe void Destructor(CMF_ObjectDataForIX* p)
     {
         ReleaseObjID(&p->PrimaryId);
-        iwe(&p->ObjectData);
+        Destructor(&p->ObjectData);
         ReleaseTypedValue(&p->VersionCommentHistory.Value);
         for (uint i = 0; i < p->UpdatedFiles.Count; i++)
         {
-            jim((CMF_FileID*)p->UpdatedFiles.Items + i);
+            Destructor((CMF_FileID*)p->UpdatedFiles.Items + i);
         }
         ReleaseArray(&p->UpdatedFiles.Items, &p->UpdatedFiles.Count);
         for (uint i = 0; i < p->ObjIdAliases.Count; i++)
@@ -377,88 +352,88 @@ internal partial class Module1
         ReleaseTimestamp(&p->IndexMetadata.VersionForIX);
     }
 
-    internal static unsafe void iwa(CMF_ObjVerDataForMIX* p)
+    internal static unsafe void Destructor(CMF_ObjVerDataForMIX* p)
     {
         CMF_ObjVerInfoForMIX* info = &p->ObjVerInfoForMIX;
-        iwh(&info->ObjVer);
+        Destructor(&info->ObjVer);
         ReleaseObjID(&info->OriginalObjID);
-        jlk(&info->Acl);
+        Destructor(&info->Acl);
         ReleaseSlot(&info->ExtId);
         ReleaseFiles(&info->Files, &info->FileCount);
         if (p->ObjectData.Value != 0)
         {
-            iwf((CMF_ObjectVersionEx*)p->ObjectData.Value);
+            Destructor((CMF_ObjectVersionEx*)p->ObjectData.Value);
             ReleaseSlot(&p->ObjectData.Value);
         }
-        iwg(&p->PropertyValues);
+        Destructor(&p->PropertyValues);
         ReleaseTypedValue(&p->VersionCommentHistory.Value);
     }
 
-    internal static unsafe void ivz(CMF_ObjIDInfoForMIX* p)
+    internal static unsafe void Destructor(CMF_ObjIDInfoForMIX* p)
     {
         ReleaseObjID(&p->ObjID);
         ReleaseSlot(&p->LatestCheckedInVersion.RepositoryObjectVersionId);
         ReleaseTimestamp(&p->VersionForMIX);
     }
 
-    internal static unsafe void ivy(CMF_FileInfoForFIX* p)
+    internal static unsafe void Destructor(CMF_FileInfoForFIX* p)
     {
         ReleaseObjID(&p->ObjFileVer.ObjId);
         ReleaseFileVer(&p->ObjFileVer.FileVer);
         ReleaseTimestamp(&p->VersionForFIX);
     }
 
-    internal static unsafe void ivx(CMF_RepositoryIndexerOptions* p)
+    internal static unsafe void Destructor(CMF_RepositoryIndexerOptions* p)
     {
         ReleaseSlot(&p->IndexInfo.ExternalRepository);
         ReleaseArray(&p->RelevantObjectTypes.Items, &p->RelevantObjectTypes.Count);
     }
 
-    internal static unsafe void ivw(CMF_FolderData* p)
+    internal static unsafe void Destructor(CMF_FolderData* p)
     {
-        jiq(&p->Folder);
+        Destructor(&p->Folder);
     }
 
-    internal static unsafe void ivv(CMF_ExtObjectInfo* p)
+    internal static unsafe void Destructor(CMF_ExtObjectInfo* p)
     {
         ReleaseObjectLevelInfo(&p->ObjectLevelInfo);
-        iwe(&p->LatestObjectVersionInfo.ObjectData);
-        iwh(&p->OriginalObjVer);
+        Destructor(&p->LatestObjectVersionInfo.ObjectData);
+        Destructor(&p->OriginalObjVer);
     }
 
-    internal static unsafe void ivu(CMF_VersionVisibilityCheckResult* p)
+    internal static unsafe void Destructor(CMF_VersionVisibilityCheckResult* p)
     {
-        iwh(&p->ObjVer);
+        Destructor(&p->ObjVer);
         if (p->LatestVisibleVersion.Value != 0)
         {
-            iwh((CMF_ObjVer*)p->LatestVisibleVersion.Value);
+            Destructor((CMF_ObjVer*)p->LatestVisibleVersion.Value);
             ReleaseSlot(&p->LatestVisibleVersion.Value);
         }
     }
 
-    internal static unsafe void ivt(CMF_SearchResultsItem* p)
+    internal static unsafe void Destructor(CMF_SearchResultsItem* p)
     {
-        iwf(&p->ObjectVersionEx);
+        Destructor(&p->ObjectVersionEx);
     }
 
-    internal static unsafe void jiq(CMF_Folder* p)
+    internal static unsafe void Destructor(CMF_Folder* p)
     {
         ReleaseRepositoryId(&p->ID);
         ReleaseSlot(&p->Name);
     }
 
-    internal static unsafe void jio(CMF_PluginInfo* p)
+    internal static unsafe void Destructor(CMF_PluginInfo* p)
     {
         ReleaseSlot(&p->Name);
         ReleaseSlot(&p->Path);
     }
 
-    internal static unsafe void jii(CMF_PropertyValueSuggestion* p)
+    internal static unsafe void Destructor(CMF_PropertyValueSuggestion* p)
     {
         ReleaseTypedValue(&p->PropertyValue.Value);
     }
 
-    internal static unsafe void jig(CMF_RepositoryACLSubject* p)
+    internal static unsafe void Destructor(CMF_RepositoryACLSubject* p)
     {
         ReleaseSlot(&p->RepositoryDisplayName);
         ReleaseSlot(&p->RepositoryName);
@@ -469,19 +444,19 @@ internal partial class Module1
     /// <summary>
     /// An access control entry owns no memory: its subject and permissions are plain values.
     /// </summary>
-    internal static unsafe void jif(CMF_AccessControlEntry* p)
+    internal static unsafe void Destructor(CMF_AccessControlEntry* p)
     {
     }
 
-    internal static unsafe void jie(CMF_AuxObjectIndexerSettings* p)
+    internal static unsafe void Destructor(CMF_AuxObjectIndexerSettings* p)
     {
         ReleaseSlot(&p->IndexerId);
-        CMF_FolderArray* folders = ize(p);
-        for (int list = 0; list < 2; list++, folders = izf(p))
+        CMF_FolderArray* folders = GetExternalRepositoryPaths(p);
+        for (int list = 0; list < 2; list++, folders = GetExternalRepositoryPathsToExclude(p))
         {
             for (uint i = 0; i < folders->Count; i++)
             {
-                jiq((CMF_Folder*)folders->Items + i);
+                Destructor((CMF_Folder*)folders->Items + i);
             }
             ReleaseArray(&folders->Items, &folders->Count);
         }
@@ -497,23 +472,23 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void jhz(CMF_RepositoryUserGroup* p)
+    internal static unsafe void Destructor(CMF_RepositoryUserGroup* p)
     {
-        jig(&p->Group);
+        Destructor(&p->Group);
         for (uint i = 0; i < p->MemberCount; i++)
         {
-            jig((CMF_RepositoryACLSubject*)p->Members + i);
+            Destructor((CMF_RepositoryACLSubject*)p->Members + i);
         }
         ReleaseArray(&p->Members, &p->MemberCount);
     }
 
-    internal static unsafe void jnf(RegisterServerHelper.KeyValuePair* p)
+    internal static unsafe void Destructor(RegisterServerHelper.KeyValuePair* p)
     {
         ReleaseSlot(&p->Key);
         ReleaseSlot(&p->Value);
     }
 
-    internal static unsafe void fej(CManagedError.CManagedException.CErrorLineData* p)
+    internal static unsafe void Destructor(CManagedError.CManagedException.CErrorLineData* p)
     {
         SysFreeString((uint)p->Method);
         SysFreeString((uint)p->FileName);
@@ -521,7 +496,7 @@ internal partial class Module1
         p->FileName = 0;
     }
 
-    internal static unsafe void fel(CManagedError.CManagedException* p)
+    internal static unsafe void Destructor(CManagedError.CManagedException* p)
     {
         SysFreeString((uint)p->Message);
         SysFreeString((uint)p->TypeName);
@@ -531,7 +506,7 @@ internal partial class Module1
         for (int i = 0; i < p->LineCount; i++)
         {
             CManagedError.CManagedException.CErrorLineData* line = (CManagedError.CManagedException.CErrorLineData*)((int*)p->Lines)[i];
-            fej(line);
+            Destructor(line);
             free(line);
         }
         free((void*)p->Lines);
@@ -548,52 +523,52 @@ internal partial class Module1
         vector[0] = vector[1] = vector[2] = 0;
     }
 
-    internal static unsafe void iuj(std.co* p)
+    internal static unsafe void Destructor(std.co* p)
     {
         ReleaseVector((int*)p);
     }
 
-    internal static unsafe void iup(std.cw* p)
+    internal static unsafe void Destructor(std.cw* p)
     {
         ReleaseVector((int*)p);
     }
 
-    internal static unsafe void jgq(std.cg* p)
+    internal static unsafe void Destructor(std.cg* p)
     {
         ReleaseVector((int*)p);
     }
 
-    internal static unsafe void jgj(std.bu* p)
+    internal static unsafe void Destructor(std.bu* p)
     {
         ReleaseVector((int*)p);
     }
 
-    internal static unsafe void jgg(std.cb* p)
+    internal static unsafe void Destructor(std.cb* p)
     {
         ReleaseVector((int*)p);
     }
 
-    internal static unsafe void jga(std.cd* p)
+    internal static unsafe void Destructor(std.cd* p)
     {
         ReleaseVector((int*)p);
     }
 
-    internal static unsafe void jfw(std.ca* p)
+    internal static unsafe void Destructor(std.ca* p)
     {
         ReleaseVector((int*)p);
     }
 
-    internal static unsafe void jfj(std.br* p)
+    internal static unsafe void Destructor(std.br* p)
     {
         ReleaseVector((int*)p);
     }
 
-    internal static unsafe void jff(std.bp* p)
+    internal static unsafe void Destructor(std.bp* p)
     {
         ReleaseVector((int*)p);
     }
 
-    internal static unsafe void jfb(std.bw* p)
+    internal static unsafe void Destructor(std.bw* p)
     {
         ReleaseVector((int*)p);
     }
@@ -618,22 +593,22 @@ internal partial class Module1
         pointer[0] = pointer[1] = 0;
     }
 
-    internal static unsafe void jjv(std.ContentProviderHostPtr* p)
+    internal static unsafe void Destructor(std.ContentProviderHostPtr* p)
     {
         ReleaseHostPointer((int*)p);
     }
 
-    internal static unsafe void jjg(std.EventReceiverHostPtr* p)
+    internal static unsafe void Destructor(std.EventReceiverHostPtr* p)
     {
         ReleaseHostPointer((int*)p);
     }
 
-    internal static unsafe void jjc(std.ServerApplicationHostPtr* p)
+    internal static unsafe void Destructor(std.ServerApplicationHostPtr* p)
     {
         ReleaseHostPointer((int*)p);
     }
 
-    internal static unsafe void jix(std.VaultHostPtr* p)
+    internal static unsafe void Destructor(std.VaultHostPtr* p)
     {
         ReleaseHostPointer((int*)p);
     }

@@ -15,7 +15,7 @@ internal partial class Module1
     /// <summary>
     /// The managed type of a native timestamp's tag; an unknown tag is not supported.
     /// </summary>
-    internal static unsafe LogicalTimestampType jbr(CMF_LogicalTimestamp* p)
+    internal static unsafe LogicalTimestampType GetTimestampType(CMF_LogicalTimestamp* p)
     {
         switch (p->Type)
         {
@@ -55,25 +55,25 @@ internal partial class Module1
     /// Writes the object infos into the (empty) native array; null gives an empty array. The
     /// array owns its items as they are written.
     /// </summary>
-    internal static unsafe void gjs(IEnumerable<ExtObjectInfo> infos, ExtArray_ExtObjectInfo* array)
+    internal static unsafe void WriteExtObjectInfos(IEnumerable<ExtObjectInfo> infos, ExtArray_ExtObjectInfo* array)
     {
         List<ExtObjectInfo> items = infos != null ? new List<ExtObjectInfo>(infos) : new List<ExtObjectInfo>();
         CMF_ExtObjectInfo* target = AllocateArray<CMF_ExtObjectInfo>(items.Count, &array->Items, &array->Count);
         for (int i = 0; i < items.Count; i++)
         {
-            gdb(items[i], target + i);
+            ConvertToNative(items[i], target + i);
         }
     }
 
     /// <summary>
     /// Writes the object versions into the (empty) native array; null gives an empty array.
     /// </summary>
-    internal static unsafe void gjt(ObjVerCollection versions, CMF_ExtArray_ObjVer* array)
+    internal static unsafe void WriteObjVers(ObjVerCollection versions, CMF_ExtArray_ObjVer* array)
     {
         CMF_ObjVer* target = AllocateArray<CMF_ObjVer>(versions?.Count ?? 0, &array->Items, &array->Count);
         for (int i = 0; i < array->Count; i++)
         {
-            gdb(versions[i], target + i);
+            ConvertToNative(versions[i], target + i);
         }
     }
 
@@ -82,7 +82,7 @@ internal partial class Module1
     /// in list order: the kind of the host and a holder from the heap whose GCHandle targets it.
     /// The server releases a holder with FreeServiceHostHandle and free.
     /// </summary>
-    internal static unsafe void gxp(List<IServiceHost> serviceHosts, CServiceHost* array)
+    internal static unsafe void BuildServiceHostHolders(List<IServiceHost> serviceHosts, CServiceHost* array)
     {
         for (int i = 0; i < serviceHosts.Count; i++)
         {
@@ -107,7 +107,7 @@ internal partial class Module1
     /// <summary>
     /// Records the exception chain in the error, for native code to read.
     /// </summary>
-    internal static unsafe void gxz(CManagedError* error, Exception ex)
+    internal static unsafe void StoreException(CManagedError* error, Exception ex)
     {
         StoreException((CManagedErrorScope*)error, ex);
     }
@@ -115,7 +115,7 @@ internal partial class Module1
     /// <summary>
     /// Appends one exception record: HRESULT, message, type, source, stack trace and its frames.
     /// </summary>
-    internal static unsafe void gya(CManagedError* error, Exception ex)
+    internal static unsafe void AppendException(CManagedError* error, Exception ex)
     {
         CManagedError.CManagedException* record = AppendRecord(error, ex.HResult, ex.Message);
         record->TypeName = ToBstr(ex.GetType().FullName);
@@ -140,14 +140,6 @@ internal partial class Module1
             line->Column = frame.GetFileColumnNumber();
             line->Line = frame.GetFileLineNumber();
         }
-    }
-
-    /// <summary>
-    /// Appends a record with only a message and an HRESULT.
-    /// </summary>
-    internal static unsafe void gyb(CManagedError* error, string message, int hr)
-    {
-        AppendRecord(error, hr, message);
     }
 
     private static unsafe CManagedError.CManagedException* AppendRecord(CManagedError* error, int hr, string message)

@@ -42,14 +42,6 @@ internal partial class Module1
         throw new ArgumentException();
     }
 
-    /// <summary>
-    /// AtlThrow: out-of-memory as a memory exception, any other code as an OLE exception.
-    /// </summary>
-    internal static void fep(int hr)
-    {
-        ThrowHResult(hr);
-    }
-
     internal static unsafe void* calloc(uint count, uint size)
     {
         ulong total = (ulong)count * size;
@@ -127,7 +119,7 @@ internal partial class Module1
     /// <summary>
     /// Zero-fills count bytes from the given address.
     /// </summary>
-    internal static unsafe void gzd(int address, uint count)
+    internal static unsafe void ZeroMemory(int address, uint count)
     {
         NativeHeap.Clear((byte*)address, count);
     }
@@ -386,7 +378,7 @@ internal partial class Module1
     /// <summary>
     /// InitializeCriticalSectionEx: an unowned section with the given spin count.
     /// </summary>
-    internal static unsafe int ivo(_RTL_CRITICAL_SECTION* section, uint spinCount, uint flags)
+    internal static unsafe int InitializeCriticalSectionEx(_RTL_CRITICAL_SECTION* section, uint spinCount, uint flags)
     {
         if (section == null)
         {
@@ -429,7 +421,7 @@ internal partial class Module1
     /// <summary>
     /// The CAtlModule constructor: no locks, no term functions and an initialized section.
     /// </summary>
-    internal static unsafe void hrg(ATL.CAtlModule* p)
+    internal static unsafe void ConstructAtlModule(ATL.CAtlModule* p)
     {
         p->cbSize = sizeof(ATL.CAtlModule);
         p->m_nLockCnt = 0;
@@ -440,7 +432,7 @@ internal partial class Module1
     /// <summary>
     /// ClearReplacements: frees every key and value text, then the two arrays; returns S_OK.
     /// </summary>
-    internal static unsafe int hpc(ATL.CExpansionVector* p)
+    internal static unsafe int ClearReplacements(ATL.CExpansionVector* p)
     {
         for (int i = 0; i < p->m_nSize; i++)
         {
@@ -461,7 +453,7 @@ internal partial class Module1
     /// <summary>
     /// GetLength.
     /// </summary>
-    internal static unsafe int ivh(ATL.cu* p)
+    internal static unsafe int GetLength(ATL.CSimpleStringW* p)
     {
         return p->m_pszData != 0 ? StringHeader(p->m_pszData)[0] : 0;
     }
@@ -469,9 +461,9 @@ internal partial class Module1
     /// <summary>
     /// GetBuffer: a writable buffer of at least minLength characters, keeping the text.
     /// </summary>
-    internal static unsafe char* ivi(ATL.cu* p, int minLength)
+    internal static unsafe char* GetBuffer(ATL.CSimpleStringW* p, int minLength)
     {
-        int length = ivh(p);
+        int length = GetLength(p);
         int capacity = Math.Max(minLength, length);
         if (p->m_pszData == 0 || StringHeader(p->m_pszData)[1] < capacity)
         {
@@ -491,7 +483,7 @@ internal partial class Module1
     /// <summary>
     /// ReleaseBuffer: sets the length (-1 measures up to the terminator) and terminates the text.
     /// </summary>
-    internal static unsafe void iuz(ATL.cu* p, int newLength)
+    internal static unsafe void ReleaseBuffer(ATL.CSimpleStringW* p, int newLength)
     {
         if (p->m_pszData == 0)
         {
@@ -509,7 +501,7 @@ internal partial class Module1
     /// <summary>
     /// The text; an empty string has the shared empty text.
     /// </summary>
-    internal static unsafe char* ivd(ATL.cu* p)
+    internal static unsafe char* GetString(ATL.CSimpleStringW* p)
     {
         if (p->m_pszData != 0)
         {
@@ -525,14 +517,14 @@ internal partial class Module1
     /// <summary>
     /// Compare: ordinal, negative when the string sorts before text.
     /// </summary>
-    internal static unsafe int iuy(ATL.ap* p, char* text)
+    internal static unsafe int Compare(ATL.CStringW* p, char* text)
     {
-        return CompareText(ivd((ATL.cu*)p), text);
+        return CompareText(GetString((ATL.CSimpleStringW*)p), text);
     }
 
-    internal static unsafe int iuy(ATL.CSimpleStringW* p, char* text)
+    internal static unsafe int Compare(ATL.CSimpleStringW* p, char* text)
     {
-        return CompareText(ivd((ATL.cu*)p), text);
+        return CompareText(GetString(p), text);
     }
 
     private static unsafe int CompareText(char* left, char* right)
@@ -548,7 +540,7 @@ internal partial class Module1
     /// <summary>
     /// The CString destructor: frees the text.
     /// </summary>
-    internal static unsafe void ive(ATL.ap* p)
+    internal static unsafe void Destructor(ATL.CStringW* p)
     {
         if (p->m_pszData != 0)
         {

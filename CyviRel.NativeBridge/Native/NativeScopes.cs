@@ -93,7 +93,7 @@ internal struct CArchive
 
 // Native holders of managed hosts: a GCHandle value in the first 4-byte slot.
 
-internal struct cp
+internal struct CApplicationHostHandle
 {
     public int Handle;
 }
@@ -219,12 +219,7 @@ namespace ATL
     // CString-like holders: the text pointer at +0; the text follows a header of length (-8) and
     // capacity (-4) in characters.
 
-    internal struct ap
-    {
-        public int m_pszData;
-    }
-
-    internal struct cu
+    internal struct CStringW
     {
         public int m_pszData;
     }
@@ -241,12 +236,12 @@ namespace ATL
         public int p;
     }
 
-    internal struct ez
+    internal struct CComPtrVault
     {
         public int p;
     }
 
-    internal struct hg
+    internal struct CComPtrErrorInfo
     {
         public int p;
     }

@@ -296,7 +296,7 @@ internal struct CMF_PropertyDef
 }
 
 /// <summary>
-/// ExtIDStatus (+20) and ExtId (+24) are read by offset in Module1.3.
+/// ExtIDStatus (+20) and ExtId (+24) are read by offset in Module1.EntryPoints.cs.
 /// </summary>
 [StructLayout(LayoutKind.Explicit, Size = 52)]
 internal struct CMF_ItemInfo

@@ -74,7 +74,7 @@ namespace ServerStandIn
             string index = connectionId + " " + (auxiliaryIndexerId ?? kind) + (partition != null ? " " + partition : "");
             if (this.IndexingTimestamps.TryGetValue(index, out LogicalTimestamp last))
             {
-                Module1.gdb(last, &native->LastVersion);
+                Module1.ConvertToNative(last, &native->LastVersion);
             }
             else
             {
@@ -133,13 +133,13 @@ namespace ServerStandIn
                         throw new ArgumentException("No index " + kind);
                     }
                     batches++;
-                    Module1.jhv(&native->LastVersion);
-                    Module1.gdb(lastSeen, &native->LastVersion);
+                    Module1.SetNone(&native->LastVersion);
+                    Module1.ConvertToNative(lastSeen, &native->LastVersion);
                 }
             }
             finally
             {
-                Module1.jhv(&native->LastVersion);
+                Module1.SetNone(&native->LastVersion);
                 NativeHeap.Free((void*)native->ExternalRepositoryConnectionId);
                 NativeHeap.Free((void*)native->AuxiliaryIndexerId);
                 NativeHeap.Free((void*)native->Partition);
@@ -153,9 +153,9 @@ namespace ServerStandIn
             var native = (CMF_RepositoryIndexerOptions*)Module1.calloc(1, (uint)sizeof(CMF_RepositoryIndexerOptions));
             try
             {
-                Module1.gdb(options, native);
+                Module1.ConvertToNative(options, native);
                 var types = new IntegerCollection();
-                Module1.gdc(&native->RelevantObjectTypes, types);
+                Module1.ConvertFromNative(&native->RelevantObjectTypes, types);
                 return string.Format("{0} {1} acl={2} partitions={3} engine={4} types=[{5}]", Text(native->IndexInfo.ExternalRepository), (IndexedDataType)native->IndexInfo.IndexedDataType,
                     native->IndexAccessControlLists, native->PartitioningRule.PartitionCount, native->SearchEngineOptions.Engine, string.Join(",", types));
             }
@@ -171,17 +171,17 @@ namespace ServerStandIn
             var version = (CMF_ObjVerDataForMIX*)Module1.calloc(1, (uint)sizeof(CMF_ObjVerDataForMIX));
             try
             {
-                Module1.gdb(result.Object.ObjID, &native->ObjID);
+                Module1.ConvertToNative(result.Object.ObjID, &native->ObjID);
                 native->Destroyed = result.Object.Destroyed;
-                Module1.gdb(result.Object.LatestCheckedInVersion, &native->LatestCheckedInVersion);
-                Module1.gdb(result.Object.VersionForMIX, &native->VersionForMIX);
-                Module1.gdb(result.Object.ObjectFlags, &native->ObjectFlags);
+                Module1.ConvertToNative(result.Object.LatestCheckedInVersion, &native->LatestCheckedInVersion);
+                Module1.ConvertToNative(result.Object.VersionForMIX, &native->VersionForMIX);
+                Module1.ConvertToNative(result.Object.ObjectFlags, &native->ObjectFlags);
                 native->LastModifiedForIndexing = result.Object.LastModifiedForIndexing.Ticks;
-                Module1.gdb(result.Versions.Single(), version);
+                Module1.ConvertToNative(result.Versions.Single(), version);
                 this.Store.Indexed(result.Object.ObjID, result.Versions.Single().ObjectData, native->Destroyed);
                 var properties = new PropertyValueCollection();
-                Module1.gdc(&version->PropertyValues, properties);
-                return Show(Module1.gdc(&native->ObjID), native->Destroyed, properties, version->ObjVerInfoForMIX.FileCount);
+                Module1.ConvertFromNative(&version->PropertyValues, properties);
+                return Show(Module1.ConvertFromNative(&native->ObjID), native->Destroyed, properties, version->ObjVerInfoForMIX.FileCount);
             }
             finally
             {
@@ -195,11 +195,11 @@ namespace ServerStandIn
             var native = (CMF_FileInfoForFIX*)Module1.calloc(1, (uint)sizeof(CMF_FileInfoForFIX));
             try
             {
-                Module1.gdb(result.File.ObjFileVersion, &native->ObjFileVer);
-                Module1.gdb(result.File.LogicalVersion, &native->VersionForFIX);
+                Module1.ConvertToNative(result.File.ObjFileVersion, &native->ObjFileVer);
+                Module1.ConvertToNative(result.File.LogicalVersion, &native->VersionForFIX);
                 native->Destroyed = result.File.Destroyed;
                 this.Store.Indexed(result.File.ObjFileVersion.ObjId, result.File.ObjectData, native->Destroyed);
-                ObjFileVer file = Module1.gdc(&native->ObjFileVer);
+                ObjFileVer file = Module1.ConvertFromNative(&native->ObjFileVer);
                 return Show(file.ObjId, native->Destroyed, null, 0) + " file " + file.FileVer.FileId.RepositoryFileId;
             }
             finally
@@ -213,11 +213,11 @@ namespace ServerStandIn
             var native = (CMF_ObjectDataForIX*)Module1.calloc(1, (uint)sizeof(CMF_ObjectDataForIX));
             try
             {
-                Module1.gdb(result.Object, native);
+                Module1.ConvertToNative(result.Object, native);
                 this.Store.Indexed(result.Object.PrimaryId, result.Object.ObjectData, native->Destroyed);
                 var properties = new PropertyValueCollection();
-                Module1.gdc(&native->ObjectData.PropertyValues, properties);
-                return Show(Module1.gdc(&native->PrimaryId), native->Destroyed, properties, native->ObjectData.ObjectVersionEx.ObjectVersion.FileCount);
+                Module1.ConvertFromNative(&native->ObjectData.PropertyValues, properties);
+                return Show(Module1.ConvertFromNative(&native->PrimaryId), native->Destroyed, properties, native->ObjectData.ObjectVersionEx.ObjectVersion.FileCount);
             }
             finally
             {

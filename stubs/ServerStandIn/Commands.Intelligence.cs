@@ -45,7 +45,7 @@ namespace ServerStandIn
                 }
                 ToNative(services, &request->IntelligenceServices, &request->IntelligenceServicesCount);
                 result = Module1.GetIntelligenceServiceHost(holder).GetAutomaticMetadataForFiles(
-                    this.Vault, this.GetSystemUsers()[0], Module1.gdc(request), null, null, files);
+                    this.Vault, this.GetSystemUsers()[0], Module1.ConvertFromNative(request), null, null, files);
             }
             finally
             {
@@ -65,9 +65,9 @@ namespace ServerStandIn
             }
             var received = new PropertyValueCollection();
             var nativeValues = (CMF_PropertyValueArray*)NativeHeap.Allocate((uint)sizeof(CMF_PropertyValueArray));
-            Module1.gdb(values, nativeValues);
-            Module1.gdc(nativeValues, received);
-            Module1.iwg(nativeValues);
+            Module1.ConvertToNative(values, nativeValues);
+            Module1.ConvertFromNative(nativeValues, received);
+            Module1.Destructor(nativeValues);
             NativeHeap.Free(nativeValues);
 
             var lines = new List<string>();

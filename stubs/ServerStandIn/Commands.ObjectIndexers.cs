@@ -89,7 +89,7 @@ namespace ServerStandIn
                 native->IndexDocumentVault = settings.IndexDocumentVault;
                 ToNative(settings.ExternalRepositoryPaths, &native->ExternalRepositoryPaths);
                 ToNative(settings.ExternalRepositoryPathsToExclude, &native->ExternalRepositoryPathsToExclude);
-                Module1.gdb(settings.ObjectTypeFilter, &native->ObjectTypeFilter);
+                Module1.ConvertToNative(settings.ObjectTypeFilter, &native->ObjectTypeFilter);
                 native->IndexObjectsWithNoFiles = settings.IndexObjectsWithNoFiles;
                 native->IndexUnmanagedObjects = settings.IndexUnmanagedObjects;
                 native->IndexManagedObjects = settings.IndexManagedObjects;
@@ -118,7 +118,7 @@ namespace ServerStandIn
             target->Count = (uint)folders.Count;
             for (int i = 0; i < folders.Count; i++)
             {
-                Module1.gdb(folders[i].Info.ExternalViewID, &items[i].ID);
+                Module1.ConvertToNative(folders[i].Info.ExternalViewID, &items[i].ID);
             }
         }
 

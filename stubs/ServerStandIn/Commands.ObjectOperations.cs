@@ -90,7 +90,7 @@ namespace ServerStandIn
             {
                 for (int i = 0; i < objVers.Count; i++)
                 {
-                    Module1.gdb(objVers[i], nativeObjVers + i);
+                    Module1.ConvertToNative(objVers[i], nativeObjVers + i);
                 }
                 WriteUser(user != null ? ParseUser(user) : null, callInformation);
 
@@ -113,7 +113,7 @@ namespace ServerStandIn
                 Module1.free((void*)error->Exceptions);
                 for (int i = 0; i < objVers.Count; i++)
                 {
-                    Module1.iwh(nativeObjVers + i);
+                    Module1.Destructor(nativeObjVers + i);
                 }
                 NativeHeap.Free(error);
                 NativeHeap.Free(callInformation);
@@ -131,8 +131,8 @@ namespace ServerStandIn
             for (int i = 0; i < array->Count; i++)
             {
                 var info = (CMF_ExtObjectInfo*)array->Items + i;
-                ObjID objId = Module1.gdc(&info->ObjectLevelInfo.ObjID);
-                lines.Add(info->LatestVisible ? ShowObjVer(Module1.gdc(&info->LatestObjectVersionInfo.ObjectData.ObjectVersionEx.ObjectVersion.ObjVer))
+                ObjID objId = Module1.ConvertFromNative(&info->ObjectLevelInfo.ObjID);
+                lines.Add(info->LatestVisible ? ShowObjVer(Module1.ConvertFromNative(&info->LatestObjectVersionInfo.ObjectData.ObjectVersionEx.ObjectVersion.ObjVer))
                     : objId.RepositoryConnectionId + ":" + objId.RepositoryItemId + (info->ObjectVisible ? " deleted" : " destroyed"));
                 Module1.ScalarDeletingDestructor(info, 0);
             }
@@ -147,8 +147,8 @@ namespace ServerStandIn
             var lines = new List<string>();
             for (int i = 0; i < array->Count; i++)
             {
-                lines.Add(ShowObjVer(Module1.gdc((CMF_ObjVer*)array->Items + i)));
-                Module1.iwh((CMF_ObjVer*)array->Items + i);
+                lines.Add(ShowObjVer(Module1.ConvertFromNative((CMF_ObjVer*)array->Items + i)));
+                Module1.Destructor((CMF_ObjVer*)array->Items + i);
             }
             Module1.free((void*)array->Items);
             NativeHeap.Free(array);

@@ -10,7 +10,7 @@ namespace ServerStandIn
         /// <summary>
         /// The native holder of the connector host: a GCHandle in a 4-byte slot.
         /// </summary>
-        private cp* hostHolder;
+        private CApplicationHostHandle* hostHolder;
 
         /// <summary>
         /// The native array of the service hosts, one holder per host, as the bridge built it.
@@ -41,7 +41,7 @@ namespace ServerStandIn
 
         private void CreateHost()
         {
-            this.hostHolder = Module1.AllocApplicationHostHandle((cp*)NativeHeap.Allocate((uint)sizeof(cp)));
+            this.hostHolder = Module1.AllocApplicationHostHandle((CApplicationHostHandle*)NativeHeap.Allocate((uint)sizeof(CApplicationHostHandle)));
             Module1.SetApplicationHost(this.hostHolder, new ApplicationHost());
         }
 
@@ -91,7 +91,7 @@ namespace ServerStandIn
             nativeContext->IntelligentMetadataLayerLicenseValid = initializationContext.IntelligentMetadataLayerLicenseValid;
             try
             {
-                this.ServiceHosts = this.Host.UpdateServiceHosts(this.Vault, Module1.gdc(nativeContext));
+                this.ServiceHosts = this.Host.UpdateServiceHosts(this.Vault, Module1.ConvertFromNative(nativeContext));
             }
             finally
             {

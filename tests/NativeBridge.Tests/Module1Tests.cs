@@ -34,7 +34,7 @@ namespace NativeBridge.Tests
             for (uint value = 0; value < 0x4000; value++)
             {
                 *word = value;
-                Module1.gdc(word, capabilities);
+                Module1.ConvertFromNative(word, capabilities);
                 Module1.ConvertToNative(capabilities, word);
                 Assert.Equal(value, *word);
             }
@@ -43,17 +43,17 @@ namespace NativeBridge.Tests
             for (uint value = 0; value < 0x200; value++)
             {
                 *word = value;
-                Module1.gdc(word, item);
-                Module1.gdb(item, word);
+                Module1.ConvertFromNative(word, item);
+                Module1.ConvertToNative(item, word);
                 Assert.Equal(value & ~32u, *word);
                 *word = value & 7;
-                Module1.gdc(word, version);
-                Module1.gdb(version, word);
+                Module1.ConvertFromNative(word, version);
+                Module1.ConvertToNative(version, word);
                 Assert.Equal(value & 7, *word);
             }
             var type = new ObjectTypeFlags();
             *word = 0x21;
-            Module1.gdc(word, type);
+            Module1.ConvertFromNative(word, type);
             Assert.True(type.CanHaveFiles && type.IsTranslatable && !type.AllowAdding && !type.DisallowAsGroupingLevel);
             var folder = new FolderDataRequestFlags { FolderInfoRequested = true };
             var indexing = new IndexingRequestFlags { AcceptModifications = true };
@@ -81,7 +81,7 @@ namespace NativeBridge.Tests
             *(Guid*)&call->CallerActivityId = guid;
             call->UserCanSeeDeletedObjects = true;
             call->ClientCapabilities.UnknownFileSizeSupported = true;
-            CallInformation info = Module1.gdc(call);
+            CallInformation info = Module1.ConvertFromNative(call);
             Assert.Equal(guid, info.CallerActivityId);
             Assert.Equal(7, info.UserID);
             Assert.Equal(9, info.SessionID[63]);
@@ -96,7 +96,7 @@ namespace NativeBridge.Tests
             entry->Permissions = 3;
             type->AccessControlListForNewObjects.Entries = (int)entry;
             type->AccessControlListForNewObjects.EntryCount = 1;
-            ObjectTypeBasic basic = Module1.gdc(type);
+            ObjectTypeBasic basic = Module1.ConvertFromNative(type);
             Assert.Equal(guid, basic.Guid);
             Assert.Equal("Document", basic.Name);
             Assert.Empty(basic.AccessControlList);
@@ -124,10 +124,10 @@ namespace NativeBridge.Tests
                 source.Value.Integer.Values.Add(42);
                 source.Value.String = new LogicalTimestampString { Timestamp = "position", CreatedAtUtc = created };
                 var native = New<CMF_LogicalTimestamp>();
-                Module1.gdb(source, native);
+                Module1.ConvertToNative(source, native);
                 Assert.Equal(tag, native->Type);
                 var back = new LogicalTimestamp();
-                Module1.gdc(native, back);
+                Module1.ConvertFromNative(native, back);
                 Assert.Equal(type, back.TimestampType);
                 if (!hasInteger && !hasString)
                 {
@@ -139,9 +139,9 @@ namespace NativeBridge.Tests
                 Assert.Equal(hasString ? created : default(DateTime), back.Value.String.CreatedAtUtc);
             }
             var target = New<CMF_LogicalTimestamp>();
-            Assert.Throws<NotSupportedException>(() => Module1.gdb(new LogicalTimestamp { TimestampType = (LogicalTimestampType)99 }, target));
+            Assert.Throws<NotSupportedException>(() => Module1.ConvertToNative(new LogicalTimestamp { TimestampType = (LogicalTimestampType)99 }, target));
             target->Type = (CMF_LogicalTimestampType)99;
-            Assert.Throws<NotSupportedException>(() => Module1.gdc(target, new LogicalTimestamp()));
+            Assert.Throws<NotSupportedException>(() => Module1.ConvertFromNative(target, new LogicalTimestamp()));
         }
 
         [Fact]
@@ -162,12 +162,12 @@ namespace NativeBridge.Tests
             var native = New<CMF_AccessControlSubject>();
             var subject = new AccessControlEntrySubject { Type = AccessControlEntrySubjectType.UserGroup };
             subject.Data.Group = 12;
-            Module1.gdb(subject, native);
+            Module1.ConvertToNative(subject, native);
             Assert.Equal(CMF_AccessControlEntrySubjectType.CMF_ACESJ_UserGroup, native->SubjectType);
             foreach (var type in new[] { AccessControlEntrySubjectType.PseudoUser, (AccessControlEntrySubjectType)9 })
             {
                 subject.Type = type;
-                Assert.Throws<NotImplementedException>(() => Module1.gdb(subject, native));
+                Assert.Throws<NotImplementedException>(() => Module1.ConvertToNative(subject, native));
                 Assert.Equal(CMF_AccessControlEntrySubjectType.CMF_ACESJ_UserGroup, native->SubjectType);
                 Assert.Equal(12, native->SubjectData);
             }
@@ -177,7 +177,7 @@ namespace NativeBridge.Tests
         public void HolderHandlesAllocSetGetFreeAndReachEveryServiceHost()
         {
             var applicationHost = new ApplicationHost();
-            cp* holder = Module1.AllocApplicationHostHandle(New<cp>());
+            CApplicationHostHandle* holder = Module1.AllocApplicationHostHandle(New<CApplicationHostHandle>());
             Assert.Null(Module1.GetApplicationHost(holder));
             Module1.SetApplicationHost(holder, applicationHost);
             Assert.Same(applicationHost, Module1.GetApplicationHost(holder));
@@ -204,7 +204,7 @@ namespace NativeBridge.Tests
         {
             var request = New<CMF_AutomaticMetadataRequest>();
             request->CustomData = (int)NativeHeap.AllocateString("hints");
-            Assert.Equal("hints", Module1.gdc(request).CustomData);
+            Assert.Equal("hints", Module1.ConvertFromNative(request).CustomData);
         }
 
         [Fact]
@@ -216,8 +216,8 @@ namespace NativeBridge.Tests
                 new ObjVer { ID = 4, Version = ObjVerVersion.Latest() },
             };
             var array = New<CMF_ExtArray_ObjVer>();
-            Module1.gjt(versions, array);
-            Assert.Equal(versions, Module1.gdc(array->Count, (CMF_ObjVer*)array->Items));
+            Module1.WriteObjVers(versions, array);
+            Assert.Equal(versions, Module1.ConvertFromNative(array->Count, (CMF_ObjVer*)array->Items));
         }
 
         [Fact]
@@ -230,12 +230,12 @@ namespace NativeBridge.Tests
             data.ObjVer.ID = 3;
             data.Files.Add(new ObjectFile { Title = "a", Extension = "txt", LogicalSize = 4 });
             var array = New<ExtArray_ExtObjectInfo>();
-            Module1.gjs(new[] { new ExtObjectInfo { LatestVisible = true, LatestObjectVersionInfo = data } }, array);
+            Module1.WriteExtObjectInfos(new[] { new ExtObjectInfo { LatestVisible = true, LatestObjectVersionInfo = data } }, array);
             CMF_ObjectVersionExWP* native = &((CMF_ExtObjectInfo*)array->Items)->LatestObjectVersionInfo.ObjectData;
             var back = new ObjectVersionEx();
-            Module1.gdc(&native->ObjectVersionEx, back);
+            Module1.ConvertFromNative(&native->ObjectVersionEx, back);
             var values = new PropertyValueCollection();
-            Module1.gdc(&native->PropertyValues, values);
+            Module1.ConvertFromNative(&native->PropertyValues, values);
             Assert.Equal(("Report", 3, "a", "txt", 4L), (back.Title, back.ObjVer.ID, back.Files[0].Title, back.Files[0].Extension, back.Files[0].LogicalSize));
             Assert.Equal(properties[0].Value, Assert.Single(values).Value);
             Assert.Equal(1u, native->Acl.EntryCount);
@@ -253,7 +253,7 @@ namespace NativeBridge.Tests
             new BinaryFormatter().Serialize(payload, new TimeoutException("remote"));
             CrossDomainExceptionStorage.Local.Set(payload.ToArray());
             var error = New<CManagedError>();
-            Module1.gxz(error, new InvalidOperationException("outer", new SerializationException("inner")));
+            Module1.StoreException(error, new InvalidOperationException("outer", new SerializationException("inner")));
             Assert.Null(CrossDomainExceptionStorage.Local.Get());
             // After a SerializationException the payload's message is recorded on its own first.
             var expected = new[] { ("outer", -2146233079), ("inner", -2146233076), ("remote", -2146233088), ("remote", -2146233083) };
