@@ -13,7 +13,8 @@ using CyviRel.ExternalConnectorHost.IntelligenceServiceHosting;
 using CyviRel.ExternalConnectorHost.RepositoryConnectorHosting;
 
 /// <summary>
-/// Class containing the converted code.
+/// The entry points the native server calls, the native holders of the managed hosts and the ATL
+/// and MFC helpers they use.
 /// </summary>
 internal partial class Module1
 {
@@ -799,8 +800,7 @@ internal partial class Module1
 	/// <param name="nFixedBufferLength">Fixed buffer length.</param>
 	internal unsafe static void AllocateAnsiBuffer(sbyte** ppBuff, int nLength, sbyte* pszFixedBuffer, int nFixedBufferLength)
 	{
-		// -2147024809 is E_INVALIDARG and -2147024882 is E_OUTOFMEMORY; these codes are handed to
-		// ThrowHResult.
+		// -2147024809 is E_INVALIDARG; it and E_OUTOFMEMORY are handed to ThrowHResult.
 		if (ppBuff == null)
 		{
 			ThrowHResult(-2147024809);
@@ -829,7 +829,7 @@ internal partial class Module1
 				reallocated = (sbyte*)_recalloc((void*)current, (uint)nLength, 1u);
 				if (reallocated == null)
 				{
-					ThrowHResult(-2147024882);
+					ThrowHResult(E_OUTOFMEMORY);
 				}
 				*(int*)ppBuff = (int)reallocated;
 			}
@@ -851,7 +851,7 @@ internal partial class Module1
 		// length of 129 always needs the heap.
 		if (*(int*)ppBuff == 0)
 		{
-			ThrowHResult(-2147024882);
+			ThrowHResult(E_OUTOFMEMORY);
 		}
 	}
 
@@ -1070,7 +1070,7 @@ internal partial class Module1
 			// E_OUTOFMEMORY.
 			if (bstr == null)
 			{
-				ThrowHResult(-2147024882);
+				ThrowHResult(E_OUTOFMEMORY);
 			}
 		}
 		return p;

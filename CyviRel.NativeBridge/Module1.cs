@@ -152,7 +152,7 @@ internal partial class Module1
     /// </summary>
     internal static void ThrowHResult(int hr)
     {
-        if ((hr == -2147024882))
+        if ((hr == E_OUTOFMEMORY))
         {
             AfxThrowMemoryException();
         }
@@ -315,7 +315,7 @@ internal partial class Module1
                 }
                 // A failed allocation throws out-of-memory; the slot already holds null at that
                 // point, so nothing dangles.
-                ThrowHResult(-2147024882);
+                ThrowHResult(E_OUTOFMEMORY);
             }
             ((int*)p)[0] = 0;
         }
