@@ -21,7 +21,7 @@ namespace CyviRel.ExternalConnectorHost
             [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr, SizeParamIndex = 3)] string[] strings, IntPtr rawData);
 
         [DllImport("advapi32.dll", SetLastError = true)]
-        extern static IntPtr RegisterEventSource(string? serverName, string sourceName);
+        extern static IntPtr RegisterEventSource(string serverName, string sourceName);
 
         [DllImport("advapi32.dll", SetLastError = true)]
         internal static extern bool DeregisterEventSource(IntPtr hEventLog);

@@ -180,8 +180,8 @@ namespace CyviRel.ExternalConnectorHost
                 {
                     // Errors count as similar when source and stack trace hash alike; the message
                     // text is not part of the key.
-                    var hashCode = ((logSource ?? "").ToString() + ex.StackTrace).GetHashCode();
-                    Tuple<DateTime, int>? previousOccurence = null;
+                    var hashCode = ((logSource ?? "") + ex.StackTrace).GetHashCode();
+                    Tuple<DateTime, int> previousOccurence = null;
                     ErrorMessageStackHashes.TryGetValue(hashCode, out previousOccurence);
                     if (previousOccurence == null)
                     {

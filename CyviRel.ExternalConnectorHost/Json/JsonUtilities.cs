@@ -42,7 +42,7 @@ namespace CyviRel.ExternalConnectorHost.Json
             where T : class
         {
             // Default settings keep the declared property names and write nulls, unlike ToJSON.
-            JsonSerializerSettings? serializerSettings = new JsonSerializerSettings();
+            JsonSerializerSettings serializerSettings = new JsonSerializerSettings();
             return JsonConvert.SerializeObject(obj, serializerSettings);
         }
 
