@@ -131,19 +131,19 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 			RemoteHandle<IService> service,
 			VaultApplicationInfo appInfo)
 		{
-			var httpService = service.Value as IIntelligenceService;
+			var intelligenceService = service.Value as IIntelligenceService;
 
 			// If not an intelligence service, don't bother.
-			if (httpService == null)
+			if (intelligenceService == null)
 			{
 				return;
 			}
 
 			using (this.intelligenceProvidersRwLock.Write())
 			{
-				this.services.Add(RemoteHandle.Wrap(httpService, service.RemoteDomain));
+				this.services.Add(RemoteHandle.Wrap(intelligenceService, service.RemoteDomain));
 				//// Populate the provider cache based on the service.
-				foreach (var providerName in httpService.GetConfiguredInstances())
+				foreach (var providerName in intelligenceService.GetConfiguredInstances())
 				{
 					// Each configured instance is created in its own try block so one failing
 					// provider is reported and skipped without stopping the rest.
@@ -155,7 +155,7 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 						};
 
 						// Skip providers that are not enabled.
-						if (!httpService.IsProviderEnabled(operationContext, providerName))
+						if (!intelligenceService.IsProviderEnabled(operationContext, providerName))
 						{
 							// Disabled providers are never created or listed, so they cannot be
 							// queried later.
@@ -163,12 +163,12 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 						}
 
 						var remoteProvider = new RemoteHandle<IIntelligenceProvider>(
-							httpService.CreateProvider(operationContext, providerName),
+							intelligenceService.CreateProvider(operationContext, providerName),
 							service.RemoteDomain);
 						var intelligenceProviderInfo = new IntelligenceProviderWithProcessedDeclaration(
 							providerName,
 							appInfo,
-							RemoteHandle.Wrap(httpService, service.RemoteDomain),
+							RemoteHandle.Wrap(intelligenceService, service.RemoteDomain),
 							remoteProvider,
 							service.RemoteDomain);
 
@@ -525,19 +525,19 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 			// Lookup suggestions are grouped apart from other types because a lookup group is only
 			// kept when all its members agree on the same typed value. Non-lookup groups always
 			// keep their best-quality member.
-			IEnumerable<IGrouping<GroupingKey, PropertyValueSuggestion>> enumGroupingList =
+			IEnumerable<IGrouping<GroupingKey, PropertyValueSuggestion>> lookupGroupings =
 				result.PropertyValueSuggestions.Where(x => x.Value.DataType == DataType.Lookup).GroupBy(x => new GroupingKey(x.Value, x.PropertyDef, x.DisplayValue));
-			IEnumerable<IGrouping<GroupingKey, PropertyValueSuggestion>> enumGroupingList2 =
+			IEnumerable<IGrouping<GroupingKey, PropertyValueSuggestion>> otherGroupings =
 				result.PropertyValueSuggestions.Where(x => x.Value.DataType != DataType.Lookup).GroupBy(x => new GroupingKey(x.Value, x.PropertyDef, x.DisplayValue));
 
 			result.PropertyValueSuggestions = new PropertyValueSuggestionCollection();
 			// Add only those providing the best quality for the same propertyDef and value.
-			foreach (IGrouping<GroupingKey, PropertyValueSuggestion> enumGrouping in enumGroupingList2)
+			foreach (IGrouping<GroupingKey, PropertyValueSuggestion> enumGrouping in otherGroupings)
 			{
 				result.PropertyValueSuggestions.Add(enumGrouping.OrderByDescending(i => i.Quality).FirstOrDefault());
 			}
 
-			foreach (var mixedGrouping in enumGroupingList)
+			foreach (var mixedGrouping in lookupGroupings)
 			{
 				// A lookup group of one is kept as is. In a larger group whose members carry
 				// differing lookup values, the whole group is dropped rather than picking one.
@@ -561,8 +561,6 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 			result.PropertyValueSuggestions =
 				new PropertyValueSuggestionCollection(
 					result.PropertyValueSuggestions.OrderByDescending(x => x.Quality).ToList());
-
-			return;
 		}
 
 		/// <summary>
@@ -606,12 +604,11 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 
 			private Tuple<TypedValue, int, string> GetComparisonKey()
 			{
-				// Display values compare case-insensitively through ToLower; whitespace is not
-				// actually removed despite the variable name.
-				var displayValueWithRemovedWhitespace = DisplayValue?.ToLower();
+				// Display values compare case-insensitively through ToLower.
+				var lowerCaseDisplayValue = DisplayValue?.ToLower();
 				if (this.Value == null)
 				{
-					return new Tuple<TypedValue, int, string>(null, PropertyDef, displayValueWithRemovedWhitespace);
+					return new Tuple<TypedValue, int, string>(null, PropertyDef, lowerCaseDisplayValue);
 				}
 
 				TypedValue normalizedValue;
@@ -640,7 +637,7 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 						break;
 				}
 
-				return new Tuple<TypedValue, int, string>(normalizedValue, PropertyDef, displayValueWithRemovedWhitespace);
+				return new Tuple<TypedValue, int, string>(normalizedValue, PropertyDef, lowerCaseDisplayValue);
 			}
 		}
 
