@@ -86,8 +86,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         {
             // ConcurrentDictionary enumeration does not take a snapshot, so entries added or
             // removed during the iteration may or may not be seen.
-            var currentConnections = this.connectionHandles;
-            foreach (KeyValuePair<string, StoredConnection> pair in currentConnections)
+            foreach (KeyValuePair<string, StoredConnection> pair in this.connectionHandles)
             {
                 UnresponsiveConnection unresponsiveConnectionStatus;
                 if (unresponsiveConnections.TryGetValue(pair.Key, out unresponsiveConnectionStatus))
@@ -743,10 +742,9 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         private void HandleObjectsChanged(object source, ObjectEventArgs args)
         {
             // An event from the local repository connector.
-            ObjectEventArgs objArgs = args;
             this.host.ServerVaultDataAccess.RemoveObjects(
                 CallContext.Background.CallInformation,
-                objArgs.RemovedObjects.Select(ro => ro.OriginalObjVer));
+                args.RemovedObjects.Select(ro => ro.OriginalObjVer));
         }
 
         private void HandleOperationFailed(object source, ConnectionOperationFailedEventArgs args)

@@ -664,7 +664,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
                         if (searchIndexOptions.IsFileDataIndexingEnabled())
                         {
-                            CrossDomain.RemoteHandle<FolderCrawlerOptions> crawlerOptionsHandle = new CrossDomain.RemoteHandle<FolderCrawlerOptions>(((IndexingOptions)handleSearchIndexOptions.Value.FiledataIndexingOptions).FolderCrawlerOptions, remoteRepositoryConnectorDeclaration.RemoteDomain);
+                            CrossDomain.RemoteHandle<FolderCrawlerOptions> crawlerOptionsHandle = new CrossDomain.RemoteHandle<FolderCrawlerOptions>(handleSearchIndexOptions.Value.FiledataIndexingOptions.FolderCrawlerOptions, remoteRepositoryConnectorDeclaration.RemoteDomain);
                             RepositoryCrawler crawler = CreateCrawler(connectionHandle, connectionId, crawlerOptionsHandle, mappedRepositoryConnectorDeclaration, handleSearchIndexOptions.Value.ErrorReportingLevel, appContextCbn);
                             if (crawler != null)
                             {

@@ -174,10 +174,10 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                     (((System.Net.WebException)ex).Status);
             else
             {
-                int eValue;
+                int win32ErrorCode;
                 // Fallback for exceptions of other types whose HResult carries a Win32 error code.
-                if (TryGetWin32Error(ex, out eValue))
-                    isError = IsLikelyExternallyTransientWin32Error(eValue);
+                if (TryGetWin32Error(ex, out win32ErrorCode))
+                    isError = IsLikelyExternallyTransientWin32Error(win32ErrorCode);
                 else
                     isError = false;
             }
@@ -207,7 +207,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                 {
                     // See http://blogs.msdn.com/b/oldnewthing/archive/2006/11/03/942851.aspx
                     // and http://blogs.msdn.com/b/oldnewthing/archive/2006/11/13/1082014.aspx
-                    errorCode = (int)(ex.HResult & 0x0000FFFF);
+                    errorCode = ex.HResult & 0x0000FFFF;
                     return true;
                 }
             }

@@ -587,7 +587,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                         context.Declaration.Value);
 
 
-                return (FolderContents)context.AcquireFolderSource().GetFolderContents(
+                return context.AcquireFolderSource().GetFolderContents(
                     folder,
                     folderContentsRequest,
                     objectRequest,
@@ -638,8 +638,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         /// <summary>
         /// Restart crawling from root folder by adding the root folder to the folders list.
         /// </summary>
-        /// <param name="previousCrawlingStated">When the previous crawling iteration launched or last tim a full check was performed.</param>
-        private void RestartCrawling(DateTime previousCrawlingStated)
+        /// <param name="previousCrawlingStarted">When the previous crawling iteration launched or last tim a full check was performed.</param>
+        private void RestartCrawling(DateTime previousCrawlingStarted)
         {
             var rootFolder = GetRootFolder();
             if (!rootFolder.IsValid())
@@ -656,7 +656,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             }
 
             // This timestamp becomes the cutoff for modified-object checks in the new crawl.
-            PreviousCrawlingStartedUtc = previousCrawlingStated;
+            PreviousCrawlingStartedUtc = previousCrawlingStarted;
             CrawlingStartedUtc = DateTime.UtcNow;
 
             CrawlingCompletedUtc = null;
