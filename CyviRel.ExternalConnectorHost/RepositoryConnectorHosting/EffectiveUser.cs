@@ -42,7 +42,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         {
             // Multiplying by 23 keeps swapped combinations apart, e.g. type value 1 with id 2
             // gives 25 while type 2 with id 1 gives 47. Arithmetic overflow wraps since the
-            // project is not shown to enable checked arithmetic.
+            // project does not enable checked arithmetic.
             return UserType.GetHashCode()* 23 + UserId.GetHashCode();
         }
 

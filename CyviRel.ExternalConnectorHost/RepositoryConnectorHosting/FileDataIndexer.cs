@@ -47,16 +47,16 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
             // When access control lists are indexed, object metadata is always requested rather
             // than only when needed.
-            var availableAsReadOnly = this.RepositoryIndexerOptionsCbn?.IndexAccessControlLists ?? false;
+            var readAcl = this.RepositoryIndexerOptionsCbn?.IndexAccessControlLists ?? false;
 
             // Objects that are not available are left out, so each result takes its object's
             // identity from the connector's data of it.
             var metadatas = this.Host.GetObjectInfosFromSingleProviderIfAvailable(CallContext.Background, foundObjects.ToList(), this.RepositoryConnectionId,
-                availableAsReadOnly ? RequestPartUsage.Optional : RequestPartUsage.NotRequired, RequestPartUsage.Required).ToList();
+                readAcl ? RequestPartUsage.Optional : RequestPartUsage.NotRequired, RequestPartUsage.Required).ToList();
 
             // Every file is stamped with an ignored timestamp here; only the last result later
             // receives the real batch position.
-            var lastChange = LogicalTimestamp.Ignored();
+            var notUsed = LogicalTimestamp.Ignored();
             for (int i = 0; i < metadatas.Count; i++)
             {
                 var objectIdentity = metadatas[i].Connector.Identity;
@@ -64,7 +64,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
                 // The connector's last change time falls back to the DateTime default when the
                 // connector does not provide one.
-                results.AddRange(objectData.GetAsFileInfoForFix(false, lastChange, customParameters.IncludeAllFileIds, ExtensionMethods.GetLastChangeForIndexing(metadatas[i].Connector, ExtensionMethods.LastChangeUnavailable.UseDateTimeDefault)).Select
+                results.AddRange(objectData.GetAsFileInfoForFix(false, notUsed, customParameters.IncludeAllFileIds, ExtensionMethods.GetLastChangeForIndexing(metadatas[i].Connector, ExtensionMethods.LastChangeUnavailable.UseDateTimeDefault)).Select
                 (
                     (file) => new FileDataIndexingResult()
                     {
@@ -93,12 +93,12 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             // the connector no longer has them.
             var removedObjectsBySourceId = this.Host.SearchForObjectsById(CallContext.Background.CallInformation, removedObjects.Select((ro) => ro.OriginalObjVer));
 
-            LogicalTimestamp lastChange = LogicalTimestamp.Ignored();
+            LogicalTimestamp notUsed = LogicalTimestamp.Ignored();
             var results = new List<FileDataIndexingResult>();
 
             // Each file is mapped back to its removed entry by object id; a file whose id is not
             // among the removed objects throws KeyNotFoundException from the dictionary lookup.
-            results.AddRange(removedObjectsBySourceId.SelectMany((r) => r.GetAsFileInfoForFIX(true, lastChange, customParameters.IncludeAllFileIds).ToList()).Select
+            results.AddRange(removedObjectsBySourceId.SelectMany((r) => r.GetAsFileInfoForFIX(true, notUsed, customParameters.IncludeAllFileIds).ToList()).Select
             (
                 (file) => new FileDataIndexingResult()
                 {
