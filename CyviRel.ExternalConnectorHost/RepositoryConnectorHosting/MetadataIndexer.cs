@@ -48,7 +48,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 			// Since we're using Differential crawling, we don't need to initialize the file history
 			var initialFileHistory = LogicalTimestamp.Ignored();
 
-			var mixResults = new List<MetadataIndexingResult>();foreach (var result in results)
+			var mixResults = new List<MetadataIndexingResult>();
+			foreach (var result in results)
 			{
 				var objIdInfoForMix = new ObjIDInfoForMIX
 				{
@@ -97,19 +98,19 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 		protected override IReadOnlyList<MetadataIndexingResult> ConvertToRemovedIndexerResults(IReadOnlyList<ConnectorCallResult> removedObjects, LogicalTimestamp afterBatch, MetadataIndexingParameters customParameters)
 		{
 			// Since we're using Differential crawling, we don't need to give a checkpoint
-			var r = LogicalTimestamp.Ignored();
+			var notUsed = LogicalTimestamp.Ignored();
 
 			var mixResults = new List<MetadataIndexingResult>();
-			foreach (var row in removedObjects)
+			foreach (var removedObject in removedObjects)
 			{
 				// A removed object is sent as destroyed, with an empty version, no flags and the
 				// minimum modification date, because only its identity matters for removal.
 				var objIdInfoForMix = new ObjIDInfoForMIX
 				{
-					ObjID = (ObjID) row.OriginalObjVer,
+					ObjID = removedObject.OriginalObjVer,
 					Destroyed = true,
 					LatestCheckedInVersion = new ObjVerVersion(),
-					VersionForMIX = r,
+					VersionForMIX = notUsed,
 					ObjectFlags = new ItemFlags(),
 					LastModifiedForIndexing = DateTime.MinValue
 				};
@@ -119,7 +120,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 					ExtIdStatus = ExtIdStatus.Global,
 					ExtId = null,
 					Files = new ObjectFileCollection(),
-					ObjVer = new ObjVer((ObjID) row.OriginalObjVer, ObjVerVersion.Latest()),
+					ObjVer = new ObjVer(removedObject.OriginalObjVer, ObjVerVersion.Latest()),
 					OriginalObjID = new ObjID()
 				};
 				var objVerDataForMix = new ObjVerDataForMIX() // Keys are not needed when indexing
@@ -135,7 +136,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
 				var mixIndexerResult = new MetadataIndexingResult
 				{
-					ObjectIdentity = row.OriginalObjectVersionIdentity,
+					ObjectIdentity = removedObject.OriginalObjectVersionIdentity,
 					Object = objIdInfoForMix,
 					Versions = objVersions
 				};
