@@ -181,8 +181,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
             ResumeIndexing(request, customParameters);
 
-            Task<CrawlingResults> taskCapture = null;
-            taskCapture = crawlerTask;
+            Task<CrawlingResults> taskCapture = crawlerTask;
             if (taskCapture == null)
                 throw new InvalidOperationException("Crawler state not initialized");
 
@@ -720,7 +719,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                     else
                     {
                         Host.ApplicationHost.ErrorReporter.ReportError(Host.GetConnectionFullNameAndId(RepositoryConnectionId),
-                            string.Format(CyviRel.ExternalConnectorHost.RepositoryConnectorHosting.ErrorStrings.RetryLimitExceededInIndexing, maxChancesLimit, RepositoryConnectionId, Host.GetVaultGuid()));
+                            string.Format(ErrorStrings.RetryLimitExceededInIndexing, maxChancesLimit, RepositoryConnectionId, Host.GetVaultGuid()));
 
                         //Skip batch by updating logical timestamp
                         lock (indexingLock)
@@ -866,10 +865,10 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
                     // Appends incoming results whose Id was not claimed by a newer current result,
                     // so each Id appears at most once from the incoming side.
-                    foreach (var resultIdx in resultsToMerge.Results)
+                    foreach (var incomingResult in resultsToMerge.Results)
                     {
-                        if (resultsIndexes.Remove(resultIdx.ObjectIdentity.Id) == true)
-                            updateResults.Add(resultIdx);
+                        if (resultsIndexes.Remove(incomingResult.ObjectIdentity.Id) == true)
+                            updateResults.Add(incomingResult);
                     }
 
                     this.Results = updateResults;

@@ -91,26 +91,26 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 			// reported.
 			List<ConnectorCallResult> removedObjects = new List<ConnectorCallResult>();
 			List<ConnectorCallResult> updatedObjects = new List<ConnectorCallResult>();
-			foreach (VersionVisibilityCheckResponse annV in affectedObjects)
+			foreach (VersionVisibilityCheckResponse response in affectedObjects)
 			{
 				// Filter responses:
-				if (IsRemoved(annV.Error))
+				if (IsRemoved(response.Error))
 				{
 					// The object is definitely removed: Add it to the list of removed objects.
-					removedObjects.Add(ConnectorCallResult.ConstructFrom(context, annV));
+					removedObjects.Add(ConnectorCallResult.ConstructFrom(context, response));
 				}
-				else if (annV.Successful && !annV.Visible)
+				else if (response.Successful && !response.Visible)
 				{
 					// The object is no longer visible: Either pass a new version or report the old ones as removed.
-					if (annV.LatestVisibleVersion != null)
+					if (response.LatestVisibleVersion != null)
 					{
 						// Changed: The object has a new latest version as far as this user is concerned: Add it to updated object list
-						updatedObjects.Add(ConnectorCallResult.ConstructFrom(context, annV));
+						updatedObjects.Add(ConnectorCallResult.ConstructFrom(context, response));
 					}
 					else
 					{
 						// Removed: There is no current version: Add it to removed objects list
-						removedObjects.Add(ConnectorCallResult.ConstructFrom(context, annV));
+						removedObjects.Add(ConnectorCallResult.ConstructFrom(context, response));
 					}
 				}
 			}
@@ -160,36 +160,36 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 			List<ConnectorCallResult> updatedObjects = new List<ConnectorCallResult>();
 			// A result whose error is ObjectNotFound counts as removed even when it is not
 			// successful; other failed results are skipped.
-			foreach (ConnectorCallResult annV in affectedObjects)
+			foreach (ConnectorCallResult result in affectedObjects)
 			{
 				// Filter responses:
-				if (IsRemoved(annV.Error))
+				if (IsRemoved(result.Error))
 				{
 					// Added directly to the removed objects list
-					removedObjects.Add(annV);
+					removedObjects.Add(result);
 				}
-				else if (annV.Successful)
+				else if (result.Successful)
 				{
 					// Cases: Object added; Object updated; Object removed
 
 					// Is this a case of a new object?
-					if (annV.CurrentObjectVersionIdentity != null && annV.OriginalObjectVersionIdentity == null)
+					if (result.CurrentObjectVersionIdentity != null && result.OriginalObjectVersionIdentity == null)
 					{
 						// New object discovered / added.
-						newObjects.Add(annV);
+						newObjects.Add(result);
 					}
 					// Is the object updated (=Has a new version v2 that differs from the one in CyviRel (v1)); without a current version it is removed
 					// Object updated
-					else if (annV.CurrentObjectVersionIdentity != null && !annV.OriginalObjectVersionIdentity.IsLatest && annV.CurrentObjectVersionIdentity != annV.OriginalObjectVersionIdentity)
+					else if (result.CurrentObjectVersionIdentity != null && !result.OriginalObjectVersionIdentity.IsLatest && result.CurrentObjectVersionIdentity != result.OriginalObjectVersionIdentity)
 					{
 						// Changed: The object has a new latest version as far as this user is concerned: Add it to updated object list
-						updatedObjects.Add(annV);
+						updatedObjects.Add(result);
 					}
 					// Object removed
-					else if (annV.CurrentObjectVersionIdentity == null && annV.OriginalObjectVersionIdentity != null)
+					else if (result.CurrentObjectVersionIdentity == null && result.OriginalObjectVersionIdentity != null)
 					{
 						// Removed: There is no current version: Add it to removed objects list
-						removedObjects.Add(annV);
+						removedObjects.Add(result);
 					}
 				}
 			}

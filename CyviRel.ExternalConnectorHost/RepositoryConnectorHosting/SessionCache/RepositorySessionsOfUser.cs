@@ -146,10 +146,10 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting.SessionCache
 
                             // True when a service account authentication is stored for this
                             // connection; group replication depends on it.
-                            var listOfUsers = host.ServerVaultDataAccess.IsExtensionAuthenticationSet(CallContext.Background.CallInformation, ExtensionAuthenticationSpecialUserType.ServiceAccount, connection.Id);
+                            var serviceAccountAuthenticationSet = host.ServerVaultDataAccess.IsExtensionAuthenticationSet(CallContext.Background.CallInformation, ExtensionAuthenticationSpecialUserType.ServiceAccount, connection.Id);
 
                             var associationOption = declarationHandle.Value.AssociationOptions.LoginGroupAssociation;
-                            bool doUserReplication = (handle.Value is IUserDataSource && declarationHandle.Value.AssociationOptions.GroupReplication) && listOfUsers;
+                            bool doUserReplication = (handle.Value is IUserDataSource && declarationHandle.Value.AssociationOptions.GroupReplication) && serviceAccountAuthenticationSet;
                             // Groups are linked when selected groups are configured, or when no
                             // login-group association is set and user replication is off.
                             bool associateGroups =
