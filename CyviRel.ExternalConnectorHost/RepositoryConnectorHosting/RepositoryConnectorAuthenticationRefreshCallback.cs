@@ -19,7 +19,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 		/// <summary>
 		/// Creates a new instance that stores authentication information.
 		/// </summary>
-		/// <param name="system">The system that's trying to get loginPath credentials.</param>
+		/// <param name="system">The system that's trying to get login credentials.</param>
 		/// <param name="dataAccess">A data access class.</param>
 		/// <param name="effectiveUser">The effective user for the <paramref name="dataAccess"/> call.</param>
 		public RepositoryConnectorAuthenticationRefreshCallback(string system, IServerVaultDataAccess dataAccess, EffectiveUser effectiveUser)
@@ -36,7 +36,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 		private string ExtensionName { get; }
 
 		/// <summary>
-		/// The named user loginPath.
+		/// The named user login.
 		/// </summary>
 		private EffectiveUser ExtensionUser { get; }
 
@@ -54,7 +54,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 		/// Updates authentication data.
 		/// </summary>
 		/// <param name="data">The authentication data. Causes an error to be thrown if null.</param>
-		/// <param name="loginAccount">The loginPath account.</param>
+		/// <param name="loginAccount">The login account.</param>
 		public void UpdateAuthenticationData(AuthenticationData data, string loginAccount)
 		{
 			// Each key and value of data.Data is stored as a text named value under the provider
@@ -64,10 +64,10 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
 			foreach (var v in data.Data)
 			{
-				var v2 = new NamedValue();
-				v2.Name = v.Key;
-				v2.Value = TypedValue.Text(v.Value);
-				d.Output.Add(v2);
+				var namedValue = new NamedValue();
+				namedValue.Name = v.Key;
+				namedValue.Value = TypedValue.Text(v.Value);
+				d.Output.Add(namedValue);
 			}
 
 			// Entries are keyed by user id, user type, extension name and login account, so a
@@ -100,7 +100,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 		/// <returns>The authentication data. May be null.</returns>
 		internal static AuthenticationData ToAuthenticationData(ExtensionAuthenticationResponse data)
 		{
-			AuthenticationData data1 = null;
+			AuthenticationData authenticationData = null;
 			if (data != null)
 			{
 				var d = new Dictionary<string, string>();
@@ -111,10 +111,10 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 					// If a name appears twice, the later value overwrites the earlier one.
 					d[v.Name] = v.Value.Value.Text;
 				}
-				data1 = new AuthenticationData(data.ConfigurationName, new AuthenticationProperties(d));
+				authenticationData = new AuthenticationData(data.ConfigurationName, new AuthenticationProperties(d));
 			}
 			// Null is returned when the store has no entry for this user and extension.
-			return data1;
+			return authenticationData;
 		}
 	}
 }
