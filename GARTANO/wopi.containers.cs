@@ -13,7 +13,7 @@ namespace GARTANO
     // objects (containers/{vaultGUID}/{objectType};{objectID}); its child files are the files of the documents in it.
     public partial class wopi
     {
-        private void HandleCheckContainerinfoRequest(HttpContext context, WopiRequest requestData)
+        private void HandleCheckContainerInfoRequest(HttpContext context, WopiRequest requestData)
         {
             var objHandler = RestHandler.Acquire<ObjectHandler>(HttpContext.Current);
             var sessionHandler = RestHandler.Acquire<SessionHandler>(HttpContext.Current);

@@ -120,7 +120,7 @@ namespace GARTANO
                     HandleGetRootContainerRequest(context, requestData);
                     break;
                 case RequestType.CheckContainerInfo:
-                    HandleCheckContainerinfoRequest(context, requestData);
+                    HandleCheckContainerInfoRequest(context, requestData);
                     break;
                 case RequestType.EnumerateChildren:
                     HandleEnumerateChildContainersRequest(context, requestData);
@@ -405,9 +405,9 @@ namespace GARTANO
                 var currentURL = context.Request.Url.AbsoluteUri;
                 log(String.Concat("url ", context.Request.Url.GetLeftPart(UriPartial.Path)));
                 var wopiIndex = currentURL.IndexOf(WopiPath);
-                String baseForWindowTitle = "";
+                String postMessageOrigin = "";
                 currentURL = currentURL.Substring(0, wopiIndex);
-                baseForWindowTitle = currentURL;
+                postMessageOrigin = currentURL;
                 currentURL = String.Concat(currentURL, "?", String.Format("select={0}", requestData.AccessToken));
                 // under circumstances where we cannot redirect, we need to pass in the current JWT, and other options through the window.opener.postmessage()
                 currentURL += (string)requestData.objInfo?["returnURI"];
@@ -506,7 +506,7 @@ namespace GARTANO
                 responseData.UserFriendlyName = logicContext.CurrentAuthenticationToken.Username;
 
                 responseData.CloseUrl = currentURL;
-                responseData.PostMessageOrigin = baseForWindowTitle;
+                responseData.PostMessageOrigin = postMessageOrigin;
                 responseData.ClosePostMessage = true;
                 responseData.CloseButtonClosesWindow = false;
 
@@ -658,16 +658,16 @@ namespace GARTANO
                     version = "U" + Uri.EscapeDataString(fileInfo.VersionAsString());
                 }
 
-                var vvv = fileHandler.EndUploadSession(uploadResult.UploadID.ToString(), contentID, version, blockResult.Size.ToString(), refFile);
+                var updatedObject = fileHandler.EndUploadSession(uploadResult.UploadID.ToString(), contentID, version, blockResult.Size.ToString(), refFile);
 
 
                 if (checkOut)
                 {
-                    vvv = objHandler.SetCheckOutStatus(refFile.toMFType(), CyviRel.Web.Service.Structs.MFCheckOutStatus.MFCheckOutStatusCheckedIn);
+                    updatedObject = objHandler.SetCheckOutStatus(refFile.toMFType(), CyviRel.Web.Service.Structs.MFCheckOutStatus.MFCheckOutStatusCheckedIn);
                 }
                 //new detail about X-WOPI-ItemVersion
 
-                fileInfo = fileHandler.GetFileInfo(vvv.ObjVer.toMFType(), contentID);
+                fileInfo = fileHandler.GetFileInfo(updatedObject.ObjVer.toMFType(), contentID);
                 context.Response.Headers["X-WOPI-ItemVersion"] = ((fileInfo.ChangeTimeUtc - new DateTime(1970, 1, 1)).TotalMilliseconds).ToString();
             }
             catch (UnauthorizedAccessException ex)
@@ -715,7 +715,7 @@ namespace GARTANO
                     {
                         checkOut = true;
                         refFile = objHandler.SetCheckOutStatus(refFile.toMFType(), CyviRel.Web.Service.Structs.MFCheckOutStatus.MFCheckOutStatusCheckedOut).ObjVer;
-                        var fileDetails2 = fileHandler.GetFileInfo(refFile.toMFType(), targetId);
+                        var checkedOutFile = fileHandler.GetFileInfo(refFile.toMFType(), targetId);
                         /* Creates a shared link for a different user if user is a coauthor */
                         if (requestData.isCoauthor)
                         {
@@ -724,7 +724,7 @@ namespace GARTANO
                             {
                                 CyviRelAPI.SharedLinkInfo SharedLink = new CyviRelAPI.SharedLinkInfo();
                                 SharedLink.LinkType = CyviRelAPI.MFSharedLinkType.MFSharedLinkTypeAuthenticatedAnyVersion;
-                                SharedLink.Set(refFile.toMFType(), fileDetails2.toMFType());
+                                SharedLink.Set(refFile.toMFType(), checkedOutFile.toMFType());
                                 logicContext.Vault.SharedLinkOperations.CreateSharedLink(SharedLink);
 
                             }
@@ -946,9 +946,9 @@ namespace GARTANO
                     var sessionInfo = sessionHandler.GetSessionInfo();
 
                     //return a requestData structure
-                    string computerName = null;
-                    requestData.headers.TryGetValue("X-ServerAddress", out computerName);
-                    requestData.ServerAddress = computerName;
+                    string serverAddress = null;
+                    requestData.headers.TryGetValue("X-ServerAddress", out serverAddress);
+                    requestData.ServerAddress = serverAddress;
                     requestData.VaultGUID = vault.GUID.Replace("{", "").Replace("}", "");
                     var tokenInfo = GetTokenRequestData(context.Request, requestData);
                     tokenInfo.Add("EndpointURL", requestData.ServerAddress + "/wopi.ashx/ecosystem");
@@ -1001,9 +1001,9 @@ namespace GARTANO
                     var sessionInfo = sessionHandler.GetSessionInfo();
 
                     //return a requestData structure
-                    string computerName = null;
-                    requestData.headers.TryGetValue("X-ServerAddress", out computerName);
-                    requestData.ServerAddress = computerName;
+                    string serverAddress = null;
+                    requestData.headers.TryGetValue("X-ServerAddress", out serverAddress);
+                    requestData.ServerAddress = serverAddress;
                     requestData.VaultGUID = vault.GUID.Replace("{", "").Replace("}", "");
                     var tokenInfo = GetTokenRequestData(context.Request, requestData);
                     // Folder URL by default
@@ -1026,8 +1026,8 @@ namespace GARTANO
                     // For file var uri the format is files/{vaultGUID}/{objectType};{objectID};{fileID}
                     if (path.StartsWith(FilesRequestPath))
                     {
-                        var testPath = HttpUtility.UrlDecode(path.Substring(FilesRequestPath.Length));
-                        var splitPaths = testPath.Substring(testPath.IndexOf('/') + 1).Split(';');
+                        var idPath = HttpUtility.UrlDecode(path.Substring(FilesRequestPath.Length));
+                        var splitPaths = idPath.Substring(idPath.IndexOf('/') + 1).Split(';');
                         var objVer = fileHandler.Parser.GetObjVer(splitPaths[0], splitPaths[1], "latest");
                         var fileDetails = fileHandler.GetFileInfo(objVer, splitPaths[2]);
                         //return a requestData structure
@@ -1041,12 +1041,12 @@ namespace GARTANO
                     {
                         tokenInfo = GetTokenRequestData(context.Request, requestData);
                         tokenInfo.Add("EndpointURL", wopiSrc);
-                        var testPath = HttpUtility.UrlDecode(path.Substring(ContainersRequestPath.Length));
-                        var splitPaths = testPath.Split('/');
+                        var idPath = HttpUtility.UrlDecode(path.Substring(ContainersRequestPath.Length));
+                        var splitPaths = idPath.Split('/');
                         if (splitPaths.Count() > 1 && Regex.IsMatch(splitPaths.Last(), @"^\d"))
                         {
-                            var vvv = splitPaths.Last().Split(';');
-                            var objVer = fileHandler.Parser.GetObjVer(vvv[0], vvv[1], "latest");
+                            var ids = splitPaths.Last().Split(';');
+                            var objVer = fileHandler.Parser.GetObjVer(ids[0], ids[1], "latest");
                             tokenInfo.Add("ObjVer", (new ObjVer(objVer)));
                         }
                     }
@@ -1152,9 +1152,9 @@ namespace GARTANO
             {
                 // url decode from the wopi and request URL because the RequestURL seems to be UrlDecoded already
                 var localAbsPath = new Uri(requestData.EndpointURL).AbsolutePath;
-                var aaa = HttpUtility.UrlDecode(localAbsPath);
-                var bbb = HttpUtility.UrlDecode(request.Url.AbsolutePath);
-                if (bbb != aaa && !bbb.StartsWith(aaa.TrimEnd('/') + "/"))
+                var tokenPath = HttpUtility.UrlDecode(localAbsPath);
+                var requestPath = HttpUtility.UrlDecode(request.Url.AbsolutePath);
+                if (requestPath != tokenPath && !requestPath.StartsWith(tokenPath.TrimEnd('/') + "/"))
                 {
                     return false;
                 }
