@@ -129,7 +129,7 @@ namespace GARTANO
             tokenInfo.Add("EndpointURL", String.Concat(requestData.ServerAddress, "/", WopiPath, "/", path));
             if (objVer != null) { tokenInfo.Add("ObjVer", objVer); }
             if (file != null) { tokenInfo.Add("fileObj", file); }
-            var token = (String)sessionHandler.GetTempAuthenticationToken(JsonConvert.SerializeObject(tokenInfo));
+            var token = sessionHandler.GetTempAuthenticationToken(JsonConvert.SerializeObject(tokenInfo));
             return String.Concat(tokenInfo["EndpointURL"], "?access_token=", token);
         }
 

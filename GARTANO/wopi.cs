@@ -479,8 +479,7 @@ namespace GARTANO
                 if (isWriteable)
                 {
                     EffectivePermissions effectivePermissions = objHandler.GetEffectivePermissions(effectiveObjVer.toMFType());
-                    var canWrite = ((effectivePermissions.Read == true) && (!effectivePermissions.Edit)) ? 0 : 1;
-                    var hasPermissions = canWrite == 0 ? false : true;
+                    var hasPermissions = !(effectivePermissions.Read && !effectivePermissions.Edit);
                     if (!logicContext.Vault.SessionInfo.LicenseAllowsModifications || !hasPermissions || (((int)refFile.ObjectCapabilityFlags & 1024) != 1024))
                     {
                         isWriteable = false;
@@ -906,7 +905,7 @@ namespace GARTANO
                 var tokenInfo = GetTokenRequestData(context.Request, requestData);
                 tokenInfo.Add("EndpointURL", requestData.ServerAddress + "/wopi.ashx/containers/" + VaultGUID);
                 var jsonTokenInfo = JsonConvert.SerializeObject(tokenInfo);
-                var token = (String)sessionHandler.GetTempAuthenticationToken(jsonTokenInfo);
+                var token = sessionHandler.GetTempAuthenticationToken(jsonTokenInfo);
 
                 var response = new ContainerOperationResponse();
                 response.ContainerPointer = new ContainerPointer();
@@ -953,7 +952,7 @@ namespace GARTANO
                     var tokenInfo = GetTokenRequestData(context.Request, requestData);
                     tokenInfo.Add("EndpointURL", requestData.ServerAddress + "/wopi.ashx/ecosystem");
                     var jsonTokenInfo = JsonConvert.SerializeObject(tokenInfo);
-                    var token = (String)sessionHandler.GetTempAuthenticationToken(jsonTokenInfo);
+                    var token = sessionHandler.GetTempAuthenticationToken(jsonTokenInfo);
 
                     var response = new BootstrapResponse();
                     response.Bootstrap = new BootstrapData();
@@ -1009,7 +1008,7 @@ namespace GARTANO
                     // Folder URL by default
                     tokenInfo.Add("EndpointURL", requestData.ServerAddress + "/wopi.ashx/ecosystem");
                     var jsonTokenInfo = JsonConvert.SerializeObject(tokenInfo);
-                    var token = (String)sessionHandler.GetTempAuthenticationToken(jsonTokenInfo);
+                    var token = sessionHandler.GetTempAuthenticationToken(jsonTokenInfo);
 
                     var response = new BootstrapResponse();
                     response.Bootstrap = new BootstrapData();
@@ -1052,7 +1051,7 @@ namespace GARTANO
                     }
                     // Generate new access token with values from user ID, and document ID + wopisrc
                     jsonTokenInfo = JsonConvert.SerializeObject(tokenInfo);
-                    token = (String)sessionHandler.GetTempAuthenticationToken(jsonTokenInfo);
+                    token = sessionHandler.GetTempAuthenticationToken(jsonTokenInfo);
                     response.AccessTokenInfo.AccessToken = token;
                     response.AccessTokenInfo.AccessTokenExpiry = (Int64)tokenInfo["AccessTokenExpiry"];
 
@@ -1090,7 +1089,7 @@ namespace GARTANO
 
                 // Make the new token
                 var jsonTokenInfo = JsonConvert.SerializeObject(tokenInfo);
-                var token = (String)sessionHandler.GetTempAuthenticationToken(jsonTokenInfo);
+                var token = sessionHandler.GetTempAuthenticationToken(jsonTokenInfo);
                 response.Url = String.Concat(tokenInfo["EndpointURL"], "?access_token=", token);
 
                 var settings = new JsonSerializerSettings();
