@@ -55,23 +55,18 @@ internal partial class Module1
     }
     internal static unsafe void ConvertFromNative(CMF_ObjectTypeBasic* source, CyviRel.Common.Types.ObjectTypeBasic target)
     {
-        string pSz;
-        string pSz2;
-        
         CyviRel.Common.Types.AccessControlList nacl = null;
         target.ID = source->ID;
         // Native strings are null-terminated UTF-16 pointers. A zero pointer becomes a null string
         // rather than an empty one, so callers can tell "absent" apart from "". The same rule
         // applies to every string field in this file.
-        pSz = (uint)source->Name != 0U ? new string((char*)source->Name) : null;
-        target.Name = pSz;
+        target.Name = (uint)source->Name != 0U ? new string((char*)source->Name) : null;
         ConvertFromNative(&(source->ObjectTypeFlags), target.ObjectTypeFlags);
-        pSz2 = (uint)source->ValueListName != 0 ? new string((char*)source->ValueListName) : (string)null;
-        target.ValueListName = pSz2;
+        target.ValueListName = (uint)source->ValueListName != 0 ? new string((char*)source->ValueListName) : null;
         // Native booleans are integers, and any nonzero value counts as true.
-        target.RealObjectType = (source->RealObjectType != 0 ? 1 : 0) != 0;
-        target.Hierarchical = (source->Hierarchical != 0 ? 1 : 0) != 0;
-        target.HasOwner = (source->HasOwner != 0 ? 1 : 0) != 0;
+        target.RealObjectType = source->RealObjectType != 0;
+        target.Hierarchical = source->Hierarchical != 0;
+        target.HasOwner = source->HasOwner != 0;
         target.Owner = source->Owner;
         target.OwnerPropertyDef = source->OwnerPropertyDef;
         target.DefaultPropertyDef = source->DefaultPropertyDef;
@@ -84,7 +79,7 @@ internal partial class Module1
 
         // The GUID is rebuilt field by field from the native Data1 to Data4 layout. Data4 keeps
         // its byte order of indexes 0 to 7.
-        target.Guid = new Guid((uint)source->GUID.Data1, (ushort)source->GUID.Data2, (ushort)source->GUID.Data3, (byte)source->GUID.Data4[0], (byte)source->GUID.Data4[1], (byte)source->GUID.Data4[2], (byte)source->GUID.Data4[3], (byte)source->GUID.Data4[4], (byte)source->GUID.Data4[5], (byte)source->GUID.Data4[6], (byte)source->GUID.Data4[7]);
+        target.Guid = new Guid(source->GUID.Data1, source->GUID.Data2, source->GUID.Data3, source->GUID.Data4[0], source->GUID.Data4[1], source->GUID.Data4[2], source->GUID.Data4[3], source->GUID.Data4[4], source->GUID.Data4[5], source->GUID.Data4[6], source->GUID.Data4[7]);
 
     }
     /// <summary>
@@ -223,14 +218,12 @@ internal partial class Module1
             while (x < source->IntelligenceServicesCount);
 
         uint uD = (uint)source->CustomData;
-        string nstr = uD != 0 ? new string((char*)uD) : null;
-        target.CustomData = nstr;
+        target.CustomData = uD != 0 ? new string((char*)uD) : null;
 
     }
     internal static unsafe void ConvertToNative(CyviRel.Common.Types.ExtObjectInfo source, CMF_ExtObjectInfo* target)
     {
-        
-        *(&((*target).ObjectVisible)) = source.ObjectVisible;
+        target->ObjectVisible = source.ObjectVisible;
         ConvertToNative(source.ObjectLevelInfo, &(target->ObjectLevelInfo));
         target->LatestVisible = source.LatestVisible;
         ConvertToNative(source.LatestObjectVersionInfo, &(target->LatestObjectVersionInfo));
@@ -244,8 +237,7 @@ internal partial class Module1
     {
         target.FileIdType = (CyviRel.Common.Types.FileIdType)source->FileIdType;
         target.File = source->File;
-        string pSz = (uint)source->RepositoryFileId != 0 ? new string((char*)source->RepositoryFileId) : (string)null;
-        target.RepositoryFileId = pSz;
+        target.RepositoryFileId = (uint)source->RepositoryFileId != 0 ? new string((char*)source->RepositoryFileId) : null;
     }
     internal static unsafe CyviRel.Common.Types.FileVer ConvertFromNative(CMF_FileVer* source)
     {
@@ -258,8 +250,7 @@ internal partial class Module1
         ConvertFromNative(&(source->FileID), target.FileId);
         target.FileVerType = (CyviRel.Common.Types.FileVerType)source->FileVerType;
         target.FileVersion = source->FileVersion;
-        string str = (uint)source->RepositoryFileVersionId != 0 ? new string((char*)source->RepositoryFileVersionId) : null;
-        target.RepositoryFileVersionId = str;
+        target.RepositoryFileVersionId = (uint)source->RepositoryFileVersionId != 0 ? new string((char*)source->RepositoryFileVersionId) : null;
         target.VersionSortKey = source->VersionSortKey;
     }
     /// <summary>
@@ -311,16 +302,12 @@ internal partial class Module1
     }
     internal static unsafe void ConvertFromNative(CMF_ItemInfo* source, CyviRel.Common.Types.ItemInfo target)
     {
-        string pSz;
-        string strA;
         ConvertFromNative((&(source->ObjID)), target.ObjID);
-        strA = (uint)source->Name != 0 ? new string((char*)source->Name) : (string)null;
-        target.Name = strA;
+        target.Name = (uint)source->Name != 0 ? new string((char*)source->Name) : null;
         CopyExtIdInfo(source, target.ExtIdInfo);
         target.Guid = new Guid(source->GUID.Data1, source->GUID.Data2, source->GUID.Data3, source->GUID.Data4[0], source->GUID.Data4[1], source->GUID.Data4[2], source->GUID.Data4[3], source->GUID.Data4[4], source->GUID.Data4[5], source->GUID.Data4[6], source->GUID.Data4[7]);
-        ConvertFromNative((uint*)&(source->Flags), target.ItemFlags);
-        pSz = (uint)source->IconID != 0 ? new string((char*)source->IconID) : (string)null;
-        target.IconID = pSz;
+        ConvertFromNative(&(source->Flags), target.ItemFlags);
+        target.IconID = (uint)source->IconID != 0 ? new string((char*)source->IconID) : null;
     }
     internal static unsafe void ConvertToNative(CyviRel.Common.Types.Lookup source, CMF_Lookup* target)
     {
@@ -415,8 +402,7 @@ internal partial class Module1
     internal static unsafe void ConvertFromNative(CMF_ObjVerVersion* source, CyviRel.Common.Types.ObjVerVersion target)
     {
         target.Version = source->Version;
-        string pSz = (uint)source->RepositoryObjectVersionId != 0 ? new string((char*)source->RepositoryObjectVersionId) : (string)null;
-        target.RepositoryObjectVersionId = pSz;
+        target.RepositoryObjectVersionId = (uint)source->RepositoryObjectVersionId != 0 ? new string((char*)source->RepositoryObjectVersionId) : null;
         target.SortKey = source->SortKey;
         // The specifier is cast numerically, so the native and managed enum values must stay
         // aligned.
@@ -430,11 +416,9 @@ internal partial class Module1
     }
     internal static unsafe void ConvertFromNative(CMF_PropertyDef* source, CyviRel.Common.Types.PropertyDef target)
     {
-        string pSz;
         CyviRel.Common.Types.AccessControlList nacl = null;
         target.ID = source->ID;
-        pSz = (uint)source->Name != 0 ? new string((char*)source->Name) : (string)null;
-        target.Name = pSz;
+        target.Name = (uint)source->Name != 0 ? new string((char*)source->Name) : null;
         target.Datatype = (CyviRel.Common.Types.DataType)source->Datatype;
         target.IsBasedOnValueList = source->IsBasedOnValueList != 0;
         target.ValueList = source->ValueList;
@@ -456,26 +440,18 @@ internal partial class Module1
     }
     internal static unsafe void ConvertFromNative(CMF_RepositoryACLSubject* source, CyviRel.Common.Types.RepositoryAclSubject target)
     {
-        string pSz;
-        string strA;
-        string strB;
-        string strC;
         target.RepositorySubjectType = (CyviRel.Common.Types.Acl.AccessControlEntrySubjectType)source->RepositorySubjectType;
-        strA = (uint)source->RepositoryDisplayName != 0 ? new string((char*)source->RepositoryDisplayName) : (string)null;
-        target.RepositoryDisplayName = strA;
-        strB = (uint)source->RepositoryName != 0 ? new string((char*)source->RepositoryName) : (string)null;
-        target.RepositoryName = strB;
-        strC = (uint)source->RepositorySubjectId != 0 ? new string((char*)source->RepositorySubjectId) : (string)null;
-        target.RepositorySubjectId = strC;
-        pSz = (uint)source->RepositorySubjectName != 0 ? new string((char*)source->RepositorySubjectName) : (string)null;
-        target.RepositorySubjectName = pSz;
+        target.RepositoryDisplayName = (uint)source->RepositoryDisplayName != 0 ? new string((char*)source->RepositoryDisplayName) : null;
+        target.RepositoryName = (uint)source->RepositoryName != 0 ? new string((char*)source->RepositoryName) : null;
+        target.RepositorySubjectId = (uint)source->RepositorySubjectId != 0 ? new string((char*)source->RepositorySubjectId) : null;
+        target.RepositorySubjectName = (uint)source->RepositorySubjectName != 0 ? new string((char*)source->RepositorySubjectName) : null;
         target.InternalSubjectType = (CyviRel.Common.Types.Acl.AccessControlEntrySubjectType)source->InternalSubjectType;
         target.InternalSubjectId = source->InternalSubjectId;
     }
     internal static unsafe void ConvertToNative(CyviRel.Common.Types.RepositoryIndexerOptions source, CMF_RepositoryIndexerOptions* target)
     {
         ConvertToNative(source.IndexInfo, &(target->IndexInfo));
-        *(&((*target).IndexAccessControlLists)) = source.IndexAccessControlLists;
+        target->IndexAccessControlLists = source.IndexAccessControlLists;
         CyviRel.Common.Types.IndexerPartitioningRule pSource;
         CMF_IndexerPartitioningRule* pds = &(target->PartitioningRule);
         pSource = source.PartitioningRule;
