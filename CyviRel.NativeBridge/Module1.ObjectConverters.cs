@@ -32,10 +32,10 @@ internal partial class Module1
         ConvertToNative(source.ObjectData, &(target->ObjectData));        
         // The comment history is copied inline: the definition ID is set, and then the value is
         // converted into the embedded native value.
-        CyviRel.Common.Types.PropertyValue pProp = source.VersionCommentHistory;
-        CMF_PropertyValue* pCS = &(target->VersionCommentHistory);
-        pCS->PropertyDef = pProp.PropertyDef;
-        ConvertToNative(pProp.Value, &(pCS->Value));
+        CyviRel.Common.Types.PropertyValue commentHistory = source.VersionCommentHistory;
+        CMF_PropertyValue* nativeCommentHistory = &(target->VersionCommentHistory);
+        nativeCommentHistory->PropertyDef = commentHistory.PropertyDef;
+        ConvertToNative(commentHistory.Value, &(nativeCommentHistory->Value));
         ConvertToNative(source.UpdatedFiles, &(target->UpdatedFiles));
         ConvertToNative(source.ObjIdAliases, &(target->ObjIdAliases));
         ConvertToNative(source.IndexMetadata, &(target->IndexMetadata));
@@ -49,13 +49,13 @@ internal partial class Module1
     }
     internal static unsafe CyviRel.Common.Types.ObjectTypeBasic ConvertFromNative(CMF_ObjectTypeBasic* source)
     {
-        CyviRel.Common.Types.ObjectTypeBasic pOTB = new CyviRel.Common.Types.ObjectTypeBasic();
-        ConvertFromNative(source, pOTB);
-        return pOTB;
+        CyviRel.Common.Types.ObjectTypeBasic objectType = new CyviRel.Common.Types.ObjectTypeBasic();
+        ConvertFromNative(source, objectType);
+        return objectType;
     }
     internal static unsafe void ConvertFromNative(CMF_ObjectTypeBasic* source, CyviRel.Common.Types.ObjectTypeBasic target)
     {
-        CyviRel.Common.Types.AccessControlList nacl = null;
+        CyviRel.Common.Types.AccessControlList newObjectsAcl = null;
         target.ID = source->ID;
         // Native strings are null-terminated UTF-16 pointers. A zero pointer becomes a null string
         // rather than an empty one, so callers can tell "absent" apart from "". The same rule
@@ -73,9 +73,9 @@ internal partial class Module1
         ConvertFromNative(&(source->AccessControlList), target.AccessControlList);
         // The nested list is passed by reference, so the reader may replace or create the
         // instance. The result is then stored back on the property.
-        nacl = target.AccessControlListForNewObjects;
-        ConvertFromNative(&(source->AccessControlListForNewObjects), ref nacl);
-        target.AccessControlListForNewObjects = nacl;
+        newObjectsAcl = target.AccessControlListForNewObjects;
+        ConvertFromNative(&(source->AccessControlListForNewObjects), ref newObjectsAcl);
+        target.AccessControlListForNewObjects = newObjectsAcl;
 
         // The GUID is rebuilt field by field from the native Data1 to Data4 layout. Data4 keeps
         // its byte order of indexes 0 to 7.
@@ -104,9 +104,9 @@ internal partial class Module1
     }
     internal static unsafe CyviRel.Common.Types.ObjFileVer ConvertFromNative(CMF_ObjFileVer* source)
     {
-        CyviRel.Common.Types.ObjFileVer ov = new CyviRel.Common.Types.ObjFileVer();
-        ConvertFromNative(source, ov);
-        return ov;
+        CyviRel.Common.Types.ObjFileVer objFileVer = new CyviRel.Common.Types.ObjFileVer();
+        ConvertFromNative(source, objFileVer);
+        return objFileVer;
     }
     internal static unsafe void ConvertFromNative(CMF_ObjFileVer* source, CyviRel.Common.Types.ObjFileVer target)
     {
@@ -115,9 +115,9 @@ internal partial class Module1
     }
     internal static unsafe CyviRel.Common.Types.ObjVerCollection ConvertFromNative(uint count, CMF_ObjVer* sourceArray)
     {
-        CyviRel.Common.Types.ObjVerCollection coll = new CyviRel.Common.Types.ObjVerCollection();
-        ConvertFromNative(count, sourceArray, coll);
-        return coll;
+        CyviRel.Common.Types.ObjVerCollection objVers = new CyviRel.Common.Types.ObjVerCollection();
+        ConvertFromNative(count, sourceArray, objVers);
+        return objVers;
     }
     /// <summary>
     /// Exactly count elements are read from consecutive memory, and the pointer must cover all of
@@ -128,17 +128,17 @@ internal partial class Module1
     {
         if (0 < count)
         {
-            uint count1 = count;
-            CMF_ObjVer* pSource = sourceArray;
+            uint remaining = count;
+            CMF_ObjVer* current = sourceArray;
             do
             {
-                CyviRel.Common.Types.ObjVer pProp = new CyviRel.Common.Types.ObjVer();
-                ConvertFromNative(pSource, pProp);
-                arrTarget.Add(pProp);
-                ++pSource;
-                --count1;
+                CyviRel.Common.Types.ObjVer objVer = new CyviRel.Common.Types.ObjVer();
+                ConvertFromNative(current, objVer);
+                arrTarget.Add(objVer);
+                ++current;
+                --remaining;
             }
-            while (0 < count1);
+            while (0 < remaining);
         }
     }
     internal static unsafe void ConvertToNative(CyviRel.Common.Types.ObjVerDataForMIX source, CMF_ObjVerDataForMIX* target)
@@ -148,10 +148,10 @@ internal partial class Module1
         ConvertToNative(source.PropertyValues, &(target->PropertyValues));
         // The same inline copy of the comment history as for the indexer data. The managed
         // property name keeps its spelling as declared.
-        CyviRel.Common.Types.PropertyValue pProp = source.VersionCommnentHistory;
-        CMF_PropertyValue* pCS = &(target->VersionCommentHistory);
-        pCS->PropertyDef = pProp.PropertyDef;
-        ConvertToNative(pProp.Value, &(pCS->Value));
+        CyviRel.Common.Types.PropertyValue commentHistory = source.VersionCommnentHistory;
+        CMF_PropertyValue* nativeCommentHistory = &(target->VersionCommentHistory);
+        nativeCommentHistory->PropertyDef = commentHistory.PropertyDef;
+        ConvertToNative(commentHistory.Value, &(nativeCommentHistory->Value));
     }
     /// <summary>
     /// Values are appended in native order, and an empty array adds nothing. The collection is not
@@ -159,31 +159,31 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void ConvertFromNative(CMF_PropertyValueArray* arrSource, CyviRel.Common.Types.PropertyValueCollection arrTarget)
     {
-        CyviRel.Common.Types.PropertyValue pPV1;
-        uint uD;
-        CMF_PropertyValue* pPVX2;
-        pPVX2 = arrSource->Values;
-        if ((uD = arrSource->ValueCount) > 0U)
+        CyviRel.Common.Types.PropertyValue propertyValue;
+        uint count;
+        CMF_PropertyValue* values;
+        values = arrSource->Values;
+        if ((count = arrSource->ValueCount) > 0U)
         {
-            CMF_PropertyValue* pPVX = pPVX2;
-            uint uC = uD;
+            CMF_PropertyValue* current = values;
+            uint remaining = count;
             do
             {
-                pPV1 = new CyviRel.Common.Types.PropertyValue();
-                pPV1.PropertyDef = pPVX->PropertyDef;
-                ConvertFromNative((&(pPVX->Value)), pPV1.Value);
-                arrTarget.Add(pPV1);
-                ++pPVX;
-                --uC;
+                propertyValue = new CyviRel.Common.Types.PropertyValue();
+                propertyValue.PropertyDef = current->PropertyDef;
+                ConvertFromNative(&(current->Value), propertyValue.Value);
+                arrTarget.Add(propertyValue);
+                ++current;
+                --remaining;
             }
-            while (0 < uC);
+            while (0 < remaining);
         }
     }
     internal static unsafe CyviRel.Common.Types.AutomaticMetadataRequest ConvertFromNative(CMF_AutomaticMetadataRequest* source)
     {
-        CyviRel.Common.Types.AutomaticMetadataRequest rf = new CyviRel.Common.Types.AutomaticMetadataRequest();
-        ConvertFromNative(source, rf);
-        return rf;
+        CyviRel.Common.Types.AutomaticMetadataRequest request = new CyviRel.Common.Types.AutomaticMetadataRequest();
+        ConvertFromNative(source, request);
+        return request;
     }
     /// <summary>
     /// The session ID and intelligence service lists are cleared before filling, so a reused target
@@ -192,33 +192,33 @@ internal partial class Module1
     internal static unsafe void ConvertFromNative(CMF_AutomaticMetadataRequest* source, CyviRel.Common.Types.AutomaticMetadataRequest target)
     {
         target.UploadSessionIds.Clear();
-        uint x;
-        uint t = 0;
+        uint serviceIndex;
+        uint sessionIndex = 0;
         if (0 < source->UploadSessionIdCount)
             do
             {
-                target.UploadSessionIds.Add(((int*)source->UploadSessionIds)[t]);
-                ++t;
+                target.UploadSessionIds.Add(((int*)source->UploadSessionIds)[sessionIndex]);
+                ++sessionIndex;
             }
-            while (t < source->UploadSessionIdCount);
+            while (sessionIndex < source->UploadSessionIdCount);
 
         target.ObjectType = source->ObjectType;
         ConvertFromNative(&(source->ObjVer), target.ObjVer);
         ConvertFromNative(&(source->PropertyValues), target.PropertyValues);
         target.IntelligenceServices.Clear();
-        x = 0;
+        serviceIndex = 0;
         if (0 < source->IntelligenceServicesCount)
             do
             {
                 // Each service name is a native string structure in a contiguous array. Here its
                 // Value pointer is read directly, with no test for a zero pointer.
-                target.IntelligenceServices.Add(new string((char*)(((CMF_String*)source->IntelligenceServices + x)->Value)));
-                ++x;
+                target.IntelligenceServices.Add(new string((char*)(((CMF_String*)source->IntelligenceServices + serviceIndex)->Value)));
+                ++serviceIndex;
             }
-            while (x < source->IntelligenceServicesCount);
+            while (serviceIndex < source->IntelligenceServicesCount);
 
-        uint uD = (uint)source->CustomData;
-        target.CustomData = uD != 0 ? new string((char*)uD) : null;
+        uint customDataPointer = (uint)source->CustomData;
+        target.CustomData = customDataPointer != 0 ? new string((char*)customDataPointer) : null;
 
     }
     internal static unsafe void ConvertToNative(CyviRel.Common.Types.ExtObjectInfo source, CMF_ExtObjectInfo* target)
@@ -390,9 +390,9 @@ internal partial class Module1
     }
     internal static unsafe CyviRel.Common.Types.ObjVer ConvertFromNative(CMF_ObjVer* source)
     {
-        CyviRel.Common.Types.ObjVer ov = new CyviRel.Common.Types.ObjVer();
-        ConvertFromNative(source, ov);
-        return ov;
+        CyviRel.Common.Types.ObjVer objVer = new CyviRel.Common.Types.ObjVer();
+        ConvertFromNative(source, objVer);
+        return objVer;
     }
     internal static unsafe void ConvertFromNative(CMF_ObjVer* source, CyviRel.Common.Types.ObjVer target)
     {
@@ -416,7 +416,7 @@ internal partial class Module1
     }
     internal static unsafe void ConvertFromNative(CMF_PropertyDef* source, CyviRel.Common.Types.PropertyDef target)
     {
-        CyviRel.Common.Types.AccessControlList nacl = null;
+        CyviRel.Common.Types.AccessControlList acl = null;
         target.ID = source->ID;
         target.Name = (uint)source->Name != 0 ? new string((char*)source->Name) : null;
         target.Datatype = (CyviRel.Common.Types.DataType)source->Datatype;
@@ -428,9 +428,9 @@ internal partial class Module1
         target.IsPredefinedPropertyDef = source->IsPredefinedPropertyDef != 0;
         target.IsOwnerPropertyDef = source->IsOwnerPropertyDef != 0;
         target.IsDefaultPropertyDef = source->IsDefaultPropertyDef != 0;
-        nacl = target.Acl;
-        ConvertFromNative(&(source->Acl), ref nacl);
-        target.Acl = nacl;
+        acl = target.Acl;
+        ConvertFromNative(&(source->Acl), ref acl);
+        target.Acl = acl;
     }
     internal static unsafe CyviRel.Common.Types.RepositoryAclSubject ConvertFromNative(CMF_RepositoryACLSubject* source)
     {
@@ -452,12 +452,12 @@ internal partial class Module1
     {
         ConvertToNative(source.IndexInfo, &(target->IndexInfo));
         target->IndexAccessControlLists = source.IndexAccessControlLists;
-        CyviRel.Common.Types.IndexerPartitioningRule pSource;
-        CMF_IndexerPartitioningRule* pds = &(target->PartitioningRule);
-        pSource = source.PartitioningRule;
+        CyviRel.Common.Types.IndexerPartitioningRule rule;
+        CMF_IndexerPartitioningRule* nativeRule = &(target->PartitioningRule);
+        rule = source.PartitioningRule;
         // The partitioning mode and count are narrowed to int for the native rule structure.
-        pds->PartitioningMode = (int)pSource.PartitioningMode;
-        pds->PartitionCount = (int)pSource.PartitionCount;
+        nativeRule->PartitioningMode = (int)rule.PartitioningMode;
+        nativeRule->PartitionCount = (int)rule.PartitionCount;
         ConvertToNative(source.SearchEngineOptions, &(target->SearchEngineOptions));
         ConvertToNative(source.RelevantObjectTypes, &(target->RelevantObjectTypes));
     }
@@ -508,10 +508,10 @@ internal partial class Module1
     /// </summary>
     internal static unsafe CyviRel.Common.Types.WrappedString ConvertFromNative(CMF_String* source)
     {
-        uint uD1;
+        uint valuePointer;
         CyviRel.Common.Types.WrappedString wrappedString = new CyviRel.Common.Types.WrappedString();
-        uD1 = (uint)source->Value;
-        wrappedString.Value = uD1 != 0U ? new string((char*)uD1) : null;
+        valuePointer = (uint)source->Value;
+        wrappedString.Value = valuePointer != 0U ? new string((char*)valuePointer) : null;
         return wrappedString;
     }
     internal static unsafe void ConvertToNative(CyviRel.Common.Types.Acl.AccessControlEntry source, CMF_AccessControlEntry* target)
@@ -536,23 +536,23 @@ internal partial class Module1
                 SetBinaryTime(ltTarget);
                 break;
             case CyviRel.Common.Types.LogicalTimestampType.SerialNumber:
-                CMF_LogicalTimestampInteger* pS3 = GetIntegerPayload(ltTarget);
-                ConvertToNative(netltSource.Value.Integer.Values, &(pS3->Value));
+                CMF_LogicalTimestampInteger* serialNumber = GetIntegerPayload(ltTarget);
+                ConvertToNative(netltSource.Value.Integer.Values, &(serialNumber->Value));
                 *(CMF_LogicalTimestampType*)ltTarget = CMF_LogicalTimestampType.CMF_LTT_SerialNumber;
                 break;
             case CyviRel.Common.Types.LogicalTimestampType.MThreeEvents:
-                CyviRel.Common.Types.LogicalTimestampString pProp3 = netltSource.Value.String;
-                ConvertToNative(pProp3, GetStringPayload(ltTarget));
+                CyviRel.Common.Types.LogicalTimestampString timestampString = netltSource.Value.String;
+                ConvertToNative(timestampString, GetStringPayload(ltTarget));
                 *(CMF_LogicalTimestampType*)ltTarget = CMF_LogicalTimestampType.CMF_LTT_MThreeEvents;
                 break;
             // CyviRelEventId carries both an integer part and a string part in one nested payload,
             // so both the integer and the string values are copied, and the tag is set only after
             // both.
             case CyviRel.Common.Types.LogicalTimestampType.CyviRelEventId:
-                CMF_LogicalTimestampInteger* pS4 = GetIntegerPayload(GetEventIdPayload(ltTarget));
-                ConvertToNative(netltSource.Value.Integer.Values, &(pS4->Value));
-                CyviRel.Common.Types.LogicalTimestampString pProp4 = netltSource.Value.String;
-                ConvertToNative(pProp4, GetStringPayload(GetEventIdPayload(ltTarget)));
+                CMF_LogicalTimestampInteger* eventIdInteger = GetIntegerPayload(GetEventIdPayload(ltTarget));
+                ConvertToNative(netltSource.Value.Integer.Values, &(eventIdInteger->Value));
+                CyviRel.Common.Types.LogicalTimestampString eventIdString = netltSource.Value.String;
+                ConvertToNative(eventIdString, GetStringPayload(GetEventIdPayload(ltTarget)));
                 *(CMF_LogicalTimestampType*)ltTarget = CMF_LogicalTimestampType.CMF_LTT_CyviRelEventID;
                 break;
             default:
@@ -580,10 +580,10 @@ internal partial class Module1
                 break;
             case CyviRel.Common.Types.LogicalTimestampType.MThreeEvents:
                 netltTarget.Value = new CyviRel.Common.Types.LogicalTimestamp.ValueData();
-                CMF_LogicalTimestampString* pS1 = GetStringPayload(ltSource);
-                CyviRel.Common.Types.LogicalTimestampString pProp1 = new CyviRel.Common.Types.LogicalTimestampString();
-                ConvertFromNative(pS1, pProp1);
-                netltTarget.Value.String = pProp1;
+                CMF_LogicalTimestampString* nativeString = GetStringPayload(ltSource);
+                CyviRel.Common.Types.LogicalTimestampString timestampString = new CyviRel.Common.Types.LogicalTimestampString();
+                ConvertFromNative(nativeString, timestampString);
+                netltTarget.Value.String = timestampString;
                 break;
             // This is the inverse of the CyviRelEventId branch in the writer: a fresh ValueData
             // receives both the integer and the string part, read from the same nested native
@@ -591,10 +591,10 @@ internal partial class Module1
             case CyviRel.Common.Types.LogicalTimestampType.CyviRelEventId:
                 netltTarget.Value = new CyviRel.Common.Types.LogicalTimestamp.ValueData();
                 netltTarget.Value.Integer = ConvertFromNative(GetIntegerPayload(GetEventIdPayload(ltSource)));
-                CMF_LogicalTimestampString* pS2 = GetStringPayload(GetEventIdPayload(ltSource));
-                CyviRel.Common.Types.LogicalTimestampString pProp2 = new CyviRel.Common.Types.LogicalTimestampString();
-                ConvertFromNative(pS2, pProp2);
-                netltTarget.Value.String = pProp2;
+                CMF_LogicalTimestampString* nativeEventIdString = GetStringPayload(GetEventIdPayload(ltSource));
+                CyviRel.Common.Types.LogicalTimestampString eventIdString = new CyviRel.Common.Types.LogicalTimestampString();
+                ConvertFromNative(nativeEventIdString, eventIdString);
+                netltTarget.Value.String = eventIdString;
                 break;
             default:
                 throw new System.NotSupportedException();
