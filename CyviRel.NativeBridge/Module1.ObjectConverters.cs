@@ -520,81 +520,81 @@ internal partial class Module1
         // Permissions are narrowed to 16 bits, so any bit above 15 is lost.
         target->Permissions = (short)source.Permissions;
     }
-    internal static unsafe void ConvertToNative(CyviRel.Common.Types.LogicalTimestamp netltSource, CMF_LogicalTimestamp* ltTarget)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.LogicalTimestamp source, CMF_LogicalTimestamp* target)
     {
         // The native timestamp is a tagged union whose type tag is written through the start of
         // the structure. Each branch fills the payload first and sets the tag last, so the tag
         // only names a payload that has already been written. Any type without a branch, including
         // values added to the enum later, throws NotSupportedException and leaves the target
         // partly written.
-        switch (netltSource.TimestampType)
+        switch (source.TimestampType)
         {
             case CyviRel.Common.Types.LogicalTimestampType.None:
-                SetNone(ltTarget);
+                SetNone(target);
                 break;
             case CyviRel.Common.Types.LogicalTimestampType.BinaryTime:
-                SetBinaryTime(ltTarget);
+                SetBinaryTime(target);
                 break;
             case CyviRel.Common.Types.LogicalTimestampType.SerialNumber:
-                CMF_LogicalTimestampInteger* serialNumber = GetIntegerPayload(ltTarget);
-                ConvertToNative(netltSource.Value.Integer.Values, &(serialNumber->Value));
-                *(CMF_LogicalTimestampType*)ltTarget = CMF_LogicalTimestampType.CMF_LTT_SerialNumber;
+                CMF_LogicalTimestampInteger* serialNumber = GetIntegerPayload(target);
+                ConvertToNative(source.Value.Integer.Values, &(serialNumber->Value));
+                *(CMF_LogicalTimestampType*)target = CMF_LogicalTimestampType.CMF_LTT_SerialNumber;
                 break;
             case CyviRel.Common.Types.LogicalTimestampType.MThreeEvents:
-                CyviRel.Common.Types.LogicalTimestampString timestampString = netltSource.Value.String;
-                ConvertToNative(timestampString, GetStringPayload(ltTarget));
-                *(CMF_LogicalTimestampType*)ltTarget = CMF_LogicalTimestampType.CMF_LTT_MThreeEvents;
+                CyviRel.Common.Types.LogicalTimestampString timestampString = source.Value.String;
+                ConvertToNative(timestampString, GetStringPayload(target));
+                *(CMF_LogicalTimestampType*)target = CMF_LogicalTimestampType.CMF_LTT_MThreeEvents;
                 break;
             // CyviRelEventId carries both an integer part and a string part in one nested payload,
             // so both the integer and the string values are copied, and the tag is set only after
             // both.
             case CyviRel.Common.Types.LogicalTimestampType.CyviRelEventId:
-                CMF_LogicalTimestampInteger* eventIdInteger = GetIntegerPayload(GetEventIdPayload(ltTarget));
-                ConvertToNative(netltSource.Value.Integer.Values, &(eventIdInteger->Value));
-                CyviRel.Common.Types.LogicalTimestampString eventIdString = netltSource.Value.String;
-                ConvertToNative(eventIdString, GetStringPayload(GetEventIdPayload(ltTarget)));
-                *(CMF_LogicalTimestampType*)ltTarget = CMF_LogicalTimestampType.CMF_LTT_CyviRelEventID;
+                CMF_LogicalTimestampInteger* eventIdInteger = GetIntegerPayload(GetEventIdPayload(target));
+                ConvertToNative(source.Value.Integer.Values, &(eventIdInteger->Value));
+                CyviRel.Common.Types.LogicalTimestampString eventIdString = source.Value.String;
+                ConvertToNative(eventIdString, GetStringPayload(GetEventIdPayload(target)));
+                *(CMF_LogicalTimestampType*)target = CMF_LogicalTimestampType.CMF_LTT_CyviRelEventID;
                 break;
             default:
                 throw new System.NotSupportedException();
         }
     }
-    internal static unsafe void ConvertFromNative(CMF_LogicalTimestamp* ltSource, CyviRel.Common.Types.LogicalTimestamp netltTarget)
+    internal static unsafe void ConvertFromNative(CMF_LogicalTimestamp* source, CyviRel.Common.Types.LogicalTimestamp target)
     {
         // The managed type is taken from the native tag before the switch, so the branch chosen
         // always matches how the source union was filled.
-        netltTarget.TimestampType = GetTimestampType(ltSource);
-        switch (netltTarget.TimestampType)
+        target.TimestampType = GetTimestampType(source);
+        switch (target.TimestampType)
         {
             // None and BinaryTime carry no value here, so Value is set to null and an older
             // ValueData on the target is dropped.
             case CyviRel.Common.Types.LogicalTimestampType.None:
-                netltTarget.Value = null;
+                target.Value = null;
                 break;
             case CyviRel.Common.Types.LogicalTimestampType.BinaryTime:
-                netltTarget.Value = null;
+                target.Value = null;
                 break;
             case CyviRel.Common.Types.LogicalTimestampType.SerialNumber:
-                netltTarget.Value = new CyviRel.Common.Types.LogicalTimestamp.ValueData();
-                netltTarget.Value.Integer = ConvertFromNative(GetIntegerPayload(ltSource));
+                target.Value = new CyviRel.Common.Types.LogicalTimestamp.ValueData();
+                target.Value.Integer = ConvertFromNative(GetIntegerPayload(source));
                 break;
             case CyviRel.Common.Types.LogicalTimestampType.MThreeEvents:
-                netltTarget.Value = new CyviRel.Common.Types.LogicalTimestamp.ValueData();
-                CMF_LogicalTimestampString* nativeString = GetStringPayload(ltSource);
+                target.Value = new CyviRel.Common.Types.LogicalTimestamp.ValueData();
+                CMF_LogicalTimestampString* nativeString = GetStringPayload(source);
                 CyviRel.Common.Types.LogicalTimestampString timestampString = new CyviRel.Common.Types.LogicalTimestampString();
                 ConvertFromNative(nativeString, timestampString);
-                netltTarget.Value.String = timestampString;
+                target.Value.String = timestampString;
                 break;
             // This is the inverse of the CyviRelEventId branch in the writer: a fresh ValueData
             // receives both the integer and the string part, read from the same nested native
             // payload.
             case CyviRel.Common.Types.LogicalTimestampType.CyviRelEventId:
-                netltTarget.Value = new CyviRel.Common.Types.LogicalTimestamp.ValueData();
-                netltTarget.Value.Integer = ConvertFromNative(GetIntegerPayload(GetEventIdPayload(ltSource)));
-                CMF_LogicalTimestampString* nativeEventIdString = GetStringPayload(GetEventIdPayload(ltSource));
+                target.Value = new CyviRel.Common.Types.LogicalTimestamp.ValueData();
+                target.Value.Integer = ConvertFromNative(GetIntegerPayload(GetEventIdPayload(source)));
+                CMF_LogicalTimestampString* nativeEventIdString = GetStringPayload(GetEventIdPayload(source));
                 CyviRel.Common.Types.LogicalTimestampString eventIdString = new CyviRel.Common.Types.LogicalTimestampString();
                 ConvertFromNative(nativeEventIdString, eventIdString);
-                netltTarget.Value.String = eventIdString;
+                target.Value.String = eventIdString;
                 break;
             default:
                 throw new System.NotSupportedException();
@@ -605,24 +605,24 @@ internal partial class Module1
     /// is zeroed. User and UserGroup put their identifier in that same word. Pseudo users and any
     /// other type throw before anything is written to the target.
     /// </summary>
-    internal static unsafe void ConvertToNative(CyviRel.Common.Types.Acl.AccessControlEntrySubject netaclSource, CMF_AccessControlSubject* aclTarget)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.Acl.AccessControlEntrySubject source, CMF_AccessControlSubject* target)
     {
-        if (netaclSource.Type == CyviRel.Common.Types.Acl.AccessControlEntrySubjectType.Everyone)
+        if (source.Type == CyviRel.Common.Types.Acl.AccessControlEntrySubjectType.Everyone)
         {
-            aclTarget->SubjectType = CMF_AccessControlEntrySubjectType.CMF_ACESJ_Everyone;
-            aclTarget->SubjectData = 0;
+            target->SubjectType = CMF_AccessControlEntrySubjectType.CMF_ACESJ_Everyone;
+            target->SubjectData = 0;
         }
-        else if (netaclSource.Type == CyviRel.Common.Types.Acl.AccessControlEntrySubjectType.User)
+        else if (source.Type == CyviRel.Common.Types.Acl.AccessControlEntrySubjectType.User)
         {
-            aclTarget->SubjectType = CMF_AccessControlEntrySubjectType.CMF_ACESJ_User;
-            aclTarget->SubjectData = netaclSource.Data.User;
+            target->SubjectType = CMF_AccessControlEntrySubjectType.CMF_ACESJ_User;
+            target->SubjectData = source.Data.User;
         }
-        else if (netaclSource.Type == CyviRel.Common.Types.Acl.AccessControlEntrySubjectType.UserGroup)
+        else if (source.Type == CyviRel.Common.Types.Acl.AccessControlEntrySubjectType.UserGroup)
         {
-            aclTarget->SubjectType = CMF_AccessControlEntrySubjectType.CMF_ACESJ_UserGroup;
-            aclTarget->SubjectData = netaclSource.Data.Group;
+            target->SubjectType = CMF_AccessControlEntrySubjectType.CMF_ACESJ_UserGroup;
+            target->SubjectData = source.Data.Group;
         }
-        else if (netaclSource.Type == CyviRel.Common.Types.Acl.AccessControlEntrySubjectType.PseudoUser)
+        else if (source.Type == CyviRel.Common.Types.Acl.AccessControlEntrySubjectType.PseudoUser)
         {
             throw new NotImplementedException("Pseudo user ACL conversion not implemented");
         }
@@ -638,24 +638,24 @@ internal partial class Module1
     /// ExtremeSearch6 and ExtremeSearch7 throw NotImplementedException, and unlisted engines throw
     /// NotSupportedException.
     /// </summary>
-    internal static unsafe void ConvertToNative(CyviRel.Common.Types.SearchEngineOptions netseoSource, CMF_SearchEngineOptions* seoTarget)
+    internal static unsafe void ConvertToNative(CyviRel.Common.Types.SearchEngineOptions source, CMF_SearchEngineOptions* target)
     {
-        switch (netseoSource.Engine)
+        switch (source.Engine)
         {
             case CyviRel.Common.Types.SearchEngine.MFileDBIndexer:
                 {
-                    SetMFileDBIndexer(seoTarget);
+                    SetMFileDBIndexer(target);
                     break;
                 }
             case CyviRel.Common.Types.SearchEngine.Idol:
                 {
-                    SetIdol(seoTarget);
+                    SetIdol(target);
                     break;
                 }
             case CyviRel.Common.Types.SearchEngine.ExtremeSearch5:
                 {
-                    ConvertToNative(netseoSource.EngineSpecificOptions.Idol, GetIdolOptions(seoTarget));
-                    *(CMF_SearchEngine*)seoTarget = CMF_SearchEngine.CMF_SE_ExtremeSearch5;
+                    ConvertToNative(source.EngineSpecificOptions.Idol, GetIdolOptions(target));
+                    *(CMF_SearchEngine*)target = CMF_SearchEngine.CMF_SE_ExtremeSearch5;
                     break;
                 }
             case CyviRel.Common.Types.SearchEngine.ExtremeSearch6:
