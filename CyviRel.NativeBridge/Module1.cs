@@ -24,7 +24,7 @@ internal partial class Module1
     {
         // The first 4-byte slot of the native holder stores a GCHandle as a 32-bit integer, so
         // this bridge assumes 32-bit pointers; on 64-bit the cast would truncate the handle.
-        IntPtr t = new IntPtr((int)(*(int*)p));
+        IntPtr t = new IntPtr(*(int*)p);
         GCHandle h = (GCHandle)t;
         return (CyviRel.ExternalConnectorHost.ApplicationHosting.ApplicationHost)h.Target;
     }
@@ -844,8 +844,8 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void ConvertFromNative(CMF_ExtensionCallInformation* source, CyviRel.Common.Types.CallInformation target)
     {
-        target.UserID = ((int)(*((int*)source)));
-        target.SpecialUserType = ((CyviRel.Common.Types.ExtensionAuthenticationSpecialUserType)((int)(*((int*)((byte*)source + 4)))));
+        target.UserID = *((int*)source);
+        target.SpecialUserType = (CyviRel.Common.Types.ExtensionAuthenticationSpecialUserType)(*((int*)((byte*)source + 4)));
         byte rawHasSession;
         if ((((byte*)source)[8] == 0))
         {
@@ -914,9 +914,9 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void ConvertFromNative(CMF_Class* source, CyviRel.Common.Types.Class target)
     {
-        target.DefaultWorkflow = ((int)(*((int*)((byte*)source + 92))));
-        target.ObjectType = ((int)(*((int*)((byte*)source + 96))));
-        target.NamePropertyDef = ((int)(*((int*)((byte*)source + 100))));
+        target.DefaultWorkflow = *((int*)((byte*)source + 92));
+        target.ObjectType = *((int*)((byte*)source + 96));
+        target.NamePropertyDef = *((int*)((byte*)source + 100));
         byte rawForceWorkflow;
         if ((((byte*)source)[104] == 0))
         {
@@ -1127,7 +1127,7 @@ internal partial class Module1
             CyviRel.Common.Types.IndexerPartitioningRule rule = target.PartitioningRule;
             CMF_IndexerPartitioningRule* nativeRule;
             nativeRule = GetPartitioningRule(psource);
-            rule.PartitioningMode = ((CyviRel.Common.Types.IndexerPartitioningMode)((int)(*((int*)nativeRule))));
+            rule.PartitioningMode = (CyviRel.Common.Types.IndexerPartitioningMode)(*((int*)nativeRule));
             rule.PartitionCount = ((uint)(*((int*)((byte*)nativeRule + 4))));
             target.PartitionId = ((uint)(*((int*)((byte*)psource + 8))));
         }
@@ -1195,7 +1195,7 @@ internal partial class Module1
         {
             do
             {
-                ((System.Collections.ObjectModel.Collection<int>)arrTarget).Add(((int)(*((int*)((byte*)items + index * 4)))));
+                ((System.Collections.ObjectModel.Collection<int>)arrTarget).Add(*((int*)((byte*)items + index * 4)));
                 index = (index + 1);
             }
             while ((index < count));
@@ -1219,7 +1219,7 @@ internal partial class Module1
                 target = new CyviRel.Common.Types.ItemID();
             }
             ConvertFromNative(GetRepositoryID(psource), ((CyviRel.Common.Types.ExternalRepositoryID)target));
-            target.ID = ((int)(*((int*)psource)));
+            target.ID = *((int*)psource);
         }
     }
 
@@ -1277,59 +1277,59 @@ internal partial class Module1
         ((int*)target)[0] = 0;
         if (source.CanHaveHistory)
         {
-            ((int*)target)[0] = (((int)(*((int*)target))) | 1);
+            ((int*)target)[0] = (*((int*)target) | 1);
         }
         if (source.CanHaveRelationships)
         {
-            ((int*)target)[0] = (((int)(*((int*)target))) | 2);
+            ((int*)target)[0] = (*((int*)target) | 2);
         }
         if (source.EditableOldVersionDetails)
         {
-            ((int*)target)[0] = (((int)(*((int*)target))) | 4);
+            ((int*)target)[0] = (*((int*)target) | 4);
         }
         if (source.CanBeDeleted)
         {
-            ((int*)target)[0] = (((int)(*((int*)target))) | 8);
+            ((int*)target)[0] = (*((int*)target) | 8);
         }
         if (source.CanBeDestroyed)
         {
-            ((int*)target)[0] = (((int)(*((int*)target))) | 16);
+            ((int*)target)[0] = (*((int*)target) | 16);
         }
         if (source.CanBeUndeleted)
         {
-            ((int*)target)[0] = (((int)(*((int*)target))) | 32);
+            ((int*)target)[0] = (*((int*)target) | 32);
         }
         if (source.CanBeRenamed)
         {
-            ((int*)target)[0] = (((int)(*((int*)target))) | 64);
+            ((int*)target)[0] = (*((int*)target) | 64);
         }
         if (source.EditableMetadata)
         {
-            ((int*)target)[0] = (((int)(*((int*)target))) | 128);
+            ((int*)target)[0] = (*((int*)target) | 128);
         }
         if (source.EditableAssignments)
         {
-            ((int*)target)[0] = (((int)(*((int*)target))) | 256);
+            ((int*)target)[0] = (*((int*)target) | 256);
         }
         if (source.EditableWorkflows)
         {
-            ((int*)target)[0] = (((int)(*((int*)target))) | 512);
+            ((int*)target)[0] = (*((int*)target) | 512);
         }
         if (source.EditableFiles)
         {
-            ((int*)target)[0] = (((int)(*((int*)target))) | 1024);
+            ((int*)target)[0] = (*((int*)target) | 1024);
         }
         if (source.EditableVersionComments)
         {
-            ((int*)target)[0] = (((int)(*((int*)target))) | 2048);
+            ((int*)target)[0] = (*((int*)target) | 2048);
         }
         if (source.SingleFileMultiFileConversion)
         {
-            ((int*)target)[0] = (((int)(*((int*)target))) | 4096);
+            ((int*)target)[0] = (*((int*)target) | 4096);
         }
         if (source.AddAndRemoveFiles)
         {
-            ((int*)target)[0] = (((int)(*((int*)target))) | 8192);
+            ((int*)target)[0] = (*((int*)target) | 8192);
         }
     }
 }
