@@ -24,9 +24,9 @@ internal partial class Module1
     {
         // The first 4-byte slot of the native holder stores a GCHandle as a 32-bit integer, so
         // this bridge assumes 32-bit pointers; on 64-bit the cast would truncate the handle.
-        IntPtr t = new IntPtr(*(int*)p);
-        GCHandle h = (GCHandle)t;
-        return (CyviRel.ExternalConnectorHost.ApplicationHosting.ApplicationHost)h.Target;
+        IntPtr handlePointer = new IntPtr(*(int*)p);
+        GCHandle handle = (GCHandle)handlePointer;
+        return (CyviRel.ExternalConnectorHost.ApplicationHosting.ApplicationHost)handle.Target;
     }
 
     [System.Security.SecurityCritical]
@@ -35,9 +35,9 @@ internal partial class Module1
     {
         // The handle slot must already hold a live handle from AllocApplicationHostHandle; here
         // the handle is retargeted, and no new handle is allocated.
-        IntPtr h = (IntPtr)(*((int*)p));
-        GCHandle ghandle = (GCHandle)h;
-        ghandle.Target = (object)t;
+        IntPtr handlePointer = (IntPtr)(*((int*)p));
+        GCHandle handle = (GCHandle)handlePointer;
+        handle.Target = t;
         return p;
     }
 
@@ -47,9 +47,9 @@ internal partial class Module1
     {
         // Frees the handle stored in the holder and zeroes the slot, so later reads see an empty
         // handle instead of a freed one; calling this twice frees a zero handle.
-        IntPtr h = (IntPtr)(*((int*)p));
-        GCHandle ghandle = (GCHandle)h;
-        ghandle.Free();
+        IntPtr handlePointer = (IntPtr)(*((int*)p));
+        GCHandle handle = (GCHandle)handlePointer;
+        handle.Free();
         ((int*)p)[0] = 0;
     }
 
@@ -59,8 +59,8 @@ internal partial class Module1
     {
         // A normal-strength handle with no target is allocated up front so SetApplicationHost can
         // retarget it later without changing the stored integer.
-        IntPtr t = (IntPtr)GCHandle.Alloc(null);
-        ((int*)p)[0] = (int)t.ToPointer();
+        IntPtr handlePointer = (IntPtr)GCHandle.Alloc(null);
+        ((int*)p)[0] = (int)handlePointer.ToPointer();
         return p;
     }
 
