@@ -673,8 +673,7 @@ internal partial class Module1
         {
             rawIndexDocumentVault = 1;
         }
-        byte indexDocumentVault = rawIndexDocumentVault;
-        target.IndexDocumentVault = (indexDocumentVault != 0);
+        target.IndexDocumentVault = rawIndexDocumentVault != 0;
         // The path and object-type lists are appended to the target's existing collections, not
         // replacing them, so reusing a target accumulates entries.
         ConvertFromNative(GetExternalRepositoryPaths(source), target.ExternalRepositoryPaths);
@@ -689,8 +688,7 @@ internal partial class Module1
         {
             rawIndexObjectsWithNoFiles = 1;
         }
-        byte indexObjectsWithNoFiles = rawIndexObjectsWithNoFiles;
-        target.IndexObjectsWithNoFiles = (indexObjectsWithNoFiles != 0);
+        target.IndexObjectsWithNoFiles = rawIndexObjectsWithNoFiles != 0;
         byte rawIndexUnmanagedObjects;
         if ((((byte*)source)[33] == 0))
         {
@@ -700,8 +698,7 @@ internal partial class Module1
         {
             rawIndexUnmanagedObjects = 1;
         }
-        byte indexUnmanagedObjects = rawIndexUnmanagedObjects;
-        target.IndexUnmanagedObjects = (indexUnmanagedObjects != 0);
+        target.IndexUnmanagedObjects = rawIndexUnmanagedObjects != 0;
         byte rawIndexManagedObjects;
         if ((((byte*)source)[34] == 0))
         {
@@ -711,8 +708,7 @@ internal partial class Module1
         {
             rawIndexManagedObjects = 1;
         }
-        byte indexManagedObjects = rawIndexManagedObjects;
-        target.IndexManagedObjects = (indexManagedObjects != 0);
+        target.IndexManagedObjects = rawIndexManagedObjects != 0;
         byte rawReindexAfterObjectsChanged;
         if ((((byte*)source)[35] == 0))
         {
@@ -722,8 +718,7 @@ internal partial class Module1
         {
             rawReindexAfterObjectsChanged = 1;
         }
-        byte reindexAfterObjectsChanged = rawReindexAfterObjectsChanged;
-        target.ReindexAfterObjectsChanged = (reindexAfterObjectsChanged != 0);
+        target.ReindexAfterObjectsChanged = rawReindexAfterObjectsChanged != 0;
         byte rawReindexAfterObjectDestroyed;
         if ((((byte*)source)[36] == 0))
         {
@@ -733,8 +728,7 @@ internal partial class Module1
         {
             rawReindexAfterObjectDestroyed = 1;
         }
-        byte reindexAfterObjectDestroyed = rawReindexAfterObjectDestroyed;
-        target.ReindexAfterObjectDestroyed = (reindexAfterObjectDestroyed != 0);
+        target.ReindexAfterObjectDestroyed = rawReindexAfterObjectDestroyed != 0;
         byte rawIndexCheckedOutObjects;
         if ((((byte*)source)[37] == 0))
         {
@@ -744,8 +738,7 @@ internal partial class Module1
         {
             rawIndexCheckedOutObjects = 1;
         }
-        byte indexCheckedOutObjects = rawIndexCheckedOutObjects;
-        target.IndexCheckedOutObjects = (indexCheckedOutObjects != 0);
+        target.IndexCheckedOutObjects = rawIndexCheckedOutObjects != 0;
         byte rawIndexAllVersions;
         if ((((byte*)source)[38] == 0))
         {
@@ -755,8 +748,7 @@ internal partial class Module1
         {
             rawIndexAllVersions = 1;
         }
-        byte indexAllVersions = rawIndexAllVersions;
-        target.IndexAllVersions = (indexAllVersions != 0);
+        target.IndexAllVersions = rawIndexAllVersions != 0;
         byte rawReindexFileChangesOnly;
         if ((((byte*)source)[39] == 0))
         {
@@ -766,8 +758,7 @@ internal partial class Module1
         {
             rawReindexFileChangesOnly = 1;
         }
-        byte reindexFileChangesOnly = rawReindexFileChangesOnly;
-        target.ReindexFileChangesOnly = (reindexFileChangesOnly != 0);
+        target.ReindexFileChangesOnly = rawReindexFileChangesOnly != 0;
         byte rawIndexFolderObjects;
         if ((((byte*)source)[40] == 0))
         {
@@ -777,8 +768,7 @@ internal partial class Module1
         {
             rawIndexFolderObjects = 1;
         }
-        byte indexFolderObjects = rawIndexFolderObjects;
-        target.IndexFolderObjects = (indexFolderObjects != 0);
+        target.IndexFolderObjects = rawIndexFolderObjects != 0;
         uint requiredIndex = 0;
         // The count is read again on every pass; the array holds 4-byte string pointers, and a
         // null element gives a WrappedString whose Value is null.
@@ -855,8 +845,7 @@ internal partial class Module1
         {
             rawHasSession = 1;
         }
-        byte hasSession = rawHasSession;
-        target.HasSession = (hasSession != 0);
+        target.HasSession = rawHasSession != 0;
         IntPtr sessionIdPointer = (IntPtr)(((byte*)source) + 9);
         // Exactly 64 bytes are copied into the existing SessionID array, which must already be at
         // least that long.
@@ -874,8 +863,7 @@ internal partial class Module1
         {
             rawUserCanSeeAllObjects = 1;
         }
-        byte userCanSeeAllObjects = rawUserCanSeeAllObjects;
-        target.UserCanSeeAllObjects = (userCanSeeAllObjects != 0);
+        target.UserCanSeeAllObjects = rawUserCanSeeAllObjects != 0;
         byte rawUserCanEditAndDeleteAllObjects;
         if ((((byte*)source)[93] == 0))
         {
@@ -885,8 +873,7 @@ internal partial class Module1
         {
             rawUserCanEditAndDeleteAllObjects = 1;
         }
-        byte userCanEditAndDeleteAllObjects = rawUserCanEditAndDeleteAllObjects;
-        target.UserCanEditAndDeleteAllObjects = (userCanEditAndDeleteAllObjects != 0);
+        target.UserCanEditAndDeleteAllObjects = rawUserCanEditAndDeleteAllObjects != 0;
         byte rawUserCanSeeDeletedObjects;
         if ((((byte*)source)[94] == 0))
         {
@@ -896,8 +883,7 @@ internal partial class Module1
         {
             rawUserCanSeeDeletedObjects = 1;
         }
-        byte userCanSeeDeletedObjects = rawUserCanSeeDeletedObjects;
-        target.UserCanSeeDeletedObjects = (userCanSeeDeletedObjects != 0);
+        target.UserCanSeeDeletedObjects = rawUserCanSeeDeletedObjects != 0;
         ConvertFromNative(GetClientCapabilities(source), target.ClientCapabilities);
     }
 
@@ -926,8 +912,7 @@ internal partial class Module1
         {
             rawForceWorkflow = 1;
         }
-        byte forceWorkflow = rawForceWorkflow;
-        target.ForceWorkflow = (forceWorkflow != 0);
+        target.ForceWorkflow = rawForceWorkflow != 0;
     }
 
     /// <summary>
@@ -955,8 +940,7 @@ internal partial class Module1
         {
             rawPropertyDefSearchability = 1;
         }
-        byte propertyDefSearchability = rawPropertyDefSearchability;
-        target.PropertyDefSearchabilitySupported = (propertyDefSearchability != 0);
+        target.PropertyDefSearchabilitySupported = rawPropertyDefSearchability != 0;
         byte rawUnmanagedObjects;
         if ((((byte*)source)[1] == 0))
         {
@@ -966,8 +950,7 @@ internal partial class Module1
         {
             rawUnmanagedObjects = 1;
         }
-        byte unmanagedObjects = rawUnmanagedObjects;
-        target.UnmanagedObjectsSupported = (unmanagedObjects != 0);
+        target.UnmanagedObjectsSupported = rawUnmanagedObjects != 0;
         byte rawAuthenticationDataPush;
         if ((((byte*)source)[2] == 0))
         {
@@ -977,8 +960,7 @@ internal partial class Module1
         {
             rawAuthenticationDataPush = 1;
         }
-        byte authenticationDataPush = rawAuthenticationDataPush;
-        target.ExtensionAuthenticationDataPushSupported = (authenticationDataPush != 0);
+        target.ExtensionAuthenticationDataPushSupported = rawAuthenticationDataPush != 0;
         byte rawCustomApiDataPush;
         if ((((byte*)source)[3] == 0))
         {
@@ -988,8 +970,7 @@ internal partial class Module1
         {
             rawCustomApiDataPush = 1;
         }
-        byte customApiDataPush = rawCustomApiDataPush;
-        target.CustomApiDataPushSupported = (customApiDataPush != 0);
+        target.CustomApiDataPushSupported = rawCustomApiDataPush != 0;
         byte rawUnknownFileSize;
         if ((((byte*)source)[4] == 0))
         {
@@ -999,8 +980,7 @@ internal partial class Module1
         {
             rawUnknownFileSize = 1;
         }
-        byte unknownFileSize = rawUnknownFileSize;
-        target.UnknownFileSizeSupported = (unknownFileSize != 0);
+        target.UnknownFileSizeSupported = rawUnknownFileSize != 0;
         byte rawTypedMetadataSuggestions;
         if ((((byte*)source)[5] == 0))
         {
@@ -1010,8 +990,7 @@ internal partial class Module1
         {
             rawTypedMetadataSuggestions = 1;
         }
-        byte typedMetadataSuggestions = rawTypedMetadataSuggestions;
-        target.TypedMetadataSuggestionsSupported = (typedMetadataSuggestions != 0);
+        target.TypedMetadataSuggestionsSupported = rawTypedMetadataSuggestions != 0;
     }
 
     internal static unsafe CyviRel.Common.Types.ExtensionAuthenticationResponse ConvertFromNative(CMF_ExtensionAuthenticationResponse* source)
@@ -1100,10 +1079,8 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void ConvertFromNative(uint* source, CyviRel.Common.Types.FolderDataRequestFlags target)
     {
-        byte folderInfoRequested = (((byte)(*((int*)source) & 1)));
-        target.FolderInfoRequested = (folderInfoRequested != 0);
-        byte locationRequested = (((byte)((*((int*)source) >> 1) & 1)));
-        target.LocationRequested = (locationRequested != 0);
+        target.FolderInfoRequested = (byte)(*((int*)source) & 1) != 0;
+        target.LocationRequested = (byte)((*((int*)source) >> 1) & 1) != 0;
     }
 
     /// <summary>
@@ -1180,10 +1157,8 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void ConvertFromNative(uint* source, CyviRel.Common.Types.IndexingRequestFlags target)
     {
-        byte acceptModifications = (((byte)(*((int*)source) & 1)));
-        target.AcceptModifications = (acceptModifications != 0);
-        byte acceptDestructions = (((byte)((*((int*)source) >> 1) & 1)));
-        target.AcceptDestructions = (acceptDestructions != 0);
+        target.AcceptModifications = (byte)(*((int*)source) & 1) != 0;
+        target.AcceptDestructions = (byte)((*((int*)source) >> 1) & 1) != 0;
     }
 
     internal static unsafe void ConvertFromNative(CMF_IntegerArray* arrSource, CyviRel.Common.Types.IntegerCollection arrTarget)
