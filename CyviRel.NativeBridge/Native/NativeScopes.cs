@@ -486,7 +486,7 @@ namespace std
     }
 }
 
-// Containers named only by short names, each torn down as the std vector it was built as.
+// Containers, each torn down as the std vector it was built as.
 
 internal struct bb
 {
