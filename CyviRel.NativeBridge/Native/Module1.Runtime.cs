@@ -519,7 +519,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe int Compare(ATL.CStringW* p, char* text)
     {
-        return CompareText(GetString((ATL.CSimpleStringW*)p), text);
+        return Compare((ATL.CSimpleStringW*)p, text);
     }
 
     internal static unsafe int Compare(ATL.CSimpleStringW* p, char* text)
